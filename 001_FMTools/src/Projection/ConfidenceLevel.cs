@@ -1,0 +1,11 @@
+namespace FMTools.Projection;
+
+/// <summary>
+/// Low is the first member and so the default value.
+/// </summary>
+public enum ConfidenceLevel
+{
+    Low,
+    Medium,
+    High,
+}

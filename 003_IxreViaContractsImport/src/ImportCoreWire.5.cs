@@ -1,0 +1,13 @@
+using IxreVia.Contracts.Instructions;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace IxreVia.Contracts.Import;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(ImportCoreMessage))]
+[JsonSerializable(typeof(IReadOnlyList<SaveIntakeEdit>))]
+[JsonSerializable(typeof(IntakePoolCapture))]
+[JsonSerializable(typeof(LegendsInstruction))]
+[JsonSerializable(typeof(ShortlistInstruction))]
+public sealed partial class ImportCoreWire : JsonSerializerContext;

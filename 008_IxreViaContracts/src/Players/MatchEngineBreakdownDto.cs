@@ -1,0 +1,11 @@
+namespace IxreVia.Contracts.Players;
+
+/// <summary>
+/// Scout's-eye window onto the match engine's scoring algorithm — the subject
+/// evaluated at their current ability *and* at their future (PA-projected)
+/// ability, side by side. See <c>specs/player-evaluation-spec.md #10.12</c>.
+/// </summary>
+public sealed record MatchEngineBreakdownDto(
+    string PositionKey,
+    MatchEngineScoreDto Now,
+    MatchEngineScoreDto Future);

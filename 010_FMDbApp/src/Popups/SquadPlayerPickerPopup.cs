@@ -1,0 +1,12 @@
+using IxreVia.ViewModels.Squad;
+
+namespace FMDbApp.Popups;
+
+public enum SquadPlayerPickerAction { Edit, Delete, Upgrade }
+
+/// <summary>
+/// Pairs the chosen action with its player, which may be null.
+/// </summary>
+public sealed record SquadPlayerPickerResult(
+    SquadPlayerPickerAction Action,
+    SquadPlannerPlayer? Player);

@@ -1,0 +1,12 @@
+namespace FMDbApp.Popups;
+
+/// <summary>
+/// PositionScore is 0 and therefore the default sort.
+/// </summary>
+public enum SquadPlayerPickerSort
+{
+    PositionScore,
+    RoleScore,
+    EffectiveCa,
+    PeakEffectiveCa,
+}

@@ -1,0 +1,8 @@
+namespace FMDbApp;
+
+public class _Imports
+{
+	protected void Execute()
+	{
+	}
+}

@@ -1,0 +1,5 @@
+namespace FMPlayerDb.Ingest;
+
+public sealed partial class BuildHelperJson : System.Text.Json.Serialization.JsonSerializerContext
+{
+}

@@ -1,0 +1,14 @@
+namespace FMDatabase;
+
+/// <summary>
+/// How firmly a trait is known.
+/// </summary>
+public enum TraitConfidence
+{
+    /// <summary>
+    /// Zero is Confirmed, so a default value reads as confirmed.
+    /// </summary>
+    Confirmed = 0,
+    Inferred = 1,
+    Unknown = 2,
+}
