@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using IxreVia.DataModel.Ambitions;
 
 namespace IxreVia.ViewModels.Ambitions;
 

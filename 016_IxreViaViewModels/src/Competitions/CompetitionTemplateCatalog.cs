@@ -29,13 +29,6 @@ public sealed record ChallengeTemplate(string Key, string Name, string Blurb,
 }
 
 /// <summary>
-/// One row of a template's group — a single set to win, or several the player
-/// may take in any order — and which competitions count as it.
-/// </summary>
-public sealed record ChallengeLeg(string Label, string Heading, string GroupKind,
-    IReadOnlyList<string> CompetitionKeys);
-
-/// <summary>
 /// Every table here is built once, when the type is first used, and is never changed afterwards.
 /// </summary>
 public static class CompetitionTemplateCatalog

@@ -1,4 +1,3 @@
-using IxreVia.DataModel;
 using IxreVia.Contracts;
 
 namespace IxreVia.ViewModels.Players;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DataModel.Lookups;
 using IxreVia.Contracts;
 
 namespace IxreVia.ViewModels.Players;

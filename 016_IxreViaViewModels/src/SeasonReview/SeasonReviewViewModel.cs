@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using IxreVia.Contracts;
 using IxreVia.Contracts.SeasonReview;
 using IxreVia.ViewModels.Hosting;
-using IxreVia.ViewModels.Navigation;
 
 namespace IxreVia.ViewModels.SeasonReview;
 

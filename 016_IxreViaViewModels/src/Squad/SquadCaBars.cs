@@ -3,7 +3,7 @@ namespace IxreVia.ViewModels.Squad;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Contracts;
+using IxreVia.Contracts;
 
 /// <summary>
 /// One slot's shared bar range: the low/high end of the axis, plus the

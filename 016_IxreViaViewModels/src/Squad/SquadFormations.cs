@@ -1,7 +1,7 @@
 namespace IxreVia.ViewModels.Squad;
 
 using System.Collections.Generic;
-using Contracts;
+using IxreVia.Contracts;
 
 /// <summary>
 /// One fixed on-pitch slot of a squad formation preview: a positional label plus

@@ -3,10 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxreVia.Contracts;
 using IxreVia.Contracts.Squad;
-using IxreVia.Contracts.Scripting;
-using IxreVia.DataModel;
 using IxreVia.ViewModels.Hosting;
-using IxreVia.ViewModels.Telemetry;
 
 namespace IxreVia.ViewModels.Squad;
 

@@ -1,0 +1,15 @@
+namespace IxreVia.ViewModels.Hub;
+
+/// <summary>Where the club stands in one competition this season.</summary>
+public enum CompetitionStanding
+{
+    League,
+    Alive,
+    Through,
+    Out,
+    Champions,
+
+    /// <summary>The names the hub uses.</summary>
+    Winning = Through,
+    Eliminated = Out,
+}

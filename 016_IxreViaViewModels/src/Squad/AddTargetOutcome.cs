@@ -1,0 +1,14 @@
+namespace IxreVia.ViewModels.Squad;
+
+/// <summary>What came of making a player a target.</summary>
+public enum AddTargetOutcome
+{
+    Added,
+    AlreadyTarget,
+    AtClub,
+    Unavailable,
+
+    /// <summary>The names the player search uses.</summary>
+    AlreadyAtClub = AtClub,
+    SaveFailed = Unavailable,
+}

@@ -1,0 +1,15 @@
+namespace IxreVia.ViewModels.Squad;
+
+/// <summary>How a slot's own best compares with the league's best (<see cref="PitchSlotSummary.OursGap"/>).</summary>
+public enum SlotGap
+{
+    Unknown,
+    Ahead,
+    Close,
+    Behind,
+
+    /// <summary>The names the hub's pitch cards use.</summary>
+    Ours = Ahead,
+    OneYear = Close,
+    HalfYear = Behind,
+}

@@ -1,0 +1,15 @@
+namespace IxreVia.ViewModels.Staff;
+
+/// <summary>The band an attribute value reads in (<see cref="StaffInfo.Band"/>).</summary>
+public enum AttributeBand
+{
+    Low,
+    Mid,
+    High,
+    Good,
+
+    /// <summary>The names the staff popup uses.</summary>
+    Middling = Mid,
+    Decent = High,
+    Strength = Good,
+}

@@ -1,0 +1,13 @@
+namespace IxreVia.ViewModels.Staff;
+
+/// <summary>How a line of the staff league table is marked.</summary>
+public enum StaffLeagueMark
+{
+    None,
+    Own,
+    Target,
+    Candidate,
+
+    /// <summary>The name the staff role popup uses.</summary>
+    Ours = Own,
+}
