@@ -46,6 +46,8 @@ public enum AmbitionKind
     WageBill,
     /// <summary>The players' weekly wages kept within the weekly wage <b>budget</b> the board has set.</summary>
     WageBudget,
+    /// <summary>Keep the club's balance above <see cref="Ambition.Value"/>.</summary>
+    BalanceAbove,
 }
 
 /// <summary>

@@ -75,6 +75,9 @@ public sealed class BubblePlot
         return sorted.Count % 2 == 1 ? sorted[mid] : (sorted[mid - 1] + sorted[mid]) / 2d;
     }
 
+    /// <summary>The middle of whole figures (<see cref="Median(IEnumerable{double})"/>).</summary>
+    public static double? Median(IEnumerable<int> values) => Median(values.Select(v => (double)v));
+
     /// <summary>
     /// Each point's diameter: plain when nothing sizes the bubbles; otherwise by area between
     /// <see cref="MinDiameter"/> and <see cref="MaxDiameter"/> over the plotted range, and

@@ -1165,6 +1165,9 @@ public static class PlayerColumns {
         /// The role's score column doubles as its identity, and ForScopes deduplicates roles by it.
         /// </summary>
         public string Id => Role.Column;
+
+        /// <summary>The id under the name the role pickers bind to.</summary>
+        public string Key => Id;
         /// <summary>
         /// The display name carries the phase, e.g. "&lt;role&gt; (in possession)".
         /// </summary>

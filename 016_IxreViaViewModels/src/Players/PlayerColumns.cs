@@ -41,6 +41,12 @@ public sealed record PlayerColumn(
 	string? PinnedGroup = null,
 	string? SubHeader = null)
 {
+	/// <summary>The persisted name where it can't be <see cref="Property"/>; set on a copy for an added slot.</summary>
+	public string? Key { get; set; } = Key;
+
+	/// <summary>Whether the column shows until the user says otherwise; set on a copy for an added slot.</summary>
+	public bool VisibleByDefault { get; set; } = VisibleByDefault;
+
 	/// <summary>
 	/// Only columns that set their own Subgroup are split. Every other column sits under its
 	/// group's name.

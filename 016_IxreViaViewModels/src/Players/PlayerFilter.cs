@@ -20,6 +20,9 @@ public static class NewgenFilterOptions {
     public const string NewgensOnly = "Newgens only";
     public static IReadOnlyList<string> Options { get; } = [All, NotNewgens, NewgensOnly];
 
+    /// <summary>The choice a new search starts from: every player.</summary>
+    public const string Default = All;
+
     /// <summary>
     /// All, and any text that matches no option, map to null.
     /// </summary>

@@ -51,8 +51,8 @@ public sealed record PlayerSearchSnapshot
     /// Keys use the default ordinal, case-sensitive string comparer.
     /// </summary>
     public Dictionary<string, SkillBand> SkillBandMinimums { get; init; } = new();
-    public List<string> DedicatedFilters { get; init; } = new();
-    public List<string> IdentityFilters { get; init; } = new();
+    public List<string> DedicatedFilters { get; set; } = new();
+    public List<string> IdentityFilters { get; set; } = new();
     public List<PlayerSearchRowSnapshot> AttributeFilters { get; init; } = new();
     public List<PlayerSearchRowSnapshot> ScoreFilters { get; init; } = new();
     public List<PlayerSearchScopeSnapshot> Scopes { get; init; } = new();

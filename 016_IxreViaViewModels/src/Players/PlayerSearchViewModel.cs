@@ -45,6 +45,23 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
     private bool _scoresLocked;
 
     /// <summary>
+    /// The search starts over one scope at <see cref="DefaultPositionKey"/> with no role, among every
+    /// scored position, with the catalogue's columns.
+    /// </summary>
+    public PlayerSearchViewModel(ICareerGateway gateway, ICareerContext careers, ColumnLayoutStore columnLayout,
+        ColumnPresetStore columnPresets, IShortlistContext shortlist)
+    {
+        _gateway = gateway;
+        _careers = careers;
+        _columnLayout = columnLayout;
+        _columnPresets = columnPresets;
+        _shortlist = shortlist;
+        PositionChoices = ScoredPositions.All;
+        _scopes.Add(new SearchScope(1, DefaultPositionKey));
+        RebuildColumns();
+    }
+
+    /// <summary>
     /// Invoked by BuildFilter after every filter from this page, before only the non-cheat pass.
     /// </summary>
     public Action<PlayerFilter>? FilterConstraint { get; set; }
@@ -71,7 +88,7 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
         }
     }
 
-    private FigureFormat _figures = FigureFormat.Numbers;
+    private FigureFormat _figures = FigureFormat.Full;
 
     public FigureFormat Figures
     {
@@ -366,7 +383,7 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
 
     public IReadOnlyList<string> JoinLikelihoodBandOptions => JoinLikelihoodColumns.SearchableBands;
 
-    private JoinInterestKind _joinInterestKind = JoinInterestKind.OtherClubsInterestInPlayer;
+    private JoinInterestKind _joinInterestKind = JoinInterestKind.Transfer;
 
     /// <summary>Which of each pair's two answers — stored against the other, or against his own new club — the drop-down and the filter both read. Switching it moves the released-player columns to match.</summary>
     public JoinInterestKind JoinInterestKind
@@ -1054,6 +1071,19 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
     /// <summary>Saved column arrangements, as the column preset store lists them.</summary>
     public IReadOnlyList<ColumnPreset> ColumnPresets { get; private set; } = [];
 
+    /// <summary>The saved column arrangements, as the setups picker reads them.</summary>
+    public ColumnSetups Setups => new(ColumnPresets);
+
+    /// <summary>Every role a scope can score by, for the role pickers: its key is the scope's role id.</summary>
+    public IReadOnlyList<PlayerColumns.RoleChoice> ScoreProfiles =>
+        [.. _scopes.SelectMany(s => s.RoleChoices).DistinctBy(r => r.Id)];
+
+    /// <summary>A scope's role-fit chip: its floor, when a role is chosen and the floor is above zero.</summary>
+    public IReadOnlyList<ProfileFilterChip> FitTierChips(SearchScope scope) =>
+        scope.Role is not null && scope.MinRoleFit > 0
+            ? [new ProfileFilterChip(scope.RoleFitFilterKey, $"Role fit {scope.MinRoleFit}+", ProfileFilterTier.Shared)]
+            : [];
+
     public async Task RefreshColumnPresetsAsync()
     {
         ColumnPresets = await _columnPresets.LoadAsync();
@@ -1619,7 +1649,7 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
         var filter = BuildFilter();
         // A one-row request only to learn the total; the second request asks for exactly that many
         // rows. No sort is sent, so the ids come back in whatever order the gateway gives them.
-        var counted = await _gateway.SearchPlayersAsync(career.Key, new PlayerSearchRequest(filter, [], 0, take: 1, [nameof(PlayerRow.UniqueId)]), ct);
+        var counted = await _gateway.SearchPlayersAsync(career.Key, new PlayerSearchRequest(filter, [], 0, Take: 1, [nameof(PlayerRow.UniqueId)]), ct);
         // Zero matches skip the second request.
         if (counted.TotalCount == 0) return [];
         var page = await _gateway.SearchPlayersAsync(career.Key, new PlayerSearchRequest(
@@ -1855,6 +1885,27 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
         }
     }
 
+    /// <summary>Set while <see cref="RestoreSnapshot"/> runs: the filters are restored without a reload.</summary>
+    private bool _restoringSnapshot;
+
+    /// <summary>
+    /// Applies a snapshot to every filter control of a search already loaded, without running the
+    /// search again: the caller counts or reads the matches itself.
+    /// </summary>
+    public void RestoreSnapshot(PlayerSearchSnapshot snapshot)
+    {
+        _restoringSnapshot = true;
+        try
+        {
+            // Without the reload RestoreAsync has nothing to wait for, so it has finished here.
+            RestoreAsync(snapshot).GetAwaiter().GetResult();
+        }
+        finally
+        {
+            _restoringSnapshot = false;
+        }
+    }
+
     /// <summary>
     /// Applies a snapshot previously taken by <see cref="TakeSnapshot"/> to every filter
     /// control, then re-runs the search so the results match the restored filters.
@@ -1936,7 +1987,7 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
 
         // The career loads, rebuilding columns, before the scopes are restored, so scope changes
         // rebuild against this career's positions and rebind or hold score rows.
-        await LoadAsync();
+        if (!_restoringSnapshot) await LoadAsync();
         RestoreScopes(snapshot.Scopes);
 
         // Identity rows come back last, limited to those the host offers.

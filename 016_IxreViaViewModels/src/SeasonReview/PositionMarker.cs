@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Globalization;
 using IxreVia.Contracts.SeasonReview;
 
@@ -52,7 +53,7 @@ public sealed record PositionMarker(
             Format(r.RatingX100),
             SeasonReviewViewModel.RatingTone(r.RatingX100),
             r.Appearances.ToString(CultureInfo.CurrentCulture))));
-        return new PositionMarker(position, left, top, rating, tone, appearances, detail, inTactic, new ReadOnlyModelCollection<PositionRoleLine>(roles));
+        return new PositionMarker(position, left, top, rating, tone, appearances, detail, inTactic, new ReadOnlyCollection<PositionRoleLine>(roles));
     }
 
     /// <summary>FM rating ×100 to the two decimals a person reads.</summary>

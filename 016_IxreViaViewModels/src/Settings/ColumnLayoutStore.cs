@@ -83,6 +83,9 @@ public sealed record ColumnPreset(
             : null;
 }
 
+/// <summary>The saved column arrangements the setups picker lists.</summary>
+public sealed record ColumnSetups(IReadOnlyList<ColumnPreset> Presets);
+
 /// <summary>
 /// Names the player search's current column set so a more specialised view can be
 /// restored deliberately, without changing which columns the next unnamed

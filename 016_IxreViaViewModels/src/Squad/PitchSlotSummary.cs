@@ -110,7 +110,7 @@ public record PitchSlotSummary(string Key, double Left, double Top, int Covered,
         // best rating. Covered still counts unrated players.
         List<(string Name, int?)> priced = slot.NowEntries
             .Where(e => e.Player is not null)
-            .Select(e => (e.Player!.Name, SquadScoring.EffectiveCa(e.Player.Perspective(acceleratesAging: false), position)))
+            .Select(e => (e.Player!.Name, SquadScoring.EffectiveCa(e.Player.Perspective(isFuture: false), position)))
             .OrderByDescending(p => p.Item2)
             .ToList();
 

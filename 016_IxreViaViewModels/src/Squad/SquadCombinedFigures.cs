@@ -32,6 +32,9 @@ public sealed record SquadCombinedFigures(
 
     /// <summary>Tone for the contract figure: low under one year, mid under two,
     /// good otherwise.</summary>
+    /// <summary>The figure a player is ranked by in a role: the fit of both phases, averaged.</summary>
+    public double? Combined => AverageFit;
+
     public ScoreTone ContractTone => ContractYears is not double years ? ScoreTone.None
         : years < 1 ? ScoreTone.Low
         : years < 2 ? ScoreTone.Mid

@@ -123,6 +123,8 @@ public static class SquadFormat
     /// Abbreviates a strength tier - only the two long tiers shorten, the rest
     /// already fit their column.
     /// </summary>
+    public static string Short((string Text, ScoreTone Tone) figure) => Short(figure.Text);
+
     public static string Short(string text) => text switch
     {
         "Excellent" => "Exc",

@@ -16,6 +16,9 @@ public sealed record SquadPlannerPlayer(SquadMemberDto Member, PlayerRow Row, Sq
     public long UniqueId => Row.UniqueId;
     public string Name => Row.Name;
 
+    /// <summary>The full name, as the save gives it.</summary>
+    public string FullName => Row.Name;
+
     /// <summary>How the player is usually called: the save's common name (a nickname), else surname, else
     /// the full name without its first word.</summary>
     public string ShortName
@@ -67,6 +70,9 @@ public sealed record SquadPlannerPlayer(SquadMemberDto Member, PlayerRow Row, Sq
     /// (free text, may be "Nobody").</summary>
     public string? AvailableFor => Member.AvailableFor;
     public bool IsShortlisted => Squad == ShortlistSquad;
+
+    /// <summary>Not one of the club's players: a candidate from outside the squad.</summary>
+    public bool IsNonSquadCandidate => IsShortlisted;
 
     /// <summary>The player's ability under the future perspective.</summary>
     public int ProjectedAbility => Scores.Future.CurrentAbility;

@@ -64,4 +64,7 @@ public sealed class SquadPlannerSlotState
     /// The Loan monitoring intents onto this slot.
     /// </summary>
     public List<long> YouthMonitoring { get; set; } = new();
+
+    /// <summary>Players kept off this slot's suggestions.</summary>
+    public List<long> ExcludedIds { get; set; } = new();
 }

@@ -49,7 +49,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
     {
         get;
         private set;
-    } = SquadMetricColumns.AbilityPair;
+    } = AbilityColumns(FigureFormat.Full);
 
     [ObservableProperty]
     public partial string? StatusMessage { get; private set; }
@@ -207,7 +207,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
             var targetIds = slots
                 .SelectMany(slot => slot.Entries)
                 .Where(entry => entry.UniqueId > 0)
-                .Select(entry => entry.UniqueId)
+                .Select(entry => entry.UniqueId!.Value)
                 .Concat(slots.SelectMany(slot => slot.ExcludedIds))
                 .Distinct()
                 .ToList();

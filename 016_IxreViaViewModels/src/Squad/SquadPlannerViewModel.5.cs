@@ -16,12 +16,12 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
             careerKey,
             new PlayerSearchRequest(
                 new PlayerFilter { UniqueIds = [uniqueId] },
-                SortSpec: [],
+                Sort: [],
                 Skip: 0,
                 Take: 1,
                 Columns: RowColumns),
-            cancel: default);
-        var scores = await acc.SquadScoresAsync(careerKey, [uniqueId], cancel: default);
+            ct: default);
+        var scores = await acc.SquadScoresAsync(careerKey, [uniqueId], ct: default);
 
         var target = page.Rows.FirstOrDefault();
         // The search asked for one id, so the first score belongs to that player. A missing row or
@@ -108,8 +108,8 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
             {
                 // Row entries go to youth when they are for a future season. Now-monitoring ids go
                 // to the first team and youth-monitoring ids go to youth.
-                var drops = cell.Entries.Where(e => e.PlayerUniqueId is long)
-                    .Select(e => ((long)e.PlayerUniqueId!, e.IsFutureSeason, e.IsFutureSeason ? "monitoring youth" : "monitoring")).Concat(
+                var drops = cell.Entries.Where(e => e.UniqueId is long)
+                    .Select(e => ((long)e.UniqueId!, e.IsFutureSeason, e.IsFutureSeason ? "monitoring youth" : "monitoring")).Concat(
                     cell.NowMonitoring.Select(uid => (uid, false, "monitoring"))).Concat(
                     cell.YouthMonitoring.Select(uid => (uid, true, "monitoring youth")));
                 foreach (var (uid, futureSeason, kind) in drops)

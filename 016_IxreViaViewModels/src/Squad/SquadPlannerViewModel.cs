@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxreVia.Contracts;
+using IxreVia.Contracts.Squad;
 using IxreVia.ViewModels.Hosting;
 
 namespace IxreVia.ViewModels.Squad;
@@ -28,6 +29,11 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
     private readonly ICareerGateway gateway;
     private readonly IPageStateStore pages;
     private readonly ICareerContext careers;
+
+    // The later parts of this class read the three services under these names.
+    private ICareerGateway acc => gateway;
+    private ICareerContext ace => careers;
+    private IPageStateStore acd => pages;
     private readonly SemaphoreSlim _saveGate;
     private CareerHandle? _loaded;
     private long _version;
@@ -324,4 +330,92 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
 
     [ObservableProperty]
     public partial IReadOnlyList<SquadPlannerPlayer> SquadPlayers { get; private set; }
+
+    /// <summary>The shortlist, set under this name: <see cref="ShortlistPlayers"/>.</summary>
+    private IReadOnlyList<SquadPlannerPlayer> Shortlist
+    {
+        get => ShortlistPlayers;
+        set => ShortlistPlayers = value;
+    }
+
+    /// <summary>The board's spend, set under this name: <see cref="TransferSpend"/>.</summary>
+    private SquadTransferSpend Spend
+    {
+        get => TransferSpend ?? SquadTransferSpend.None;
+        set => TransferSpend = value;
+    }
+
+    /// <summary>The time left in the transfer window, as the page shows it.</summary>
+    [ObservableProperty]
+    public partial string Countdown { get; private set; }
+
+    /// <summary>The transfer window the plan is for, as the page shows it.</summary>
+    [ObservableProperty]
+    public partial string Window { get; private set; }
+
+    /// <summary>The date of the data shown, as the page shows it.</summary>
+    [ObservableProperty]
+    public partial string DataDate { get; private set; }
+
+    /// <summary>A player's effective CA at a position in one reading, or null without a reading.</summary>
+    private static int? ScoreFor(SquadPerspectiveScoresDto? reading, SquadPositionOption position) =>
+        reading is null ? null : SquadScoring.EffectiveCa(reading, position);
+
+    /// <summary>How far a slot's point sits from a tactic panel's point for the same phase.</summary>
+    private static double Distance((double Left, double Top) at, SquadTacticPhase phase) =>
+        Math.Sqrt((at.Left - phase.Left) * (at.Left - phase.Left) + (at.Top - phase.Top) * (at.Top - phase.Top));
+
+    /// <summary>Whether a kept tactic plan counts beside the screen's own: every plan but the one on show.</summary>
+    private bool Overlays(SquadPlannerTacticPlanState plan) => plan.TacticIndex != ActiveTacticIndex;
+
+    /// <summary>The name of a player a kept tactic plan holds, where the planner has read him.</summary>
+    private string? TacticCellPlayerName(SquadPlannerSlotState cell, long uniqueId) =>
+        (_byUniqueId.GetValueOrDefault(uniqueId) ?? _shortlistByUniqueId.GetValueOrDefault(uniqueId))?.Name;
+
+    /// <summary>A target the planner has read but no row names: his name and positions.</summary>
+    private string PositionLabel(long uniqueId) =>
+        _shortlistByUniqueId.GetValueOrDefault(uniqueId) is { } player
+            ? $"{player.Name} ({player.Row.PositionSummary})"
+            : null!;
+
+    /// <summary>
+    /// Puts a player on a target row of his slot: off the slot's monitoring lists and off any other
+    /// target row of the slot. The row's previous player goes back to monitoring for the row's tier.
+    /// </summary>
+    public async Task MoveToTargetAsync(SquadSlotEntry row, long uniqueId)
+    {
+        ArgumentNullException.ThrowIfNull(row);
+        if (SlotFor(row) is not { } slot || row.Player?.UniqueId == uniqueId)
+        {
+            return;
+        }
+        var tier = row.IsYouthTarget ? ProfileTier.Youth : ProfileTier.Now;
+        var left = slot.TargetEntries.FirstOrDefault(e => e != row && e.Player?.UniqueId == uniqueId);
+        var player = left?.Player
+            ?? slot.NowMonitoring.Concat(slot.YouthMonitoring).FirstOrDefault(p => p.UniqueId == uniqueId)
+            ?? Find(uniqueId, isTransfer: true);
+        if (player is null)
+        {
+            return;
+        }
+        StopMonitoring(slot, uniqueId);
+        if (row.Player is { } previous)
+        {
+            slot.MonitoringFor(tier).Add(previous);
+        }
+        row.Player = player;
+        row.IsManual = true;
+        row.IsFutureSeason = false;
+        row.IsProspect = false;
+        row.IsRetraining = false;
+        if (left is not null)
+        {
+            left.Player = null;
+            CompactTargetRows(slot, left.IsYouthTarget ? ProfileTier.Youth : ProfileTier.Now);
+        }
+        RefreshComputedDisplay();
+        RaiseChanged();
+        await SaveAsync();
+        RaiseTargetsChanged();
+    }
 }

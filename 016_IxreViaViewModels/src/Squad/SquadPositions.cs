@@ -12,6 +12,9 @@ namespace IxreVia.ViewModels.Squad
         /// member listing.
         /// </summary>
         public override string ToString() => DisplayName;
+
+        /// <summary>The name the position is shown under.</summary>
+        public string Label => DisplayName;
     }
     /// <summary>
     /// The positions a legend can be built for, drawn from <see cref="ScoredPositions"/> so the legend

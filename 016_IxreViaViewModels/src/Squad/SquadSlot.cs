@@ -284,6 +284,10 @@ public sealed partial class SquadSlot : ObservableObject
         LeagueSpreads is { } spreads && spreads.TryGetValue(PositionFor(phase).Key, out var spread)
             ? spread : null;
 
+    /// <summary>The league status bar for one of the positions the slot is fitted at, by its key.</summary>
+    public SquadLeagueSpread? LeagueSpreadFor(ScoringPhase phase, string positionKey) =>
+        LeagueSpreads is { } spreads && spreads.TryGetValue(positionKey, out var spread) ? spread : null;
+
     /// <summary>The slot's role for one phase, or null when the phase has
     /// no role choices (the ball car, and a position whose database
     /// feed carried no roles for that phase).</summary>
@@ -327,14 +331,14 @@ public sealed partial class SquadSlot : ObservableObject
     // awareness of the view at all.
 
     /// <summary>One phase's recorded position.</summary>
-    public (double X, double Y) GeometryFor(ScoringPhase phase) =>
+    public (double Left, double Top) GeometryFor(ScoringPhase phase) =>
         phase == ScoringPhase.InPossession ? _inPossessionAt : _outOfPossessionAt;
 
     /// <summary>
     /// Until a combined position is recorded, the combined view is the midpoint of the two phases:
     /// in possession (0.2, 0.4) and out of possession (0.4, 0.8) give (0.3, 0.6).
     /// </summary>
-    public (double X, double Y) GeometryFor(PitchView view) => view switch
+    public (double Left, double Top) GeometryFor(PitchView view) => view switch
     {
         PitchView.InPossession => _inPossessionAt,
         PitchView.OutOfPossession => _outOfPossessionAt,
@@ -345,7 +349,7 @@ public sealed partial class SquadSlot : ObservableObject
     /// <summary>
     /// Null means the combined view is still derived from the two phase positions.
     /// </summary>
-    public (double X, double Y)? CombinedGeometry => _combinedAt;
+    public (double Left, double Top)? CombinedGeometry => _combinedAt;
 
     public void SetCombinedGeometry((double X, double Y)? at)
     {

@@ -37,7 +37,7 @@ public sealed record SquadTargetLine(
     /// asking price, so they agree on not-for-sale. Slot stays empty unless the caller sets it.
     /// </summary>
     public static SquadTargetLine From(SquadPlannerPlayer player, bool isYouth,
-        bool isLater) =>
+        bool Later = false) =>
         new(player.UniqueId, player.Name, player.ShortName,
             player.Row.PositionSummary, player.Age,
             player.Row.Club ?? player.Row.ClubName ?? "No club",
@@ -45,5 +45,5 @@ public sealed record SquadTargetLine(
             SquadFormat.AskingPrice(
                 player.Row.AskingPriceGbp is { } askingPrice
                     ? askingPrice : null),
-            isYouth, isLater);
+            isYouth, Later);
 }

@@ -184,6 +184,9 @@ public sealed partial record SquadTransferSpend(
     /// </summary>
     public bool IsOver => BudgetGbp is { } b && CostGbp > b;
 
+    /// <summary>Whether the save gave a transfer budget.</summary>
+    public bool HasBudget => BudgetGbp is not null;
+
     /// <summary>Of the budget, in percent, past 100 when over it. No budget to read puts nothing
     /// of it here, not an error: the money can still be read, only the share of it cannot be worked out.</summary>
     public double Percent => BudgetGbp is { } b && b > 0 ? CostGbp * 100d / b : 0d;

@@ -25,4 +25,7 @@ public sealed class StaffRangeFilter
     /// </summary>
     public double? Min { get; set; }
     public double? Max { get; set; }
+
+    /// <summary>Whether either bound is set, so the filter narrows anything.</summary>
+    public bool IsActive => Min is not null || Max is not null;
 }

@@ -60,7 +60,7 @@ public sealed class StaffPlannerRoleView
 
     /// <summary>The league median of the peers' best role score; null when the league standing is empty.</summary>
     public double? LeagueMedianRoleCa =>
-        League.Count > 0 ? Median(League.Select(l => l.BestRoleCa).ToList()) : null;
+        League.Count > 0 ? Median(League.Select(l => (double)l.BestRoleCa).ToList()) : null;
 
     /// <summary>The median of <paramref name="values"/> — the ascending middle, or the mean of <paramref name="values"/>'s two middlemost values.</summary>
     internal static double Median(List<double> values)

@@ -132,6 +132,9 @@ public sealed partial class StaffPlannerViewModel : PageViewModel {
     /// <summary>The managed club; null when the save has none.</summary>
     public long? ClubId => _data.ClubId;
 
+    /// <summary>Whether the save names a managed club whose staff are read.</summary>
+    public bool HasClub => ClubId is not null;
+
     /// <summary>The squads whose backrooms can be shown.</summary>
     public IReadOnlyList<StaffSquadDto> Squads { get; private set; } = [];
 
@@ -293,7 +296,7 @@ public sealed partial class StaffPlannerViewModel : PageViewModel {
             return;
         }
         StaffSearchRequest request = new StaffSearchRequest(
-            new StaffFilter { Ids = ids }, [], Offset: 0, Limit: ids.Length);
+            new StaffFilter { Ids = ids }, [], Skip: 0, Take: ids.Length);
         StaffPage page = await gateway.SearchStaffAsync(careerKey, request);
         // ToDictionary throws if a staff id appears twice in the returned rows.
         _targetRows = page.Rows.ToDictionary(r => r.StaffId);
@@ -571,6 +574,16 @@ public sealed partial class StaffPlannerViewModel : PageViewModel {
     public bool IsKept(long staffId) => plans.Plan.Kept.Contains(staffId);
 
     /// <summary>Put someone on the keep-an-eye-on list, or take them off, and save.</summary>
+    /// <summary>
+    /// Sets the staff search up for finding someone better at a role: its filters cleared and the
+    /// role searched for, sorted by the role's own column, and a reload asked for.
+    /// </summary>
+    public async Task PrepareFindBetterAsync(string roleKey) {
+        search.ClearAllFilters();
+        await search.UseRoleAsync(StaffRoles.Find(roleKey)?.Label ?? StaffSearchViewModel.AnyRole);
+        search.RequestReload();
+    }
+
     public Task SetKeptAsync(long staffId, bool kept) =>
         ChangePlanAsync(key => plans.UpdateAsync(key, plan => {
             // Removing first means that marking someone as kept twice still leaves a single entry.

@@ -47,7 +47,7 @@ public sealed class BubbleChartSpec : IBubbleChart
     public bool ShowFrontier { get; init; }
 
     /// <summary>The grid's sort, named in the caption when points are labelled.</summary>
-    public string? SortedBy { get; init; }
+    public string? SortedBy { get; set; }
 
     /// <summary>The axis title: the short title, plus "per 90" and "percentile" where they apply.</summary>
     public string AxisName(SeasonStatField field) =>
