@@ -70,13 +70,15 @@ public static partial class DuckDdl
     }
 
     /// <summary>
-    /// The DuckDB type for a SQLite column type, with whatever constraint text follows it. For
-    /// example, "INTEGER NOT NULL DEFAULT 0" gives "BIGINT NOT NULL DEFAULT 0".
+    /// The DuckDB form of a SQLite column type, for a column added to a table that exists. DuckDB
+    /// takes no constraint in ALTER TABLE ... ADD COLUMN, so NOT NULL is dropped; a DEFAULT stays
+    /// and still fills the rows already there. For example, "INTEGER NOT NULL DEFAULT 0" gives
+    /// "BIGINT DEFAULT 0".
     /// </summary>
     public static string ColumnType(string sqliteType)
     {
         ArgumentNullException.ThrowIfNull(sqliteType);
-        return Types(sqliteType);
+        return NotNull().Replace(Types(sqliteType), "").Trim();
     }
 
     /// <summary>
@@ -105,7 +107,7 @@ public static partial class DuckDdl
     /// <summary>
     /// The statements of a script, comments removed, split at semicolons outside quotes.
     /// </summary>
-    private static IEnumerable<string> Statements(string script)
+    internal static IEnumerable<string> Statements(string script)
     {
         var current = new StringBuilder();
         for (int i = 0; i < script.Length; i++)
@@ -197,6 +199,9 @@ public static partial class DuckDdl
     /// <summary>A column-level REFERENCES clause.</summary>
     [GeneratedRegex(@"\s+REFERENCES\s+[\w""]+\s*(?:\([^)]*\))?(?:\s+ON\s+(?:DELETE|UPDATE)\s+(?:CASCADE|RESTRICT|NO\s+ACTION|SET\s+NULL|SET\s+DEFAULT))*", RegexOptions.IgnoreCase)]
     private static partial Regex ColumnReference();
+
+    [GeneratedRegex(@"\s*\bNOT\s+NULL\b", RegexOptions.IgnoreCase)]
+    private static partial Regex NotNull();
 
     [GeneratedRegex(@"\bINTEGER\b")]
     private static partial Regex IntegerType();
