@@ -262,7 +262,10 @@ public sealed class DuckRowWriter : IDisposable
             : ("temp", "__rows_" + Guid.NewGuid().ToString("N"));
         string definition = string.Join(", ", columns.Select((_, i) => $"c{i} {TypeName(kinds[i])}"));
         staging = Qualified(stagingCatalog, stagingName);
-        DuckBuild.Execute(connection, $"CREATE TABLE {staging} (n BIGINT, k BIGINT, {definition});");
+        // A temporary table is named bare when it is created; DuckDB puts it in the temp catalog.
+        DuckBuild.Execute(connection, inFile
+            ? $"CREATE TABLE {staging} (n BIGINT, k BIGINT, {definition});"
+            : $"CREATE TEMP TABLE {DuckSql.Ident(stagingName)} (n BIGINT, k BIGINT, {definition});");
         return connection.CreateAppender(stagingCatalog, "main", stagingName);
     }
 
