@@ -16,7 +16,7 @@ namespace FMDatabase;
 ///
 /// Built on demand and saved as a JSON sidecar.
 /// </summary>
-public sealed class NationNameIndex
+public sealed partial class NationNameIndex
 {
     /// <summary>The fewest names a nation needs before the index will draw its
     /// names. Below that the picks would keep repeating, so the caller keeps

@@ -338,7 +338,7 @@ public sealed partial class PeopleDatabase : IDisposable
                 break;
             }
 
-            var date = FmDate.Decode(_data.U32(d), earliest: 1930, latest: 2016);
+            var date = FmDate.Decode(_data.U32(d), minYear: 1930, maxYear: 2016);
             if (date == null)
             {
                 continue;
@@ -542,7 +542,7 @@ public sealed partial class PeopleDatabase : IDisposable
 
             var bioStart = scan + 4 + (int)length;
 
-            var date = FmDate.Decode(data.U32(bioStart), earliest: 1930, latest: 2016);
+            var date = FmDate.Decode(data.U32(bioStart), minYear: 1930, maxYear: 2016);
             if (date == null)
             {
                 continue;

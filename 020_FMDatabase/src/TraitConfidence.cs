@@ -10,5 +10,7 @@ public enum TraitConfidence
     /// </summary>
     Confirmed = 0,
     Inferred = 1,
+
+    /// <summary>This is assigned to any unused bit and bits that don't have confirmation.</summary>
     Unknown = 2,
 }

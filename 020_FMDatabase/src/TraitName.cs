@@ -1,15 +1,5 @@
 namespace FMDatabase;
 
-public enum TraitConfidence
-{
-    Confirmed = 0,
-
-    Inferred = 1,
-
-    /// <summary>This is assigned to any unused bit and bits that don't have confirmation.</summary>
-    Unknown = 2,
-}
-
 /// <summary>
 /// One bit of the player trait mask: its bit index and its English name.
 /// </summary>

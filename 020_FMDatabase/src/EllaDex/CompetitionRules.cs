@@ -1,5 +1,3 @@
-using FMDatabase.Dbc;
-using FMDatabase.GameFiles;
 
 namespace FMDatabase.EllaDex;
 
@@ -77,12 +75,12 @@ public static class CompetitionRules
             var fixtureRules = ReadFixtureRules(root);
             var (blockState, nationPermitRules) = ReadPermitRules(root);
             nations.Add(new NationCompetitionRules(
-                Nation:               nation.Value,
+                NationId:             nation.Value,
                 Gender:               GenderOf(root),
-                TagName:              name,
+                Member:               name,
                 FixtureRules:         fixtureRules,
                 SquadRules:           ReadSquadRules(root, fixtureRules),
-                CountLimitRules:      ReadMaxPlayerRules(root),
+                MaxPlayerRules:       ReadMaxPlayerRules(root),
                 PermitState:          blockState,
                 PermitRules:          nationPermitRules));
         }
@@ -204,15 +202,15 @@ public static class CompetitionRules
         if (item.Int("type") is not { } type || type < 0 || type > int.MaxValue) return null;
         var value = item.Field("cash");
         return new SquadSelectionRule(
-            Path: path, FixtureRuleIndex: fixtureRuleIndex, FixtureRuleGroup: group,
-            Type: (int)type, Comparison: CompareType(item.Int("cmty")), ExpectedValue: item.Int("valu"),
-            Coefficient: value?.Int("cash") ?? value?.AsInt, Currency: value?.Int("curr") is { } currency ? (int?)currency : null,
-            StartYear: Index(item.Int("styr")), EndYear: Index(item.Int("enyr")), GameMode: Index(item.Int("GmTy")),
-            Competition: Reference(item, "sptm"),
-            TerritoryKind: Reference(item, "trfr"),
-            ExcludedTerritoryKind: Reference(item, "etrf"),
-            TerritoryBin: Reference(item, "tbin"),
-            DefaultFromRank: Reference(item, "tfrd"));
+            Path: path, FixtureRuleIndex: fixtureRuleIndex, RuleGroup: group,
+            TypeId: (int)type, CompareType: CompareType(item.Int("cmty")), Value: item.Int("valu"),
+            Cash: value?.Int("cash") ?? value?.AsInt, Currency: value?.Int("curr") is { } currency ? (int?)currency : null,
+            StartYear: Index(item.Int("styr")), EndYear: Index(item.Int("enyr")), GameType: Index(item.Int("GmTy")),
+            SpecifiedTeam: Reference(item, "sptm"),
+            RelegatedFrom: Reference(item, "trfr"),
+            ExceptRelegatedFrom: Reference(item, "etrf"),
+            TeamsBasedInNation: Reference(item, "tbin"),
+            Division: Reference(item, "tfrd"));
     }
 
     private static List<MaxPlayerRule> ReadMaxPlayerRules(TypedValue root)
@@ -241,13 +239,13 @@ public static class CompetitionRules
             // A plain-integer info is a squad cap; otherwise its cash and currency are taken. Only
             // stWP is flagged as a warning.
             rules.Add(new PermitRule(
-                Path: name, Type: rule.Int("type") is { } type ? (int?)type : null,
-                Decider: Index(rule.Int("decd")),
-                SquadCap: info is TypedValue.Integer value ? value.Value : null, RuleCash: info?.Int("cash"),
-                RuleCurrency: info?.Int("curr") is { } currency ? (int?)currency : null,
-                AssignedCash: caps?.Int("cash"), Warning: name == "stWP"));
+                Tag: name, SchemeId: rule.Int("type") is { } type ? (int?)type : null,
+                DecisionDate: Index(rule.Int("decd")),
+                ParamInt: info is TypedValue.Integer value ? value.Value : null, ParamCash: info?.Int("cash"),
+                ParamCurrency: info?.Int("curr") is { } currency ? (int?)currency : null,
+                CostCash: caps?.Int("cash"), IsStaffRule: name == "stWP"));
         }
-        return (rules.Count == 0 ? PermitBlockState.Empty : PermitBlockState.Found, rules);
+        return (rules.Count == 0 ? PermitBlockState.Empty : PermitBlockState.Configured, rules);
     }
 
     // A positive reference stored either as the field's own value or as a nested field of the same tag.

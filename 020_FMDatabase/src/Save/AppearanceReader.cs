@@ -511,8 +511,8 @@ public static class AppearanceReader
             if (!record.IsPerson || !IsJournalProperty(record.Property))
                 continue;
 
-            if (record.NewValue.Kind is not (Changeset.TypedValueKind.Number32 or Changeset.TypedValueKind.Enum32) and
-                not (Changeset.TypedValueKind.Number64 or Changeset.TypedValueKind.Enum64))
+            if (record.NewValue.Kind is not (Changeset.TypedValueKind.Raw4 or Changeset.TypedValueKind.Raw4Alt) and
+                not (Changeset.TypedValueKind.UInt64 or Changeset.TypedValueKind.EntityId))
                 continue;
 
             // Pool ids are moved onto the current uid, and later records of the same property

@@ -42,7 +42,7 @@ public static class LiveBioReader
         // No name block followed by a decodable bio in the window means no bio at all.
         if (anchor is not var (nb, bioStart)) return null;
 
-        var Dob = FmDate.Decode(save.U32(bioStart), low: 1900, high: 2100);
+        var Dob = FmDate.Decode(save.U32(bioStart), minYear: 1900, maxYear: 2100);
         ushort height = save.U16(record.Offset + HeightOffset);
         var traits = TraitMask.Read(save, in nb);
         uint nation = NationCodeAt(save, bioStart, layout);
@@ -50,7 +50,7 @@ public static class LiveBioReader
         return new LiveBio(nb, bioStart, Dob, height >= MinHeightCm && height <= MaxHeightCm ? height : 0,
             traits, nation, ReadPersonality(save, bioStart, layout),
             nb.NameBlockStart >= MovedToNationBack
-                ? FmDate.Decode(save.U32(nb.NameBlockStart - MovedToNationBack), low: 1900, high: 2100)
+                ? FmDate.Decode(save.U32(nb.NameBlockStart - MovedToNationBack), minYear: 1900, maxYear: 2100)
                 : null);
     }
 
@@ -76,7 +76,7 @@ public static class LiveBioReader
     /// decode: a legal date and personality inside FM's 0..20 range.</summary>
     static bool BioDecodes(MappedFile save, long bioStart, PersonRecordLayout layout) =>
         bioStart + 4 <= save.Length
-        && FmDate.Decode(save.U32(bioStart), low: 1900, high: 2100) is not null
+        && FmDate.Decode(save.U32(bioStart), minYear: 1900, maxYear: 2100) is not null
         && ReadPersonality(save, bioStart, layout) is not null;
 
     /// <summary>The bio's nationality code at BioNationCode from the bio start;

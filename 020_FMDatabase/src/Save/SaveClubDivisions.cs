@@ -461,7 +461,7 @@ public static partial class SaveClubDivisions
             // The reader is given only the header bytes, so the value must end within
             // HeaderWindow.
             var value = new TypedValueReader(section[..header.Length].ToArray()) { Position = position }.Read();
-            return value.Kind is TypedValueKind.Null or TypedValueKind.String ? null : (uint)value.Number;
+            return value.Kind is TypedValueKind.None or TypedValueKind.String ? null : (uint)value.Number;
         }
         catch (Exception exception) when (exception is InvalidDataException or ArgumentOutOfRangeException)
         {
@@ -489,7 +489,7 @@ public static partial class SaveClubDivisions
                 var count = reader.Read();
                 // This accepts counts up to 128, while TableCodes only opens tables of 4 to
                 // MaxTeams rows.
-                if (count.Kind is not (TypedValueKind.Null or TypedValueKind.String) &&
+                if (count.Kind is not (TypedValueKind.None or TypedValueKind.String) &&
                     count is { Number: >= 4 and <= 128 })
                 {
                     // The site returned lies past the count value itself, not just past the field

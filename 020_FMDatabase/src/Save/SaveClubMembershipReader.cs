@@ -1,4 +1,3 @@
-using GameFiles;
 
 namespace FMDatabase.Save;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using FMDatabase.Tables;
 
 namespace FMDatabase.Save;
 

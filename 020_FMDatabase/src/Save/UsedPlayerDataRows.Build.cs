@@ -1,4 +1,3 @@
-using FMDatabase.Database.Charstat;
 
 namespace FMDatabase.Save;
 

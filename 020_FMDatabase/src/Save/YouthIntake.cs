@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using FMDatabase;
-using FMDatabase.Editor.Data;
 
 namespace FMDatabase.Save;
 
