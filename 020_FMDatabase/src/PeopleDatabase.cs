@@ -281,10 +281,10 @@ public sealed partial class PeopleDatabase : IDisposable
             _data,
             Layout,
             uniqueId,
-            HeaderOffset: technicalStart - 62,
-            TechnicalStart: technicalStart,
-            BioStart: bioStart,
-            UidSlotHeaderOffset: -1);
+            headerOffset: technicalStart - 62,
+            technicalStart: technicalStart,
+            bioStart: bioStart,
+            uidSlotOffset: -1);
 
     /// <summary>Locate the first UID slot for an id.</summary>
     private UidSlot? FindUidSlot(uint uniqueId)

@@ -112,7 +112,7 @@ public sealed class DecompressedSave : IDisposable
         {
             // A failed delete is ignored. The old cache is still not fresh, so IsFresh keeps
             // rejecting it while the save is unchanged.
-            File.Delete(cachePath);
+            System.IO.File.Delete(cachePath);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

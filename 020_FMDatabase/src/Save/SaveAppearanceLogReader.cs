@@ -323,7 +323,7 @@ namespace FMDatabase.Save
                             // three plus one days after 1 January of the run's year.
                             matches[i] = new LoggedMatch(
                                 records >> 5, records & 7, (records & 16) != 0,
-                                Math.Min(b[p + 3 * i + 1], 100), opened.AddDays(b[p + 3 * i + 2] * 3 + 1));
+                                Math.Min((int)b[p + 3 * i + 1], 100), opened.AddDays(b[p + 3 * i + 2] * 3 + 1));
                         }
                         clubs.Add(new AppearanceLogClub((uint)team, matches));
                     }

@@ -131,18 +131,20 @@ public static class SaveCompetitionReader
                 continue;
             }
 
+            // Between the stage and the zero byte before the home team: the round (255 in a
+            // league), the matchday, the second-leg flag and the season's starting year.
             found.Add(new SaveFixture(
-                Entry: U32(d, q - 11),
+                Stage: U32(d, q - 11),
                 Home: self,
                 Away: opponent,
-                Attendance: BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(q + year)),
+                Season: BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(q - 4)),
                 PackedDate: packed,
                 Date: date,
                 KickOffMinutes: KickOffMinutes(packed),
-                HomeTableScore: d[q + aet],
-                AwayTableScore: d[q + aet + 1],
-                Played: homeScore != None,
-                Result: FindResult(d, q - 12, tag)));
+                RoundIndex: d[q - 7],
+                Matchday: d[q - 6],
+                IsSecondLeg: d[q - 5] != 0,
+                Result: homeScore != None ? FindResult(d, q - 12, tag) : null));
         }
 
         return found;

@@ -61,20 +61,20 @@ public static class SavePlayerStaffReader
             // and at+107.
             var tail = at + 72;
             list.Add(new SaveStaffMember(
-                Attributes: save.U32(record.Offset - 11),
-                BlockOffset: at,
-                Coaching: save.U16(at),
-                Mental: save.U16(at + 2),
-                Judging: save.U16(at + 4),
-                Physical1: save.U16(at + 6),
-                Condition: save.I16(at + 8),
-                BlockTail: save.Slice(at + 10, 10).ToArray(),
-                Unclaimed: save.Slice(at + 20, 52).ToArray(),
-                OpinionType: save[tail + 34],
-                OpinionLevel: save[tail + 32],
-                Staff: b.Name,
-                Birth: b.DateOfBirth,
-                Nation: b.NationCode,
+                StaffId: save.U32(record.Offset - 11),
+                Offset: at,
+                HomeReputation: save.U16(at),
+                CurrentReputation: save.U16(at + 2),
+                WorldReputation: save.U16(at + 4),
+                CurrentAbility: save.U16(at + 6),
+                PotentialAbilityRaw: save.I16(at + 8),
+                Formations: save.Slice(at + 10, 10).ToArray(),
+                Attributes: save.Slice(at + 20, 52).ToArray(),
+                CoachingSpecialism: save[tail + 34],
+                PreferredJob: save[tail + 32],
+                Name: b.Name,
+                DateOfBirth: b.DateOfBirth,
+                NationCode: b.NationCode,
                 Personality: b.Personality,
                 null,
                 null,
@@ -87,9 +87,9 @@ public static class SavePlayerStaffReader
                 record.RecIndex,
                 null,
                 b.BioStart,
-                Preferences: FindJobPreferences(save, b.BioStart - PreferencesReach, b.BioStart),
-                HeadOpinionType: save[tail + 35],
-                Uid: uid));
+                JobPreferences: FindJobPreferences(save, b.BioStart - PreferencesReach, b.BioStart),
+                FootballGame: save[tail + 35],
+                PlayerUid: uid));
         }
         return list;
     }

@@ -282,7 +282,7 @@ public static class SaveStaffReader
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveOptimization)]
-    private static List<(long Anchor, long Record, uint Code, uint Stamp)> Scan(MappedFile save, CancellationToken cancellationToken)
+    internal static List<(long Anchor, long Record, uint Code, uint Stamp)> Scan(MappedFile save, CancellationToken cancellationToken)
     {
         var rows = new List<(long Anchor, long Record, uint Code, uint Stamp)>();
         // Starting at 16 keeps the code read at i - 4 inside the file. Stopping 400 bytes short

@@ -245,15 +245,15 @@ public static class SaveTrainingRecordReader
             var record = at + 5 + RecordLength * index;
             records[index] = new TrainingRecord(
                 Day: save.U16(record),
-                Tick: save.U16(record + 3),
-                RunKind: save[record + 5],
-                RunClass: save[record + 6],
-                MetricBias: (sbyte)save[record + 7],
-                Saddle: save[record + 8] == 1,
-                Sled: save[record + 9] == 1,
-                Metric: save[record + 10],
-                Remainder: save[record + 11],
-                Weight: save[record + 12]);
+                ShapeKey: save.U16(record + 3),
+                Area: save[record + 5],
+                SessionType: save[record + 6],
+                Setting: (sbyte)save[record + 7],
+                National: save[record + 8] == 1,
+                IsShape: save[record + 9] == 1,
+                CoachQuality: save[record + 10],
+                LearningMedian: save[record + 11],
+                WeeksAtTeam: save[record + 12]);
         }
         return records;
     }

@@ -93,8 +93,8 @@ public static class SaveUnsackable
         var row = hits[0];
         return new UnsackableState(
             FlagOffset: row + FlagAt,
-            Row: rowIndex,
-            Type: gameDb.U32(row + 4),
+            RowIndex: rowIndex,
+            ManagerUid: gameDb.U32(row + 4),
             FlagByte: gameDb[row + FlagAt]);
     }
 
