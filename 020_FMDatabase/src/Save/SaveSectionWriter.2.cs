@@ -57,7 +57,8 @@ public static class SaveSectionWriter
             int next = position + compressed;
             // Non-frame bytes between frames are recorded as gaps. In a sound save the only gap is
             // the 9-byte block before the directory frame.
-            int gap = bytes[next..].IndexOf(ZstdMagic);
+            // A skippable frame (SaveContainer.CompressToExact pads with one) is a frame, not a gap.
+            int gap = next + 4 <= bytes.Length && BinaryPrimitives.ReadUInt32LittleEndian(bytes[next..]) == 0x184D2A50 ? 0 : bytes[next..].IndexOf(ZstdMagic);
             if (gap < 0)
             {
                 // Bytes after the last frame also count as a gap, which makes the count 2 and is
