@@ -84,6 +84,6 @@ public static class SaveShortlistReader
         SaveContainer.Image image,
         SaveShortlistDocument document,
         string destinationPath,
-        SaveWrite kind = SaveWrite.Shortlists)
+        SaveWrite kind = SaveWrite.Recomputed)
         => SaveContainer.WriteEntry(image, EntryName, document.ToBytes(), destinationPath, kind);
 }

@@ -29,7 +29,7 @@ public static class SaveUnsackable
     private static ReadOnlySpan<byte> HumansMagic => "tad."u8;
 
     /// <summary>True when a write to <paramref name="savePath"/> has been checked against the game the save was made by.</summary>
-    public static bool CanWrite(string savePath) => SaveWriteGuard.CanWrite(savePath, SaveWrite.Unsackable);
+    public static bool CanWrite(string savePath) => SaveWriteGuard.CanWrite(savePath, SaveWrite.SetUnsackable);
 
     /// <summary>
     /// The manager's row index, from <c>humans.dat</c>.
@@ -130,7 +130,7 @@ public static class SaveUnsackable
     public static UnsackableWritten Write(string savePath, bool unsackable, string workFolder,
         string? outputPath = null, string? backupFolder = null)
     {
-        SaveWriteGuard.EnsureWritable(savePath, SaveWrite.Unsackable);
+        SaveWriteGuard.EnsureWritable(savePath, SaveWrite.SetUnsackable);
         // An existing output is refused so the later Copy and Move never overwrite anything.
         if (outputPath != null && File.Exists(outputPath))
             throw new InvalidOperationException($"{Path.GetFileName(outputPath)} already exists.");
@@ -153,7 +153,7 @@ public static class SaveUnsackable
         var candidate = (outputPath ?? savePath) + ".unsackable-partial";
         try
         {
-            SaveSectionWriter.ApplyEdits(savePath, candidate, "game_db.dat", [edit], SaveWrite.Unsackable);
+            SaveSectionWriter.ApplyEdits(savePath, candidate, "game_db.dat", [edit], SaveWrite.SetUnsackable);
             var check = SaveSectionWriter.VerifyContainer(candidate);
             if (!check.Sound) throw new InvalidOperationException(
                 "The written save failed its checks: " + string.Join("; ", check.Problems));

@@ -41,12 +41,12 @@ public static class SaveWriteGuard
     /// </summary>
     private static string Describe(SaveWrite write) => write switch
     {
-        SaveWrite.YouthIntake => "Editing players (youth intake)",
+        SaveWrite.Players => "Editing players (youth intake)",
         SaveWrite.Takeover => "Starting a takeover",
-        SaveWrite.Shortlists => "Editing shortlists",
-        SaveWrite.ManagerProfile => "Editing your manager",
-        SaveWrite.StaffShortlist => "Editing FM's staff shortlist",
-        SaveWrite.Unsackable => "Setting Become Unsackable",
+        SaveWrite.Shortlist => "Editing shortlists",
+        SaveWrite.HumanManager => "Editing your manager",
+        SaveWrite.SaveShortlist => "Editing FM's staff shortlist",
+        SaveWrite.SetUnsackable => "Setting Become Unsackable",
         SaveWrite.PlayerSwap => "Swapping players between clubs",
         _ => "Writing to saves",
     };
