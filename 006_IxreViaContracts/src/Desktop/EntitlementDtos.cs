@@ -22,7 +22,7 @@ public static class PassFeatures
     /// <summary>The default feature grant for a tier. Free grants nothing.</summary>
     public static IReadOnlyList<string> For(UserTier tier) => tier switch
     {
-        < UserTier.Pass => Array.Empty<string>(),
+        < UserTier.Backroom => Array.Empty<string>(),
         _ => Pass,
     };
 

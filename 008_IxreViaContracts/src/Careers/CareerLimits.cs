@@ -16,14 +16,14 @@ public static class CareerLimits
     public const int LinkedSavesCap = 3;
 
     /// <summary>
-    /// The career cap for a tier: Free holds 1, Standard holds 3, the top tier is
+    /// The career cap for a tier: Free holds 1, Backroom holds 3, the top tier (Admin) is
     /// unlimited (null). An unknown tier reads as the most restrictive cap.
     /// </summary>
     public static int? MaxCareers(UserTier tier) => tier switch
     {
         UserTier.Free => 1,
-        UserTier.Standard => 3,
-        UserTier.Arbitrary => null, // sentinel: effectively unlimited
+        UserTier.Backroom => 3,
+        UserTier.Admin => null, // sentinel: effectively unlimited
         _ => 1,                     // unknown tier reads as the safe (most restrictive) cap
     };
 

@@ -14,7 +14,7 @@ public static class FreeAllowances
 
     /// <summary>The free-use ceiling for a tier and allowance kind; null = no cap.</summary>
     public static int? Max(UserTier tier, AllowanceKind kind) =>
-        tier is UserTier.Standard or UserTier.Arbitrary
+        tier is UserTier.Backroom or UserTier.Admin
             ? null
             : kind switch
             {

@@ -1,5 +1,3 @@
-using FMPlayerData.Base;
-
 namespace IxreVia.Contracts.Players;
 
 /// <summary>

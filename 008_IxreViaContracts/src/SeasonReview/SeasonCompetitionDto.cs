@@ -17,4 +17,8 @@ public sealed record SeasonCompetitionDto(
     System.DateOnly? WonOn,
     IReadOnlyList<SeasonTableRowDto> Table,
     IReadOnlyList<SeasonTieDto> Ties,
-    IReadOnlyList<int>? Zones = null);
+    IReadOnlyList<int>? Zones = null)
+{
+    /// <summary>Whether the manager's team won it: a won competition carries the date it was won.</summary>
+    public bool IsWon => WonOn is not null;
+}

@@ -117,12 +117,12 @@ public static class StaffColumns
 
         // The training stars we score, one per training category, when they are enabled.
         all.AddRange(StaffTrainingStars.Enabled ? StaffTrainingStars.Areas.Select(a => new StaffColumn(
-            "Stars" + a.Category,
-            StarHeader(a.Category),
+            "Stars" + a.Key,
+            StarHeader(a.Key),
             StaffColumnGroup.TrainingStars,
             StaffColumnFormat.Stars,
             W,
-            Description: $"Coaching stars for {a.Area}, coaching that area alone (FM26 model)",
+            Description: $"Coaching stars for {a.Label}, coaching that area alone (FM26 model)",
             RangeMin: 0.5,
             RangeMax: 5)) : []);
 
