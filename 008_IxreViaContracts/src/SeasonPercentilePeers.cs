@@ -9,4 +9,7 @@ public enum SeasonPercentilePeers
     League,
     AllLeagues,
     AllLeaguesWeighted,
+
+    // The name callers give the weighted peers.
+    Weighted = AllLeaguesWeighted,
 }

@@ -12,4 +12,10 @@ public enum SeasonStatAggregator
     Sum,
     Min,
     Max,
+
+    // Other names callers give the same aggregators.
+    Weighted = WeightedAverage,
+    MinutesWeightedAverage = WeightedAverage,
+    Minimum = Min,
+    Maximum = Max,
 }

@@ -12,4 +12,16 @@ public enum ShortlistChangeKind
     Add = 4,
     Remove = 5,
     Replace = 6,
+
+    /// <summary>Make the folder if it is not there; the phone sends it for a folder it holds.</summary>
+    EnsureFolder = 7,
+
+    /// <summary>A folder the phone made from a saved snapshot.</summary>
+    SaveSnapshot = 8,
+
+    // Other names callers give the same changes.
+    AddPlayer = Add,
+    RemovePlayer = Remove,
+    SetMembership = Replace,
+    SetTargetList = Replace,
 }

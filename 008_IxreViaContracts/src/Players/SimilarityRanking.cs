@@ -9,4 +9,8 @@ public enum SimilarityRanking
     Unweighted,
 
     MatchEngineWeighted,
+
+    // Other names callers give the weighted ranking.
+    PositionalWeighted = MatchEngineWeighted,
+    WeightedCosineSimilarity = MatchEngineWeighted,
 }

@@ -11,4 +11,10 @@ public enum StaffColumnFormat
     Money,
     Date,
     Stars,
+
+    /// <summary>A morale reading on its 1-5 scale.</summary>
+    Morale,
+
+    // The name the results grid gives a fractional 1-20 figure.
+    Figure = Attribute,
 }

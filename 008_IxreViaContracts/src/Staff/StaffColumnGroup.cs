@@ -19,4 +19,20 @@ public enum StaffColumnGroup
     TacticalStyle,
     Board,
     Personality,
+
+    // The groups the filter dialog and the results grid name besides these.
+    Physical,
+    Technical,
+    Intangible,
+    Goalkeeping,
+    Visibility,
+    WorldRep,
+    HiddenOther,
+    MatchPosition,
+    RoleCaGoalkeeping,
+
+    // Other names callers give existing groups.
+    RoleRatings = Roles,
+    RoleCaOutfield = Roles,
+    HiddenPersonality = Personality,
 }

@@ -8,4 +8,14 @@ public enum StaffGame
     /// </summary>
     Fm26,
     Fm27,
+
+    /// <summary>No staff to read a game from.</summary>
+    None,
+
+    /// <summary>FM24's schema.</summary>
+    Fm24,
+
+    // Other names callers give: a save without the staff attributes reads no game; FM27's schema.
+    WithoutAttributes = None,
+    Fifa6 = Fm27,
 }
