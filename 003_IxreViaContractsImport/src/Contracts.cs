@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json.Serialization;
 using IxreVia.Contracts.Instructions;
-using IxreVia.Contracts.Intervention;
 
 namespace IxreVia.Contracts.Import;
 
@@ -63,38 +62,6 @@ public sealed record IntakePoolResolution(
     /// <summary>The uids of the entries that carry one, in order.</summary>
     public IReadOnlyList<uint> Uids => Matches.Where(m => m.Uid.HasValue).Select(m => m.Uid!.Value).ToList();
 }
-
-/// <summary>
-/// Whether a pool's entries were delivered as data or derived by running the game's own
-/// generation — and why a pool that came out wrong was wrong. Usability is always separate:
-/// a pool can be derived and unusable, or delivered and unusable.
-/// </summary>
-public enum IntakePoolResolutionMethod
-{
-    /// <summary>The pool's entries were read from the save as written.</summary>
-    Delivered,
-    /// <summary>The pool's entries were produced by running the game's own generation.</summary>
-    Derived,
-    /// <summary>The requested pool could not be resolved as asked.</summary>
-    FailedToResolve,
-}
-
-/// <summary>
-/// One repairable and everything the plugin needs to find it again — the rule's identity for
-/// delivery and matching, the conditions restating what the plugin can repair, and on a
-/// derivative the record of its source. The recipe is data and must establish identity without
-/// help: the plugin matches a file's rule structure against recipes (the app delivers the same
-/// record to both).
-/// </summary>
-public sealed record IntakeRollRecipe(
-    int          Chain,
-    IReadOnlyList<int> Matching,
-    IReadOnlyList<int> Shortlist,
-    int          RetriesBefore,
-    int          AttemptCap,
-    int          Period,
-    double       PeriodUnit,
-    bool         After);
 
 /// <summary>
 /// Source-generated JSON metadata for the messages exchanged between the core and the plugin,

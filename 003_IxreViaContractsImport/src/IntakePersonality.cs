@@ -16,6 +16,12 @@ public static class IntakePersonality
 		return personality;
 	}
 
+	/// <summary>
+	/// The personality stream of a re-roll: its own stream of the roll's seed, clear of the roll's
+	/// (seed) and the ability pair's (seed + 1), so one seed reproduces the whole re-roll.
+	/// </summary>
+	public static Random ForReroll(int seed) => new(unchecked(seed + 2));
+
 	public static int DrawHiddenAttribute(Random rng)
 	{
 		ArgumentNullException.ThrowIfNull(rng);

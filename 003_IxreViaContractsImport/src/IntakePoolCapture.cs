@@ -40,7 +40,3 @@ public sealed record IntakePoolIdentity(
     public bool HasKey => FirstNameId != 0 && SurnameId != 0;
 }
 
-/// <summary>
-/// A slot found among a capture's candidates, with how it was matched.
-/// </summary>
-public sealed record IntakePoolMatch(int Slot, string Name, uint? Uid, string How);

@@ -13,4 +13,11 @@ public enum IntakePoolResolutionMethod
 
     /// <summary>The pool was found through its birth-year cohort.</summary>
     BirthYearCohort,
+
+    /// <summary>No search could run: there was no save to read, or it was refused.</summary>
+    Unresolved,
+
+    // Other names callers give the same methods.
+    ArchiveByName = Capture,
+    YouthBirthYearCohort = BirthYearCohort,
 }

@@ -1,5 +1,4 @@
 using System;
-using DataModel;
 
 namespace IxreVia.Contracts.Import;
 

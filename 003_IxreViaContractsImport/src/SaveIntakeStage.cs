@@ -19,4 +19,22 @@ public enum SaveIntakeStage
 
     /// <summary>The intake starts at <c>Unsigned</c>.</summary>
     Unsigned,
+
+    // Other names callers give the same stages.
+    NoSaves = NoSave,
+    NotReadable = NoSave,
+    AwaitingSource = NoSave,
+    None = NoPool,
+    InactiveSave = NoPool,
+    AwaitingTheIntake = NoPool,
+    Pool = PoolOnly,
+    Active = PoolOnly,
+    Preview = PoolOnly,
+    Built = PoolOnly,
+    BuiltWithDevelopmentData = PoolOnly,
+    BuiltWithoutDevelopmentData = PoolOnly,
+    PostIntake = Announced,
+    Arrived = Unsigned,
+    SigningPeriod = Unsigned,
+    Past = Unsigned,
 }
