@@ -10,4 +10,9 @@ public enum MiniLoaderInstallState
     Outdated,
     Incomplete,
     ForeignProxy,
+
+    // Other names callers give the same states.
+    UpdateAvailable = Outdated,
+    DamagedInstall = Incomplete,
+    BlockedByForeignVersion = ForeignProxy,
 }
