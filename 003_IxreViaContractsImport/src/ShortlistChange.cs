@@ -19,4 +19,13 @@ public enum ShortlistChange
     NotPresent,
     /// <summary>Something else went wrong — no save selected, file missing, etc.</summary>
     Failed,
+
+    // Other names callers give the same outcomes.
+    AlreadyAdded = AlreadyPresent,
+    AlreadyListed = AlreadyPresent,
+    Unchanged = AlreadyPresent,
+    AlreadyRemoved = NotPresent,
+    NotListed = NotPresent,
+    NotFound = NotPresent,
+    Error = Failed,
 }

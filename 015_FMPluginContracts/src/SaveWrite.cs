@@ -13,4 +13,13 @@ public enum SaveWrite
     StaffShortlist,
     Unsackable,
     PlayerSwap,
+
+    // Other names callers give the same writes.
+    Players = YouthIntake,
+    Shortlist = Shortlists,
+    Recomputed = Shortlists,
+    HumanManager = ManagerProfile,
+    SaveShortlist = StaffShortlist,
+    SetUnsackable = Unsackable,
+    Structural = PlayerSwap,
 }
