@@ -9,4 +9,7 @@ public enum AbilityFigure
     EffectiveCa,
 
     CurrentAbility,
+
+    // The name callers give the first figure.
+    Ability = EffectiveCa,
 }

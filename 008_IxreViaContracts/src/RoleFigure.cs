@@ -9,4 +9,7 @@ public enum RoleFigure
     RoleRating,
 
     RoleFit,
+
+    // The name callers give the first figure.
+    Overall = RoleRating,
 }

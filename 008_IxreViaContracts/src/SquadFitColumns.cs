@@ -27,6 +27,9 @@ public static class SquadFitColumns
     /// </summary>
     public const string ClubName = "SquadFitClub";
 
+    /// <summary>Every rank <see cref="Wording"/> names, best first.</summary>
+    public static IReadOnlyList<int> Ranks { get; } = [0, 1, 2, 3, 4, 5];
+
     /// <summary>Rank to wording.</summary>
     public static string Wording(int rank) => rank switch
     {
