@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace IxreVia.Contracts;
 
 /// <summary>Inclusive numeric bounds; null means open on that side.</summary>
-public readonly record struct ValueRange(int? Min, int? Max)
+public readonly record struct ValueRange(int? Min, int? Max = null)
 {
     /// <summary>
     /// A range with both bounds null is unset, as is default(ValueRange), so IsEmpty ignores it.
