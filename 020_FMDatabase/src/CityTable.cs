@@ -16,8 +16,6 @@ public sealed class CityTable
 
     private CityTable(Dictionary<uint, City> cities) => _cities = cities;
 
-    public int Count => _cities.Count;
-
     /// <summary>The city with this id; null for an unknown id or one of the two reserved markers.</summary>
     public City? Find(uint id) => id is 0 or uint.MaxValue || !_cities.TryGetValue(id, out var city) ? null : city;
 

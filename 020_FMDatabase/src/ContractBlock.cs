@@ -20,10 +20,10 @@ public static class ContractBlock
     private const int StartSlot = 5, ExpirySlot = 9, ZeroSlot = 13, ClubSlot = 17;
 
     /// <summary>The block's length; the clause list follows it.</summary>
-    public const int Length = 21;
+    internal const int Length = 21;
 
     /// <summary>The block's offset, or null when the region holds none.</summary>
-    public static int? Locate(MappedFile data, int technicalStart, int bioStart)
+    internal static int? Locate(MappedFile data, int technicalStart, int bioStart)
     {
         ArgumentNullException.ThrowIfNull(data);
         int end = (int)Math.Min(bioStart, data.Length) - Length;
@@ -63,7 +63,7 @@ public static class ContractClauses
     private const int EntrySize = 5;
 
     /// <summary>The clause type of a minimum-fee release clause.</summary>
-    public const byte MinimumFeeRelease = 0;
+    private const byte MinimumFeeRelease = 0;
 
     /// <summary>The clauses, in list order; empty without a contract block or when the list does not fit before the biography.</summary>
     public static IReadOnlyList<ContractClause> Read(MappedFile data, int technicalStart, int bioStart)
