@@ -1,4 +1,5 @@
 using FMTools.Models;
+using FMTools.Models.AllPositions;
 using FMTools.Suitability;
 
 namespace FMTools.Builder;

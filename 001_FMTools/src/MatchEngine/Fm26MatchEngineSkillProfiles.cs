@@ -59,13 +59,13 @@ public static class Fm26MatchEngineSkillProfiles
 		// the other as it was. The last two Grade numbers follow CsRole: CM profiles carry 7310
 		// and 2228 and ST carries 4150 and 1464, the same pairs Creation uses for those roles.
 		return new MatchEngineSkill(
-			Code: "Goals",
-			ColumnName: "ME Goals",
-			Title: "Goals per 90",
-			Explanation: "how often he scores, not how well he finishes - Heading outweighs Finishing at every ability level",
-			Profiles:
+			Key: "Goals",
+			DisplayName: "ME Goals",
+			Outcome: "Goals per 90",
+			Note: "how often he scores, not how well he finishes - Heading outweighs Finishing at every ability level",
+			Positions:
 			[
-				new("DM", CsRole: "CM", Rules:
+				new("DM", FittedFamily: "CM", Attributes:
 					[
 						new("Finishing", 100, Confidence: Measured),
 						new("Consistency", 95, Confidence: Measured),
@@ -78,7 +78,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Determination", 10, Confidence: Measured)
 					], Grade: new(w, 0.160, 0.100, 0.230, 7310, 2228)),
 
-				new("CM", CsRole: "CM", Rules:
+				new("CM", FittedFamily: "CM", Attributes:
 					[
 						new("Finishing", 100, Confidence: Measured),
 						new("Consistency", 95, Confidence: Measured),
@@ -91,7 +91,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Determination", 10, Confidence: Measured)
 					], Grade: new(w, 0.160, 0.100, 0.230, 7310, 2228)),
 
-				new("ST", CsRole: "ST", Rules:
+				new("ST", FittedFamily: "ST", Attributes:
 					[
 						new("Heading", 100, Confidence: Measured),
 						new("Consistency", 65, Confidence: Measured),
@@ -129,13 +129,13 @@ public static class Fm26MatchEngineSkillProfiles
 		// for CB, 4662 and 1601 for FB, 7310 and 2228 for CM, 5145 and 1849 for W, 4150 and 1464
 		// for ST. Consistency appears in every profile here.
 		return new MatchEngineSkill(
-			Code: "Creation",
-			ColumnName: "ME Creation",
-			Title: "Expected assists per 90",
-			Explanation: "chance creation, which unlike chance taking varies genuinely between players",
-			Profiles:
+			Key: "Creation",
+			DisplayName: "ME Creation",
+			Outcome: "Expected assists per 90",
+			Note: "chance creation, which unlike chance taking varies genuinely between players",
+			Positions:
 			[
-				new("CB", CsRole: "CB", Rules:
+				new("CB", FittedFamily: "CB", Attributes:
 					[
 						new("Consistency", 100, Confidence: Measured),
 						new("Vision", 60, Confidence: Measured),
@@ -149,19 +149,19 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Teamwork", 5, Confidence: Measured)
 					], Grade: new(w, 0.240, 0.200, 0.510, 6150, 1906)),
 
-				new("FB", CsRole: "FB", Rules:
+				new("FB", FittedFamily: "FB", Attributes:
 					[
 						new("Crossing", 100, Confidence: Measured),
 						new("Consistency", 60, Confidence: Measured)
 					], Grade: new(s, 0.490, 0.350, 0.380, 4662, 1601)),
 
-				new("WB", CsRole: "FB", Rules:
+				new("WB", FittedFamily: "FB", Attributes:
 					[
 						new("Crossing", 100, Confidence: Measured),
 						new("Consistency", 60, Confidence: Measured)
 					], Grade: new(s, 0.490, 0.350, 0.380, 4662, 1601)),
 
-				new("DM", CsRole: "CM", Rules:
+				new("DM", FittedFamily: "CM", Attributes:
 					[
 						new("Vision", 100, Confidence: Measured),
 						new("Consistency", 40, Confidence: Measured),
@@ -170,7 +170,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Technique", 5, Confidence: Measured)
 					], Grade: new(s, 0.440, 0.350, 0.630, 7310, 2228)),
 
-				new("CM", CsRole: "CM", Rules:
+				new("CM", FittedFamily: "CM", Attributes:
 					[
 						new("Vision", 100, Confidence: Measured),
 						new("Consistency", 40, Confidence: Measured),
@@ -179,7 +179,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Technique", 5, Confidence: Measured)
 					], Grade: new(s, 0.440, 0.350, 0.630, 7310, 2228)),
 
-				new("W", CsRole: "W", Rules:
+				new("W", FittedFamily: "W", Attributes:
 					[
 						new("Vision", 100, Confidence: Measured),
 						new("Crossing", 85, Confidence: Measured),
@@ -193,7 +193,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("ImportantMatches", 10, Confidence: Measured)
 					], Grade: new(m, 0.270, 0.240, 0.640, 5145, 1849)),
 
-				new("AM", CsRole: "W", Rules:
+				new("AM", FittedFamily: "W", Attributes:
 					[
 						new("Vision", 100, Confidence: Measured),
 						new("Crossing", 85, Confidence: Measured),
@@ -207,7 +207,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("ImportantMatches", 10, Confidence: Measured)
 					], Grade: new(m, 0.270, 0.240, 0.640, 5145, 1849)),
 
-				new("ST", CsRole: "ST", Rules:
+				new("ST", FittedFamily: "ST", Attributes:
 					[
 						new("Vision", 100, Confidence: Measured),
 						new("Crossing", 45, Confidence: Measured),
@@ -230,13 +230,13 @@ public static class Fm26MatchEngineSkillProfiles
 		// AerialDuels, GroundDuels, Pressing and Stamina: 3163 and 1033 for CB, 2699 and 1006 for
 		// FB, 1816 and 712 for CM, 2409 and 919 for W, 1722 and 755 for ST.
 		return new MatchEngineSkill(
-			Code: "Dribbling",
-			ColumnName: "ME Dribbling",
-			Title: "Dribbles completed per 90",
-			Explanation: "ball carrying past an opponent; the save has no progressive-carry count, so this is dribbles",
-			Profiles:
+			Key: "Dribbling",
+			DisplayName: "ME Dribbling",
+			Outcome: "Dribbles completed per 90",
+			Note: "ball carrying past an opponent; the save has no progressive-carry count, so this is dribbles",
+			Positions:
 			[
-				new("CB", CsRole: "CB", Rules:
+				new("CB", FittedFamily: "CB", Attributes:
 					[
 						new("Dribbling", 100, Confidence: Measured),
 						new("Acceleration", 60, Confidence: Measured),
@@ -244,7 +244,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Crossing", 10, Confidence: Measured)
 					], Grade: new(m, 0.290, 0.150, 0.110, 3163, 1033)),
 
-				new("FB", CsRole: "FB", Rules:
+				new("FB", FittedFamily: "FB", Attributes:
 					[
 						new("Flair", 100, Confidence: Measured),
 						new("Dribbling", 75, Confidence: Measured),
@@ -256,7 +256,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Stamina", 5, Confidence: Measured)
 					], Grade: new(m, 0.350, 0.300, 0.750, 2699, 1006)),
 
-				new("WB", CsRole: "FB", Rules:
+				new("WB", FittedFamily: "FB", Attributes:
 					[
 						new("Flair", 100, Confidence: Measured),
 						new("Dribbling", 75, Confidence: Measured),
@@ -268,7 +268,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Stamina", 5, Confidence: Measured)
 					], Grade: new(m, 0.350, 0.300, 0.750, 2699, 1006)),
 
-				new("DM", CsRole: "CM", Rules:
+				new("DM", FittedFamily: "CM", Attributes:
 					[
 						new("Acceleration", 100, Confidence: Measured),
 						new("Flair", 80, Confidence: Measured),
@@ -277,7 +277,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("JumpingReach", 10, Confidence: Measured)
 					], Grade: new(s, 0.470, 0.280, 0.310, 1816, 712)),
 
-				new("CM", CsRole: "CM", Rules:
+				new("CM", FittedFamily: "CM", Attributes:
 					[
 						new("Acceleration", 100, Confidence: Measured),
 						new("Flair", 80, Confidence: Measured),
@@ -286,7 +286,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("JumpingReach", 10, Confidence: Measured)
 					], Grade: new(s, 0.470, 0.280, 0.310, 1816, 712)),
 
-				new("W", CsRole: "W", Rules:
+				new("W", FittedFamily: "W", Attributes:
 					[
 						new("Flair", 100, Confidence: Measured),
 						new("Acceleration", 85, Confidence: Measured),
@@ -299,7 +299,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("ImportantMatches", 10, Confidence: Measured)
 					], Grade: new(m, 0.260, 0.230, 0.730, 2409, 919)),
 
-				new("AM", CsRole: "W", Rules:
+				new("AM", FittedFamily: "W", Attributes:
 					[
 						new("Flair", 100, Confidence: Measured),
 						new("Acceleration", 85, Confidence: Measured),
@@ -312,7 +312,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("ImportantMatches", 10, Confidence: Measured)
 					], Grade: new(m, 0.260, 0.230, 0.730, 2409, 919)),
 
-				new("ST", CsRole: "ST", Rules:
+				new("ST", FittedFamily: "ST", Attributes:
 					[
 						new("Flair", 100, Confidence: Measured),
 						new("Acceleration", 95, Confidence: Measured),
@@ -338,13 +338,13 @@ public static class Fm26MatchEngineSkillProfiles
 		// Each profile has three or four rules, the fewest of any skill apart from the two-rule FB
 		// and WB profiles in Creation.
 		return new MatchEngineSkill(
-			Code: "AerialDuels",
-			ColumnName: "ME Aerial Duels",
-			Title: "Share of aerial duels won",
-			Explanation: "the best-measured skill in the set, and the one least related to overall ability",
-			Profiles:
+			Key: "AerialDuels",
+			DisplayName: "ME Aerial Duels",
+			Outcome: "Share of aerial duels won",
+			Note: "the best-measured skill in the set, and the one least related to overall ability",
+			Positions:
 			[
-				new("CB", CsRole: "CB", Rules:
+				new("CB", FittedFamily: "CB", Attributes:
 					[
 						new("JumpingReach", 100, Confidence: Measured),
 						new("Strength", 75, Confidence: Measured),
@@ -352,35 +352,35 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Concentration", 10, Confidence: Measured)
 					], Grade: new(s, 0.570, 0.400, 0.360, 3163, 1033)),
 
-				new("FB", CsRole: "FB", Rules:
+				new("FB", FittedFamily: "FB", Attributes:
 					[
 						new("JumpingReach", 100, Confidence: Measured),
 						new("Heading", 40, Confidence: Measured),
 						new("Strength", 5, Confidence: Measured)
 					], Grade: new(s, 0.700, 0.560, 0.540, 2699, 1006)),
 
-				new("WB", CsRole: "FB", Rules:
+				new("WB", FittedFamily: "FB", Attributes:
 					[
 						new("JumpingReach", 100, Confidence: Measured),
 						new("Heading", 40, Confidence: Measured),
 						new("Strength", 5, Confidence: Measured)
 					], Grade: new(s, 0.700, 0.560, 0.540, 2699, 1006)),
 
-				new("DM", CsRole: "CM", Rules:
+				new("DM", FittedFamily: "CM", Attributes:
 					[
 						new("JumpingReach", 100, Confidence: Measured),
 						new("Heading", 35, Confidence: Measured),
 						new("Temperament", 5, Confidence: Measured)
 					], Grade: new(s, 0.650, 0.460, 0.390, 1816, 712)),
 
-				new("CM", CsRole: "CM", Rules:
+				new("CM", FittedFamily: "CM", Attributes:
 					[
 						new("JumpingReach", 100, Confidence: Measured),
 						new("Heading", 35, Confidence: Measured),
 						new("Temperament", 5, Confidence: Measured)
 					], Grade: new(s, 0.650, 0.460, 0.390, 1816, 712)),
 
-				new("W", CsRole: "W", Rules:
+				new("W", FittedFamily: "W", Attributes:
 					[
 						new("JumpingReach", 100, Confidence: Measured),
 						new("Heading", 75, Confidence: Measured),
@@ -388,7 +388,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Stamina", 5, Confidence: Measured)
 					], Grade: new(s, 0.740, 0.610, 0.600, 2409, 919)),
 
-				new("AM", CsRole: "W", Rules:
+				new("AM", FittedFamily: "W", Attributes:
 					[
 						new("JumpingReach", 100, Confidence: Measured),
 						new("Heading", 75, Confidence: Measured),
@@ -396,7 +396,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Stamina", 5, Confidence: Measured)
 					], Grade: new(s, 0.740, 0.610, 0.600, 2409, 919)),
 
-				new("ST", CsRole: "ST", Rules:
+				new("ST", FittedFamily: "ST", Attributes:
 					[
 						new("JumpingReach", 100, Confidence: Measured),
 						new("Heading", 60, Confidence: Measured),
@@ -421,13 +421,13 @@ public static class Fm26MatchEngineSkillProfiles
 		// ST ties Anticipation and Vision at 100, so the leading weight need not belong to a
 		// single attribute.
 		return new MatchEngineSkill(
-			Code: "GroundDuels",
-			ColumnName: "ME Ground Duels",
-			Title: "Possession won as a share of possession won and lost",
-			Explanation: "part duelling and part ball security - the denominator rewards not losing the ball",
-			Profiles:
+			Key: "GroundDuels",
+			DisplayName: "ME Ground Duels",
+			Outcome: "Possession won as a share of possession won and lost",
+			Note: "part duelling and part ball security - the denominator rewards not losing the ball",
+			Positions:
 			[
-				new("CB", CsRole: "CB", Rules:
+				new("CB", FittedFamily: "CB", Attributes:
 					[
 						new("Vision", 100, Confidence: Measured),
 						new("Tackling", 95, Confidence: Measured),
@@ -446,7 +446,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("JumpingReach", 5, Confidence: Measured)
 					], Grade: new(m, 0.340, 0.290, 0.720, 3163, 1033)),
 
-				new("FB", CsRole: "FB", Rules:
+				new("FB", FittedFamily: "FB", Attributes:
 					[
 						new("Tackling", 100, Confidence: Measured),
 						new("Vision", 75, Confidence: Measured),
@@ -461,7 +461,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Temperament", 5, Confidence: Measured)
 					], Grade: new(m, 0.380, 0.300, 0.700, 2699, 1006)),
 
-				new("WB", CsRole: "FB", Rules:
+				new("WB", FittedFamily: "FB", Attributes:
 					[
 						new("Tackling", 100, Confidence: Measured),
 						new("Vision", 75, Confidence: Measured),
@@ -476,7 +476,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Temperament", 5, Confidence: Measured)
 					], Grade: new(m, 0.380, 0.300, 0.700, 2699, 1006)),
 
-				new("DM", CsRole: "CM", Rules:
+				new("DM", FittedFamily: "CM", Attributes:
 					[
 						new("Tackling", 100, Confidence: Measured),
 						new("Vision", 65, Confidence: Measured),
@@ -489,7 +489,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Concentration", 10, Confidence: Measured)
 					], Grade: new(w, 0.240, 0.180, 0.730, 1816, 712)),
 
-				new("CM", CsRole: "CM", Rules:
+				new("CM", FittedFamily: "CM", Attributes:
 					[
 						new("Tackling", 100, Confidence: Measured),
 						new("Vision", 65, Confidence: Measured),
@@ -502,7 +502,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Concentration", 10, Confidence: Measured)
 					], Grade: new(w, 0.240, 0.180, 0.730, 1816, 712)),
 
-				new("W", CsRole: "W", Rules:
+				new("W", FittedFamily: "W", Attributes:
 					[
 						new("Vision", 100, Confidence: Measured),
 						new("Tackling", 70, Confidence: Measured),
@@ -514,7 +514,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Strength", 5, Confidence: Measured)
 					], Grade: new(m, 0.370, 0.340, 0.810, 2409, 919)),
 
-				new("AM", CsRole: "W", Rules:
+				new("AM", FittedFamily: "W", Attributes:
 					[
 						new("Vision", 100, Confidence: Measured),
 						new("Tackling", 70, Confidence: Measured),
@@ -526,7 +526,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Strength", 5, Confidence: Measured)
 					], Grade: new(m, 0.370, 0.340, 0.810, 2409, 919)),
 
-				new("ST", CsRole: "ST", Rules:
+				new("ST", FittedFamily: "ST", Attributes:
 					[
 						new("Anticipation", 100, Confidence: Measured),
 						new("Vision", 100, Confidence: Measured),
@@ -556,13 +556,13 @@ public static class Fm26MatchEngineSkillProfiles
 
 		// Only Weak and Moderate appear; CB is the lone Weak entry.
 		return new MatchEngineSkill(
-			Code: "Pressing",
-			ColumnName: "ME Pressing Effort",
-			Title: "Pressures attempted per 90",
-			Explanation: "how much he presses, not how well - FM26, which the model was fitted on, does not model per-player pressing success",
-			Profiles:
+			Key: "Pressing",
+			DisplayName: "ME Pressing Effort",
+			Outcome: "Pressures attempted per 90",
+			Note: "how much he presses, not how well - FM26, which the model was fitted on, does not model per-player pressing success",
+			Positions:
 			[
-				new("CB", CsRole: "CB", Rules:
+				new("CB", FittedFamily: "CB", Attributes:
 					[
 						new("Dribbling", 100, Confidence: Measured),
 						new("Teamwork", 100, Confidence: Measured),
@@ -577,7 +577,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("JumpingReach", 10, Confidence: Measured)
 					], Grade: new(w, 0.200, 0.130, 0.250, 3163, 1033)),
 
-				new("FB", CsRole: "FB", Rules:
+				new("FB", FittedFamily: "FB", Attributes:
 					[
 						new("WorkRate", 100, Confidence: Measured),
 						new("Anticipation", 85, Confidence: Measured),
@@ -592,7 +592,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("JumpingReach", 5, Confidence: Measured)
 					], Grade: new(m, 0.390, 0.350, 0.830, 2699, 1006)),
 
-				new("WB", CsRole: "FB", Rules:
+				new("WB", FittedFamily: "FB", Attributes:
 					[
 						new("WorkRate", 100, Confidence: Measured),
 						new("Anticipation", 85, Confidence: Measured),
@@ -607,7 +607,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("JumpingReach", 5, Confidence: Measured)
 					], Grade: new(m, 0.390, 0.350, 0.830, 2699, 1006)),
 
-				new("DM", CsRole: "CM", Rules:
+				new("DM", FittedFamily: "CM", Attributes:
 					[
 						new("Anticipation", 100, Confidence: Measured),
 						new("WorkRate", 95, Confidence: Measured),
@@ -624,7 +624,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("ImportantMatches", 10, Confidence: Measured)
 					], Grade: new(m, 0.320, 0.260, 0.670, 1816, 712)),
 
-				new("CM", CsRole: "CM", Rules:
+				new("CM", FittedFamily: "CM", Attributes:
 					[
 						new("Anticipation", 100, Confidence: Measured),
 						new("WorkRate", 95, Confidence: Measured),
@@ -641,7 +641,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("ImportantMatches", 10, Confidence: Measured)
 					], Grade: new(m, 0.320, 0.260, 0.670, 1816, 712)),
 
-				new("W", CsRole: "W", Rules:
+				new("W", FittedFamily: "W", Attributes:
 					[
 						new("Anticipation", 100, Confidence: Measured),
 						new("Teamwork", 55, Confidence: Measured),
@@ -660,7 +660,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("OffTheBall", 5, Confidence: Measured)
 					], Grade: new(m, 0.300, 0.250, 0.710, 2409, 919)),
 
-				new("AM", CsRole: "W", Rules:
+				new("AM", FittedFamily: "W", Attributes:
 					[
 						new("Anticipation", 100, Confidence: Measured),
 						new("Teamwork", 55, Confidence: Measured),
@@ -693,13 +693,13 @@ public static class Fm26MatchEngineSkillProfiles
 
 		// ST is the only Strong entry; the other six are Moderate.
 		return new MatchEngineSkill(
-			Code: "Stamina",
-			ColumnName: "ME Stamina",
-			Title: "Sprints per kilometre covered",
-			Explanation: "repeated high-intensity running; the most repeatable stat on the panel",
-			Profiles:
+			Key: "Stamina",
+			DisplayName: "ME Stamina",
+			Outcome: "Sprints per kilometre covered",
+			Note: "repeated high-intensity running; the most repeatable stat on the panel",
+			Positions:
 			[
-				new("CB", CsRole: "CB", Rules:
+				new("CB", FittedFamily: "CB", Attributes:
 					[
 						new("Teamwork", 100, Confidence: Measured),
 						new("Dribbling", 45, Confidence: Measured),
@@ -715,7 +715,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Crossing", 5, Confidence: Measured)
 					], Grade: new(m, 0.290, 0.190, 0.470, 3163, 1033)),
 
-				new("FB", CsRole: "FB", Rules:
+				new("FB", FittedFamily: "FB", Attributes:
 					[
 						new("WorkRate", 100, Confidence: Measured),
 						new("Stamina", 100, Confidence: Measured),
@@ -732,7 +732,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Strength", 5, Confidence: Measured)
 					], Grade: new(m, 0.370, 0.350, 0.870, 2699, 1006)),
 
-				new("WB", CsRole: "FB", Rules:
+				new("WB", FittedFamily: "FB", Attributes:
 					[
 						new("WorkRate", 100, Confidence: Measured),
 						new("Stamina", 100, Confidence: Measured),
@@ -749,7 +749,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("Strength", 5, Confidence: Measured)
 					], Grade: new(m, 0.370, 0.350, 0.870, 2699, 1006)),
 
-				new("W", CsRole: "W", Rules:
+				new("W", FittedFamily: "W", Attributes:
 					[
 						new("Stamina", 100, Confidence: Measured),
 						new("Teamwork", 65, Confidence: Measured),
@@ -765,7 +765,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("OffTheBall", 5, Confidence: Measured)
 					], Grade: new(m, 0.360, 0.340, 0.840, 2409, 919)),
 
-				new("AM", CsRole: "W", Rules:
+				new("AM", FittedFamily: "W", Attributes:
 					[
 						new("Stamina", 100, Confidence: Measured),
 						new("Teamwork", 65, Confidence: Measured),
@@ -781,7 +781,7 @@ public static class Fm26MatchEngineSkillProfiles
 						new("OffTheBall", 5, Confidence: Measured)
 					], Grade: new(m, 0.360, 0.340, 0.840, 2409, 919)),
 
-				new("ST", CsRole: "ST", Rules:
+				new("ST", FittedFamily: "ST", Attributes:
 					[
 						new("WorkRate", 100, Confidence: Measured),
 						new("Stamina", 45, Confidence: Measured),

@@ -105,7 +105,7 @@ public static class PositionRatingFamiliarity
     /// <summary>
     /// The representative 1–20 value of each familiarity band.
     /// </summary>
-    public static IReadOnlyList<(FamiliarityBand, double)> BandCentres { get; } =
+    public static IReadOnlyList<(FamiliarityBand Band, double Rating)> BandCentres { get; } =
     [
         (FamiliarityBand.Ineffectual, 2.5),
         (FamiliarityBand.Unconvincing, 7),

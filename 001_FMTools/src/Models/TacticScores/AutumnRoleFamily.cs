@@ -13,4 +13,5 @@ public enum AutumnRoleFamily
     WideAttacker,
     CentralMidfielder,
     Striker,
+    AttackingMidfielder,
 }
