@@ -17,9 +17,9 @@ public abstract class PlayerProjectionInput
     /// </summary>
     public int HeightCm { get; init; }
     /// <summary>
-    /// The horizon is LongTerm unless the caller sets it.
+    /// The horizon is Peak unless the caller sets it.
     /// </summary>
-    public ProjectionHorizon Horizon { get; init; } = ProjectionHorizon.LongTerm;
+    public ProjectionHorizon Horizon { get; init; } = ProjectionHorizon.Peak;
     public bool IsGeneratedPlayer { get; init; }
     public int GameEdition { get; init; }
 }

@@ -1,12 +1,12 @@
 namespace FMTools.Projection;
 
 /// <summary>
-/// Average is the first member, so an unset value reads as Average.
+/// AsFound is the first member, so an unset value reads as AsFound.
 /// </summary>
 public enum PlayingTime
 {
-    Average,
-    RegularStarter,
+    AsFound,
+    Regular,
     Rotation,
     Rarely,
     None,

@@ -12,10 +12,10 @@ public sealed record PlayingTimePlan(PlayingTime Overall, IReadOnlyList<PlayingT
 
     /// <summary>
     /// The minutes figure used for a playing-time category, or <c>null</c>
-    /// for <see cref="PlayingTime.Average" />, which is treated as unknown.
+    /// for <see cref="PlayingTime.AsFound" />, which is treated as unknown.
     /// </summary>
     public static double? MinutesFor(PlayingTime time) => time switch {
-        PlayingTime.RegularStarter => 2_500,
+        PlayingTime.Regular => 2_500,
         PlayingTime.Rotation => 1_250,
         PlayingTime.Rarely => 250,
         PlayingTime.None => 0,
@@ -23,8 +23,8 @@ public sealed record PlayingTimePlan(PlayingTime Overall, IReadOnlyList<PlayingT
     };
 
     /// <summary>True when the plan is average playing time overall and in every season.</summary>
-    public bool IsAverage => Overall == PlayingTime.Average && (Seasons is null || Seasons.All(s => s == PlayingTime.Average));
+    public bool IsAverage => Overall == PlayingTime.AsFound && (Seasons is null || Seasons.All(s => s == PlayingTime.AsFound));
 
     /// <summary>The neutral, unknown-deployment plan.</summary>
-    public static readonly PlayingTimePlan Average = new(PlayingTime.Average);
+    public static readonly PlayingTimePlan Average = new(PlayingTime.AsFound);
 }
