@@ -281,10 +281,10 @@ public sealed partial class PeopleDatabase : IDisposable
             _data,
             Layout,
             uniqueId,
-            HeaderOffset: technicalStart - 62,
-            TechnicalStart: technicalStart,
-            BioStart: bioStart,
-            UidSlotHeaderOffset: -1);
+            headerOffset: technicalStart - 62,
+            technicalStart: technicalStart,
+            bioStart: bioStart,
+            uidSlotOffset: -1);
 
     /// <summary>Locate the first UID slot for an id.</summary>
     private UidSlot? FindUidSlot(uint uniqueId)
@@ -338,7 +338,7 @@ public sealed partial class PeopleDatabase : IDisposable
                 break;
             }
 
-            var date = FmDate.Decode(_data.U32(d), earliest: 1930, latest: 2016);
+            var date = FmDate.Decode(_data.U32(d), minYear: 1930, maxYear: 2016);
             if (date == null)
             {
                 continue;
@@ -542,7 +542,7 @@ public sealed partial class PeopleDatabase : IDisposable
 
             var bioStart = scan + 4 + (int)length;
 
-            var date = FmDate.Decode(data.U32(bioStart), earliest: 1930, latest: 2016);
+            var date = FmDate.Decode(data.U32(bioStart), minYear: 1930, maxYear: 2016);
             if (date == null)
             {
                 continue;
