@@ -60,9 +60,6 @@ public sealed class DuckRowWriter : IDisposable
         insertTable = table;
     }
 
-    /// <summary>The table this writer writes.</summary>
-    public string Table => table;
-
     /// <summary>An <c>UPDATE</c> that writes every column named, in that order, to the row with the key.</summary>
     public static DuckRowWriter Update(DuckDBConnection connection, string table, string keyColumn,
         IReadOnlyList<string> columns)
