@@ -113,7 +113,7 @@ public static class IntakePoolResolver
 
         // A single resolved candidate is enough to report ArchiveByName. None is reported only
         // when nothing matched.
-        int resolved = matches.Count(m => m.PersonUid is not null);
+        int resolved = matches.Count(m => m.Uid is not null);
         IntakePoolResolutionMethod method = resolved > 0
             ? IntakePoolResolutionMethod.ArchiveByName
             : IntakePoolResolutionMethod.None;
