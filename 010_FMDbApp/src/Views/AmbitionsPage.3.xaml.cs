@@ -7,15 +7,6 @@ namespace FMDbApp.Views;
 
 public partial class AmbitionsPage : ContentPage
 {
-    public AmbitionsPage()
-    {
-        InitializeComponent();
-        // The templates go on after InitializeComponent because AmbitionsRows and PastSeasonRows
-        // are the XAML-named layouts, which are only assigned there.
-        BuildRows(AmbitionsRows);
-        BuildPastSeasonRows(PastSeasonRows);
-    }
-
     private void BuildRows(VerticalStackLayout container)
     {
         // One converter instance of each kind serves every row the template builds.

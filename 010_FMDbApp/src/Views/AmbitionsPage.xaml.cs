@@ -13,6 +13,10 @@ public partial class AmbitionsPage : ContentPage
     public AmbitionsPage(AmbitionsViewModel viewModel)
     {
         InitializeComponent();
+        // The templates go on after InitializeComponent because AmbitionsRows and PastSeasonRows
+        // are the XAML-named layouts, which are only assigned there.
+        BuildRows(AmbitionsRows);
+        BuildPastSeasonRows(PastSeasonRows);
         BindingContext = _viewModel = viewModel;
     }
 

@@ -93,11 +93,11 @@ public partial class HomePage : ContentPage
         BindingBase.Create(static (HomeViewModel vm) => vm.Ambitions?.SeasonLabel);
 
     /// <summary>
-    /// The ?? false turns a missing Ambitions into false rather than null, so a bool target still
-    /// gets a real value before ambitions load.
+    /// The false null value turns a missing Ambitions into false rather than null, so a bool target
+    /// still gets a real value before ambitions load.
     /// </summary>
     internal static BindingBase HasAmbitionsBinding() =>
-        BindingBase.Create(static (HomeViewModel vm) => vm.Ambitions?.HasAmbitions ?? false);
+        BindingBase.Create(static (HomeViewModel vm) => vm.Ambitions?.HasAmbitions, targetNullValue: false);
 
     internal static BindingBase NextAmbitionPageCommandBinding() =>
         BindingBase.Create(static (HomeViewModel vm) => vm.NextAmbitionPageCommand);

@@ -51,20 +51,20 @@ namespace FMDbApp.Views
             var emptyLabel = new Label { Text = "No ambitions to track yet." };
             // While Ambitions is null this label and the set-up button stay hidden, so neither
             // shows before the ambitions are loaded.
-            emptyLabel.SetBinding(VisualElement.IsVisibleProperty, static (HomeViewModel vm) => vm.Ambitions?.HasNone ?? false);
+            emptyLabel.SetBinding(VisualElement.IsVisibleProperty, static (HomeViewModel vm) => vm.Ambitions?.HasNone, targetNullValue: false);
 
             var allLink = new Label { TextDecorations = TextDecorations.Underline, HorizontalOptions = LayoutOptions.End };
             allLink.SetBinding(Label.TextProperty, static (HomeViewModel vm) => vm.Ambitions?.AllText);
             // The link is also hidden while Ambitions is null. HasNone and HasAmbitions decide
             // between it and the set-up button.
-            allLink.SetBinding(VisualElement.IsVisibleProperty, static (HomeViewModel vm) => vm.Ambitions?.HasAmbitions ?? false);
+            allLink.SetBinding(VisualElement.IsVisibleProperty, static (HomeViewModel vm) => vm.Ambitions?.HasAmbitions, targetNullValue: false);
             var allTap = new TapGestureRecognizer();
             allTap.SetBinding(TapGestureRecognizer.CommandProperty, static (HomeViewModel vm) => vm.OpenCommand);
             allTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, static (HomeViewModel vm) => vm.AmbitionsPage);
             allLink.GestureRecognizers.Add(allTap);
 
             var setUpButton = new Button { Text = "Set ambitions", HorizontalOptions = LayoutOptions.Start };
-            setUpButton.SetBinding(VisualElement.IsVisibleProperty, static (HomeViewModel vm) => vm.Ambitions?.HasNone ?? false);
+            setUpButton.SetBinding(VisualElement.IsVisibleProperty, static (HomeViewModel vm) => vm.Ambitions?.HasNone, targetNullValue: false);
             setUpButton.SetBinding(Button.CommandProperty, static (HomeViewModel vm) => vm.OpenCommand);
             setUpButton.SetBinding(Button.CommandParameterProperty, static (HomeViewModel vm) => vm.AmbitionsPage);
 

@@ -1,4 +1,3 @@
-using FMDbApp.Application;
 using FMDbApp.Services;
 using FMDbApp.ViewModels;
 

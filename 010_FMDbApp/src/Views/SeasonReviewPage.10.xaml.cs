@@ -13,9 +13,6 @@ using FMPlayerDb.Import;
 using FMPlayerDb;
 
 
-[global::Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Views/SeasonReviewPage.xaml")]
-[global::Microsoft.Maui.Controls.Xaml.XamlCompilationAttribute(global::Microsoft.Maui.Controls.Xaml.XamlCompilationOptions.Compile)]
-[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Maui.Controls.SourceGen, Version=10.0.0.0, Culture=neutral, PublicKeyToken=null", "10.0.0.0")]
 public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentPage
 {
     // Item template for one season chip: the season's label, coloured by its selection state.

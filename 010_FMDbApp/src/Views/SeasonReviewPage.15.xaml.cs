@@ -7,14 +7,6 @@ namespace FMDbApp.Views;
 
 public partial class SeasonReviewPage : ContentPage
 {
-	public SeasonReviewPage()
-	{
-		this.InitializeComponent();
-		// InitializeComponent must run first, since it creates RolePitch; each pitch item then
-		// gets a fresh card from the factory.
-		BindableLayout.SetItemTemplate(RolePitch, new DataTemplate(CreatePitchPlayer));
-	}
-
 	/// <summary>
 	/// Page resources win over application resources; a key missing from both throws from the
 	/// application indexer.

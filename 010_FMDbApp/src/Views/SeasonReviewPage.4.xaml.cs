@@ -23,7 +23,7 @@ namespace FMDbApp.Views
             // Gives 0 while PositionPitch is null, so the height stays numeric before a pitch
             // exists.
             return BindingBase.Create(
-                static (SeasonReviewViewModel source) => source.PositionPitch?.DrawnHeight ?? 0d);
+                static (SeasonReviewViewModel source) => source.PositionPitch?.DrawnHeight, targetNullValue: 0d);
         }
 
         internal static BindingBase HasPositionMarkersBinding(BindingExtension extension)
@@ -36,7 +36,7 @@ namespace FMDbApp.Views
         {
             // A missing pitch reads as having no halfway line.
             return BindingBase.Create(
-                static (SeasonReviewViewModel source) => source.PositionPitch?.HasHalfway ?? false);
+                static (SeasonReviewViewModel source) => source.PositionPitch?.HasHalfway, targetNullValue: false);
         }
 
         internal static BindingBase FirstPitchWindowBinding(BindingExtension extension)

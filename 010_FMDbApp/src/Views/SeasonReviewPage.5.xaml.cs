@@ -6,11 +6,7 @@ namespace FMDbApp.Views;
 
 public partial class SeasonReviewPage
 {
-    // Bindings for the position markers.
-    internal static BindingBase MarkerToneBinding(BindingExtension extension) =>
-        BindingBase.Create(static (PositionMarker marker) => marker.Tone,
-            converter: extension.Converter,
-            converterParameter: extension.ConverterParameter);
+    // Bindings for the position markers (the tone binding stands in SeasonReviewPage.4).
 
     /// <summary>
     /// Unlike the tone bindings, this ignores the converter and parameter given in markup, so
@@ -48,11 +44,7 @@ public partial class SeasonReviewPage
     internal static BindingBase RoleLineAppearancesBinding(BindingExtension extension) =>
         BindingBase.Create(static (PositionRoleLine line) => line.Appearances);
 
-    // Bindings for the popup.
-    internal static BindingBase PopupBinding(BindingExtension extension) =>
-        BindingBase.Create(static (SeasonReviewViewModel vm) => vm.Popup,
-            converter: extension.Converter,
-            converterParameter: extension.ConverterParameter);
+    // Bindings for the popup (the popup kind's binding stands in SeasonReviewPage.4).
 
     /// <summary>
     /// The source here is the view model, not a marker or role line, so this only resolves where

@@ -1,8 +1,4 @@
 using CommunityToolkit.Maui.Converters;
-using FMDbApp.Services.Dialogs;
-using FMDbApp.Utilities;
-using FMSquadInfoView;
-using SaveImport.Logic;
 using FMTools;
 using System.Globalization;
 

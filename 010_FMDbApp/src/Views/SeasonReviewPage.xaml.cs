@@ -12,11 +12,14 @@ public partial class SeasonReviewPage : ContentPage
     public SeasonReviewPage(SeasonReviewViewModel viewModel)
     {
         InitializeComponent();
+        // InitializeComponent must run first, since it creates RolePitch; each pitch item then
+        // gets a fresh card from the factory.
+        BindableLayout.SetItemTemplate(RolePitch, new DataTemplate(CreatePitchPlayer));
 
         BindingContext = _viewModel = viewModel;
         // Invariant culture keeps the playerId query value the same under any regional setting.
         viewModel.PlayerOpenRequested += (_, id) =>
-            Shell.Current.GoToAsync(nameof(PlayerInformation),
+            Shell.Current.GoToAsync(AppShell.PlayerInformationRoute,
                 new ShellNavigationQueryParameters { { "playerId", id.ToString(CultureInfo.InvariantCulture) } });
     }
 
@@ -76,11 +79,11 @@ public partial class SeasonReviewPage : ContentPage
 
     private void OnTrophyCabinet(object? sender, EventArgs e)
     {
-        _ = Shell.Current.GoToAsync(nameof(CompetitionTracker));
+        _ = Shell.Current.GoToAsync(AppShell.CompetitionTrackerRoute);
     }
 
     private void OnSquadPlanner(object? sender, EventArgs e)
     {
-        _ = Shell.Current.GoToAsync(nameof(SquadPlanner));
+        _ = Shell.Current.GoToAsync(AppShell.SquadPlannerRoute);
     }
 }

@@ -7,11 +7,6 @@ namespace FMDbApp.Views;
 
 public partial class SquadPlannerPage : ContentPage
 {
-    public SquadPlannerPage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// The typed bindings here resolve only while the inherited BindingContext is a
     /// SquadPlannerViewModel.

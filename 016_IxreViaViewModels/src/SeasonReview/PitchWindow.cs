@@ -58,6 +58,9 @@ public sealed record PitchWindow(double Left, double Top, double Width, double H
         }
     }
 
+    /// <summary>Whether the window draws the halfway line: <see cref="Halfway"/> has a value.</summary>
+    public bool HasHalfway => Halfway is not null;
+
     /// <summary>The central axis's `y` inside the window.</summary>
     public double CentreTop => Y(0.5);
 

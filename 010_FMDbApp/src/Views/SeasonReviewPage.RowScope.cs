@@ -1,0 +1,14 @@
+namespace FMDbApp.Views;
+
+public partial class SeasonReviewPage
+{
+    // The state the row builders of SeasonReviewPage.11 and .12 read: the page whose handlers and
+    // resources they use (ggy) and the enclosing layouts whose resources a row searches before the
+    // application's; a layout left null is skipped.
+    private sealed partial class dk
+    {
+        internal SeasonReviewPage ggy = null!;
+        internal VisualElement? verticalStackLayout, panelView1, grid1, verticalStackLayout8,
+            verticalStackLayout9, scrollView, grid12, __root;
+    }
+}
