@@ -9,7 +9,6 @@ using Microsoft.Maui.Storage;
 using FMDbApp.Controls;
 using FMDbApp.Models;
 using FMDbApp.Services;
-using FMPlayerDb.Import;
 using FMPlayerDb;
 
 
