@@ -30,10 +30,10 @@ namespace FMDbApp.Components;
 /// </summary>
 public class DetailedStats : ComponentBase, IDisposable
 {
-    private const string CopyIcon = "<svg viewBox=\"0 0 24 24\" width=\"14\" height=\"14\" fill=\"none\" stroke=\"currentColor\"\n     stroke-width=\"2\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\">\n  <rect x=\"8\" y=\"8\" width=\"12\" height=\"12\" rx=\"2\" />\n  <path d=\"M16 8V6a2 2 0 0 0-2-2H6a2 2 0 0 0-2 2v8a2 2 0 0 0 2 2h2\" />\n</svg>";
-    private const string TickIcon = "<svg viewBox=\"0 0 24 24\" width=\"14\" height=\"14\" fill=\"none\" stroke=\"currentColor\"\n     stroke-width=\"2.5\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\">\n  <path d=\"M5 12.5 10 17.5 19 7\" />\n</svg>";
+    internal const string CopyIcon = "<svg viewBox=\"0 0 24 24\" width=\"14\" height=\"14\" fill=\"none\" stroke=\"currentColor\"\n     stroke-width=\"2\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\">\n  <rect x=\"8\" y=\"8\" width=\"12\" height=\"12\" rx=\"2\" />\n  <path d=\"M16 8V6a2 2 0 0 0-2-2H6a2 2 0 0 0-2 2v8a2 2 0 0 0 2 2h2\" />\n</svg>";
+    internal const string TickIcon = "<svg viewBox=\"0 0 24 24\" width=\"14\" height=\"14\" fill=\"none\" stroke=\"currentColor\"\n     stroke-width=\"2.5\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\">\n  <path d=\"M5 12.5 10 17.5 19 7\" />\n</svg>";
     private const string AttributesIcon = "<svg viewBox=\"0 0 24 24\" width=\"14\" height=\"14\" fill=\"none\" stroke=\"currentColor\"\n     stroke-width=\"2\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\">\n  <path d=\"M13 5h8M13 9h5M13 15h8M13 19h5\" />\n  <rect x=\"3\" y=\"4\" width=\"6\" height=\"6\" rx=\"1\" />\n  <rect x=\"3\" y=\"14\" width=\"6\" height=\"6\" rx=\"1\" />\n</svg>";
-    private const string PlusIcon = "<svg viewBox=\"0 0 24 24\" width=\"14\" height=\"14\" fill=\"none\" stroke=\"currentColor\"\n     stroke-width=\"2\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\">\n  <path d=\"M12 5v14M5 12h14\" />\n</svg>";
+    internal const string PlusIcon = "<svg viewBox=\"0 0 24 24\" width=\"14\" height=\"14\" fill=\"none\" stroke=\"currentColor\"\n     stroke-width=\"2\" stroke-linecap=\"round\" stroke-linejoin=\"round\" aria-hidden=\"true\">\n  <path d=\"M12 5v14M5 12h14\" />\n</svg>";
     /// <summary>
     /// Compared against the SeasonOptions entries to find the all-seasons chip and its tooltip.
     /// </summary>

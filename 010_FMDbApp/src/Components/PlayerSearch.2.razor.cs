@@ -38,7 +38,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
   {
     // Goes through InvokeAsync so the reload and its StateHasChanged run on the component's
     // dispatcher. The task is not awaited, and read errors are swallowed inside.
-    if (part == PendingSavePart.Shortlist)
+    if (part == PendingSavePart.PlayerShortlists)
       _ = InvokeAsync(ReloadShortlistedAsync);
   }
 

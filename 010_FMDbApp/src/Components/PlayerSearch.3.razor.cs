@@ -134,7 +134,7 @@ namespace FMDbApp.Components
         /// <summary>
         /// The position chosen in the asking box: the player becomes a target for that position alone.
         /// </summary>
-        private async Task PickSlotAsync(PlayerRow player, SquadSlot slot)
+        private async Task MonitorInSlotAsync(PlayerRow player, SquadSlot slot)
         {
             // The asking box closes before the change is applied, so it stays shut whether or not
             // the change goes through.
@@ -204,7 +204,7 @@ namespace FMDbApp.Components
         }
 
         /// <summary>Switching tier keeps the position and searches again.</summary>
-        private async Task SetTierAsync(ProfileTier tier)
+        private async Task SelectTierAsync(ProfileTier tier)
         {
             // Choosing the current tier again neither prompts nor searches.
             if (Profiles.Tier == tier)

@@ -90,9 +90,9 @@ public partial class PlayerSearch : ComponentBase, IDisposable
         foreach (ProfileFilterChip chip in Vm.FitTierChips(scope).Where(c => c.Tier == tier))
         {
             // A foreach variable is fresh on every pass, so each chip's handler captures its own
-            // chip. The filter key comes from the scope paired with the chip's profile key.
+            // chip. A chip's key is its scope's role fit filter key.
             void toggle() =>
-                Vm.ToggleDedicatedFilter(Vm.RoleFitFilterKey(scope, chip.ProfileKey));
+                Vm.ToggleDedicatedFilter(chip.Key);
 
             // Sequence numbers repeat on every pass. Blazor expects this inside loops and matches
             // the repeated frames by position.
@@ -101,14 +101,14 @@ public partial class PlayerSearch : ComponentBase, IDisposable
             // form.
             __builder.AddAttribute(1, "type", "button");
             __builder.AddAttribute(2, "onclick", EventCallback.Factory.Create(this, toggle));
-            __builder.AddContent(3, chip.ProfileKey);
+            __builder.AddContent(3, chip.Text);
             __builder.CloseElement();
         }
     };
 
     /// <summary>One scope's role fit card: its role and the minimum role fit of a single role fit filter.</summary>
     /// <param name="scope">The search whose role the card shows.</param>
-    private RenderFragment FitCard(SearchScope scope) => __builder =>
+    private RenderFragment RoleFitFilterContent(SearchScope scope) => __builder =>
     {
         __builder.OpenComponent<RadzenDropDown<string>>(0);
         __builder.AddComponentParameter(1, "Data", Vm.ScoreProfiles);
@@ -120,9 +120,9 @@ public partial class PlayerSearch : ComponentBase, IDisposable
         __builder.AddComponentParameter(7, "Style", "min-width: 170px");
         __builder.CloseComponent();
 
-        // Only squad scopes get the remove button. It toggles the scope's own role fit filter key
+        // Only added scopes get the remove button. It toggles the scope's own role fit filter key
         // rather than removing the scope directly.
-        if (scope.IsSquadScope)
+        if (!scope.IsPrimary)
         {
             __builder.OpenComponent<RadzenButton>(8);
             __builder.AddComponentParameter(9, "Icon", "close");
@@ -150,10 +150,10 @@ public partial class PlayerSearch : ComponentBase, IDisposable
         __builder.CloseElement();
     };
 
-    /// <summary>The per-ability band filters: a toggle and one "or better" band dropdown per skill.</summary>
-    private RenderFragment SkillBands() => __builder =>
+    /// <summary>One skill's band filter: a toggle and its "or better" band dropdown.</summary>
+    private RenderFragment SkillFilterContent(MatchEngineSkillDescription only) => __builder =>
     {
-        foreach (MatchEngineSkillDescription skill in Vm.Skills)
+        foreach (MatchEngineSkillDescription skill in Vm.Skills.Where(s => s.Key == only.Key))
         {
             // The filter key is the skill key with a "skill:" prefix. For a skill keyed "k" that
             // gives "skill:k".
@@ -191,7 +191,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
     /// One attribute filter row: a remove button and a compact min-max number pair bounded to <c>0..20</c>.
     /// </summary>
     /// <param name="row">The row filter row being edited</param>
-    private RenderFragment RangeControl(AttributeFilterRow row) => __builder =>
+    private RenderFragment AttributeFilterContent(AttributeFilterRow row) => __builder =>
     {
         // Both boxes are int?, so emptying a box writes null to that side of the row.
         void setMin(int? v) => row.Min = v;
@@ -229,10 +229,10 @@ public partial class PlayerSearch : ComponentBase, IDisposable
     };
 
     /// <summary>
-    /// One score filter row: a remove button and a min-max pair bounded to the scope's score range.
+    /// One score filter row: a remove button and a min-max pair bounded to the column's filter bounds.
     /// </summary>
-    private RenderFragment ScoreFilterControl(ScoreFilterRow row,
-            SearchScope scope) => __builder =>
+    private RenderFragment ScoreFilterContent(ScoreFilterRow row,
+            (int, int) bounds) => __builder =>
     {
         __builder.OpenComponent<RadzenButton>(0);
         __builder.AddComponentParameter(1, "Icon", "close");
@@ -242,17 +242,15 @@ public partial class PlayerSearch : ComponentBase, IDisposable
             EventCallback.Factory.Create<MouseEventArgs>(this, () => Vm.RemoveScoreFilter(row)));
         __builder.CloseComponent();
 
-        // The bounds are computed once per render and shared by both boxes, so min and max always
+        // The caller works the bounds out once and both boxes share them, so min and max always
         // have the same range and width.
-        var bounds = ScoreBounds(scope.Profile);
-
         __builder.OpenElement(5, "div");
         __builder.AddAttribute(6, "class", "fm-fbox");
         __builder.OpenComponent<RadzenNumeric<int?>>(7);
         __builder.AddComponentParameter(8, "Value", row.Min);
         __builder.AddComponentParameter(9, "ValueChanged",
             EventCallback.Factory.Create<int?>(this, v => row.Min = v));
-        // The score boxes take their range from the scope's profile, not from a fixed 0..20 as the
+        // The score boxes take their range from the column's bounds, not from a fixed 0..20 as the
         // attribute rows do.
         __builder.AddComponentParameter(10, "Min", (decimal?)bounds.Item1);
         __builder.AddComponentParameter(11, "Max", (decimal?)bounds.Item2);
@@ -438,7 +436,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
         __builder.CloseElement();
         __builder.CloseElement();
 
-        if (selectedPreset is { CanDelete: true })
+        if (selectedPreset is not null)
         {
             // The preset is copied into a non-null local so the delete handler captures it.
             ColumnPreset preset = selectedPreset;
@@ -623,7 +621,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
         int columnIndex = 0;
 
         foreach (IGrouping<string, PlayerColumn> group in
-                 criteria.Where(c => c.Property != "Name").GroupBy(c => c.GroupTitle!))
+                 criteria.Where(c => c.Property != "Name").GroupBy(c => c.PinnedGroup!))
         {
             RenderFragment header = __builder =>
             {

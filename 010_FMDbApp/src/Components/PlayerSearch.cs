@@ -10,7 +10,7 @@ public partial class PlayerSearch : IDisposable
     /// <summary>
     /// The lazy, server-side page: fetches the requested window of rows in the grid's current sort.
     /// </summary>
-    private async Task OnLoadData(LoadDataArgs args)
+    private async Task OnLoadDataAsync(LoadDataArgs args)
     {
         var skip = args.Skip ?? 0;
         // A missing page size falls back to 100 rows.
