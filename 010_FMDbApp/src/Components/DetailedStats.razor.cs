@@ -1921,7 +1921,7 @@ public class DetailedStats : ComponentBase, IDisposable
     /// </summary>
     private void OnPendingDiscarded(PendingSavePart part)
     {
-        if (part == PendingSavePart.Shortlist)
+        if (part == PendingSavePart.PlayerShortlists)
         {
             InvokeAsync(ReloadShortlistedAsync);
         }

@@ -5,7 +5,6 @@ using FMDbApp.Services;
 using FMDbApp.Services.Pass;
 using FMDbApp.ViewModels;
 using FMTools;
-using FMTools.Faces;
 using FMTools.Models;
 using Radzen;
 using IxreVia.Contracts;
@@ -146,7 +145,7 @@ public partial class SimilarPlayers : IDisposable
     // Fires for every part this circuit has pending, so repaint only for the shortlist's own.
     private void OnPendingDiscarded(PendingSavePart part)
     {
-        if (part == PendingSavePart.Shortlists)
+        if (part == PendingSavePart.PlayerShortlists)
         {
             _ = InvokeAsync(async () =>
             {

@@ -215,7 +215,7 @@ public class StaffShortlistPopup : ComponentBase
                 builder.AddContent(96, Planner.RoleCaText(item.RoleCa));
                 // The change figure is appended after the Role CA text and is computed from the
                 // selected role's column.
-                builder.AddContent(97, Planner.Delta(item.Row, r => StaffColumns.Value(r, Role.Column)));
+                builder.AddContent(97, Planner.Delta(item.Row, r => (int?)StaffColumns.Value(r, Role.Column)));
                 builder.CloseElement();
                 builder.AddMarkupContent(98, "\n");
 
