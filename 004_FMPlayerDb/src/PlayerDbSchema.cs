@@ -9,7 +9,7 @@ public static class PlayerDbSchema
     /// nothing changes, and no columns are added to it. On the WITHOUT ROWID tables, a second row
     /// with an existing primary key fails to insert instead of adding a row.
     /// </summary>
-    private const string CreatePermitTables = """
+    internal const string CreatePermitTables = """
 -- One row per nation FM ships. Exists because the exemption gate needs a nation's CONTINENT and
 -- REGION to resolve a treatment rule, and because the permit score needs its world ranking -
 -- neither of which players.NationId/NationName can carry.
