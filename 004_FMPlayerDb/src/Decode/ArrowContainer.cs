@@ -140,6 +140,8 @@ public static class ArrowContainer
         var schema = new Schema(fields, null);
 
         using var writer = new ArrowStreamWriter(stream, schema, leaveOpen: true);
+        // The schema goes first even when no batch follows, so an empty table keeps its columns.
+        writer.WriteStart();
         // One batch holds the whole table, so each text column has one dictionary.
         if (table.Rows > 0)
         {
