@@ -238,7 +238,7 @@ public sealed class ShippedDatabaseDecoder
             // A nation of 0 is no nation.
             nation.Set(row, club.NationId == 0 ? null : (long?)club.NationId);
             city.Set(row, club.City?.Id);
-            latitude.Set(row, club.City is { } at ? (double?)at.Latitude : null);
+            latitude.Set(row, club.City is { } home ? (double?)home.Latitude : null);
             longitude.Set(row, club.City is { } place ? (double?)place.Longitude : null);
 
             clubId.SetInt(row, club.Id);
