@@ -239,7 +239,8 @@ public static class CareerSchema
         foreach (var (name, type) in extra)
             if (seen.Add(name))
                 sql.Append("    ").Append(name).Append(' ').Append(type).Append(",\n");
-        return sql.Append("    ").Append(constraint).Append("\n)").ToString();
+        // The statement ends in its semicolon, as the DDL it is run beside does.
+        return sql.Append("    ").Append(constraint).Append("\n);\n").ToString();
     }
 
     /// <summary>The first <paramref name="wanted"/> at or after <paramref name="from"/> that stands
