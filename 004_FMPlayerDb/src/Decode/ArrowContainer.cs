@@ -19,7 +19,6 @@ public static class ArrowContainer
 {
     private const string ManifestEntry = "manifest.json";
     private const string TableExtension = ".arrow";
-    private const int FormatVersion = 1;
 
     private static readonly DictionaryType TextType = new(Int32Type.Default, StringType.Default, false);
 
@@ -63,7 +62,7 @@ public static class ArrowContainer
 
                 var manifestEntry = archive.CreateEntry(ManifestEntry, CompressionLevel.Fastest);
                 using var manifestStream = manifestEntry.Open();
-                JsonSerializer.Serialize(manifestStream, new Manifest(FormatVersion, manifest));
+                JsonSerializer.Serialize(manifestStream, new Manifest(ArrowLayer.FormatVersion, manifest));
             }
 
             File.Move(partial, full, overwrite: true);
@@ -114,8 +113,8 @@ public static class ArrowContainer
             throw new InvalidDataException("The container's manifest does not read.", ex);
         }
 
-        if (manifest?.Tables is null || manifest.Format != FormatVersion)
-            throw new InvalidDataException($"The container is not format {FormatVersion}.");
+        if (manifest?.Tables is null || manifest.Format != ArrowLayer.FormatVersion)
+            throw new InvalidDataException($"The container is not format {ArrowLayer.FormatVersion}.");
         return manifest.Tables.Select(t => (t.Name, t.CreateSql, t.Rows)).ToList();
     }
 
