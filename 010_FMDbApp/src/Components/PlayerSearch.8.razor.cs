@@ -62,7 +62,7 @@ public partial class PlayerSearch
     private PeriodicTimer? _liveTimer;
 
     /// <summary>The Value of the split button's Reset item: only a click on it resets.</summary>
-    private static readonly object ResetItem = new();
+    private const string ResetItem = "reset";
 
     private const string CopyIcon = DetailedStats.CopyIcon;
     private const string TickIcon = DetailedStats.TickIcon;
