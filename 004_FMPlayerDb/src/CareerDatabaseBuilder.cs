@@ -96,7 +96,7 @@ public sealed class CareerDatabaseBuilder
                         shares.AfterImport + shares.Apply * ApplyFraction(p)))),
                 cancellationToken,
                 // The slot's previous database, when there is one, is what the port restores from.
-                portFrom: slot.Exists ? slot.Path : null,
+                retainLocatorMissesFromDbPath: slot.Exists ? slot.Path : null,
                 readDetailedStats: readDetailedStats,
                 rankSeasons: rankSeasons);
 

@@ -21,16 +21,16 @@ public static class IntakeIdentityMapper
             Name: saved.Name,
             Age: saved.Age,
             Nation: saved.Nation,
-            NationIdInGame: saved.NationId,
+            NationId: saved.NationId,
             PositionSummary: saved.PositionSummary,
             IsGoalkeeper: saved.IsGoalkeeper,
             Positions: saved.Record.Positions,
             Attributes: saved.Record.Attributes,
             CurrentAbility: saved.CurrentAbility,
             PotentialAbility: saved.Record.PotentialAbility,
-            CurrentClubName: "your save",
-            AccountName: saved.Name,
-            PreferredNationId: saved.NationId,
+            Source: "your save",
+            GameName: saved.Name,
+            RecordNationId: saved.NationId,
             Personality: personality);
     }
 }

@@ -39,7 +39,7 @@ public static class IntakeSnapshotMapper
                     ?? throw new ArgumentNullException(nameof(reference), $"A {snapshot.Stage} intake needs the reference tables."), openSave)).ToList(),
             _ => [],
         };
-        return new IntakeSnapshotDto(snapshot.Stage, snapshot.SaveName, snapshot.GameDate,
+        return new IntakeSnapshotDto((IntakeStage)snapshot.Stage, snapshot.SaveName, snapshot.GameDate,
             snapshot.CareerId, snapshot.SaveStampUtc, snapshot.Explanation, candidates);
     }
 

@@ -2,6 +2,7 @@ using IxreVia.Contracts;
 using FMDatabase;
 using FMDatabase.Save;
 using Microsoft.Data.Sqlite;
+using Skip = FMPlayerDb.DetailedStatsApplier.SkipReason;
 
 namespace FMPlayerDb;
 

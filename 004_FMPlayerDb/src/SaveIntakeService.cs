@@ -158,7 +158,7 @@ public sealed class SaveIntakeService(YouthIntakeService database)
 
             return new SaveIntakeSnapshot(SaveIntakeStage.PostIntake, savePath, name,
 
-                save.GameDate, careerId, stampUtc, Candidates: [], players,
+                save.GameDate, careerId, stampUtc, PoolCandidates: [], players,
 
                 $"{players.Count} announced intake player(s) in {save.Eligibility.BucketName} at {save.Eligibility.ManagedClub}, read from {name} ({save.GameDate:d MMM yyyy}). " +
 
@@ -194,7 +194,7 @@ public sealed class SaveIntakeService(YouthIntakeService database)
 
                 save.GameDate, careerId, stampUtc,
 
-                Candidates: MapPool(pool, managedClubId), Post: [],
+                PoolCandidates: MapPool(pool, managedClubId), Players: [],
 
                 $"{pool.Count} candidate(s) in your intake pool, read from {name} " +
 
@@ -348,9 +348,9 @@ public sealed class SaveIntakeService(YouthIntakeService database)
 
         var snapshot = new SaveIntakeSnapshot(stage, savePath, name, save.GameDate,
 
-            careerId, stampUtc, Candidates: [],
+            careerId, stampUtc, PoolCandidates: [],
 
-            Post: [.. post.OrderByDescending(p => p.PotentialAbility)],
+            Players: [.. post.OrderByDescending(p => p.PotentialAbility)],
 
             resolution.Explanation);
 
@@ -543,7 +543,7 @@ public sealed class SaveIntakeService(YouthIntakeService database)
             Personality: change.Personality,
             HeightCm: change.HeightCm,
             TraitMask: change.TraitMask,
-            Rename: edit is { RenameFirstNameId: { } givenRename, RenameSurnameId: { } surnameRename }
+            NameIds: edit is { RenameFirstNameId: { } givenRename, RenameSurnameId: { } surnameRename }
                 ? (givenRename, surnameRename)
                 : null,
             NationDenseCode: nationDense);
@@ -576,7 +576,7 @@ public sealed class SaveIntakeService(YouthIntakeService database)
 
         return new SaveIntakeSnapshot(SaveIntakeStage.Unsigned, savePath, saveName,
 
-            save.GameDate, careerId, stamp, Candidates: [], players,
+            save.GameDate, careerId, stamp, PoolCandidates: [], players,
 
             $"{players.Count} intake player(s) in the {save.UnsignedSquad} at {save.Eligibility.ManagedClub} " +
 

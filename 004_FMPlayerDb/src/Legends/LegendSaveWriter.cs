@@ -49,8 +49,7 @@ public static class LegendSaveWriter
                 placement.Personality,
                 placement.HeightCm,
                 placement.TraitMask,
-                placement.NameIds,
-                KnownAvailability: null); // leave the host's availability exactly as it is
+                placement.NameIds); // the host's availability is left exactly as it is
 
             // The host's byte edits go into the shared list, and the returned lines become this
             // placement's notes.

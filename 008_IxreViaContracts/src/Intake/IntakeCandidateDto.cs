@@ -23,4 +23,4 @@ public sealed record IntakeCandidateDto(
     ulong? TraitMask,
     string PositionSummary,
     bool IsGoalkeeper,
-    IReadOnlyList<string> StandoutAttributes);
+    IReadOnlyList<string> Standouts);
