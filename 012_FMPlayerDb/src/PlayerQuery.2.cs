@@ -161,7 +161,7 @@ public sealed partial class PlayerQuery : IDisposable
         // binding of the filter parameters, because a binding belongs to one command.
         using (var command = _connection.CreateCommand())
         {
-            var from = BuildFrom(scope, useProjection, rich: false);
+            var from = BuildFrom(scope, useProjection, wideRows: false);
             command.CommandText = $"SELECT COUNT(*){from.Sql}{whereSql};";
             StatementObserver?.Invoke(command.CommandText);
             Bind(command, parameters);
@@ -330,7 +330,7 @@ public sealed partial class PlayerQuery : IDisposable
         var parameters = new List<(string Name, object? Value)>();
         var scope = new FilterScope();
         var whereSql = BuildWhere(filter, parameters, useProjection, scope);
-        var from = BuildFrom(scope, useProjection, rich: false);
+        var from = BuildFrom(scope, useProjection, wideRows: false);
 
         using var command = _connection.CreateCommand();
         command.CommandText = $"SELECT {from.Lead}.UniqueId{from.Sql}{whereSql};";
@@ -462,7 +462,7 @@ public sealed partial class PlayerQuery : IDisposable
         using var command = _connection.CreateCommand();
         // The count is built the same way as the one in Query, so both give the same total for one
         // filter.
-        command.CommandText = "SELECT COUNT(*)" + BuildFrom(scope, useProjection, rich: false).Sql + whereSql + ";";
+        command.CommandText = "SELECT COUNT(*)" + BuildFrom(scope, useProjection, wideRows: false).Sql + whereSql + ";";
         Bind(command, parameters);
         return DuckValues.Int64(command.ExecuteScalar() ?? 0L);
     }

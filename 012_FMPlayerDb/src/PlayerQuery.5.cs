@@ -3,7 +3,6 @@ using System.Text;
 using DuckDB.NET.Data;
 using IxreVia.Contracts.Careers;
 using IxreVia.Contracts.SeasonReview;
-using FMPlayerDb.Positions;
 
 namespace FMPlayerDb;
 

@@ -147,7 +147,7 @@ public sealed partial class PlayerQuery : IDisposable
             DuckParameters.AddNamed(command.Parameters, "$season", season);
             using var reader = command.ExecuteReader();
             if (!reader.Read()) return null;
-            var row = Materialise(reader, BuildOrdinalMap(reader, includeFlags: false));
+            var row = Materialise(reader, BuildOrdinalMap(reader, projected: false));
 
             // Name can come back null when no player record joins.
             row.Name ??= string.Empty;
@@ -184,7 +184,7 @@ public sealed partial class PlayerQuery : IDisposable
                 // COUNT(*) OVER () is evaluated before LIMIT and OFFSET, so any row carries the
                 // full match count.
                 if (rows.Count == 0) total = reader.GetInt64(totalOrd);
-                rows.Add(MaterialiseSeasonStat(reader, map, filter.AverageSeasons));
+                rows.Add(MaterialiseSeasonStat(reader, map, filter.Aggregate == SeasonStatAggregator.Average));
             }
         }
 
@@ -524,13 +524,13 @@ public sealed partial class PlayerQuery : IDisposable
                 League: reader.IsDBNull(5) ? null : reader.GetString(5),
                 X: DuckValues.Double(reader.GetValue(6)),
                 Y: DuckValues.Double(reader.GetValue(7)),
-                S: reader.IsDBNull(8) ? null : DuckValues.Double(reader.GetValue(8))));
+                Size: reader.IsDBNull(8) ? null : DuckValues.Double(reader.GetValue(8))));
         }
 
         return new SeasonStatChartResponse(
             Points: points,
-            MatchingPlayers: matching,
-            MissingPlayers: missing,
+            Matching: matching,
+            MissingValues: missing,
             Truncated: matching - missing > points.Count);
     }
 

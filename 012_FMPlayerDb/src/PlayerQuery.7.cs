@@ -15,13 +15,10 @@ public sealed partial class PlayerQuery : IDisposable
     private static string StaffSource(StaffGame game, IReadOnlySet<string> present, bool projected) {
         var projectedAttributes = StaffProjectionModel.Attributes.ToHashSet(StringComparer.Ordinal);
         var roles = StaffRoles.All.Select(r => (Role: r, Expression: StaffRatings.Expression(
-            r, present.Contains(r.Attribute) ? $"staff.\"{r.Attribute}\"" : "NULL",
-            projected && projectedAttributes.Contains(r.Attribute) ? $"staff.\"Projected{r.Attribute}\"" : null,
-            present.Contains(r.RoleRating) ? $"staff.\"{r.RoleRating}\"" : null,
-            present.Contains(r.DutyScore) ? $"staff.\"{r.DutyScore}\"" : null))).ToArray();
+            game, r, a => present.Contains(a) ? $"staff.\"{a}\"" : "NULL"))).ToArray();
         var roleColumns = projected
             ? string.Join(", ", StaffRoles.All.Select(r => $"{StaffRatings.Expression(
-                r, projectedAttributes.Contains(r.Attribute) ? $"sp.\"{r.Attribute}\"" : "NULL", null, null, null)} AS \"Projected{r.Column}\""))
+                game, r, a => projectedAttributes.Contains(a) ? $"sp.\"{a}\"" : "NULL")} AS \"Projected{r.Column}\""))
             : string.Join(", ", StaffRoles.All.Select(r => $"CAST(NULL AS INTEGER) AS \"Projected{r.Column}\""));
         var source = projected
             ? $"(SELECT staff.*, sp.CurrentAbility AS \"ProjectedCa\", {roleColumns} FROM staff " +
@@ -29,7 +26,7 @@ public sealed partial class PlayerQuery : IDisposable
             : "(SELECT *, CAST(NULL AS INTEGER) AS \"ProjectedCa\", " + roleColumns + " FROM staff) staff";
         var roleProjectedExpression = "GREATEST(" + string.Join(", ", StaffRoles.All.Select(r => "\"Projected" + r.Column + "\"")) + ")";
         var mental = string.Join(" + ", StaffTrainingStars.Mental.Select(a => $"\"{a}\""));
-        var inputs = StaffTrainingStars.Areas.Select(a => TrainingStarsSql(a.Column, $"\"{a.SoftModel}\"", a.Coeffs, mental));
+        var inputs = StaffTrainingStars.Areas.Select(a => TrainingStarsSql(a.Key, a.Weights, mental));
         var expectedPotential = present.Contains("PotentialAbilityIsRange") && present.Contains("PotentialAbilityMax")
             ? "CASE WHEN \"PotentialAbilityIsRange\" = 1 THEN \"PotentialAbilityMax\" ELSE \"PotentialAbility\" END"
             : "\"PotentialAbility\"";
@@ -122,22 +119,22 @@ public sealed partial class PlayerQuery : IDisposable
         return clauses.Count == 0 ? "" : " WHERE " + string.Join(" AND ", clauses);
     }
 
-    internal static List<AveragedColumn>? PeakTerms(IReadOnlyList<AveragedColumn>? terms) =>
+    internal static List<AveragedColumn>? PeakColumns(IReadOnlyList<AveragedColumn>? terms) =>
         terms?.Select(t => t with { Column = MatchEngineScoreColumns.Peak(t.Column) }).ToList();
 
     private bool IsPlayerColumn(string column) => KnownColumns.Contains(column) && _playerColumns.Contains(column);
-    private bool AreValidTerms(IReadOnlyList<AveragedColumn>? terms) => terms is null || terms.All(t =>
+    private bool AreProjectedColumns(IReadOnlyList<AveragedColumn>? terms) => terms is null || terms.All(t =>
         t is not null && IsPlayerColumn(t.Column) && double.IsFinite(t.Scale)
         && !PairAverageColumns.Names.Contains(t.Column, StringComparer.OrdinalIgnoreCase)
         && (t.FamiliarityAt is not { } at
             || (IsPlayerColumn(MatchEngineScoreColumns.Adjusted(at)) && IsPlayerColumn(MatchEngineScoreColumns.Raw(at)))));
 
     /// <summary>The SQL for one role score term: a computed score expression or a plain column.</summary>
-    internal static string RoleTermSql(RoleScoreTerm term) => term.Field.EndsWith("Score", StringComparison.Ordinal)
+    internal static string Base(RoleScoreTerm term) => term.Field.EndsWith("Score", StringComparison.Ordinal)
         ? "(" + PlayerQuery.RoleScoreSql(SeasonStatFields.Find(term.Field).Score) + ")"
         : "g." + term.Field;
     /// <summary>A round-trippable SQL literal for a weight.</summary>
-    internal static string WeightLiteral(double weight) => weight.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+    internal static string Literal(double weight) => weight.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
 
     private static string? MetaValue(string key, IReadOnlyDictionary<string, string> meta) => meta.TryGetValue(key, out var value) && value.Length > 0 ? value : null;
     private static string? MetaText(string key, IReadOnlyDictionary<string, string> meta) => meta.TryGetValue(key, out var value) && value.Length > 0 ? value : null;

@@ -33,7 +33,11 @@ public sealed partial class PlayerQuery : IDisposable {
     /// One row of integers per player, keyed by UniqueId, in the order the columns were given.
     /// Exposed through <see cref="RowsInt"/>.
     /// </summary>
-    public readonly record struct IntVectorRow(long UniqueId, long[] Values);
+    public readonly record struct IntVectorRow(long UniqueId, long[] Values)
+    {
+        /// <summary>A row read as nullable integers, NULL carried as 0.</summary>
+        public IntVectorRow(long uniqueId, int?[] values) : this(uniqueId, Array.ConvertAll(values, v => (long)(v ?? 0))) { }
+    }
 
     /// <summary>
     /// Streams one row per player: its UniqueId and each requested column as an integer

@@ -9,8 +9,7 @@ using DuckDB.NET.Data;
 using IxreVia.Contracts;
 using IxreVia.Contracts.Auth;
 using IxreVia.Contracts.Squad;
-using FMPlayerDb.DataModel;
-using FMPlayerDb.Serialization;
+using IxreVia.Contracts.Staff;
 using static FMPlayerDb.TacticalFitSql;
 
 namespace FMPlayerDb;
@@ -85,33 +84,7 @@ public sealed partial class PlayerQuery : IDisposable
 	private static readonly Regex SeasonLabel = new(@"^\d{4}/\d{2}$", RegexOptions.Compiled);
 
 	/// <summary>The stat columns unpacked from each season row, in read order.</summary>
-	private static readonly Action<SeasonStatRow, DbDataReader, int>[] SeasonStatReaders =
-	{
-		(r, reader, ordinal) => r.InternationalCaps = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.InternationalGoals = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.SubstituteAppearances = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.AveragePassAccuracy = DuckValues.Double(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.TotalTackles = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.TotalInterceptions = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.TotalKeyChances = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.AveragePlayerRating = DuckValues.Double(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.CleansheetsAgainst = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.AverageOpponentRating = DuckValues.Double(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.AveragePassesAttempted = DuckValues.Double(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.TotalTacklesWon = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.TotalHeadersWon = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.PlayerOfTheMatchMainPositionAwards = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.PlayerOfTheMatchAllPositionsAwards = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.TotalGoalsFromFreeKicks = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.AverageTackleRatio = DuckValues.Double(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.AverageDistance = DuckValues.Double(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.Assists = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.AttemptsOnTargetWoodwork = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.TotalWins = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.AverageBallRecoveries = DuckValues.Double(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.SaveParries = DuckValues.Int32(reader.GetValue(ordinal)),
-		(r, reader, ordinal) => r.TotalGoals = DuckValues.Int32(reader.GetValue(ordinal))
-	};
+	private static readonly Action<SeasonStatRow, DbDataReader, int>[] SeasonStatReaders = SeasonStatRowReaders.Readers;
 
 	/// <summary>Per-player scope so a single lookup reads its own subtree rather than filtering the
 	/// whole table. <see langword="null"/> until first read. Save databases built before the index was
@@ -148,36 +121,24 @@ public sealed partial class PlayerQuery : IDisposable
 	/// real column names.</summary>
 	private const string TotalCountColumn = "TotalCount__";
 
-	/// <summary>The metrics the live percentile pipeline computes, in encoded order.</summary>
-	private static readonly SeasonStatField[] PercentileFields =
-	{
-		SeasonStatField.Goals, SeasonStatField.Assists, SeasonStatField.Apps, SeasonStatField.MinutesPlayed,
-		SeasonStatField.AverageRating, SeasonStatField.AveragePassAccuracy, SeasonStatField.AverageDistance,
-		SeasonStatField.AverageBallRecoveries, SeasonStatField.TacklesWon, SeasonStatField.HeadersWon,
-		SeasonStatField.Interceptions, SeasonStatField.KeyChances, SeasonStatField.PassesAttempted,
-		SeasonStatField.AttemptsOnTarget, SeasonStatField.TackleRatio
-	};
-
 	private const int ListedFamiliarity = 15;
 
 	private const int MaxClubStaff = 1000;
 
 	/// <summary>The staff-export columns read from the database, in read order, beyond identity.</summary>
-	private static readonly PropertyInfo[] StaffProperties = CareerReadSchema.StaffColumns.Select(c => typeof(StaffDto).GetProperty(c.Property)!).ToArray();
+	private static readonly PropertyInfo[] StaffProperties = CareerReadSchema.StaffColumns.Select(c => typeof(StaffRow).GetProperty(c.Property)!).ToArray();
 
 	/// <summary>
-	/// Collects the text constants on the right of each staff constraint atom, compared without
-	/// regard to case.
+	/// The staff columns the staff source computes rather than stores, compared without regard to
+	/// case.
 	/// </summary>
 	private static readonly HashSet<string> StaffDerived =
-		CareerReadSchema.StaffConstraints.Values.SelectMany(c => c.Atoms.Select(a => (a.Right as TextConstant)?.Value))
-						.OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
+		StaffRow.DerivedColumns.ToHashSet(StringComparer.OrdinalIgnoreCase);
 
 	/// <summary>
-	/// Each staff constraint is rendered to an SQL predicate once, keyed as the constraint is.
+	/// Each staff column's SQL, built once, keyed by the column.
 	/// </summary>
-	private static readonly Dictionary<string, string> StaffSql =
-		CareerReadSchema.StaffConstraints.ToDictionary(e => e.Key, e => TacticalFitSql.FormatPredicate(e.Value));
+	private static readonly Dictionary<string, string> StaffSql = BuildStaffSql();
 
 	private string? _derivedStaff;
 	/// <summary>
