@@ -486,16 +486,16 @@ public sealed partial class PlayerQuery : IDisposable
         // ordinal i + 1 after player_id.
         var valuesSql = $"SELECT source.player_id, {string.Join(", ", columns.Select(c =>
             safe.Contains(c) && Properties.Any(p => p.Name == c && IsIntColumn(p.PropertyType))
-                ? $"source.{DuckSql.Ident(c)}" : $"NULL AS {DuckSql.Ident(c)}"))}\nFROM";
+                ? $"p.{DuckSql.Ident(c)}" : $"NULL AS {DuckSql.Ident(c)}"))}\nFROM";
         var parts = new List<string>
         {
             $"valid_ids AS (SELECT UniqueId AS player_id FROM players)",
             $"id_list AS (SELECT group_concat(CAST(player_id AS varchar), ',') AS ids FROM valid_ids)",
-            $"{valuesSql}\n        UNNEST(string_split(id_list.ids, ',')) AS split(v)\n        JOIN id_list ON TRUE\n        JOIN {attrSource} ON p.UniqueId = CAST(split.v AS BIGINT)\n        JOIN valid_ids AS source ON p.UniqueId = source.player_id",
+            $"{valuesSql}\n        id_list\n        JOIN UNNEST(string_split(id_list.ids, ',')) AS split(v) ON TRUE\n        JOIN {attrSource} ON p.UniqueId = CAST(split.v AS BIGINT)\n        JOIN valid_ids AS source ON p.UniqueId = source.player_id",
         };
 
         using var command = _connection.CreateCommand();
-        command.CommandText = "WITH " + string.Join(",\n", parts) + ";";
+        command.CommandText = "WITH " + string.Join(",\n", parts.SkipLast(1)) + "\n" + parts[^1] + ";";
 
         using var reader = command.ExecuteReader();
         while (reader.Read())
