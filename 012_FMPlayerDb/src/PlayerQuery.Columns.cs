@@ -202,7 +202,9 @@ public sealed partial class PlayerQuery : IDisposable
         // Kilometres per 90 of measured minutes: a full recording runs ~10 km, so a lower figure
         // is the share of the player's minutes the game recorded in full.
         const string km = "(b.DistanceKilometresX10 / 10.0 * 90.0 / NULLIF(b.MinutesMeasured, 0))";
-        line.Append($", {km} AS KmPerNinety, COALESCE(LEAST(1.0, b.AtMcShare), LEAST(1.0, {km} / {Invariant(AtMcCoverage.FullKmPerNinety)}), 1.0) AS R__");
+        // DuckDB's LEAST passes over a NULL, so the cap at 1 is a CASE, which keeps it.
+        static string Capped(string share) => $"CASE WHEN {share} > 1.0 THEN 1.0 ELSE {share} END";
+        line.Append($", {km} AS KmPerNinety, COALESCE({Capped("b.AtMcShare")}, {Capped($"{km} / {Invariant(AtMcCoverage.FullKmPerNinety)}")}, 1.0) AS R__");
         line.Append(" FROM b");
         if (hasPercentiles)
         {
