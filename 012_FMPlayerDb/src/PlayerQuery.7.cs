@@ -72,7 +72,7 @@ public sealed partial class PlayerQuery : IDisposable
         }
         if (filter.ClubId is { } clubId) { parameters.Add(("$staffClubId", clubId)); clauses.Add("\"ClubId\" = $staffClubId"); }
         if (filter.Ids.Count > 0) clauses.Add($"\"StaffId\" IN ({string.Join(", ", filter.Ids.Select(i => i.ToString(System.Globalization.CultureInfo.InvariantCulture)))})");
-        if (filter.Jobs.Count > 0) {
+        if (filter.Jobs is { Count: > 0 }) {
             var names = new List<string>();
             for (var i = 0; i < filter.Jobs.Count; i++) {
                 parameters.Add(($"$staffJob{i}", filter.Jobs[i]));
