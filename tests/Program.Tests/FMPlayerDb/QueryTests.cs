@@ -34,6 +34,21 @@ public sealed class QueryTests
     }
 
     [Fact]
+    public void ASaveShadowsTheCareersTablesAndSeasonFilesAddTheirSeasons()
+    {
+        static void Season(System.Data.Common.DbConnection c, string season) => QueryCareer.Insert(c, "player_season_stats",
+            ("PlayerUniqueId", 1), ("Season", season), ("ScopeKey", "overall"), ("GameDate", "2025-01-01"), ("Minutes", 900));
+        var career = QueryCareer.Create(c => { QueryCareer.Player(c, 1, "In the career", 25, 140); Season(c, "2024/25"); });
+        var save = QueryCareer.Create(c => QueryCareer.Player(c, 1, "In the save", 26, 150));
+        var earlier = QueryCareer.Create(c => Season(c, "2023/24"));
+
+        using var query = new PlayerQuery(career, save, seasonPaths: [earlier]);
+        Assert.Equal(("In the save", 150), (query.FindById(1)!.Name, query.FindById(1)!.CurrentAbility));
+        Assert.Equal(["2024/25", "2023/24"], query.ReadSeasons());
+        Assert.Throws<ArgumentException>(() => new PlayerQuery(career, save, writable: true));
+    }
+
+    [Fact]
     public void TheSquadReadCarriesEachMembersWholeRow()
     {
         var path = QueryCareer.Create(c =>
