@@ -1,6 +1,5 @@
 using FMPlayerDb;
 using FMPlayerDb.Pages;
-using FMPlayerDb.Snapshot;
 using System.Text.Json;
 
 namespace FMPlayerDb.Ingest;

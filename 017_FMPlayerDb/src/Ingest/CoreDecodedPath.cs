@@ -4,11 +4,8 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using DataModel;
-using DataModel.Scouting;
 using FMDatabase;
 using FMPlayerDb.Decode;
-using GameFiles;
 using IxreVia.Contracts.Import;
 
 namespace FMPlayerDb.Ingest;

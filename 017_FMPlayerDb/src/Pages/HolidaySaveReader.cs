@@ -48,8 +48,8 @@ public static class HolidaySaveReader
             query.ReadTeamClubs().ToDictionary(),
             query.ReadCompetitions().Select(c => new HolidayCareerCompetition(c.Id, c.Name, c.Tier, c.NationName))
                 .ToArray(),
-            query.ReadCapturedFigures(known).Select(f => new HolidayCareerFigure(f.UniqueId, f.Season, f.Minutes,
-                f.Starts, f.Substitutes, f.Goals, f.Assists, f.Passes)).ToArray(),
+            query.ReadCapturedFigures(known).Select(f => new HolidayCareerFigure(f.PlayerUniqueId, f.Season, f.Minutes,
+                f.Starts, f.SubAppearances, f.Goals, f.Assists, f.PassAttempts)).ToArray(),
             query.ReadClubPlayerNames(managedClub));
     }
 

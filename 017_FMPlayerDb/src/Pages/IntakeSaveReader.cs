@@ -1,9 +1,7 @@
-using FM.GameFiles;
 using IxreVia.Contracts.Import;
 using IxreVia.Contracts.Intake;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FMPlayerDb.Intake;
 
 namespace FMPlayerDb.Pages;
 
