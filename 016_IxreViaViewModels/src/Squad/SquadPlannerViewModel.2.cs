@@ -3,10 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IxreVia.Contracts;
 using IxreVia.Contracts.Squad;
-using IxreVia.Contracts.Scripting;
-using IxreVia.DataModel;
 using IxreVia.ViewModels.Hosting;
-using IxreVia.ViewModels.Telemetry;
 
 namespace IxreVia.ViewModels.Squad;
 
@@ -52,7 +49,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
     {
         get;
         private set;
-    } = SquadMetricColumns.AbilityPair;
+    } = AbilityColumns(FigureFormat.Full);
 
     [ObservableProperty]
     public partial string? StatusMessage { get; private set; }
@@ -210,7 +207,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
             var targetIds = slots
                 .SelectMany(slot => slot.Entries)
                 .Where(entry => entry.UniqueId > 0)
-                .Select(entry => entry.UniqueId)
+                .Select(entry => entry.UniqueId!.Value)
                 .Concat(slots.SelectMany(slot => slot.ExcludedIds))
                 .Distinct()
                 .ToList();
