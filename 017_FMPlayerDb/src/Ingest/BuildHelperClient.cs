@@ -367,7 +367,7 @@ public sealed class BuildHelperClient
         {
             var start = JsonSerializer.Serialize(new BuildHelperMessage(
                 Type: "job", Id: 0, Stage: null, Detail: null, Fraction: 0, Finished: false,
-                Waiting: false, Payload: null, Job: null, Core: null, Text: null, Pages: null, HolidayJob: job),
+                Waiting: false, Payload: null, Job: null, Core: null, Text: null, Pages: null, Holiday: job),
                 BuildHelperJson.Default.BuildHelperMessage);
             await process.StandardInput.WriteLineAsync(start).ConfigureAwait(false);
             // Closing stdin tells the helper that the job is the only message it will get.

@@ -139,11 +139,11 @@ public static class CareerIngest
 
             // Rows counts the players left in players after some were set aside.
             return new IngestResult(
-                Rows: rows.Count - set,
-                Minted: minted, Matched: matched, Conflicts: conflicts,
-                Locator: locatorCounts, LocatorNotApplied: locatorNotApplied,
-                UnidentifiedMoved: set,
-                SeasonRowsReattributed: reattributed,
+                Players: rows.Count - set,
+                NewHolders: minted, MatchedHolders: matched, Conflicts: conflicts,
+                Fills: locatorCounts, PriorRefusal: locatorNotApplied,
+                Unidentified: set,
+                StatRowsReattributed: reattributed,
                 Holders: resolver.Holders.ToList())
             {
                 Steps = steps

@@ -74,7 +74,7 @@ public static class HolidayWorldDtoMapper
         return new IxreVia.Contracts.Holiday.HolidayWorldDto(
             Club: view.Club,
             GameDate: view.GameDate ?? DateOnly.FromDateTime(view.ReadAt),
-            ReadAt: read,
+            ReadAtUtc: read,
             Squads: view.Squads.Select(Squad).ToList(),
             Competitions: view.World.Competitions.Select(c => Competition(c, view.Nations)).ToList(),
             Fixtures: view.World.Fixtures.Select(Fixture).ToList(),
@@ -112,15 +112,15 @@ public static class HolidayWorldDtoMapper
 
     private static IxreVia.Contracts.Holiday.HolidayWeekTableDto Week(HolidayWeekTable week)
     {
-        // Same split as for competitions: Rows holds the first table and Groups holds every table
+        // Same split as for competitions: Table holds the first table and Tables holds every table
         // only when there are two or more.
         var tables = week.Tables.Select(Table).ToList();
         return new IxreVia.Contracts.Holiday.HolidayWeekTableDto(
             Number: week.Number,
             First: week.First,
             Last: week.Last,
-            Rows: tables.Count > 0 ? tables[0] : Array.Empty<IxreVia.Contracts.Holiday.HolidayTableRowDto>(),
-            Groups: tables.Count > 1 ? tables : null);
+            Table: tables.Count > 0 ? tables[0] : Array.Empty<IxreVia.Contracts.Holiday.HolidayTableRowDto>(),
+            Tables: tables.Count > 1 ? tables : null);
     }
 
     private static IReadOnlyList<IxreVia.Contracts.Holiday.HolidayTableRowDto> Table(IReadOnlyList<HolidayTableRow> rows) =>

@@ -117,7 +117,7 @@ public static class SavePagePreparation
             try
             {
                 document = new ManagerPageDocument(
-                    ManagerProfiles.OpenFromImage(savePath, image), writable, LockedMessage: null, edition);
+                    ManagerProfiles.OpenFromImage(savePath, image), writable, Problem: null, edition);
             }
             catch (InvalidDataException failure)
             {
