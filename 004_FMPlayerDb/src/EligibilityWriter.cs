@@ -56,7 +56,7 @@ public static class EligibilityWriter
         {
             nIdParam.Value = nation.Id;
             nNameParam.Value = nation.Name;
-            if (placeByNation.TryGetValue(nation.Id, out NationPlacement? placement))
+            if (placeByNation.TryGetValue(nation.Id, out NationPlacement placement))
             {
                 nContinentParam.Value = placement.ContinentId;
                 nRegionParam.Value = placement.RegionId;

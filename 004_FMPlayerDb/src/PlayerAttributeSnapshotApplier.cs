@@ -69,7 +69,7 @@ public sealed class PlayerAttributeSnapshotApplier
          WHERE {Eligible}
         ON CONFLICT (PlayerUniqueId, HolderId, Season) DO UPDATE SET
             GameDate = excluded.GameDate,
-            {string.Join(",\n    ", PlayerAttributeSnapshotColumns.All.Select(c => $"{c.ColumnName} = excluded.{c.ColumnName}"))}
+            {string.Join(",\n    ", PlayerAttributeSnapshotColumns.All.Select(c => $"{c.Name} = excluded.{c.Name}"))}
         WHERE excluded.GameDate >= player_season_attributes.GameDate;
         """;
 
