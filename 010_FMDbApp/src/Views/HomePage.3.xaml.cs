@@ -1,5 +1,9 @@
 using FMDbApp.ViewModels;
+using System.Windows.Input;
 
+// The [RelayCommand] properties are bound typed as ICommand: the binding generator reads a command
+// it cannot see (another generator makes it) as ICommand, and its interceptor only applies when the
+// lambda returns that type.
 namespace FMDbApp.Views;
 
 public partial class HomePage : ContentPage
@@ -76,13 +80,13 @@ public partial class HomePage : ContentPage
     /// Both tiles bind the same OpenCommand; only their tile bindings differ.
     /// </summary>
     internal static BindingBase HolidayViewCommandBinding() =>
-        BindingBase.Create(static (HomeViewModel vm) => vm.OpenCommand);
+        BindingBase.Create(static (HomeViewModel vm) => (ICommand)vm.OpenCommand);
 
     internal static BindingBase HolidayViewTileBinding() =>
         BindingBase.Create(static (HomeViewModel vm) => vm.HolidayView);
 
     internal static BindingBase SeasonReviewCommandBinding() =>
-        BindingBase.Create(static (HomeViewModel vm) => vm.OpenCommand);
+        BindingBase.Create(static (HomeViewModel vm) => (ICommand)vm.OpenCommand);
 
     internal static BindingBase SeasonReviewTileBinding() =>
         BindingBase.Create(static (HomeViewModel vm) => vm.SeasonReview);
@@ -100,5 +104,5 @@ public partial class HomePage : ContentPage
         BindingBase.Create(static (HomeViewModel vm) => vm.Ambitions?.HasAmbitions, targetNullValue: false);
 
     internal static BindingBase NextAmbitionPageCommandBinding() =>
-        BindingBase.Create(static (HomeViewModel vm) => vm.NextAmbitionPageCommand);
+        BindingBase.Create(static (HomeViewModel vm) => (ICommand)vm.NextAmbitionPageCommand);
 }

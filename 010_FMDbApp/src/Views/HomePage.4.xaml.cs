@@ -1,11 +1,15 @@
 using System;
 using System.Globalization;
+using System.Windows.Input;
 using IxreVia.ViewModels.Ambitions;
 using FMDbApp.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 
+// The [RelayCommand] properties are bound typed as ICommand: the binding generator reads a command
+// it cannot see (another generator makes it) as ICommand, and its interceptor only applies when the
+// lambda returns that type.
 namespace FMDbApp.Views
 {
     public partial class HomePage
@@ -22,7 +26,7 @@ namespace FMDbApp.Views
         private View BuildAmbitionsSection()
         {
             var previousButton = new Button { Text = "‹", VerticalOptions = LayoutOptions.Center };
-            previousButton.SetBinding(Button.CommandProperty, static (HomeViewModel vm) => vm.PreviousAmbitionPageCommand);
+            previousButton.SetBinding(Button.CommandProperty, static (HomeViewModel vm) => (ICommand)vm.PreviousAmbitionPageCommand);
 
             var tiles = new HorizontalStackLayout { Spacing = 12 };
             tiles.SetBinding(BindableLayout.ItemsSourceProperty, static (HomeViewModel vm) => vm.AmbitionTiles);
@@ -59,13 +63,13 @@ namespace FMDbApp.Views
             // between it and the set-up button.
             allLink.SetBinding(VisualElement.IsVisibleProperty, static (HomeViewModel vm) => vm.Ambitions?.HasAmbitions, targetNullValue: false);
             var allTap = new TapGestureRecognizer();
-            allTap.SetBinding(TapGestureRecognizer.CommandProperty, static (HomeViewModel vm) => vm.OpenCommand);
+            allTap.SetBinding(TapGestureRecognizer.CommandProperty, static (HomeViewModel vm) => (ICommand)vm.OpenCommand);
             allTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, static (HomeViewModel vm) => vm.AmbitionsPage);
             allLink.GestureRecognizers.Add(allTap);
 
             var setUpButton = new Button { Text = "Set ambitions", HorizontalOptions = LayoutOptions.Start };
             setUpButton.SetBinding(VisualElement.IsVisibleProperty, static (HomeViewModel vm) => vm.Ambitions?.HasNone, targetNullValue: false);
-            setUpButton.SetBinding(Button.CommandProperty, static (HomeViewModel vm) => vm.OpenCommand);
+            setUpButton.SetBinding(Button.CommandProperty, static (HomeViewModel vm) => (ICommand)vm.OpenCommand);
             setUpButton.SetBinding(Button.CommandParameterProperty, static (HomeViewModel vm) => vm.AmbitionsPage);
 
             return new VerticalStackLayout

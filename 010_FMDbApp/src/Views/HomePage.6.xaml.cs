@@ -1,5 +1,9 @@
 using FMDbApp.ViewModels;
+using System.Windows.Input;
 
+// The [RelayCommand] properties are bound typed as ICommand: the binding generator reads a command
+// it cannot see (another generator makes it) as ICommand, and its interceptor only applies when the
+// lambda returns that type.
 namespace FMDbApp.Views;
 
 public partial class HomePage : ContentPage
@@ -31,7 +35,7 @@ public partial class HomePage : ContentPage
 
     // Squad planner tile
     internal static BindingBase SquadPlannerCommandBinding() =>
-        BindingBase.Create(static (HomeViewModel vm) => vm.OpenCommand);
+        BindingBase.Create(static (HomeViewModel vm) => (ICommand)vm.OpenCommand);
 
     /// <summary>
     /// All four tiles bind the same OpenCommand. This parameter alone decides which view the
@@ -42,14 +46,14 @@ public partial class HomePage : ContentPage
 
     // Scouting tile
     internal static BindingBase ScoutingCommandBinding() =>
-        BindingBase.Create(static (HomeViewModel vm) => vm.OpenCommand);
+        BindingBase.Create(static (HomeViewModel vm) => (ICommand)vm.OpenCommand);
 
     internal static BindingBase ScoutingParameterBinding() =>
         BindingBase.Create(static (HomeViewModel vm) => vm.Scouting);
 
     // Stats tile
     internal static BindingBase StatsCommandBinding() =>
-        BindingBase.Create(static (HomeViewModel vm) => vm.OpenCommand);
+        BindingBase.Create(static (HomeViewModel vm) => (ICommand)vm.OpenCommand);
 
     internal static BindingBase StatsParameterBinding() =>
         BindingBase.Create(static (HomeViewModel vm) => vm.StatsTile);
@@ -62,7 +66,7 @@ public partial class HomePage : ContentPage
     /// The intake tile shares OpenCommand too and is told apart only by IntakeParameterBinding.
     /// </summary>
     internal static BindingBase IntakeCommandBinding() =>
-        BindingBase.Create(static (HomeViewModel vm) => vm.OpenCommand);
+        BindingBase.Create(static (HomeViewModel vm) => (ICommand)vm.OpenCommand);
 
     internal static BindingBase IntakeParameterBinding() =>
         BindingBase.Create(static (HomeViewModel vm) => vm.Intake);

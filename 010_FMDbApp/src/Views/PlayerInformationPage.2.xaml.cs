@@ -1,6 +1,10 @@
 using FMDbApp.Models;
 using FMDbApp.ViewModels;
+using System.Windows.Input;
 
+// The [RelayCommand] properties are bound typed as ICommand: the binding generator reads a command
+// it cannot see (another generator makes it) as ICommand, and its interceptor only applies when the
+// lambda returns that type.
 namespace FMDbApp.Views;
 
 /// <summary>The Player Information full page: a header band, three tabs, and a tab body that is strictly scoped to the selected tab.</summary>
@@ -19,7 +23,7 @@ public partial class PlayerInformationPage : ContentPage, IKeyboardRelayPage
 
         var squadFit = new Button();
         squadFit.SetBinding(IsVisibleProperty, static (PlayerInformationViewModel vm) => vm.HasSquadFit);
-        squadFit.SetBinding(Button.CommandProperty, static (PlayerInformationViewModel vm) => vm.ShowSquadFitBreakdownCommand);
+        squadFit.SetBinding(Button.CommandProperty, static (PlayerInformationViewModel vm) => (ICommand)vm.ShowSquadFitBreakdownCommand);
         squadFit.SetBinding(Button.TextProperty, static (PlayerInformationViewModel vm) => vm.SquadFitText);
 
         var effectiveCaEyebrow = new Label();
