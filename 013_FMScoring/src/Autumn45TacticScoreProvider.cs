@@ -27,7 +27,7 @@ public sealed class Autumn45TacticScoreProvider : ITacticScoreProvider
     public TacticScore Score(string positionSummary, PlayerAttributes attributes)
     {
         var (overall, inPossession, outOfPossession) =
-            TacticScores.Autumn4_5.CalculateScores(positionSummary, attributes);
+            FMTools.Models.TacticScores.Autumn4_5.CalculateScores(positionSummary, attributes);
         return new TacticScore(overall, inPossession, outOfPossession);
     }
 }

@@ -528,7 +528,7 @@ public sealed partial class EligibilityCalculator
     private SquadSelectionRule? UnmodelledBan()
     {
         foreach (var rule in _registrationRules)
-            if (rule.IsAbsoluteBan && rule.Type is { Subject: SquadRuleSubject.Overall } type
+            if (rule.IsAbsoluteBan && rule.Type is { Subject: SquadRuleSubject.Unsupported } type
                 && type.CouldTurnOnThePlayer)
                 return rule;
         return null;
@@ -553,6 +553,17 @@ public sealed partial class EligibilityCalculator
             new PermitPlayer(subject.NationId, _reference.SecondNationsOf(subject.UniqueId),
                 _reference.SettledNationsOf(subject.UniqueId)),
             _clubNationId, _gameDate, _reference.Treatments).Status == PermitExemption.NotExempt;
+
+    /// <summary>
+    /// Whether the club's rules count the player as non-EU: foreign to the club by the exemption gate,
+    /// and neither his nationality nor any second nationality is inside the European Union on the game
+    /// date by the nation treatment lists. An unknown nation or date gives false.
+    /// </summary>
+    private bool IsNonEuropeanUnion(EligibilitySubject subject)
+        => _clubNationId is int club && subject.NationId is int nation && _gameDate is DateOnly date
+            && IsForeign(subject)
+            && _reference.SecondNationsOf(subject.UniqueId).Prepend(nation)
+                .All(n => _reference.Treatments.IsNonEuropeanUnion(club, n, date));
 
     /// <summary>
     /// This compares calendar years only. With a game year of 2030, a 2006 birth counts as over 23

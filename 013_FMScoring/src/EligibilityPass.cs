@@ -67,8 +67,8 @@ public sealed class EligibilityPass
             WriteMeta(connection, nation: null, competition: null, gameDate,
                 "no managed club in this database - a permit verdict needs a nation to be foreign to",
                 exempt: 0, restricted: 0, unknown: 0);
-            return new EligibilityResult(databasePath, Scored: 0, Exempt: 0, Restricted: 0, Unknown: 0,
-                Blocked: 0, ConsumesSlot: 0, Nation: null, Competition: null, gameDate,
+            return new EligibilityResult(databasePath, Players: 0, Exempt: 0, Restricted: 0, Unknown: 0,
+                RegistrationBlocked: 0, RegistrationConsumesSlot: 0, NationName: null, CompetitionName: null, gameDate,
                 "no managed club in this database - a permit verdict needs a nation to be foreign to",
                 timer.Elapsed);
         }
@@ -133,23 +133,23 @@ public sealed class EligibilityPass
                         WageGbpPerWeek: reader.IsDBNull(2) ? null : reader.GetInt32(2),
                         IsGoalkeeper: !reader.IsDBNull(3) && reader.GetInt32(3) != 0,
                         BirthYear: reader.IsDBNull(4) ? null : reader.GetInt32(4),
-                        InternationalCaps: reader.IsDBNull(5) ? null : reader.GetInt32(5),
-                        ContractTypeCode: reader.IsDBNull(6) ? null : reader.GetInt32(6),
+                        Caps: reader.IsDBNull(5) ? null : reader.GetInt32(5),
+                        ContractType: reader.IsDBNull(6) ? null : reader.GetInt32(6),
                         Age: reader.IsDBNull(7) ? null : reader.GetInt32(7),
                         LeagueName: reader.IsDBNull(8) ? null : reader.GetString(8),
                         LeagueReputation: reader.IsDBNull(9) ? null : reader.GetInt32(9),
-                        NationReputation: reader.IsDBNull(10) ? null : reader.GetInt32(10),
-                        LoanClubNationReputation: reader.IsDBNull(11) ? null : reader.GetInt32(11),
-                        HomeNationBand: history?.BandOfClub(loanClub),
-                        CareerLeagues: history?.SpellsOf(uniqueId, loanClub),
-                        CompetitionHistoryKnown: history?.Known == true,
-                        InternationalCallUps: reader.IsDBNull(13) ? null : reader.GetInt32(13),
-                        MovedToNationDate: ParseDate(reader.GetValue(14)),
+                        ClubNationId: reader.IsDBNull(10) ? null : reader.GetInt32(10),
+                        LoanClubNationId: reader.IsDBNull(11) ? null : reader.GetInt32(11),
+                        CurrentLeagueBand: history?.BandOfClub(loanClub),
+                        RecentLeagues: history?.SpellsOf(uniqueId, loanClub),
+                        LeagueHistoryKnown: history?.Known == true,
+                        CallUpRegister: reader.IsDBNull(13) ? null : reader.GetInt32(13),
+                        MovedToNation: ParseDate(reader.GetValue(14)),
                         SpeaksEnglish: speaksEnglish is null ? null : speaksEnglish.Contains(uniqueId),
-                        ClubPoints: clubPoints.ClubPointsOf(
+                        Club: clubPoints.ClubPointsOf(
                             uniqueId, loanClub, gameDate, clubId => history?.BandOfClub(clubId)),
-                        NationalHistory: clubPoints.NationalRecordOf(uniqueId, nationId),
-                        NationalHistoryAttempted: loanClub is null or 0,
+                        National: clubPoints.NationalRecordOf(uniqueId, nationId),
+                        FreeAgent: loanClub is null or 0,
                         LivedInScheme: clubPoints.LivedInScheme(uniqueId));
                     PermitOutcome? permit = IncludeWorkPermits ? calculator.Permit(subject) : null;
                     page.Add((uniqueId, Permit: permit, Registration: calculator.Registration(subject)));

@@ -79,7 +79,7 @@ public sealed class JoinLikelihoodCalculator
         var gate = FindGate(inputs);
         if (gate != JoinGate.None)
             return new JoinLikelihood(
-                Score: null, Percent: null, RuledOutBand, JoinBasis.Gate, gate, JoinConfidence.Absolute,
+                NativeScore: null, Percent: null, RuledOutBand, JoinBasis.Gate, gate, JoinConfidence.High,
                 new[] { new JoinFactor(gate.ToString(), 0, GateReason(gate)) });
 
         // The estimate can still come back Unknown when too little is known.

@@ -455,7 +455,7 @@ public sealed class JoinLikelihoodPass
             writer.Set(17, JoinLikelihoodCalculator.BasisWording(answer.Either.Basis));
             // The via column is NULL whenever the either answer is Unknown, because there is no
             // route to name.
-            writer.Set(18, answer.Either.Basis == JoinBasis.Unknown ? null : answer.EitherVia.ToString());
+            writer.Set(18, answer.Either.Basis == JoinBasis.None ? null : answer.EitherVia.ToString());
             writer.Execute();
         }
     }
@@ -534,7 +534,7 @@ public sealed class JoinLikelihoodPass
     // The prior answer's columns, wherever its clear sweep has not yet reached them
     // (PassWrites.Clear).
     private static readonly string[] Cleared =
-        [.. IxreVia.Contracts.JoinLikelihoodColumns.All.Select(c => c.Column)];
+        [.. IxreVia.Contracts.JoinLikelihoodColumns.All.Select(c => c.Name)];
 
     /// <summary>
     /// This holds one row's three answers and the route behind the either answer, kept together

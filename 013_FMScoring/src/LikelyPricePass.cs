@@ -126,7 +126,7 @@ public sealed class LikelyPricePass
                     case PriceBasis.SaveValue:
                         fromSave++;
                         break;
-                    case PriceBasis.Unknown:
+                    case PriceBasis.None:
                         unknown++;
                         break;
                     default:
@@ -226,7 +226,7 @@ public sealed class LikelyPricePass
             update.SetKey(uniqueId);
             update.Set(0, price.PriceGbp);
             // Unknown is stored as NULL. Every other basis is stored by its enum name.
-            update.Set(1, price.Basis == PriceBasis.Unknown ? null : price.Basis.ToString());
+            update.Set(1, price.Basis == PriceBasis.None ? null : price.Basis.ToString());
             update.Execute();
         }
     }

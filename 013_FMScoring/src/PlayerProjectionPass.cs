@@ -423,7 +423,7 @@ public sealed class PlayerProjectionPass
         }
 
         Stopwatch stopwatch = Stopwatch.StartNew();
-        List<string> developing = ProjectionAttributes.Developing;
+        IReadOnlyList<string> developing = ProjectionAttributes.Developing;
         using DuckDBConnection connection = DuckBuild.Open(databasePath);
 
         progress?.Report(new ProjectionProgress("Preparing the projection table", 0, 0));
@@ -642,7 +642,7 @@ public sealed class PlayerProjectionPass
         for (int i = 0; i < page.Count; i++)
         {
             PlayerProjectionInput player = page[i];
-            positions[i] = PlayerPositionParser.Parse(player.PositionSummary, ref positionWarning);
+            positions[i] = PlayerPositionParser.Parse(player.PositionSummary, out positionWarning);
             // The target is never below current ability. For example, a player at 150 whose
             // potential target is 140 is projected to 150.
             targets[i] = Math.Max(player.CurrentAbility, PotentialTarget.For(player.PotentialAbility, player.PotentialAbilityMax));
@@ -993,7 +993,7 @@ public sealed class PlayerProjectionPass
     static readonly int[] CalibrationSlots = ScoringAttributes.Names
         .Select(name => ProjectionAttributes.Developing
             .Select((developing, index) => (developing, index))
-            .FirstOrDefault(pair => string.Equals(pair.developing, name, StringComparison.OrdinalIgnoreCase), (string.Empty, -1)).index)
+            .FirstOrDefault(pair => string.Equals(pair.developing, name, StringComparison.OrdinalIgnoreCase), (developing: string.Empty, index: -1)).index)
         .ToArray();
 
     /// <summary>

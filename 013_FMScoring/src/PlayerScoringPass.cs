@@ -246,13 +246,13 @@ public sealed class PlayerScoringPass
             ];
         }
 
-        var engineMetrics = MatchEngineScoreColumns.PerPlayer.Select(column => column.Key).ToArray();
+        var engineMetrics = MatchEngineScoreColumns.PerPlayer.Select(column => column.Name).ToArray();
         var engineWriters = PlayerScoreValues.WritersFor(engineMetrics);
         // The engine columns sit in one block, so metric i writes to slot engineStart + i.
         var engineStart = columns.Count;
         columns.AddRange(engineMetrics);
 
-        var roleRatingMetrics = PlayerScoreColumns.FmRoleRatings.Select(column => column.Key)
+        var roleRatingMetrics = PlayerScoreColumns.FmRoleRatings.Select(column => column.Name)
             .Append("TacticalAbility")
             .Append("Reliability")
             .ToArray();

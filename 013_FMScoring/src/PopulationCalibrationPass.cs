@@ -1,14 +1,9 @@
 using System.Diagnostics;
 using DuckDB.NET.Data;
 using IxreVia.Contracts;
-using FMCommon;
 using FMPlayerDb;
 using FMTools;
-using FMTools.ActionProbability;
-using FMTools.Identities;
 using FMTools.MatchEngine;
-using FMTools.Mechanics;
-using FMTools.Rulebook;
 
 namespace FMScoring;
 
@@ -31,7 +26,7 @@ public sealed class PopulationCalibrationPass
     .Concat(PlayerScoreColumns.PopulationDerived)
     .Concat(MatchEngineSkillScoreColumns.PopulationDerived)
     .Concat(MatchEngineRoleFitColumns.PopulationDerived)
-    .Select(column => column.Column)
+    .Select(column => column.Name)
     .ToArray();
 
   /// <summary>

@@ -117,7 +117,7 @@ public sealed class PositionPopulation
         // the reference falls back to the frame. Otherwise the natural cohort.
         var (curveSource, reference) = naturals is not null && naturals.Count >= MinimumPopulation
             ? (PopulationCurveSource.Natural, naturals)
-            : (isFallback ? PopulationCurveSource.EveryoneFallback : PopulationCurveSource.Blended, frame);
+            : (isFallback ? PopulationCurveSource.Everyone : PopulationCurveSource.Competent, frame);
 
         // Curve and surplus share the same reference, so the surplus spread matches the curve it
         // is measured against.

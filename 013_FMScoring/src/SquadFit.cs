@@ -375,7 +375,7 @@ public sealed class SquadFit(SquadFitContext context)
                 total += sameNation ? 37 : 2 * Proficiency(player, member);
                 if (total != before)
                     steps?.Add(new SquadFitStep(member.Uid, sameNation
-                        ? SquadFitStepKind.SameNationBump : SquadFitStepKind.LanguageBump, before, total));
+                        ? SquadFitStepKind.Compatriot : SquadFitStepKind.Language, before, total));
             }
             before = total;
             // Types come from the reduced rule set. The clash factors compound per member and
@@ -517,10 +517,10 @@ public sealed class SquadFit(SquadFitContext context)
     private static SquadFitVerdict Verdict(int group, int value) => group switch
     {
         0 => new SquadFitVerdict(0, value,
-            value >= StrongCutoff ? SquadFitLabel.StrongFit : value >= FairCutoff ? SquadFitLabel.FairFit
-            : SquadFitLabel.Poor),
+            value >= StrongCutoff ? SquadFitLabel.ExcellentFit : value >= FairCutoff ? SquadFitLabel.GoodFit
+            : SquadFitLabel.DecentFit),
         1 or 2 => new SquadFitVerdict(group, value,
-            value > SecondaryCutoff ? SquadFitLabel.StrongSecondaryFit : SquadFitLabel.FairSecondaryFit),
+            value > SecondaryCutoff ? SquadFitLabel.UnlikelyCoreSocialGroupFit : SquadFitLabel.AwkwardCoreSocialGroupFit),
         _ => new SquadFitVerdict(3, value, SquadFitLabel.Peripheral),
     };
 

@@ -5,7 +5,6 @@ using DuckDB.NET.Data;
 using FMPlayerDb;
 using IxreVia.Contracts;
 using IxreVia.Contracts.Import;
-using IxreVia.Contracts.Scoring;
 
 namespace FMScoring;
 

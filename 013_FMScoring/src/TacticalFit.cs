@@ -122,7 +122,7 @@ public sealed class TacticalFit
         // A known support value wins; only when it is null is support projected from loyalty and
         // professionalism.
         TeBuyIn buyin = TacticalEffectiveness.BuyIn(
-            player.Support ?? TacticalEffectiveness.ProjectedSupport(attributes[Loyalty], attributes[Professionalism]),
+            player.Support ?? TacticalEffectiveness.ProjectedSupport(attributes[Loyalty], attributes[Professionalism], null, 0),
             player.Relationships, player.Partnerships, Neutral);
         TeNextMatch next = TacticalEffectiveness.NextMatch(
             Neutral, Neutral, TacticalEffectiveness.AbsorptionPercent(attributes[Adaptability], attributes[Professionalism]));

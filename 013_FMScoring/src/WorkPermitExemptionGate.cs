@@ -94,7 +94,7 @@ public static class WorkPermitExemptionGate
         foreach (var nation in Candidates(player))
         {
             var treatment = treatments.Treats(
-                club, nation, NationTreatmentList.NonForeignPlayer, today);
+                club, nation, NationTreatmentList.Nnfr, today);
             if (treatment.Treated)
             {
                 return new PermitExemptionVerdict(
