@@ -161,7 +161,7 @@ public sealed partial class PlayerQuery : IDisposable
         // binding of the filter parameters, because a binding belongs to one command.
         using (var command = _connection.CreateCommand())
         {
-            var from = BuildFrom(scope, useProjection, rich: false);
+            var from = BuildFrom(scope, useProjection, wideRows: false);
             command.CommandText = $"SELECT COUNT(*){from.Sql}{whereSql};";
             StatementObserver?.Invoke(command.CommandText);
             Bind(command, parameters);
@@ -330,7 +330,7 @@ public sealed partial class PlayerQuery : IDisposable
         var parameters = new List<(string Name, object? Value)>();
         var scope = new FilterScope();
         var whereSql = BuildWhere(filter, parameters, useProjection, scope);
-        var from = BuildFrom(scope, useProjection, rich: false);
+        var from = BuildFrom(scope, useProjection, wideRows: false);
 
         using var command = _connection.CreateCommand();
         command.CommandText = $"SELECT {from.Lead}.UniqueId{from.Sql}{whereSql};";
@@ -462,7 +462,7 @@ public sealed partial class PlayerQuery : IDisposable
         using var command = _connection.CreateCommand();
         // The count is built the same way as the one in Query, so both give the same total for one
         // filter.
-        command.CommandText = "SELECT COUNT(*)" + BuildFrom(scope, useProjection, rich: false).Sql + whereSql + ";";
+        command.CommandText = "SELECT COUNT(*)" + BuildFrom(scope, useProjection, wideRows: false).Sql + whereSql + ";";
         Bind(command, parameters);
         return DuckValues.Int64(command.ExecuteScalar() ?? 0L);
     }
@@ -486,16 +486,16 @@ public sealed partial class PlayerQuery : IDisposable
         // ordinal i + 1 after player_id.
         var valuesSql = $"SELECT source.player_id, {string.Join(", ", columns.Select(c =>
             safe.Contains(c) && Properties.Any(p => p.Name == c && IsIntColumn(p.PropertyType))
-                ? $"source.{DuckSql.Ident(c)}" : $"NULL AS {DuckSql.Ident(c)}"))}\nFROM";
+                ? $"p.{DuckSql.Ident(c)}" : $"NULL AS {DuckSql.Ident(c)}"))}\nFROM";
         var parts = new List<string>
         {
             $"valid_ids AS (SELECT UniqueId AS player_id FROM players)",
             $"id_list AS (SELECT group_concat(CAST(player_id AS varchar), ',') AS ids FROM valid_ids)",
-            $"{valuesSql}\n        UNNEST(string_split(id_list.ids, ',')) AS split(v)\n        JOIN id_list ON TRUE\n        JOIN {attrSource} ON p.UniqueId = CAST(split.v AS BIGINT)\n        JOIN valid_ids AS source ON p.UniqueId = source.player_id",
+            $"{valuesSql}\n        id_list\n        JOIN UNNEST(string_split(id_list.ids, ',')) AS split(v) ON TRUE\n        JOIN {attrSource} ON p.UniqueId = CAST(split.v AS BIGINT)\n        JOIN valid_ids AS source ON p.UniqueId = source.player_id",
         };
 
         using var command = _connection.CreateCommand();
-        command.CommandText = "WITH " + string.Join(",\n", parts) + ";";
+        command.CommandText = "WITH " + string.Join(",\n", parts.SkipLast(1)) + "\n" + parts[^1] + ";";
 
         using var reader = command.ExecuteReader();
         while (reader.Read())
