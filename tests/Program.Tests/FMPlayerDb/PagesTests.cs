@@ -1,9 +1,11 @@
 using System.Text.Json;
+using FMDatabase;
 using FMDatabase.Save;
 using FMDatabaseTests;
 using FMPlayerDb;
 using FMPlayerDb.Ingest;
 using FMPlayerDb.Pages;
+using IxreVia.Contracts.Shortlists;
 using Program.Tests.Contracts;
 
 namespace FMPlayerDbTests;
@@ -50,6 +52,28 @@ public sealed class PagesTests
         // A page already filed for a later game date is kept.
         Assert.Equal(TestSave.GameDate, SavePagePreparation.FiledHolidayDate(database));
         Assert.False((await SavePagePreparation.FileHolidayAsync(database, save, TestSave.GameDate.AddDays(-1), image, null!)).Filed);
+    }
+
+    [Fact]
+    public void AnImportFilesEveryPageItCanReadInOnePassAndListsTheRest()
+    {
+        var (database, save) = Career();
+        var image = ZstdContainer.EnsureDecompressed(save, save + ".image");
+        using var youth = new YouthIntakeService();
+
+        var result = SavePagePreparation.Prepare(database, save, image, TestSave.ClubA, youth,
+            new IntakeSaveReader(new SaveIntakeService(youth), youth), null, default);
+
+        Assert.Equal(["Holiday View", "Shortlists", "Tactics", "Manager Editor"], result.Prepared);
+        // The intake needs the game's installed database, which this machine has not got.
+        Assert.StartsWith("Youth Intake (", Assert.Single(result.Failed));
+        var lists = SavePageDocuments.ReadFiled<SaveShortlistSnapshotDto>(database, SavePagePreparation.ShortlistsKind)!.Document;
+        Assert.Equal(TestSave.OriginalListName, Assert.Single(lists.Lists).Name);
+        // A manager the save does not hold is filed as a page saying so, never as writable.
+        var manager = SavePageDocuments.ReadFiled<ManagerPageDocument>(database, SavePagePreparation.ManagerKind)!.Document;
+        Assert.Equal((null, false, 27), (manager.Profile, manager.CanWrite, manager.Edition));
+        Assert.StartsWith("Could not read your manager", manager.Problem);
+        Assert.NotNull(SavePageDocuments.FiledJson(database, SavePagePreparation.HolidayKind));
     }
 
     [Fact]
