@@ -76,7 +76,7 @@ public sealed partial class DatabaseBuildService
             // If the file fails to open, it is not reported as an error; the code falls through to
             // a full rebuild below.
             if (_database.Open(slot.Path))
-                return new BuildOutcome(slot.Path, source.Version, save.Name, ReusedExistingFile: false,
+                return new BuildOutcome(slot.Path, source.Version, save.Name, FullRebuild: false,
                     $"Opened {Path.GetFileName(slot.Path)} — already built, nothing to import.");
 
             progress?.Report(new BuildProgress("Rebuilding", "The existing file could not be opened; rebuilding it.", 0));
@@ -182,7 +182,7 @@ public sealed partial class DatabaseBuildService
             throw new InvalidOperationException("No career is open to file the pages in.");
         string pagesSummary = await PreparePagesAsync(career, source, save,
             progress, cancellationToken) ?? "pages not prepared";
-        return new BuildOutcome(career, source.Version, save.Name, ReusedExistingFile: false, pagesSummary);
+        return new BuildOutcome(career, source.Version, save.Name, FullRebuild: false, pagesSummary);
     }
 
     /// <summary>Delete the outcome history as a file-level maintenance operation: closes the
@@ -233,14 +233,14 @@ public sealed partial class DatabaseBuildService
         {
             (string stage, double from, double span) = p.Stage switch
             {
-                DerivedStage.Preparing => ("Preparing columns", shares.AfterPrune, 0),
-                DerivedStage.Ranking => ("Ranking season statistics", shares.AfterPrune, 0),
+                DerivedStage.Columns => ("Preparing columns", shares.AfterPrune, 0),
+                DerivedStage.SeasonStats => ("Ranking season statistics", shares.AfterPrune, 0),
                 DerivedStage.Indexing => ("Indexing", shares.AfterPrune, shares.Index),
                 DerivedStage.Scoring => ("Scoring", shares.AfterIndex, shares.Score),
                 DerivedStage.Projecting => ("Projecting", shares.AfterScore, shares.Project),
                 DerivedStage.Calibrating => ("Calibrating", shares.AfterProject, shares.Calibrate),
-                DerivedStage.Pricing => ("Pricing", 1, 0),
-                DerivedStage.Likelihood => ("Likelihood to join", 1, 0),
+                DerivedStage.Price => ("Pricing", 1, 0),
+                DerivedStage.JoinLikelihood => ("Likelihood to join", 1, 0),
                 DerivedStage.Writing => ("Writing results", 1, 0),
                 _ => (ReleaseFeatures.WorkPermits ? "Work permit" : "Squad registration", 1, 0),
             };

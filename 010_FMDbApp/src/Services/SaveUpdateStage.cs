@@ -9,4 +9,8 @@ public enum SaveUpdateStage
     Working,
     Finished,
     Failed,
+
+    /// <summary>The names the toast uses for the two running stages.</summary>
+    Preparing = Started,
+    Running = Working,
 }

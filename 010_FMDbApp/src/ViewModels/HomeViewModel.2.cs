@@ -2,6 +2,7 @@ using System.Collections;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using FMDbApp.Controls;
 using FMDbApp.Services;
 using FMDbApp.Services.Pass;
 using IxreVia.Contracts;
