@@ -1,7 +1,6 @@
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Mvvm.Messaging;
-using DataModel;
 using IxreVia.Application.Squad;
 using FMTools;
 using FMPlayerDb;
@@ -21,7 +20,6 @@ using FMDbApp.Services.Pocket;
 using FMDbApp.ViewModels;
 using FMDbApp.Views;
 using FMPlayerDb.Pages;
-using FMTools.Faces;
 using FMTools.Player;
 using Huddle.Server;
 using Radzen;
@@ -145,6 +143,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<AppSignIn>();
         builder.Services.AddSingleton<EntitlementService>();
         builder.Services.AddSingleton<PassPromptService>();
+        builder.Services.AddTransient<AccountViewModel>();
         builder.Services.AddSingleton<FMTools.Projection.IBatchAttributeProjector, RemoteBatchAttributeProjector>();
         builder.Services.AddSingleton<FMTools.Projection.IPlayerTrajectoryProjector, RemotePlayerTrajectoryProjector>();
         builder.Services.AddSingleton<RemoteStaffProjector>();
@@ -187,7 +186,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<SquadScoreSheet>();
         builder.Services.AddSingleton<ICareerGateway, LocalCareerGateway>();
         builder.Services.AddSingleton<IPageStateStore, LocalPageStateStore>();
-        builder.Services.AddSingleton<LocalUserSettings>();
+        builder.Services.AddSingleton(_ => new LocalUserSettings(Path.Combine(FmToolsFolders.RootFolder, "settings")));
         // Forwards to the LocalUserSettings singleton, so both service types share one instance
         // and one set of values.
         builder.Services.AddSingleton<IUserSettings>(provider => provider.GetRequiredService<LocalUserSettings>());

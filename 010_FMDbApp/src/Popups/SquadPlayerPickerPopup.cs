@@ -2,7 +2,6 @@ using IxreVia.ViewModels.Squad;
 
 namespace FMDbApp.Popups;
 
-public enum SquadPlayerPickerAction { Edit, Delete, Upgrade }
 
 /// <summary>
 /// Pairs the chosen action with its player, which may be null.

@@ -1,4 +1,4 @@
-#if WINDOWS || MACOS
+#if !MOBILE
 using Microsoft.Extensions.Logging;
 using Velopack;
 using Velopack.Sources;

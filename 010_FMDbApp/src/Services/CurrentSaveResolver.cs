@@ -41,8 +41,8 @@ public sealed class CurrentSaveResolver(PlayerDatabaseService playerDatabase)
             career,
             signedIn,
             SavesNewestFirst(),
-            read: p => Header(p)?.CareerId,
-            saveDate: p => Header(p)?.GameDate);
+            careerIdOf: p => Header(p)?.CareerId,
+            gameDateOf: p => Header(p)?.GameDate);
         lock (_gate)
             _last = (career, signedIn, current, DateTime.UtcNow);
         return current;

@@ -33,7 +33,7 @@ public static class IntakeCandidateProfile
         if (remembered.Determination is { } determination && determination > 0)
             magic[AttributeType.Determination] = determination;
         if (remembered.ImportantMatches is { } importantMatches && importantMatches > 0)
-            magic[AttributeType.RelativeImportanceOfMatchesToPlayer] = importantMatches;
+            magic[AttributeType.ImportantMatches] = importantMatches;
 
         var attributes = PlayerAttributesFlattener.ApplyProjected(candidate.Attributes, magic);
         // Hidden must exist because ApplyPersonality writes each score into it.

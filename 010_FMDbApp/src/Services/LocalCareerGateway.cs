@@ -320,12 +320,12 @@ public sealed class LocalCareerGateway : ICareerGateway
 
     /// <summary>
     /// Every database read calls this first. A database that won't open surfaces its status line as
-    /// a non-retryable GatewayException.
+    /// a GatewayException.
     /// </summary>
     private void Open()
     {
         if (!_db.EnsureOpen())
-            throw new GatewayException(_db.StatusLine, CanRetry: false, RebuildRequired: false);
+            throw new GatewayException(_db.StatusLine);
     }
 
     /// <summary>
@@ -338,9 +338,8 @@ public sealed class LocalCareerGateway : ICareerGateway
         catch (GatewayException) { throw; }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // Any other failure is wrapped with its message, marked non-retryable and needing no
-            // rebuild.
-            throw new GatewayException(ex.Message, CanRetry: false, RebuildRequired: false, ex);
+            // Any other failure is wrapped with its message and its cause.
+            throw new GatewayException(ex.Message, inner: ex);
         }
     }
 }

@@ -4,7 +4,6 @@ using IxreVia.Contracts.Staff;
 using IxreVia.ViewModels.Hosting;
 using IxreVia.ViewModels.Squad;
 using FMPlugin.Contracts;
-using FMTools.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Maui.Storage;
 using System.Text.Json;
@@ -55,7 +54,7 @@ public sealed class LocalPageStateStore(PlayerDatabaseService database) : IPageS
         // KnownVersion 3 writes version 4, and a second writer still holding 3 is refused.
         if (request.KnownVersion != currentVersion)
         {
-            throw new GatewayException($"The planner state is at version {currentVersion}, not {request.KnownVersion}. Reload it first.", retryable: false, authExpired: true);
+            throw new GatewayException($"The planner state is at version {currentVersion}, not {request.KnownVersion}. Reload it first.", IsConflict: true);
         }
 
         var saved = new SquadPlannerStateDto(request.Json, currentVersion + 1, DateTime.UtcNow);
@@ -76,7 +75,7 @@ public sealed class LocalPageStateStore(PlayerDatabaseService database) : IPageS
         var currentVersion = current?.Version ?? 0;
         if (request.KnownVersion != currentVersion)
         {
-            throw new GatewayException($"The trophy challenge is at version {currentVersion}, not {request.KnownVersion}. Reload it first.", retryable: false, authExpired: true);
+            throw new GatewayException($"The trophy challenge is at version {currentVersion}, not {request.KnownVersion}. Reload it first.", IsConflict: true);
         }
 
         // A null template becomes an empty string and null ids become an empty list. CustomNames
@@ -135,7 +134,7 @@ public sealed class LocalPageStateStore(PlayerDatabaseService database) : IPageS
         var currentVersion = current?.Version ?? 0;
         if (request.KnownVersion != currentVersion)
         {
-            throw new GatewayException($"The staff plan is at version {currentVersion}, not {request.KnownVersion}. Reload it first.", retryable: false, authExpired: true);
+            throw new GatewayException($"The staff plan is at version {currentVersion}, not {request.KnownVersion}. Reload it first.", IsConflict: true);
         }
 
         var saved = new StaffPlannerStateDto(request.Json, currentVersion + 1, DateTime.UtcNow);
@@ -190,7 +189,7 @@ public sealed class LocalPageStateStore(PlayerDatabaseService database) : IPageS
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             // Write failures reach the caller as non-retryable and include the folder path.
-            throw new GatewayException($"The page state could not be written to {folder}: {exception.Message}", retryable: false, cause: exception);
+            throw new GatewayException($"The page state could not be written to {folder}: {exception.Message}", inner: exception);
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using DataModel;
 using IxreVia.Contracts;
 using IxreVia.Contracts.Careers;
 using IxreVia.Contracts.Import;

@@ -610,8 +610,8 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
         public (int? Ca, string? Position) BestNow(long id)
         {
             var s = Scores(id);
-            // Only the positions marked new count; with none, both parts are null.
-            var best = s?.Now.Positions.Where(p => p.IsNew).MaxBy(p => p.EffectiveCa);
+            // Only positions with a reading count; with none, both parts are null.
+            var best = s?.Now.Positions.Where(p => p.EffectiveCa is not null).MaxBy(p => p.EffectiveCa);
             return (best?.EffectiveCa, best?.Key);
         }
 
@@ -685,7 +685,7 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
         {
             var future = Scores(id)?.Future;
             if (future is null || !future.IsProjected) return null;
-            return future.Positions.Where(p => p.IsNew).Max(p => p.EffectiveCa);
+            return future.Positions.Where(p => p.EffectiveCa is not null).Max(p => p.EffectiveCa);
         }
     }
 }

@@ -237,7 +237,7 @@ namespace FMDbApp.Services
 
 		public ShortlistResult Export(string name)
 		{
-			if (!HasSave) return new ShortlistResult(ShortlistChange.Failed, Count: 0, Unchanged: false, NoSave);
+			if (!HasSave) return new ShortlistResult(ShortlistChange.Failed, PlayerCount: 0, ReplacedFmFile: false, NoSave);
 
 			try
 			{
@@ -247,12 +247,12 @@ namespace FMDbApp.Services
 			}
 			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
 			{
-				return new ShortlistResult(ShortlistChange.Failed, Count: 0, Unchanged: false, ex.Message);
+				return new ShortlistResult(ShortlistChange.Failed, PlayerCount: 0, ReplacedFmFile: false, ex.Message);
 			}
 		}
 
 		MergeResult FailedImport(string error) =>
-			new(new ShortlistResult(ShortlistChange.Failed, Count: 0, Unchanged: false, error), 0, 0);
+			new(new ShortlistResult(ShortlistChange.Failed, PlayerCount: 0, ReplacedFmFile: false, error), 0, 0);
 
 		/// <summary>
 		/// Imports a named *.fmf shortlist into the save's copy with the same name, queuing the players
@@ -279,7 +279,7 @@ namespace FMDbApp.Services
 
 				// The new count is the save copy's players plus those queued here.
 				var count = already.Count + added;
-				return new MergeResult(new ShortlistResult(added > 0 ? ShortlistChange.Added : ShortlistChange.Unchanged, count, Unchanged: false, Error: null), added, 0);
+				return new MergeResult(new ShortlistResult(added > 0 ? ShortlistChange.Added : ShortlistChange.Unchanged, count, ReplacedFmFile: false, Error: null), added, 0);
 			}
 			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
 			{
@@ -459,7 +459,7 @@ namespace FMDbApp.Services
 
 		ShortlistResult QueueMember(string list, long playerId, ShortlistChangeKind kind)
 		{
-			if (!HasSave) return new ShortlistResult(ShortlistChange.Failed, Count: 0, Unchanged: false, NoSave);
+			if (!HasSave) return new ShortlistResult(ShortlistChange.Failed, PlayerCount: 0, ReplacedFmFile: false, NoSave);
 
 			try
 			{
@@ -467,25 +467,25 @@ namespace FMDbApp.Services
 				var present = existing.Contains((uint)playerId);
 
 				// Adding a player who is already there queues nothing.
-				if (kind == ShortlistChangeKind.Add && present) return new ShortlistResult(ShortlistChange.Unchanged, existing.Count, Unchanged: false, Error: null);
+				if (kind == ShortlistChangeKind.Add && present) return new ShortlistResult(ShortlistChange.Unchanged, existing.Count, ReplacedFmFile: false, Error: null);
 				// Removing a player who isn't there queues nothing either.
-				if (kind == ShortlistChangeKind.Remove && !present) return new ShortlistResult(ShortlistChange.NotFound, existing.Count, Unchanged: false, Error: null);
+				if (kind == ShortlistChangeKind.Remove && !present) return new ShortlistResult(ShortlistChange.NotFound, existing.Count, ReplacedFmFile: false, Error: null);
 
 				// An add to an empty list may create it, so its name has to be valid.
 				if (kind == ShortlistChangeKind.Add && existing.Count == 0)
 				{
 					var problem = ValidateName(list.Trim());
-					if (problem is not null) return new ShortlistResult(ShortlistChange.Failed, Count: 0, Unchanged: false, problem);
+					if (problem is not null) return new ShortlistResult(ShortlistChange.Failed, PlayerCount: 0, ReplacedFmFile: false, problem);
 				}
 
 				pending.QueuePlayerChange(new ShortlistChangeDto(kind, list, playerId));
 
 				// The count is predicted from the working state plus this one queued change.
-				return new ShortlistResult(kind == ShortlistChangeKind.Add ? ShortlistChange.Added : ShortlistChange.Removed, existing.Count + (kind == ShortlistChangeKind.Add ? 1 : -1), Unchanged: false, Error: null);
+				return new ShortlistResult(kind == ShortlistChangeKind.Add ? ShortlistChange.Added : ShortlistChange.Removed, existing.Count + (kind == ShortlistChangeKind.Add ? 1 : -1), ReplacedFmFile: false, Error: null);
 			}
 			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
 			{
-				return new ShortlistResult(ShortlistChange.Failed, Count: 0, Unchanged: false, ex.Message);
+				return new ShortlistResult(ShortlistChange.Failed, PlayerCount: 0, ReplacedFmFile: false, ex.Message);
 			}
 		}
 

@@ -404,10 +404,10 @@ public sealed partial class IntakeReviewViewModel : ObservableObject
     /// <summary>Attributes never shown among a boy's standouts.</summary>
     private static readonly HashSet<string> NotStandout =
     [
-        nameof(FMTools.Projection.AttributeType.LeftFoot), nameof(FMTools.Projection.AttributeType.RightFoot),
+        "LeftFoot", "RightFoot",
         nameof(FMTools.Projection.AttributeType.Consistency), nameof(FMTools.Projection.AttributeType.ImportantMatches),
-        nameof(FMTools.Projection.AttributeType.InjuryProneness), nameof(FMTools.Projection.AttributeType.Versatility),
-        nameof(FMTools.Projection.AttributeType.NaturalFitness), nameof(FMTools.Projection.AttributeType.Dirtiness),
+        "InjuryProneness", "Versatility",
+        nameof(FMTools.Projection.AttributeType.NaturalFitness), "Dirtiness",
         nameof(FMTools.Projection.AttributeType.Eccentricity), nameof(FMTools.Projection.AttributeType.RushingOutTendency),
         nameof(FMTools.Projection.AttributeType.PunchingTendency),
     ];

@@ -7,24 +7,16 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using IxreVia.Application.Import;
-using IxreVia.Application.Paths;
 using IxreVia.Application.Players;
-using IxreVia.Application.Tactics;
 using IxreVia.Contracts;
 using IxreVia.Contracts.Import;
 using FMDbApp.Controls;
 using FMDbApp.Models;
-using FMScore;
 using FMReader.Models;
 using FMTools.Graphics;
 using FMTools.Player;
-using FMTools.Portraits;
 using FMTools.Projection;
-using FMPlayerDb.Models;
-using IxreVia.Application.Player;
 using IxreVia.Application.Squad;
-using FMTools.Squad;
 using FMScoring;
 using FMTools.Suitability;
 using Microsoft.Maui.ApplicationModel;
@@ -319,48 +311,29 @@ namespace FMDbApp.ViewModels
             _ = Task.Run(async () =>
             {
                 var generate = IsGeneratedUniqueId(uniqueId);
-                var picked = await FmPortraitResolver.Instance.ResolveAsync(
-                    new FmPortraitResolver.Subject(uniqueId, GeneratedPerson.StableSeedFor(long.Parse(uniqueId))), generate, age, generate && FaceStore != null, FaceStore?.ResolveEnabled ?? true);
-                // Checked after the resolver returns, and again on the main thread, because a
-                // newer load can start in between.
-                if (Volatile.Read(ref _portraitVersion) != version)
+                // The user's own pictures and the game's graphics folder come first; without one, his face is drawn.
+                var portrait = _portraits.Resolve(uniqueId);
+                var bytes = portrait?.Png ?? await _localFaces.PortraitAsync(subject ?? Player);
+                // A drawn face of a generated player is kept in his face history, once.
+                if (portrait is null && generate && bytes is not null)
+                    await _faceHistory.EnsureRecordedAsync(uniqueId, bytes, age, "drawn");
+                var records = portrait is null && generate ? _faceHistory.For(uniqueId) : [];
+                var ageText = age is { } ageYears ? $" Age {ageYears}." : string.Empty;
+                MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    return;
-                }
-                var portrait = picked.Portrait;
-                var ageText = portrait.Age is { } ageYears ? $" Age {ageYears}." : string.Empty;
-                var note = portrait.StoreNote is { } storeNote ? $" {storeNote}" : string.Empty;
-                // Face history exists only for generated ids when a face store is present and a
-                // person can be built. A missing age is passed as 0.
-                var history = generate && FaceStore != null && GeneratedPerson.TryCreate(long.Parse(uniqueId), age ?? 0, FM.EffectiveEdition) is { } person
-                    ? await Task.Run(() => FaceStore.Resolve(uniqueId, subject!, person))
-                    : null;
-                if (history != null)
-                {
-                    MainThread.BeginInvokeOnMainThread(() =>
+                    // Checked on the main thread, because a newer load can start in between.
+                    if (Volatile.Read(ref _portraitVersion) != version)
                     {
-                        if (Volatile.Read(ref _portraitVersion) != version)
-                        {
-                            return;
-                        }
-                        SetFaceRecords(history.Records, age);
-                        ShowPortrait(history.Current.Bytes, "Generated portrait." + StatusSuffix(_loadedPlayer!, age, portrait.Age, opening: true) + ageText);
-                    });
-                }
-                else
-                {
-                    // A default source means no image was found, so a generated face is drawn for
-                    // the id and the age the resolver reports.
-                    var bytes = portrait.Source == PlayerPortraitSource.Default ? GeneratedFaceCache.PngBytes(uniqueId, portrait.Age, FM.EffectiveEdition) : FmPortraitResolver.Bytes(portrait);
-                    MainThread.BeginInvokeOnMainThread(() =>
+                        return;
+                    }
+                    if (bytes is null)
                     {
-                        if (Volatile.Read(ref _portraitVersion) != version)
-                        {
-                            return;
-                        }
-                        ShowPortrait(bytes, Describe(portrait) + note + StatusSuffix(_loadedPlayer!, age, portrait.Age) + ageText);
-                    });
-                }
+                        _currentPortraitStatus = PlayerFaceStatus = "No image for this player yet.";
+                        return;
+                    }
+                    ShowPortrait(bytes, (portrait is null ? "Generated portrait." : Describe(portrait)) + StatusSuffix(subject ?? Player!, age, opening: records.Count > 0) + ageText);
+                    if (records.Count > 0) SetFaceRecords(records, age);
+                });
             });
         }
 
@@ -390,9 +363,9 @@ namespace FMDbApp.ViewModels
 
         private static string Describe(PlayerPortrait portrait) => portrait.Source switch
         {
-            PlayerPortraitSource.Custom => "Custom image.",
-            PlayerPortraitSource.FmCache => "From your Football Manager graphics folder.",
-            PlayerPortraitSource.FmUpload => "Football Manager's own player photo.",
+            PlayerPortraitSource.CustomImage => "Custom image.",
+            PlayerPortraitSource.UserGraphicsFolder => "From your Football Manager graphics folder.",
+            PlayerPortraitSource.LicensedGameData => "Football Manager's own player photo.",
             _ => "Image found.",
         };
 
@@ -513,11 +486,11 @@ namespace FMDbApp.ViewModels
                 StandoutSkills = Array.Empty<StandoutSkillChip>();
                 return;
             }
-            var name = ScoredPositions.All.FirstOrDefault(p => p.PositionId == position)?.DisplayName ?? position;
+            var name = ScoredPositions.All.FirstOrDefault(p => p.Key == position)?.DisplayName ?? position;
             StandoutSkills = MatchEngineSkillScoreColumns.Skills
                 .Select(skill => (
                     Skill: skill,
-                    Score: Percentile(population, MatchEngineSkillScoreColumns.For(position, skill))))
+                    Score: Percentile(population, MatchEngineSkillScoreColumns.SurplusPercentile(skill, position))))
                 .Where(x => x.Score >= TacticalSkillCandidates.MinPercentile)
                 .OrderByDescending(x => x.Score)
                 .Select(x => new StandoutSkillChip(SkillDisplayName(x.Skill), (double)x.Score!, name))

@@ -22,12 +22,6 @@ namespace FMDbApp.ViewModels;
 [QueryProperty(nameof(Legend), "legend")]
 public sealed partial class PlayerInformationViewModel : ObservableObject
 {
-    readonly PlayerDatabaseService _database;
-    readonly FaceHistoryDialogService _faceHistoryDialogs;
-    readonly PlayerImageWriter _imageWriter;
-    readonly GeneratedFaceHistory _faceHistory;
-    readonly IntakeCandidateStore _intake;
-    readonly LegendStore _legends;
     readonly PlayerPortraitResolver _portraits;
     readonly RemoteFacePortraits _localFaces;
     readonly PlayerScoreDialogService _scoreDialogs;
@@ -46,24 +40,16 @@ public sealed partial class PlayerInformationViewModel : ObservableObject
     int _projectedAbility;
     PlayerRow? _projectedRow;
     HeightProjectionResult _projectedHeight;
-    readonly IPlayerTrajectoryProjector _trajectories;
-    int _seasonsAhead;
     PlayerTrajectory _trajectory;
     PlayerAttributes? _futureAttributes;
     int _futureAbility;
-    int _trajectoryVersion;
     LikelyPriceDto _likelyPrice;
     const int PanelRingCount = 3;
     System.Collections.Generic.IReadOnlyList<RatingScore>? _positionScores;
     System.Collections.Generic.IReadOnlyList<MatchEngineScore>? _matchEngineScores;
     System.Collections.Generic.IReadOnlyList<RatingScore>? _inPossessionRoleScores;
     System.Collections.Generic.IReadOnlyList<RatingScore>? _outOfPossessionRoleScores;
-    readonly EntitlementService _entitlements;
-    readonly PassPromptService _pass;
-    string? _loadedSubject;
     FoundPlayer? _loadedCandidate;
-    readonly SaveWatchService _saves;
-    readonly NonCheatMode _nonCheat;
     const int TacticFitSlotTabs = 3;
     int _tacticsGeneration;
     System.Collections.Generic.List<(SavedTacticChoice, System.Collections.Generic.IReadOnlyList<SquadTacticPanel>)>? _tactics;
@@ -115,7 +101,7 @@ public sealed partial class PlayerInformationViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(TodayAttributes))]
     public partial bool IsProjected { get; set; }
 
-    public System.Collections.Generic.IReadOnlyList<string> PlayingTimeChoices { get; } = FMTools.Projection.FieldTime.Choices();
+    public System.Collections.Generic.IReadOnlyList<string> PlayingTimeChoices { get; } = [.. IxreVia.Application.Players.PlayerTrajectoryInput.PlayingTimeChoices.Select(c => c.Label)];
 
     [ObservableProperty] public partial string? NextSeasonPlaying { get; set; }
     [ObservableProperty] public partial string? LaterPlaying { get; set; }

@@ -385,13 +385,13 @@ public sealed partial class SimilarPlayersViewModel : ObservableObject
 
         return new SimilarPlayersRequest(
             UseProjectedAttributes: useProjected,
-            PositionalStrictness: PositionalPercent / 100d,
-            LevelFraction: LevelPercent / 100d,
+            PositionalThreshold: PositionalPercent / 100d,
+            LevelWeight: LevelPercent / 100d,
             RankBy: RankBy,
-            MinRawPositionalSimilarity: UseTraits ? Math.Clamp(MinSharedTraits, 1, MaxSharedTraits) : null,
-            ExcludeAnyNegativeGain: false,
+            MinSharedTraits: UseTraits ? Math.Clamp(MinSharedTraits, 1, MaxSharedTraits) : null,
+            ExcludeTargetClub: false,
             Filter: request.IsEmpty ? null : request,
-            NumToTake: Take);
+            Take: Take);
     }
 
     // ========================================================== Preferences

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Windows.Input;
 using IxreVia.ViewModels.Squad;
 using FMDbApp.Controls;
-using FMDbApp.ViewModels.FMViewModels;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 

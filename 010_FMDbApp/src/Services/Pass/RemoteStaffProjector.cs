@@ -47,10 +47,10 @@ public sealed class RemoteStaffProjector : IStaffProjector
         IReadOnlyList<int>? only = null)
     {
         ArgumentNullException.ThrowIfNull(people);
-        // Only people whose position passes HasWhereaboutsFit are sent, and a repeated StaffId
-        // keeps its first row.
+        // Only people with an age and a current ability (what the request reads) are sent, and a
+        // repeated StaffId keeps its first row.
         var distinct = people
-            .Where(p => FifaCard.HasWhereaboutsFit(p.Position))
+            .Where(p => p.Age is not null && p.CurrentAbility is not null)
             .GroupBy(p => p.StaffId).Select(g => g.First()).ToList();
         var result = new ConcurrentDictionary<long, IReadOnlyList<StaffProjectionWirePoint>>();
         var models = new ConcurrentDictionary<string, bool>();
@@ -96,7 +96,7 @@ public sealed class RemoteStaffProjector : IStaffProjector
         StaffGame game, int seasons, IReadOnlyList<StaffRow> page)
     {
         return new StaffProjectionRequest(
-            game == StaffGame.Fifa6 ? 27 : 26,
+            game == StaffGame.Fm27 ? 27 : 26,
             Math.Clamp(seasons, 1, 10),
             StaffProjectionModel.Attributes,
             page.Select(p =>

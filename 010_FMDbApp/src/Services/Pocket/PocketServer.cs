@@ -77,7 +77,7 @@ public static class PocketServer
         var careers = context.ServiceProvider.GetRequiredService<PocketCareers>();
         var pass = context.ServiceProvider.GetRequiredService<EntitlementService>().PassToken;
         var dto = new PocketCareerListDto(
-            PocketLinks.PcName, [.. careers.List().Select(c => c.Dto)], pass);
+            PocketLinks.PcName, [.. careers.List().Select(c => c.Info)], pass);
         return Task.FromResult(Results.Ok(dto));
     }
 
