@@ -40,7 +40,7 @@ public static class MauiProgram
                 // surface; the 30-unit margin keeps it clear of the window edge.
                 options.SetPopupDefaults(new DefaultPopupSettings
                 {
-                    BackgroundColor = Colors.Transparent,
+                    BackgroundColor = Microsoft.Maui.Graphics.Colors.Transparent,
                     Padding = new Thickness(0),
                     Margin = new Thickness(30)
                 });

@@ -45,7 +45,7 @@ public static class IntakePlayers
         foreach (var (index, propertyName) in PersonRecord.AttributeOffsets)
         {
             if (index >= identity.Attributes.Count) continue;
-            type.GetProperty(propertyName)?.SetValue(row, identity.Attributes[index].ToDisplay());
+            type.GetProperty(propertyName)?.SetValue(row, LiveRecordReader.ToDisplay(identity.Attributes[index]));
         }
         // A null personality is treated as empty. Non-positive scores leave the property at its
         // default.

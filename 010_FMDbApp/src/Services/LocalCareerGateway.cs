@@ -147,7 +147,7 @@ public sealed class LocalCareerGateway : ICareerGateway
                 new SquadMemberDto(
                     i.Row.UniqueId, i.Row.Name, i.Row.Age, i.Row.PositionSummary, null,
                     null, i.Row.CurrentAbility, i.Row.PotentialAbility, "Incoming",
-                    i.Row.Club ?? i.Row.ClubName, null, i.IncomingFrom)));
+                    i.Row.Club ?? i.Row.ClubName, null, i.Joining)));
             return new SquadDto(clubId, label, members, SaveMetaKeys.ReadTransferBudget(meta));
         }, ct);
 
@@ -186,7 +186,7 @@ public sealed class LocalCareerGateway : ICareerGateway
 
     public Task<IReadOnlyList<long>> ShortlistedPlayerIdsAsync(
         string careerKey, bool includeFolder = true, CancellationToken ct = default) =>
-        Guard(() => _shortlists.AllPlayerIds(includeFolder).Select(id => (long)id).ToList(), ct);
+        Guard<IReadOnlyList<long>>(() => _shortlists.AllPlayerIds(includeFolder).Select(id => (long)id).ToList(), ct);
 
     public Task<IReadOnlyList<ImportedCompetition>> CompetitionsAsync(
         string careerKey, CancellationToken ct = default) =>

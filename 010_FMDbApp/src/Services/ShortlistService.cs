@@ -544,7 +544,7 @@ namespace FMDbApp.Services
 		internal (bool FiledAny, IReadOnlyList<string> Skipped) WritePlayerChanges(IReadOnlyList<ShortlistChangeDto> changes)
 		{
 			var save = Save() ?? throw new InvalidOperationException(NoSave);
-			var result = save.Apply(changes);
+			(bool FiledAny, IReadOnlyList<string> Skipped) result = save.Apply(changes);
 
 			// The snapshot is refiled only when the write filed something.
 			if (result.FiledAny) FileFrom(save);
@@ -607,7 +607,7 @@ namespace FMDbApp.Services
 		}
 
 		static ShortlistResult NotAPlayer(long playerId) =>
-			new(ShortlistChange.Failed, Count: 0, Unchanged: false, $"{playerId} is not a player id");
+			new(ShortlistChange.Failed, PlayerCount: 0, ReplacedFmFile: false, $"{playerId} is not a player id");
 
 		const string NoSave =
 			"No save is loaded, so there is no in-save shortlist to write to.";

@@ -17,7 +17,7 @@ public sealed partial class IntakeReviewRow : ObservableObject
     /// The effective figures start as a muted dash until they are worked out and set later. The
     /// empty lists keep HasProjection false and give bindings no null to read.
     /// </summary>
-    public IntakeReviewRow(int index, FoundPlayer player, bool isPoolRecord)
+    public IntakeReviewRow(int index, FoundPlayer player, bool isPoolRecord = false)
     {
         Index = index;
         Player = player;
@@ -95,7 +95,7 @@ public sealed partial class IntakeReviewRow : ObservableObject
     /// <summary>
     /// Fixed at creation, unlike Becomes, which can be filled in afterwards.
     /// </summary>
-    public IReadOnlyList<StandoutAttribute> Standout { get; init; }
+    public IReadOnlyList<StandoutAttribute> Standout { get; set; }
 
     /// <summary>
     /// HasProjection is computed, so it must be re-announced when Becomes changes or its binding
@@ -120,5 +120,5 @@ public sealed partial class IntakeReviewRow : ObservableObject
 
     public bool HasPortrait => Portrait != null;
 
-    public System.Windows.Input.ICommand OpenCommand { get; init; }
+    public System.Windows.Input.ICommand OpenCommand { get; set; }
 }

@@ -153,8 +153,8 @@ public sealed partial class LegendsViewModel : ObservableObject
                 var row = new LegendRow(
                     plan,
                     _database.SaveGameDate,
-                    haveFigure: _store.PortraitPath(plan.Legend) is not null,
-                    openLegend: OpenLegendCommand
+                    hasPortrait: _store.PortraitPath(plan.Legend) is not null,
+                    open: OpenLegendCommand
                 )
                 {
                     Figures = _nonCheat.Figures,

@@ -220,7 +220,7 @@ public sealed partial class PlayerInformationViewModel
         var row = IsFutureShown ? null : IsProjected ? _projectedRow : IsCurrentSnapshot ? _row : null;
         if (row is not null)
         {
-            var weighted = SquadScoring.ReadDouble(row, MatchEngineRoleFitColumns.Column(positionKey, phase, result.RoleId));
+            var weighted = IxreVia.Application.Squad.SquadScoring.ReadDouble(row, MatchEngineRoleFitColumns.Column(positionKey, phase, result.RoleId));
             if (weighted is { } score)
             {
                 var familiarity = ShowRawMatchEngineScores

@@ -123,15 +123,12 @@ public sealed partial class PlayerInformationViewModel : ObservableObject
     public bool HasMoreMatchEngineScores => EffectiveCaScores.Count > 1;
 
     /// <summary>
-    /// PSC and CA entries count only when they carry a CA declaration. CA also needs a display
-    /// value above zero; PSC does not. Every other score passes, and the list is sorted by raw
-    /// value, not display value.
+    /// Only positions with an Effective CA to show count, highest first.
     /// </summary>
     System.Collections.Generic.IReadOnlyList<MatchEngineScore> EffectiveCaScores =>
         [.. MatchEngineScores
-            .Where(score => score.Name is not (PscKey or CaKey)
-                || (score.HasCaDeclaration && (score.Name is PscKey || score.DisplayValue > 0)))
-            .OrderByDescending(score => score.RawValue)];
+            .Where(score => score.ShownEffectiveCa is not null)
+            .OrderByDescending(score => score.ShownEffectiveCa)];
 
     /// <summary>
     /// The selected ring is always in TopPositionScores when its id exists in PositionScores, so

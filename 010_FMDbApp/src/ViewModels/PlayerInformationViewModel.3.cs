@@ -369,8 +369,8 @@ public sealed partial class PlayerInformationViewModel : ObservableObject
                 _ = LoadTrajectoryAsync();
             }
         }
-        // A future step never generates a face.
-        RefreshFromAttributes(generateFace: false);
+        // A future step keeps the position picked.
+        RefreshFromAttributes(resetSelectedPosition: false);
         OnFutureChanged();
     }
 

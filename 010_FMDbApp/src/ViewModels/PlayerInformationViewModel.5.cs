@@ -491,7 +491,7 @@ namespace FMDbApp.ViewModels
                 .Select(skill => (
                     Skill: skill,
                     Score: Percentile(population, MatchEngineSkillScoreColumns.SurplusPercentile(skill, position))))
-                .Where(x => x.Score >= TacticalSkillCandidates.MinPercentile)
+                .Where(x => x.Score >= IxreVia.ViewModels.Players.SkillBands.StrongFrom)
                 .OrderByDescending(x => x.Score)
                 .Select(x => new StandoutSkillChip(SkillDisplayName(x.Skill), (double)x.Score!, name))
                 .ToList();

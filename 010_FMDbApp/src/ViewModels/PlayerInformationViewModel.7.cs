@@ -59,4 +59,10 @@ public sealed partial class PlayerInformationViewModel
     /// </summary>
     private string StatusSuffix(FoundPlayer player, int? age, bool opening = false)
         => LooksNote(_localFaces.LookChangesFor(player, age)) + (opening ? " Earlier faces are kept in his face history." : "");
+
+    /// <summary>A skill column's key as the search page names it; an unknown key stays as it is.</summary>
+    private static string SkillDisplayName(string key)
+        => IxreVia.Contracts.MatchEngineSkillDescriptions.Find(key) is { } skill
+            ? IxreVia.ViewModels.Players.PlayerSearchViewModel.SkillDisplayName(skill)
+            : key;
 }

@@ -52,7 +52,7 @@ public sealed partial class PlayerInformationViewModel : ObservableObject
     FoundPlayer? _loadedCandidate;
     const int TacticFitSlotTabs = 3;
     int _tacticsGeneration;
-    System.Collections.Generic.List<(SavedTacticChoice, System.Collections.Generic.IReadOnlyList<SquadTacticPanel>)>? _tactics;
+    System.Collections.Generic.List<(SavedTacticChoice Tactic, System.Collections.Generic.IReadOnlyList<SquadTacticPanel> Panels)>? _tactics;
     string? _tacticFitTactic;
     string? _tacticFitSlot;
 

@@ -286,17 +286,12 @@ public sealed partial class SimilarPlayersViewModel : ObservableObject
         _ = Task.Run(async () =>
         {
             // The resolver is tried first, then the face source.
-            var png = _portraits.Bytes(target, FigureFormat.Full) ?? _localFaces.Bytes(target, FigureFormat.Full);
-
-            if (_localFaces.Error is { } fetchError)
-                WorkflowLog.Info($"{target.FriendlyName},", fetchError);
+            var png = _portraits.Resolve(target.UniqueId.ToString(System.Globalization.CultureInfo.InvariantCulture))?.Png
+                ?? await _localFaces.PortraitAsync(IxreVia.Application.Players.PlayerRowMapper.ToFoundPlayer(target));
 
             var status = png is { Length: > 0 }
                 ? png.Length < 256 ? "No image for this player yet." : "Face only. Whole body unique name still to follow."
-                : _portraits.Unavailable
-                  ?? "Could not create a face for this player. Check the player database and photo files.";
-
-            WorkflowLog.Info($"uid {target.PlayerUid}:", status);
+                : "Could not create a face for this player. Check the player database and photo files.";
 
             await MainThread.InvokeOnMainThreadAsync(() =>
             {

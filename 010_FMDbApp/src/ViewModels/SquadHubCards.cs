@@ -28,8 +28,8 @@ public sealed record HubPitchSlot : PitchSlotSummary
         _ => ThemeColors.DangerLight,
     };
 
-    /// <summary>The little clock's colour: red when the contract is pressing, amber otherwise.</summary>
-    public Color ClockColor => ContractUrgency == ContractUrgency.Pressing
+    /// <summary>The little clock's colour: red when the contract ends within a year (urgency 2), amber otherwise.</summary>
+    public Color ClockColor => ContractUrgency == 2
         ? ThemeColors.DangerLight
         : ThemeColors.Amber;
 

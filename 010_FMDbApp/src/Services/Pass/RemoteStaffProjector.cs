@@ -104,7 +104,7 @@ public sealed class RemoteStaffProjector : IStaffProjector
                 var role = StaffRoles.All.FirstOrDefault(r => r.Label == p.PreferredJob);
                 return new StaffProjectionWirePerson(
                     p.StaffId, p.Age!.Value, p.JobCode, p.CurrentAbility!.Value,
-                    p.PotentialAbilityIsRange == true
+                    p.PotentialAbilityIsRange == 1
                         ? p.PotentialAbilityMax ?? p.CurrentAbility.Value
                         : p.PotentialAbility ?? p.CurrentAbility.Value,
                     StaffProjectionModel.AttributeArray(p),

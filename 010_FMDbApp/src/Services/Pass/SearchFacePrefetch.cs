@@ -62,7 +62,7 @@ public sealed class SearchFacePrefetch
             var players = await Task.Run(
                 () =>
                 {
-                    IReadOnlyDictionary<long, PlayerRow> rows = _database.Query(query => query.FindByIds(uniqueIds));
+                    IReadOnlyDictionary<long, PlayerRow> rows = _database.Read(query => query.FindByIds(uniqueIds)) ?? new Dictionary<long, PlayerRow>();
                     // Ids missing from the database are dropped, and the rest keep the order of
                     // the page.
                     return uniqueIds.Where(rows.ContainsKey).Select(uid => PlayerRowMapper.ToFoundPlayer(rows[uid])).ToList();
