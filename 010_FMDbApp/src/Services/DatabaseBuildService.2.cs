@@ -40,12 +40,12 @@ public sealed partial class DatabaseBuildService
             return result;
         };
 
-        BuildFinishStep finish = async (working, from, span, _, token) =>
+        BuildFinishStep finish = async (working, from, span, clock, token) =>
         {
             // The staff walk reads the core's file; it projects while the derived passes run.
             staff.Begin(working);
             if (derived is null)
-                derived = (await RunDerivedPassesAsync(working, shares.RebasedTo(from, span), bar, token)).Summary;
+                derived = (await RunDerivedPassesAsync(working, shares.RebasedTo(from, span), clock, token)).Summary;
             staffSummary = await staff.StoreAsync(working);
         };
 
