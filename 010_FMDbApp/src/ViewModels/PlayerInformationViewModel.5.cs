@@ -313,7 +313,11 @@ namespace FMDbApp.ViewModels
                 var generate = IsGeneratedUniqueId(uniqueId);
                 // The user's own pictures and the game's graphics folder come first; without one, his face is drawn.
                 var portrait = _portraits.Resolve(uniqueId);
-                var bytes = portrait?.Png ?? await _localFaces.PortraitAsync(subject ?? Player);
+                // A player read from the save is looked up again here rather than taken from Player, which the
+                // caller sets only after this starts.
+                var who = subject ?? (long.TryParse(uniqueId, out var rowId) && _database.FindById(rowId) is { } row
+                    ? PlayerRowMapper.ToFoundPlayer(row) : null);
+                var bytes = portrait?.Png ?? await _localFaces.PortraitAsync(who);
                 // A drawn face of a generated player is kept in his face history, once.
                 if (portrait is null && generate && bytes is not null)
                     await _faceHistory.EnsureRecordedAsync(uniqueId, bytes, age, "drawn");
@@ -331,7 +335,7 @@ namespace FMDbApp.ViewModels
                         _currentPortraitStatus = PlayerFaceStatus = "No image for this player yet.";
                         return;
                     }
-                    ShowPortrait(bytes, (portrait is null ? "Generated portrait." : Describe(portrait)) + StatusSuffix(subject ?? Player!, age, opening: records.Count > 0) + ageText);
+                    ShowPortrait(bytes, (portrait is null ? "Generated portrait." : Describe(portrait)) + StatusSuffix(who, age, opening: records.Count > 0) + ageText);
                     if (records.Count > 0) SetFaceRecords(records, age);
                 });
             });

@@ -57,7 +57,7 @@ public sealed partial class PlayerInformationViewModel
     /// What the status line adds after a portrait's source: the look changes drawn for him at that age, and on a
     /// first drawn face that its versions are kept.
     /// </summary>
-    private string StatusSuffix(FoundPlayer player, int? age, bool opening = false)
+    private string StatusSuffix(FoundPlayer? player, int? age, bool opening = false)
         => LooksNote(_localFaces.LookChangesFor(player, age)) + (opening ? " Earlier faces are kept in his face history." : "");
 
     /// <summary>A skill column's key as the search page names it; an unknown key stays as it is.</summary>
