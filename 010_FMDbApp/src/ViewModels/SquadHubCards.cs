@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Windows.Input;
 using IxreVia.ViewModels.Squad;
 using FMDbApp.Controls;
-using FMDbApp.ViewModels.FMViewModels;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 
@@ -29,8 +28,8 @@ public sealed record HubPitchSlot : PitchSlotSummary
         _ => ThemeColors.DangerLight,
     };
 
-    /// <summary>The little clock's colour: red when the contract is pressing, amber otherwise.</summary>
-    public Color ClockColor => ContractUrgency == ContractUrgency.Pressing
+    /// <summary>The little clock's colour: red when the contract ends within a year (urgency 2), amber otherwise.</summary>
+    public Color ClockColor => ContractUrgency == 2
         ? ThemeColors.DangerLight
         : ThemeColors.Amber;
 
