@@ -1,6 +1,5 @@
 using System.Globalization;
 using FMDbApp.Services;
-using CommunityToolkit.Maui.Layouts;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace FMDbApp.Controls;

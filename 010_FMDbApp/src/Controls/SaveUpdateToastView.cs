@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Layouts;
 using FMDbApp.Services;
 using Microsoft.Maui.Controls.Shapes;
 
