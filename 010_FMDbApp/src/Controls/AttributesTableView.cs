@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Input;
 using FMReader.Models;
 using FMTools.Suitability;
+using Microsoft.Maui.Layouts;
 
 namespace FMDbApp.Controls;
 
@@ -447,9 +448,9 @@ public sealed class AttributesTableView : ContentView
         if (tiers == null || !tiers.TryGetValue(key, out var tier)) return Colors.Transparent;
         return tier switch
         {
-            AttributeTier.Preferred => ThemeColors.Green.WithAlpha(0.16f),
-            AttributeTier.Standard => ThemeColors.AccentLight.WithAlpha(0.28f),
-            AttributeTier.Best => ThemeColors.AccentLight.WithAlpha(0.07f),
+            AttributeTier.Primary => ThemeColors.Green.WithAlpha(0.16f),
+            AttributeTier.Secondary => ThemeColors.AccentLight.WithAlpha(0.28f),
+            AttributeTier.Tertiary => ThemeColors.AccentLight.WithAlpha(0.07f),
             _ => Colors.Transparent,
         };
     }

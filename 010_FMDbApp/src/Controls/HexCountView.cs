@@ -54,7 +54,7 @@ public sealed class HexCountView : GraphicsView
             canvas.FillColor = ThemeColors.BadgeRed;
             canvas.FillPath(path);
             canvas.FontColor = ThemeColors.BadgeRedText;
-            canvas.Font = Font.DefaultBold;
+            canvas.Font = Microsoft.Maui.Graphics.Font.DefaultBold;
             canvas.FontSize = 12;
             canvas.DrawString(Count.ToString(), 0, 0, w, h,
                 HorizontalAlignment.Center, VerticalAlignment.Center);

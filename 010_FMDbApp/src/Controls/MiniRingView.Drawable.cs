@@ -49,7 +49,7 @@ public sealed partial class MiniRingView
             }
 
             canvas.FontColor = Value is null ? ThemeColors.TextMoreMuted : ThemeColors.TextHeading;
-            canvas.Font = Font.DefaultBold;
+            canvas.Font = Microsoft.Maui.Graphics.Font.DefaultBold;
             // Three or more characters get a smaller font. For d = 26, that is 8.32 instead of
             // 9.88.
             canvas.FontSize = Text.Length >= 3 ? d * 0.32f : d * 0.38f;

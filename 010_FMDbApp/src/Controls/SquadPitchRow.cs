@@ -296,12 +296,19 @@ internal sealed partial class SquadPitchRow
         BindAbility(fig.Ability);
     }
 
+    /// <summary>
+    /// The whole-plan pitch's rows. This row has no future-season column, so the flag
+    /// changes nothing and the row binds as any other.
+    /// </summary>
+    public void Bind(SquadSlotEntry? entry, ISquadFullRowHost owner, bool withFutureSeasonColumn) =>
+        Bind(entry, owner, asTarget: false);
+
     private static void BindFit(MiniRingView ring, double? fit, string what)
     {
         ring.IsVisible = true;
         // Fits are read on a 20-point scale, matching the "/20" in the tooltip. A null fit draws
         // with no text and its tooltip reads "none".
-        ring.Show(fit, 20, format: fit is null ? null : SquadFormat.Fit(fit.Value),
+        ring.Show(fit, 20, text: fit is null ? null : SquadFormat.Fit(fit.Value),
             tone: SquadFitTone.Of(fit));
         ToolTipProperties.SetText(ring, fit is null ? $"{what}: none" : $"{what}: {SquadFormat.Fit(fit.Value)}/20");
     }
@@ -354,6 +361,17 @@ internal sealed partial class SquadPitchRow
             caption.IsVisible = column.Caption.Length > 0;
             ToolTipProperties.SetText(cell, column.Tooltip);
         }
+    }
+
+    /// <summary>Contract years left, inked by the figures' contract tone; hidden when the years are unknown.</summary>
+    private void BindContract(SquadCombinedFigures fig)
+    {
+        _contract.IsVisible = fig.ContractYears is not null;
+        if (fig.ContractYears is not double years) return;
+        var text = years.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+        _contractText.Text = text;
+        _contractIcon.TextColor = _contractText.TextColor = FMDbApp.Converters.ScoreToneColorConverter.ColorOf(fig.ContractTone);
+        ToolTipProperties.SetText(_contract, $"Contract: {text} years left");
     }
 
     private void BindPlayingTime(SquadCombinedFigures fig)

@@ -1040,11 +1040,11 @@ public sealed class SquadSlotPanelView : ContentView, ISquadRowHost
             var entry = n < slot.NowEntries.Count ? slot.NowEntries[n] : null;
             if (entry?.Player is null && queued.Count > 0)
             {
-                _nowRows[n].Bind(queued.Dequeue(), this, ghost: true);
+                _nowRows[n].Bind(queued.Dequeue(), this, asTarget: true);
             }
             else
             {
-                _nowRows[n].Bind(entry, this, ghost: false);
+                _nowRows[n].Bind(entry, this, asTarget: false);
             }
         }
 

@@ -353,7 +353,7 @@ public sealed class SquadPlayerPickerContext : INotifyPropertyChanged
             ? ("", ScoreTone.Neutral)
             : SquadPlannerViewModel.FormatColumn(
                 column, player, _useProjection, _position, _role, _phase,
-                projectingNow: false, _figures, _ensureProjection is null);
+                prospect: false, _figures, _ensureProjection is null);
 
     private static string ScoreText(double? fit) => fit is double score ? SquadFormat.Fit(score) : "—";
 

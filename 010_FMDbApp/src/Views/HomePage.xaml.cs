@@ -129,7 +129,7 @@ public partial class HomePage : ContentPage
     private void OnSquadContractsTapped(object sender, TappedEventArgs e)
     {
         this.ShowPopupAsync(new HubContractsPopup(
-            _viewModel.SquadContractLines, showQuestion: false,
+            _viewModel.SquadContractLines, staff: false,
             _viewModel.ContractCaText, _viewModel.OpenPlayer,
             () => _viewModel.OpenCommand.Execute(_viewModel.ContractsSquadTile)));
     }
@@ -137,8 +137,8 @@ public partial class HomePage : ContentPage
     private void OnStaffContractsTapped(object sender, TappedEventArgs e)
     {
         this.ShowPopupAsync(new HubContractsPopup(
-            _viewModel.StaffContractLines, showQuestion: true,
-            _viewModel.ContractCaText, open: null,
+            _viewModel.StaffContractLines, staff: true,
+            _viewModel.ContractCaText, openPlayer: null,
             () => _viewModel.OpenCommand.Execute(_viewModel.ContractsStaffTile)));
     }
 
