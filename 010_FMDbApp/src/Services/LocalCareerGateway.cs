@@ -147,7 +147,7 @@ public sealed class LocalCareerGateway : ICareerGateway
                 new SquadMemberDto(
                     i.Row.UniqueId, i.Row.Name, i.Row.Age, i.Row.PositionSummary, null,
                     null, i.Row.CurrentAbility, i.Row.PotentialAbility, "Incoming",
-                    i.Row.Club ?? i.Row.ClubName, null, i.IncomingFrom)));
+                    i.Row.Club ?? i.Row.ClubName, null, i.Joining)));
             return new SquadDto(clubId, label, members, SaveMetaKeys.ReadTransferBudget(meta));
         }, ct);
 
@@ -186,7 +186,7 @@ public sealed class LocalCareerGateway : ICareerGateway
 
     public Task<IReadOnlyList<long>> ShortlistedPlayerIdsAsync(
         string careerKey, bool includeFolder = true, CancellationToken ct = default) =>
-        Guard(() => _shortlists.AllPlayerIds(includeFolder).Select(id => (long)id).ToList(), ct);
+        Guard<IReadOnlyList<long>>(() => _shortlists.AllPlayerIds(includeFolder).Select(id => (long)id).ToList(), ct);
 
     public Task<IReadOnlyList<ImportedCompetition>> CompetitionsAsync(
         string careerKey, CancellationToken ct = default) =>
@@ -320,12 +320,12 @@ public sealed class LocalCareerGateway : ICareerGateway
 
     /// <summary>
     /// Every database read calls this first. A database that won't open surfaces its status line as
-    /// a non-retryable GatewayException.
+    /// a GatewayException.
     /// </summary>
     private void Open()
     {
         if (!_db.EnsureOpen())
-            throw new GatewayException(_db.StatusLine, CanRetry: false, RebuildRequired: false);
+            throw new GatewayException(_db.StatusLine);
     }
 
     /// <summary>
@@ -338,9 +338,8 @@ public sealed class LocalCareerGateway : ICareerGateway
         catch (GatewayException) { throw; }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // Any other failure is wrapped with its message, marked non-retryable and needing no
-            // rebuild.
-            throw new GatewayException(ex.Message, CanRetry: false, RebuildRequired: false, ex);
+            // Any other failure is wrapped with its message and its cause.
+            throw new GatewayException(ex.Message, inner: ex);
         }
     }
 }
