@@ -114,6 +114,23 @@ public static class CareerSchema
         "PRIMARY KEY (PlayerUniqueId, HolderId, Season)");
 
     /// <summary>
+    /// One row per staff member: every column of <see cref="CareerReadSchema.StaffColumns"/> the
+    /// staff search reads from the file rather than works out (<see cref="IxreVia.Contracts.Staff.StaffRow.DerivedColumns"/>).
+    /// </summary>
+    public static string CreateStaffTable => Create(
+        "staff",
+        "StaffId INTEGER NOT NULL",
+        CareerReadSchema.StaffColumns
+            .Where(column => !IxreVia.Contracts.Staff.StaffRow.DerivedColumns.Contains(column.Property))
+            .Select(column => (column.Property, (Nullable.GetUnderlyingType(column.Type) ?? column.Type) switch
+            {
+                var type when type == typeof(string) => "TEXT",
+                var type when type == typeof(double) => "REAL",
+                _ => "INTEGER",
+            })),
+        "PRIMARY KEY (StaffId)");
+
+    /// <summary>
     /// The CREATE TABLE IF NOT EXISTS statement of <paramref name="table"/>, without its closing
     /// semicolon and with the comments inside it.
     /// </summary>
@@ -201,7 +218,8 @@ public static class CareerSchema
             PlayerDbSchema.CreatePlayerSeasonPositionsTable,
             PlayerDbSchema.SeasonPercentileTableSql,
             CreateDetailedStatsTable,
-            CreatePlayerAttributeSnapshotTable);
+            CreatePlayerAttributeSnapshotTable,
+            CreateStaffTable);
 
         const string create = "CREATE TABLE IF NOT EXISTS ";
         var statements = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

@@ -61,6 +61,27 @@ public sealed class CareerTable
     }
 
     /// <summary>
+    /// Appends one row with the named columns set, each value as the column's kind holds it (a
+    /// null stays null); the other columns stay null. Returns the row's index.
+    /// </summary>
+    internal int Append(params (string Column, object? Value)[] values)
+    {
+        var row = AddRow();
+        foreach (var (name, value) in values)
+        {
+            var column = Column(name) ?? throw new ArgumentException($"{Name} has no column {name}.", nameof(values));
+            var invariant = System.Globalization.CultureInfo.InvariantCulture;
+            switch (column.Kind)
+            {
+                case CareerColumnKind.Integer: column.Set(row, value is null ? (long?)null : Convert.ToInt64(value, invariant)); break;
+                case CareerColumnKind.Real: column.Set(row, value is null ? (double?)null : Convert.ToDouble(value, invariant)); break;
+                default: column.Set(row, value is null ? (string?)null : Convert.ToString(value, invariant)); break;
+            }
+        }
+        return row;
+    }
+
+    /// <summary>
     /// Keeps the rows <paramref name="keep"/> accepts, in their order, and drops the rest.
     /// Returns how many were dropped.
     /// </summary>

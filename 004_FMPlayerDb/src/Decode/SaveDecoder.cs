@@ -16,10 +16,12 @@ namespace FMPlayerDb.Decode;
 /// What the save gives, per player: ability, reputations, positions, attributes, height and body
 /// type, transfer value and caps from his live record; names, birth date, nation, traits and
 /// personality from his biography where the save locates one; his club from the save's team
-/// membership; his contract terms, wage and joined date from the save's contract records; and
-/// whether he is retiring. Each value a save supplied is stamped with its source, as the
-/// columns of <c>players</c> describe. The player's attributes at the save date go into
-/// <c>player_season_attributes</c>, and the save and its managed club into meta.
+/// membership, and the club he is on loan at from his registrations; his contract terms, wage
+/// and joined date from the save's contract records; and whether he is retiring. Each value a
+/// save supplied is stamped with its source, as the columns of <c>players</c> describe. The
+/// player's attributes at the save date go into <c>player_season_attributes</c>, and the save and
+/// its managed club into meta. Beside the players the save gives the club state, its team codes,
+/// the managed squads with their tactics, the season's detailed statistics and the staff.
 /// </remarks>
 public static partial class SaveDecoder
 {
@@ -115,8 +117,10 @@ public static partial class SaveDecoder
         cancellationToken.ThrowIfCancellationRequested();
 
         var clubNames = ClubNames(layer);
-        var membership = ApplyClubs(save, records, baseClubByUid, clubNames, fill, rowOf);
-        var (terms, joins, wages) = ApplyContracts(save, index, records, chosen, fill, rowOf);
+        var known = clubNames.Keys.ToHashSet();
+        var clubRecords = SaveClubRecordReader.Read(save, known);
+        var membership = ApplyClubs(save, records, chosen, baseClubByUid, clubRecords, clubNames, fill, rowOf);
+        var (terms, joins, wages, available) = ApplyContracts(save, index, records, chosen, fill, rowOf);
         var retirementFound = RetirementReader.TryReadUids(save, index, out var retiring);
         if (retirementFound)
         {
@@ -131,6 +135,13 @@ public static partial class SaveDecoder
         // Only the players this save loaded stay.
         var dropped = players.Retain(loaded.Contains);
         layer.Put(Snapshot(players, gameDate));
+        PutTeamCodes(layer, membership, clubRecords, clubNames);
+        ApplyClubState(layer, save, known, header);
+        var squads = PutSquads(layer, save, header, index, records, membership, clubNames, available);
+        layer.Put(SeasonStats(save, index, gameDate, fill, squads, cancellationToken));
+        layer.Put(Staff(save, names, layout, header, membership, clubNames, nations, nationIndex,
+            chosen.Values.Select(at => (records[at], bios[at])).ToList(), fill, rowOf, cancellationToken));
+        cancellationToken.ThrowIfCancellationRequested();
 
         var managed = FindManagedClub(header, layer, fill);
         var meta = ReadMeta(layer);
@@ -239,20 +250,29 @@ public static partial class SaveDecoder
     /// clubs cleared. Returns the membership the save gave.
     /// </summary>
     private static SaveClubMembership ApplyClubs(MappedFile save, IReadOnlyList<LiveRecord> records,
-        IReadOnlyDictionary<uint, uint> baseClubByUid, IReadOnlyDictionary<uint, (string? Short, string? Full)> clubNames,
-        PlayerColumns fill, IReadOnlyDictionary<uint, int> rowOf)
+        IReadOnlyDictionary<uint, int> chosen, IReadOnlyDictionary<uint, uint> baseClubByUid, SaveClubRecords clubRecords,
+        IReadOnlyDictionary<uint, (string? Short, string? Full)> clubNames, PlayerColumns fill, IReadOnlyDictionary<uint, int> rowOf)
     {
-        var known = clubNames.Keys.ToHashSet();
-        var clubRecords = SaveClubRecordReader.Read(save, known);
-        var membership = SaveClubMembershipReader.Read(save, records, baseClubByUid, clubRecords, known);
+        var membership = SaveClubMembershipReader.Read(save, records, baseClubByUid, clubRecords, clubNames.Keys.ToHashSet());
 
         (string?, string?) Names(uint id) => clubNames.TryGetValue(id, out var names) ? names : (null, null);
+        // Two clubs are one family when they share a parent club (a club is its own parent).
+        bool Family(uint a, uint b) => clubRecords.ParentByClub.GetValueOrDefault(a, a) == clubRecords.ParentByClub.GetValueOrDefault(b, b);
         foreach (var (uid, club) in membership.ClubByUid)
         {
             if (!rowOf.TryGetValue(uid, out var row))
                 continue;
-            fill.SetClub(row, club, Names);
+            // A loanee is placed where he plays; his club is the one his registrations name first.
+            var parent = SaveRegistrationReader.ParentClubIfOnLoan(
+                Registrations(save, records[chosen[uid]], uid, membership.ClubByCode), club, membership.ClubByCode, Family);
+            fill.SetClub(row, parent ?? club, Names);
             fill.Get("ClubSource").SetText(row, "save");
+            if (parent is not null)
+            {
+                fill.Get("LoanClubId").SetInt(row, club);
+                fill.Get("LoanClub").Set(row, Names(club).Item1);
+                fill.Get("LoanClubName").Set(row, Names(club).Item2);
+            }
         }
         foreach (var uid in membership.FreeAgentUids)
         {
@@ -269,7 +289,7 @@ public static partial class SaveDecoder
     /// (contract records), with ContractSource saying which of the two each player got. Returns
     /// how many players got terms, a joined date and a wage.
     /// </summary>
-    private static (int Terms, int Joins, int Wages) ApplyContracts(MappedFile save, PersonIndexTable index,
+    private static (int Terms, int Joins, int Wages, Dictionary<uint, long> Available) ApplyContracts(MappedFile save, PersonIndexTable index,
         IReadOnlyList<LiveRecord> records, IReadOnlyDictionary<uint, int> chosen, PlayerColumns fill,
         IReadOnlyDictionary<uint, int> rowOf)
     {
@@ -279,6 +299,8 @@ public static partial class SaveDecoder
             joined[contract.Uid] = contract.JoinedClub;
 
         int terms = 0, joins = 0, wages = 0;
+        // The team each player is made available for; 0 where his agreed importance names none.
+        var available = new Dictionary<uint, long>();
         foreach (var record in mine)
         {
             var uid = record.Uid!.Value;
@@ -288,6 +310,7 @@ public static partial class SaveDecoder
             {
                 hasTerms = true;
                 terms++;
+                available[uid] = agreed.AvailableForTeam ?? 0;
                 fill.Get("ContractStartDate").Set(row, Iso(agreed.ContractStart));
                 // An open-ended contract has no expiry.
                 var expiry = agreed.OpenEnded ? null : agreed.ContractExpiry;
@@ -314,7 +337,7 @@ public static partial class SaveDecoder
                 fill.Get("ContractSource").SetText(row,
                     hasTerms && hasJoined ? ContractSource.Save : hasTerms ? ContractSource.SaveTerms : ContractSource.SaveJoined);
         }
-        return (terms, joins, wages);
+        return (terms, joins, wages, available);
     }
 
     /// <summary>

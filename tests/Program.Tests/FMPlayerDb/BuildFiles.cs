@@ -10,7 +10,10 @@ namespace FMPlayerDbTests;
 /// A small game database and saves for the career build: the client database holds three name
 /// tables and ten thousand clubs (the least its readers accept), the people database no one, so
 /// every player comes from the save. The save is <see cref="TestSave"/>'s, with a biography for
-/// its first player (his name ids, birth date and personality) and a fixture section.
+/// its first player (his name ids, birth date and personality), a fixture section, and a section
+/// naming each team's club (a team list and its club record), one coach and one statistics run.
+/// Its first player is on loan at Club A from Club B, and its third plays for Club A too, so the
+/// managed club's first team holds three players.
 /// </summary>
 internal static class BuildFiles
 {
@@ -59,7 +62,69 @@ internal static class BuildFiles
         BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(bio), FmDate.Encode(BirthDate));
         gameDb.AsSpan(bio + 22, 8).Fill(12);
 
-        return TestSave.Write(path, [.. sections, ("fix_man", [3, 1, .. "tad."u8, .. new byte[64]])]);
+        // The loanee's registration entries (row, team, 0): Club B's team, then Club A's, where he plays.
+        var first = TestSave.RecordOffset(0);
+        BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(first + 140), TestSave.Players[0].RecIndex + 1);
+        BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(first + 144), TestSave.TeamB);
+        BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(first + 152), TestSave.Players[0].RecIndex + 1);
+        BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(first + 156), TestSave.TeamA);
+        BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(TestSave.RecordOffset(2) + 20), TestSave.TeamA);
+
+        return TestSave.Write(path, [.. sections, ("fix_man", [3, 1, .. "tad."u8, .. new byte[64]]), ("club_data", ClubData())]);
+    }
+
+    public const uint CoachId = 3_000_123;
+    public const int CoachWage = 2_500, Minutes = 900, Goals = 5;
+
+    /// <summary>
+    /// Each team's list (00 FF 00, one code) with its club record (ordinal, club id twice); a
+    /// coach's staff row (its code, then stamp and code, a 1, no attachments, the record) and his
+    /// contract with Club A's first team; then a statistics run of the first player (a header of his
+    /// row and team, two lines of the game's fm27 form, 155 bytes apart).
+    /// </summary>
+    private static byte[] ClubData()
+    {
+        byte[] d = [3, 1, .. "tad."u8, .. new byte[4090]];
+        void Put(int at, uint v) => BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(at), v);
+        foreach (var (at, team, club, ordinal) in new[] { (16, TestSave.TeamA, TestSave.ClubA, 0u), (48, TestSave.TeamB, TestSave.ClubB, 1u) })
+        {
+            d[at + 1] = 0xFF;
+            d[at + 3] = 1;
+            Put(at + 4, team);
+            Put(at + 8, ordinal);
+            Put(at + 12, club);
+            Put(at + 16, club);
+        }
+
+        const int row = 200, record = row + 11;
+        Put(row - 4, CoachId);
+        Put(row, CoachId);
+        Put(row + 4, CoachId);
+        d[row + 8] = 1;
+        BinaryPrimitives.WriteUInt16LittleEndian(d.AsSpan(record + 6), 120);   // CA
+        BinaryPrimitives.WriteUInt16LittleEndian(d.AsSpan(record + 8), 150);   // PA
+        d[record + 19] = 12;
+        d[record + 20 + 11 + 23] = 75;                                          // attacking coaching, in fifths
+        byte[] anchor = [3, 4, 0, 0, 0, 0, 0, 0, 0, 108, 7, 0, 0, 0, 0, 0, 0, 255, 255, 255, 255, 255, 255, 255, 255];
+        const int contract = record + 100, terms = contract + 44;
+        anchor.CopyTo(d, contract);
+        Put(terms + 24, CoachId + 1);
+        Put(terms + 28, TestSave.TeamA);
+        Put(terms + 36, CoachWage);
+        d[terms + 40] = 2;                                                      // coach
+
+        const int line = 1200;
+        d[line - 18] = 1;
+        Put(line - 17, TestSave.Players[0].RecIndex + 1);
+        Put(line - 13, TestSave.TeamA);
+        foreach (var at in new[] { line, line + 155 })
+        {
+            d[at] = 1;
+            d[at + 1] = 7;
+        }
+        BinaryPrimitives.WriteUInt16LittleEndian(d.AsSpan(line + 4), Minutes);
+        d[line + 9] = Goals;
+        return d;
     }
 
     /// <summary>Three name tables (id, length, name; ids climbing from 1), then the club records

@@ -1,7 +1,9 @@
 using FMDatabaseTests;
 using FMPlayerDb;
 using FMPlayerDb.Ingest;
+using IxreVia.Contracts;
 using IxreVia.Contracts.Import;
+using IxreVia.Contracts.Staff;
 using Program.Tests.Contracts;
 
 namespace FMPlayerDbTests;
@@ -41,6 +43,16 @@ public sealed class BuildTests
             Assert.Equal(("Ann Striker", 120, 150, 21), (player.Name, player.CurrentAbility, player.PotentialAbility, player.Age));
             // The save located no biography for the others: they are set aside, not listed.
             Assert.Null(query.FindById(TestSave.Players[1].Uid));
+
+            // He plays for the managed club's first team, on loan from the club his registrations name first.
+            var squad = query.ReadSquadPlayers().Single();
+            Assert.Equal((TestSave.ClubA, 0, TestSave.ClubB, TestSave.ClubA),
+                ((uint)squad.ManagedClubId, squad.TeamOrder, (uint)squad.Player.ClubId, (uint?)squad.Player.LoanClubId));
+            var season = query.QuerySeasonStats(new SeasonStatsFilter { Seasons = [FmSeason.Label(TestSave.GameDate)] }, null, 10).Rows.Single();
+            Assert.Equal(((double)BuildFiles.Minutes, (double)BuildFiles.Goals), (season.Minutes, season.Goals));
+            var coach = query.QueryStaff(new StaffFilter(), [], 0, 10).Rows.Single();
+            Assert.Equal((BuildFiles.CoachId, 2, TestSave.ClubA, BuildFiles.CoachWage, 15.0),
+                ((uint)coach.StaffId, coach.JobCode, (uint?)coach.ClubId, coach.WageGbpPerWeek, coach.CoachingAttacking));
         }
         Assert.Equal(3, Scalar(slot.Path, "SELECT COUNT(*) FROM unidentified_players;"));
         Assert.Equal(4, Scalar(slot.Path, "SELECT COUNT(*) FROM player_holders;"));

@@ -1,0 +1,214 @@
+using System.Globalization;
+using FMDatabase;
+using FMDatabase.Save;
+using FMPlugin.Contracts;
+using IxreVia.Contracts;
+using IxreVia.Contracts.Import;
+
+namespace FMPlayerDb.Decode;
+
+/// <summary>
+/// The tables a save gives beside its players, as the SQLite pipeline's appliers write them
+/// (<see cref="SaveSquadApplier"/>, <see cref="DetailedStatsApplier"/>): each is read with part
+/// 020's save readers and put into the layer whole.
+/// </summary>
+public static partial class SaveDecoder
+{
+    /// <summary>
+    /// The teams his registration entries name: his row, a team the save knows, a zero, between
+    /// his team key and his person row (where <see cref="SavePlayerSwap"/> finds them).
+    /// </summary>
+    private static List<uint> Registrations(MappedFile save, LiveRecord record, uint uid, IReadOnlyDictionary<uint, uint> clubByCode)
+    {
+        var row = record.RecIndex + 1;
+        var teams = new List<uint>();
+        if (SavePlayerSwap.PersonRow(save, record.Offset, row, uid) is not { } person)
+            return teams;
+        for (var c = record.Offset + 24; c + 8 <= person; c++)
+            if (save.U32(c) == row && save.U32(c + 8) == 0 && clubByCode.ContainsKey(save.U32(c + 4)))
+                teams.Add(save.U32(c + 4));
+        return teams;
+    }
+
+    /// <summary>The club each of the save's team codes belongs to, and each club's parent club.</summary>
+    private static void PutTeamCodes(CareerLayer layer, SaveClubMembership membership, SaveClubRecords clubRecords,
+        IReadOnlyDictionary<uint, (string? Short, string? Full)> clubNames)
+    {
+        var codes = CareerSchema.NewTable("save_team_codes");
+        foreach (var (code, club) in membership.ClubByCode)
+        {
+            var (shortName, fullName) = clubNames.GetValueOrDefault(club);
+            codes.Append(("TeamCode", code), ("ClubId", club), ("Club", shortName), ("ClubName", fullName));
+        }
+        var parents = CareerSchema.NewTable("save_club_parents");
+        foreach (var (club, parent) in clubRecords.ParentByClub)
+            parents.Append(("ClubId", club), ("ParentClubId", parent));
+        layer.Put(codes);
+        layer.Put(parents);
+    }
+
+    /// <summary>
+    /// Each club's reputation and balance from its club record, and its division from the save's
+    /// league tables, stamped 'save' where the save gave them; the shipped values stand elsewhere.
+    /// </summary>
+    private static void ApplyClubState(CareerLayer layer, MappedFile save, IReadOnlySet<uint> known, SaveHeader header)
+    {
+        if (layer.Find("club_state") is not { } table)
+            return;
+        var states = SaveClubStateReader.Read(save, known, FmGame.FromBuild(header.Build)?.Edition);
+        var divisions = SaveClubDivisions.ToClubDivisions(SaveClubDivisions.Read(save, known));
+        var clubId = table.Column("ClubId")!;
+        for (var row = 0; row < table.Rows; row++)
+        {
+            var id = (uint)clubId.GetInt(row)!.Value;
+            if (states.TryGetValue(id, out var state))
+            {
+                table.Column("Reputation")!.SetInt(row, state.Reputation);
+                table.Column("BalanceGbp")!.SetInt(row, state.BalanceGbp);
+                table.Column("StateSource")!.SetText(row, "save");
+            }
+            if (divisions.TryGetValue(id, out var division))
+            {
+                table.Column("DivisionId")!.SetInt(row, division);
+                table.Column("DivisionSeason")!.SetInt(row, FmSeason.StartYear(header.GameDate));
+                table.Column("DivisionSource")!.SetText(row, "save");
+            }
+        }
+    }
+
+    /// <summary>
+    /// The human managers' squads, each squad player with the team he is made available for, and
+    /// the managed clubs' tactics and squad dynamics. Returns the squads.
+    /// </summary>
+    private static IReadOnlyList<SaveClubSquads> PutSquads(CareerLayer layer, MappedFile save, SaveHeader header,
+        PersonIndexTable index, IReadOnlyList<LiveRecord> records, SaveClubMembership membership,
+        IReadOnlyDictionary<uint, (string? Short, string? Full)> clubNames, IReadOnlyDictionary<uint, long> available)
+    {
+        // Loanees count for the club they play for, which is where the membership places them.
+        var squads = SaveSquadReader.Read(save, header, null, membership.ClubByUid, index,
+            SaveSquadReader.Scan(save, records.Where(record => record.Uid is not null)));
+        var table = CareerSchema.NewTable("save_squads");
+        var members = CareerSchema.NewTable("save_squad_players");
+        foreach (var club in squads)
+        {
+            var (shortName, fullName) = clubNames.GetValueOrDefault(club.ManagedClubId);
+            foreach (var team in club.Teams)
+            {
+                var id = table.Rows + 1;
+                table.Append(("Id", id), ("CareerId", club.CareerId), ("ManagerName", club.ManagerName),
+                    ("ManagedClubId", club.ManagedClubId), ("ManagedClubName", fullName ?? club.ManagedClubName),
+                    ("ManagedClubShortName", shortName ?? club.ManagedClubShortName ?? club.ManagedClubName),
+                    ("TeamCode", team.TeamCode), ("TeamOrder", team.TeamOrder), ("BucketKey", team.BucketKey),
+                    ("DisplayName", team.DisplayName), ("PlayerCount", team.PlayerUids.Count));
+                // NULL: no agreed importance of his was read; 0: one was, naming no team.
+                foreach (var uid in team.PlayerUids.Distinct())
+                    members.Append(("SquadId", id), ("UniqueId", uid), ("TeamCode", team.TeamCode), ("BucketKey", team.BucketKey),
+                        ("AvailableForTeamCode", available.TryGetValue(uid, out var code) ? code : (long?)null));
+            }
+        }
+
+        var tactics = CareerSchema.NewTable("save_tactics");
+        var slots = CareerSchema.NewTable("save_tactic_slots");
+        foreach (var tactic in SaveTacticReader.ReadManaged(save, squads, index))
+        {
+            tactics.Append(("TacticIndex", tactic.Index), ("Name", tactic.Name),
+                ("TeamInstructionsLow", unchecked((long)tactic.TeamInstructionsLow)),
+                ("TeamInstructionsHigh", unchecked((long)tactic.TeamInstructionsHigh)));
+            for (var s = 0; s < tactic.Slots.Count; s++)
+            {
+                var slot = tactic.Slots[s];
+                slots.Append(("TacticIndex", tactic.Index), ("Slot", s),
+                    ("InPossessionPosition", slot.InPossessionPosition), ("InPossessionRole", unchecked((long)slot.InPossessionRole)),
+                    ("InPossessionInstructions", unchecked((long)slot.InPossessionInstructions)),
+                    ("OutOfPossessionPosition", slot.OutOfPossessionPosition), ("OutOfPossessionRole", unchecked((long)slot.OutOfPossessionRole)),
+                    ("OutOfPossessionInstructions", unchecked((long)slot.OutOfPossessionInstructions)),
+                    ("OutOfPossessionSlot", slot.OutOfPossessionSlot));
+            }
+        }
+
+        var dynamics = CareerSchema.NewTable("save_squad_dynamics");
+        foreach (var row in SaveSquadDynamicsReader.ReadManaged(save, squads, index))
+            dynamics.Append(("UniqueId", row.UniqueId), ("TeamCode", row.TeamCode), ("SocialGroup", row.SocialGroup),
+                ("GroupPosition", row.GroupPosition), ("Influence", row.Influence),
+                ("Factors", SaveSquadDynamicsReader.FactorText(row.Factors)), ("ComputedOn", SaveSquadDynamicsReader.DateText(row.ComputedOn)));
+
+        foreach (var put in new[] { table, members, tactics, slots, dynamics })
+            layer.Put(put);
+        return squads;
+    }
+
+    /// <summary>The season's detailed statistics of the loaded players, as <see cref="DetailedStatsApplier"/> writes them.</summary>
+    private static CareerTable SeasonStats(MappedFile save, PersonIndexTable index, DateOnly gameDate, PlayerColumns fill,
+        IReadOnlyList<SaveClubSquads> squads, CancellationToken cancellationToken)
+    {
+        var players = new Dictionary<uint, DetailedStatsApplier.PlayerClub>();
+        for (var row = 0; row < fill.Table.Rows; row++)
+        {
+            var nationId = fill.Get("NationId").GetInt(row);
+            players[(uint)fill.Get("UniqueId").GetInt(row)!.Value] = new(fill.Get("ClubId").GetInt(row),
+                fill.Get("Club").GetText(row), fill.Get("ClubName").GetText(row), nationId,
+                fill.Get("Nation").GetText(row), fill.Get("NationName").GetText(row), fill.Get("NationCode").GetText(row));
+        }
+        var squadClubs = new Dictionary<uint, long>();
+        foreach (var club in squads)
+            foreach (var team in club.Teams)
+                squadClubs[team.TeamCode] = club.ManagedClubId;
+
+        var stats = CareerSchema.NewTable("player_season_stats");
+        foreach (var values in DetailedStatsApplier.Rows(save, index, gameDate, players, squadClubs,
+            new DetailedStatsApplier.Tally(), cancellationToken))
+            stats.Append([.. DetailedStatsApplier.Columns.Zip(values)]);
+        return stats;
+    }
+
+    /// <summary>
+    /// The save's staff: its staff rows with the human manager, and the players who carry a staff
+    /// block, each once, with the club the contract's team belongs to.
+    /// </summary>
+    private static CareerTable Staff(MappedFile save, NameTables names, PersonRecordLayout layout, SaveHeader header,
+        SaveClubMembership membership, IReadOnlyDictionary<uint, (string? Short, string? Full)> clubNames,
+        NationTable nations, NationIndex nationIndex, IReadOnlyList<(LiveRecord, LiveBio?)> players,
+        PlayerColumns fill, IReadOnlyDictionary<uint, int> rowOf, CancellationToken cancellationToken)
+    {
+        var staff = CareerSchema.NewTable("staff");
+        var members = SaveStaffReader.WithHuman(SaveStaffReader.Read(save, names, layout, membership.ClubByCode, cancellationToken), save, header, layout)
+            .Concat(SavePlayerStaffReader.Read(save, players));
+        foreach (var member in members.DistinctBy(member => member.Key))
+        {
+            var name = member.Name;
+            var nationId = nationIndex.LiveNationId(member.NationCode);
+            var (low, high, range) = SaveStaffReader.DecodePotential(member.PotentialAbilityRaw);
+            uint? club = member.EmployerClubId is 0 or uint.MaxValue ? null : member.EmployerClubId;
+            var preferred = SaveStaffReader.TopPreferenceJob(member.JobPreferences);
+            long? playerClub = member.PlayerUid is { } uid && rowOf.TryGetValue(uid, out var row) ? fill.Get("ClubId").GetInt(row) : null;
+            var personality = member.Personality ?? [];
+            staff.Append([
+                ("StaffId", member.Key),
+                ("Name", name is { } block ? names.DisplayName(in block) : null),
+                ("FirstName", name is { } first ? names.FirstName(first.FirstNameId) : null),
+                ("Surname", name is { } last ? names.Surname(last.SurnameId) : null),
+                ("CommonName", name is { } common ? names.CommonName(in common) : null),
+                ("DateOfBirth", Iso(member.DateOfBirth)),
+                ("Age", member.DateOfBirth is { } born ? PlayerColumns.AgeOn(born, header.GameDate) : null),
+                ("NationId", nationId == 0 ? null : nationId), ("NationName", nations.Find(nationId)?.Name),
+                ("ClubId", club), ("ClubName", club is { } id ? clubNames.GetValueOrDefault(id).Full : null),
+                ("TeamCode", member.TeamCode == 0 ? null : member.TeamCode),
+                ("JobCode", member.Job), ("Job", SaveStaffReader.JobLabel(member.Job)), ("JobTitleCode", member.JobTitle),
+                ("CoachingSpecialism", SaveStaffReader.SpecialismLabel(member.CoachingSpecialism)),
+                ("PreferredJobCode", preferred), ("PreferredJob", preferred is null ? null : SaveStaffReader.JobLabel(preferred)),
+                ("WageGbpPerWeek", member.Wage), ("ContractStartDate", Iso(member.ContractStart)),
+                ("ContractExpiryDate", Iso(member.ContractExpiry)), ("ContractJoinedDate", Iso(member.JoinedClub)),
+                ("JobPreferences", member.JobPreferences is { } bytes ? Convert.ToHexString(bytes) : null),
+                ("FootballGame", member.FootballGame), ("PlayerUid", member.PlayerUid), ("PlayerClubId", playerClub),
+                ("CurrentAbility", member.CurrentAbility), ("PotentialAbility", range ? null : high),
+                ("PotentialAbilityMin", low), ("PotentialAbilityMax", high), ("PotentialAbilityIsRange", range ? 1 : 0),
+                ("HomeReputation", member.HomeReputation), ("CurrentReputation", member.CurrentReputation),
+                ("WorldReputation", member.WorldReputation),
+                .. SaveStaffReader.Named.Select(a => (a.Name, (object?)SaveStaffReader.Value(member, a.Offset))),
+                .. SaveStaffReader.FormationOffsets.Select(f => (f.Name, (object?)SaveStaffReader.Formation(member, f.Offset))),
+                .. PlayerColumns.PersonalityColumnNames.Select((column, i) => (column, i < personality.Length ? (object?)personality[i] : null)),
+            ]);
+        }
+        return staff;
+    }
+}
