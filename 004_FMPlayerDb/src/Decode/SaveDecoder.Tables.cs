@@ -211,4 +211,131 @@ public static partial class SaveDecoder
         }
         return staff;
     }
+    /// <summary>
+    /// The loaded players' faces: each player's appearance from the save (its name tails, live
+    /// record and appearance block), and whether FM's person flag marks him created.
+    /// </summary>
+    private static void ApplyAppearance(MappedFile save, PersonIndexTable index, IReadOnlyList<LiveRecord> records,
+        PlayerColumns fill, DateOnly gameDate)
+    {
+        var rowOf = new Dictionary<uint, int>();
+        var born = new Dictionary<uint, DateOnly>();
+        for (var row = 0; row < fill.Table.Rows; row++)
+        {
+            var uid = (uint)fill.Get("UniqueId").GetInt(row)!.Value;
+            rowOf[uid] = row;
+            if (fill.Get("SaveBioLocated").GetInt(row) == 1 && ParseDate(fill.Get("DateOfBirth").GetText(row)) is { } date)
+                born[uid] = date;
+        }
+        foreach (var (uid, look) in AppearanceReader.Read(save, index, records, datesOfBirth: born, gameDate: gameDate, isFemale: index.IsFemale))
+        {
+            if (!rowOf.TryGetValue(uid, out var row))
+                continue;
+            foreach (var (column, value) in new (string, long?)[]
+            {
+                ("Ethnicity", look.Ethnicity), ("HairColour", look.HairColour), ("HairLength", look.HairLength),
+                ("SkinTone", look.SkinTone), ("BodyType", look.BodyType), ("WeightKg", look.WeightKg),
+                ("AppearanceFlags", look.Flags), ("AppearanceGenerated", look.AppearanceGenerated is { } rolled ? rolled ? 1 : 0 : null),
+                ("EyeColour", look.EyeColour), ("FacialHairLength", look.FacialHairLength),
+                ("FacialHairColour", look.FacialHairColour), ("FaceDetail", look.FaceDetail),
+                ("HairColourGroup", look.HairColourGroup), ("PersonFlags", look.PersonFlags),
+            })
+                if (value is not null)
+                    fill.Get(column).SetInt(row, value.Value);
+            // FM's own mark of a created person comes first, wherever the save gave a flag word.
+            if (FmPersonFlags.IsCreated(look.PersonFlags) is { } created)
+                fill.Get("IsNewgen").SetInt(row, created ? 1 : 0);
+        }
+    }
+
+    /// <summary>
+    /// What the save records of each loaded person beside his record: role ratings, match and
+    /// training exposure, languages, nation familiarity and relationships, the teams' interest in
+    /// him, an agreed move, and his appearance log with his clubs' results and his caps.
+    /// </summary>
+    private static void PutPersonTables(CareerLayer layer, MappedFile save, PersonIndexTable index,
+        IReadOnlyList<LiveRecord> records, IReadOnlyList<LiveBio?> bios, PersonRecordLayout layout, NationIndex nations,
+        SaveClubMembership membership, SaveClubRecords clubRecords, IReadOnlyDictionary<uint, (string? Short, string? Full)> clubNames,
+        DateOnly gameDate, Func<uint, bool> keep)
+    {
+        CareerTable Table(string name, IEnumerable<(string, object?)[]> rows)
+        {
+            var table = CareerSchema.NewTable(name);
+            foreach (var row in rows)
+                table.Append(row);
+            layer.Put(table);
+            return table;
+        }
+
+        Table("save_role_ratings", SaveMatchExposureReader.RoleRatingRows(records, keep)
+            .Select(r => new (string, object?)[] { ("UniqueId", r.PersonUid), ("BestInPossession", r.InPossession), ("BestOutOfPossession", r.OutOfPossession) }));
+        Table("save_match_exposure", SaveMatchExposureReader.Rows(save, records, keep)
+            .Select(r => new (string, object?)[] { ("UniqueId", r.UniqueId), ("Area", r.Area), ("Setting", r.Setting), ("Value", r.Value), ("LastUpdate", Iso(r.LastUpdate)) }));
+        Table("save_training_records", SaveTrainingRecordReader.Rows(save, records, keep, gameDate)
+            .Select(r => new (string, object?)[]
+            {
+                ("UniqueId", r.UniqueId), ("Seq", r.Seq), ("Day", r.Record.Day), ("DaysAgo", r.DaysAgo), ("ShapeKey", r.Record.ShapeKey),
+                ("Area", r.Record.Area), ("SessionType", r.Record.SessionType), ("Setting", r.Record.Setting), ("National", r.Record.National),
+                ("IsShape", r.Record.IsShape), ("CoachQuality", r.Record.CoachQuality), ("LearningMedian", r.Record.LearningMedian),
+                ("WeeksAtTeam", r.Record.WeeksAtTeam),
+            }));
+        Table("save_person_language", SavePersonLanguageReader.Languages(save, records, bios, keep)
+            .Select(r => new (string, object?)[] { ("UniqueId", r.UniqueId), ("LanguageId", r.LanguageId) }));
+        Table("save_person_language_level", SavePersonLanguageReader.LanguageLevels(save, records, bios, keep)
+            .Select(r => new (string, object?)[] { ("UniqueId", r.UniqueId), ("LanguageId", r.LanguageId), ("Level", r.Level) }));
+        Table("save_person_nation_familiarity", SavePersonLanguageReader.NationFamiliarity(save, records, bios, nations, layout, keep)
+            .Select(r => new (string, object?)[] { ("UniqueId", r.UniqueId), ("Position", r.Position), ("NationId", r.NationId), ("Level", r.Level), ("Flag", r.Flag) }));
+        Table("save_person_relationship", SavePersonRelationshipReader.Rows(save, records, bios, index.ResolveRow, nations, layout, keep)
+            .Select(r => new (string, object?)[]
+            {
+                ("UniqueId", r.UniqueId), ("Position", r.Position), ("Kind", r.Kind), ("Type", r.Type), ("TargetUid", r.TargetUid),
+                ("TargetNationId", r.TargetNationId), ("Level", r.Level), ("Level2", r.Level2), ("Payload", r.Payload),
+            }));
+
+        // A team's report on a player it knows; the first of a team's reports on him stands.
+        Table("save_interest", SaveInterestReader.Read(save, membership.ClubByCode.ContainsKey)
+            .Select(e => (Entry: e, Uid: index.ResolveRow(e.PersonRow)))
+            .Where(e => e.Uid is { } uid && keep(uid))
+            .DistinctBy(e => (e.Entry.TeamKey, e.Uid))
+            .Select(e => new (string, object?)[]
+            {
+                ("TeamCode", e.Entry.TeamKey), ("UniqueId", e.Uid), ("Interest", e.Entry.Interest), ("ReportDate", Iso(e.Entry.ReportDate)),
+                ("SourceId", e.Entry.SourceId), ("SourceKind", e.Entry.SourceKind),
+            }));
+        Table("save_future_transfers", records
+            .Where(r => r.Uid is { } uid && keep(uid))
+            .Select(r => SaveFutureTransferReader.Read(save, r, index, clubNames.ContainsKey))
+            .OfType<SaveFutureTransfer>()
+            .DistinctBy(t => t.Uid)
+            .Select(t => new (string, object?)[]
+            {
+                ("UniqueId", t.Uid), ("ClubId", t.ClubId), ("Club", clubNames.GetValueOrDefault(t.ClubId).Short),
+                ("ClubName", clubNames.GetValueOrDefault(t.ClubId).Full), ("TransferDate", Iso(t.TransferDate)),
+                ("AgreedDate", Iso(t.AgreedOn)), ("ContractExpiry", Iso(t.ContractExpiry)),
+            }));
+
+        // The appearance log: the last year's matches per player, club, band and kind; each
+        // player's first game at each club over the whole log; his clubs' results and his caps.
+        if (SaveAppearanceLogReader.ReadEntry(save, gameDate: gameDate) is not { } log)
+            return;
+        uint? ClubOf(uint code) => membership.ClubByCode.TryGetValue(code, out var club) ? club : null;
+        Table("save_player_appearances", SaveAppearanceLogReader.Summarise(log.Appearances, index.ResolveRow, ClubOf, gameDate)
+            .Where(a => keep(a.Uid))
+            .Select(a => new (string, object?)[]
+            {
+                ("UniqueId", a.Uid), ("ClubId", a.ClubId), ("Band", a.Band), ("Kind", a.Kind), ("Matches", a.Matches),
+                ("Played", a.Played), ("MinutesAvailable", a.MinutesAvailable), ("MinutesPlayed", a.MinutesPlayed),
+            }));
+        var used = UsedPlayerDataRows.From(log, SaveAppearanceLogReader.Summarise(log.Appearances, index.ResolveRow, ClubOf, null),
+            index.ResolveRow, clubRecords.OrdinalByClub);
+        Table("save_player_club_starts", used.Starts.Where(s => keep(s.Uid)).Select(s => new (string, object?)[]
+            { ("UniqueId", s.Uid), ("ClubId", s.ClubId), ("FirstPlayed", Iso(s.FirstPlayed)), ("FirstKind", s.FirstKind) }));
+        Table("save_club_results", used.ClubResults.Select(r => new (string, object?)[]
+            { ("ClubId", r.ClubId), ("Seq", r.Seq), ("ResultDate", Iso(r.Entry.Date)), ("Kind", r.Entry.Kind), ("Bucket", r.Entry.Bucket) }));
+        Table("save_player_internationals", used.Internationals.Where(i => keep(i.Uid)).Select(i => new (string, object?)[]
+        {
+            ("UniqueId", i.Uid), ("Team", i.Team), ("Seq", i.Seq), ("Year", i.Match.Year), ("Month", i.Match.Month),
+            ("Played", i.Match.Played), ("Friendly", i.Match.Friendly), ("Tournament", i.Match.Tournament),
+        }));
+    }
 }

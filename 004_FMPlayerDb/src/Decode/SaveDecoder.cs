@@ -17,11 +17,13 @@ namespace FMPlayerDb.Decode;
 /// type, transfer value and caps from his live record; names, birth date, nation, traits and
 /// personality from his biography where the save locates one; his club from the save's team
 /// membership, and the club he is on loan at from his registrations; his contract terms, wage
-/// and joined date from the save's contract records; and whether he is retiring. Each value a
-/// save supplied is stamped with its source, as the columns of <c>players</c> describe. The
-/// player's attributes at the save date go into <c>player_season_attributes</c>, and the save and
-/// its managed club into meta. Beside the players the save gives the club state, its team codes,
-/// the managed squads with their tactics, the season's detailed statistics and the staff.
+/// and joined date from the save's contract records; whether he is retiring; and his face, and
+/// FM's mark of a created person, from his appearance. Each value a save supplied is stamped with
+/// its source, as the columns of <c>players</c> describe. The player's attributes at the save
+/// date go into <c>player_season_attributes</c>, and the save and its managed club into meta. Beside the
+/// players the save gives the club state, its team codes, the managed squads with their tactics,
+/// the season's detailed statistics, the staff, and what it records of each person (role ratings,
+/// exposure, languages, relationships, interest, agreed moves and the appearance log).
 /// </remarks>
 public static partial class SaveDecoder
 {
@@ -135,6 +137,9 @@ public static partial class SaveDecoder
         // Only the players this save loaded stay.
         var dropped = players.Retain(loaded.Contains);
         layer.Put(Snapshot(players, gameDate));
+        ApplyAppearance(save, index, records, fill, gameDate);
+        var kept = Enumerable.Range(0, players.Rows).Select(row => (uint)uniqueId.GetInt(row)!.Value).ToHashSet();
+        PutPersonTables(layer, save, index, records, bios, layout, nationIndex, membership, clubRecords, clubNames, gameDate, kept.Contains);
         PutTeamCodes(layer, membership, clubRecords, clubNames);
         ApplyClubState(layer, save, known, header);
         var squads = PutSquads(layer, save, header, index, records, membership, clubNames, available);
