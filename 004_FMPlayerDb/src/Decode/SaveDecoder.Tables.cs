@@ -137,8 +137,11 @@ public static partial class SaveDecoder
         return squads;
     }
 
-    /// <summary>The season's detailed statistics of the loaded players, as <see cref="DetailedStatsApplier"/> writes them.</summary>
-    private static CareerTable SeasonStats(MappedFile save, PersonIndexTable index, DateOnly gameDate, PlayerColumns fill,
+    /// <summary>
+    /// The season's detailed statistics of the loaded players, as <see cref="DetailedStatsApplier"/>
+    /// writes them, and each stint's positions played, as <see cref="PositionsBackfill"/> writes them.
+    /// </summary>
+    private static void SeasonStats(CareerLayer layer, MappedFile save, PersonIndexTable index, DateOnly gameDate, PlayerColumns fill,
         IReadOnlyList<SaveClubSquads> squads, CancellationToken cancellationToken)
     {
         var players = new Dictionary<uint, DetailedStatsApplier.PlayerClub>();
@@ -155,10 +158,17 @@ public static partial class SaveDecoder
                 squadClubs[team.TeamCode] = club.ManagedClubId;
 
         var stats = CareerSchema.NewTable("player_season_stats");
-        foreach (var values in DetailedStatsApplier.Rows(save, index, gameDate, players, squadClubs,
-            new DetailedStatsApplier.Tally(), cancellationToken))
+        var tally = new DetailedStatsApplier.Tally();
+        foreach (var values in DetailedStatsApplier.Rows(save, index, gameDate, players, squadClubs, tally, cancellationToken))
             stats.Append([.. DetailedStatsApplier.Columns.Zip(values)]);
-        return stats;
+        var positions = CareerSchema.NewTable("player_season_positions");
+        foreach (var (uid, stint, list) in tally.Positions)
+            foreach (var p in list)
+                positions.Append(("PlayerUniqueId", uid), ("HolderId", 0), ("Season", FmSeason.Label(gameDate)), ("Stint", stint),
+                    ("Slot", p.Slot), ("Position", p.Position), ("GameDate", Iso(gameDate)), ("Games", p.Games), ("Goals", p.Goals),
+                    ("Assists", p.Assists), ("CleanSheets", p.CleanSheets), ("AdditiveStat", p.AdditiveStat));
+        layer.Put(stats);
+        layer.Put(positions);
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ namespace FMPlayerDb.Decode;
 /// its source, as the columns of <c>players</c> describe. The player's attributes at the save
 /// date go into <c>player_season_attributes</c>, and the save and its managed club into meta. Beside the
 /// players the save gives the club state, its team codes, the managed squads with their tactics,
-/// the season's detailed statistics, the staff, and what it records of each person (role ratings,
+/// the season's detailed statistics and positions played, the staff, and what it records of each person (role ratings,
 /// exposure, languages, relationships, interest, agreed moves and the appearance log).
 /// </remarks>
 public static partial class SaveDecoder
@@ -143,7 +143,7 @@ public static partial class SaveDecoder
         PutTeamCodes(layer, membership, clubRecords, clubNames);
         ApplyClubState(layer, save, known, header);
         var squads = PutSquads(layer, save, header, index, records, membership, clubNames, available);
-        layer.Put(SeasonStats(save, index, gameDate, fill, squads, cancellationToken));
+        SeasonStats(layer, save, index, gameDate, fill, squads, cancellationToken);
         layer.Put(Staff(save, names, layout, header, membership, clubNames, nations, nationIndex,
             chosen.Values.Select(at => (records[at], bios[at])).ToList(), fill, rowOf, cancellationToken));
         cancellationToken.ThrowIfCancellationRequested();

@@ -74,13 +74,13 @@ internal static class BuildFiles
     }
 
     public const uint CoachId = 3_000_123;
-    public const int CoachWage = 2_500, Minutes = 900, Goals = 5;
+    public const int CoachWage = 2_500, Minutes = 900, Goals = 5, StrikerSlot = 12;
 
     /// <summary>
     /// Each team's list (00 FF 00, one code) with its club record (ordinal, club id twice); a
     /// coach's staff row (its code, then stamp and code, a 1, no attachments, the record) and his
     /// contract with Club A's first team; then a statistics run of the first player (a header of his
-    /// row and team, two lines of the game's fm27 form, 155 bytes apart).
+    /// row and team, two lines of the game's fm27 form, 155 bytes apart, and the positions he played).
     /// </summary>
     private static byte[] ClubData()
     {
@@ -124,6 +124,18 @@ internal static class BuildFiles
         }
         BinaryPrimitives.WriteUInt16LittleEndian(d.AsSpan(line + 4), Minutes);
         d[line + 9] = Goals;
+        // After the run, its positions list (one entry: a 2, two bytes, the slot, games and goals),
+        // sixteen empty result slots, and the header's tag, row and team again.
+        const int positions = line + 2 * 155;
+        Put(positions, 1);
+        d[positions + 4] = 2;
+        d[positions + 7] = StrikerSlot;
+        d[positions + 8] = 10;
+        d[positions + 9] = Goals;
+        d[positions + 12] = 16;
+        d[positions + 61] = 1;
+        Put(positions + 62, TestSave.Players[0].RecIndex + 1);
+        Put(positions + 66, TestSave.TeamA);
         return d;
     }
 

@@ -48,8 +48,10 @@ public sealed class BuildTests
             var squad = query.ReadSquadPlayers().Single();
             Assert.Equal((TestSave.ClubA, 0, TestSave.ClubB, TestSave.ClubA),
                 ((uint)squad.ManagedClubId, squad.TeamOrder, (uint)squad.Player.ClubId, (uint?)squad.Player.LoanClubId));
-            var season = query.QuerySeasonStats(new SeasonStatsFilter { Seasons = [FmSeason.Label(TestSave.GameDate)] }, null, 10).Rows.Single();
+            var label = FmSeason.Label(TestSave.GameDate);
+            var season = query.QuerySeasonStats(new SeasonStatsFilter { Seasons = [label] }, null, 10).Rows.Single();
             Assert.Equal(((double)BuildFiles.Minutes, (double)BuildFiles.Goals), (season.Minutes, season.Goals));
+            Assert.Equal(BuildFiles.StrikerSlot, query.ReadSeasonPositions([TestSave.Players[0].Uid], [label]).Single().Slot);
             var coach = query.QueryStaff(new StaffFilter(), [], 0, 10).Rows.Single();
             Assert.Equal((BuildFiles.CoachId, 2, TestSave.ClubA, BuildFiles.CoachWage, 15.0),
                 ((uint)coach.StaffId, coach.JobCode, (uint?)coach.ClubId, coach.WageGbpPerWeek, coach.CoachingAttacking));
