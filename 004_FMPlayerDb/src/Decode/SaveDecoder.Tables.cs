@@ -200,7 +200,8 @@ public static partial class SaveDecoder
                 ("CommonName", name is { } common ? names.CommonName(in common) : null),
                 ("DateOfBirth", Iso(member.DateOfBirth)),
                 ("Age", member.DateOfBirth is { } born ? PlayerColumns.AgeOn(born, header.GameDate) : null),
-                ("NationId", nationId == 0 ? null : nationId), ("NationName", nations.Find(nationId)?.Name),
+                // 0 is no nation the save names, as on players.
+                ("NationId", nationId), ("NationName", nations.Find(nationId)?.Name),
                 ("ClubId", club), ("ClubName", club is { } id ? clubNames.GetValueOrDefault(id).Full : null),
                 ("TeamCode", member.TeamCode == 0 ? null : member.TeamCode),
                 ("JobCode", member.Job), ("Job", SaveStaffReader.JobLabel(member.Job)), ("JobTitleCode", member.JobTitle),
