@@ -1,4 +1,3 @@
-using System.Globalization;
 using FMDatabase;
 using FMDatabase.Save;
 using FMPlugin.Contracts;
@@ -8,9 +7,9 @@ using IxreVia.Contracts.Import;
 namespace FMPlayerDb.Decode;
 
 /// <summary>
-/// The tables a save gives beside its players, as the SQLite pipeline's appliers write them
-/// (<see cref="SaveSquadApplier"/>, <see cref="DetailedStatsApplier"/>): each is read with part
-/// 020's save readers and put into the layer whole.
+/// The tables a save gives beside its players, each read with part 020's save readers and put
+/// into the layer whole; the squads and statistics as the SQLite pipeline's appliers write them
+/// (<see cref="SaveSquadApplier"/>, <see cref="DetailedStatsApplier"/>, <see cref="PositionsBackfill"/>).
 /// </summary>
 public static partial class SaveDecoder
 {

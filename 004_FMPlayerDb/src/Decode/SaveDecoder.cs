@@ -20,10 +20,11 @@ namespace FMPlayerDb.Decode;
 /// and joined date from the save's contract records; whether he is retiring; and his face, and
 /// FM's mark of a created person, from his appearance. Each value a save supplied is stamped with
 /// its source, as the columns of <c>players</c> describe. The player's attributes at the save
-/// date go into <c>player_season_attributes</c>, and the save and its managed club into meta. Beside the
-/// players the save gives the club state, its team codes, the managed squads with their tactics,
-/// the season's detailed statistics and positions played, the staff, and what it records of each person (role ratings,
-/// exposure, languages, relationships, interest, agreed moves and the appearance log).
+/// date go into <c>player_season_attributes</c>, and the save and its managed club into meta.
+/// Beside the players the save gives the club state, its team codes, the managed squads with
+/// their tactics, the season's detailed statistics and positions played, the staff, and what it
+/// records of each person (role ratings, exposure, languages, relationships, interest, agreed
+/// moves and the appearance log).
 /// </remarks>
 public static partial class SaveDecoder
 {
@@ -251,8 +252,9 @@ public static partial class SaveDecoder
     }
 
     /// <summary>
-    /// Each player's club by the save's team membership, stamped 'save', and the free agents'
-    /// clubs cleared. Returns the membership the save gave.
+    /// Each player's club by the save's team membership, stamped 'save', a loanee's parent club
+    /// with the club he plays for as his loan club, and the free agents' clubs cleared. Returns
+    /// the membership the save gave.
     /// </summary>
     private static SaveClubMembership ApplyClubs(MappedFile save, IReadOnlyList<LiveRecord> records,
         IReadOnlyDictionary<uint, int> chosen, IReadOnlyDictionary<uint, uint> baseClubByUid, SaveClubRecords clubRecords,
