@@ -6,6 +6,6 @@ namespace IxreVia.Application.Intake;
 public interface INameCensus
 {
     bool KnowsEnough(int nationId);
-    (uint Face, uint Uid, string ShortName)? Draw(int nationId, Random rng);
-    (uint Face, uint Uid)? Find(int nationId, string firstName, string surname);
+    (uint FirstNameId, uint LastNameId, string FullName)? Draw(int nationId, Random rng);
+    (uint FirstNameId, uint LastNameId)? Find(int nationId, string firstName, string surname);
 }

@@ -1,8 +1,5 @@
-using Contracts.Accessors;
-using DataModel;
 using FMTools;
 using FMTools.Builder;
-using FMTools.Dictionaries;
 using FMTools.Models;
 
 namespace IxreVia.Application.Intake;

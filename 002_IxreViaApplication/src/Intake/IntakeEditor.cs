@@ -1,4 +1,5 @@
 using IxreVia.Contracts.Errors;
+using IxreVia.Contracts.Import;
 using IxreVia.Contracts.Instructions;
 using IxreVia.Contracts.Intake;
 using FMDatabase;

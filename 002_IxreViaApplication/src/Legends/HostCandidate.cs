@@ -1,5 +1,3 @@
-using IxreVia.Core.Legends;
-
 namespace IxreVia.Application.Legends;
 
 /// <summary>A squad player the client could make a legend out of. PositionSummary and BestPositionKey are

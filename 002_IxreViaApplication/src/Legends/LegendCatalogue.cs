@@ -56,8 +56,8 @@ public static class LegendCatalogue
     /// </summary>
     private static readonly Dictionary<string, AttributeType> AuthoredAttributeExceptions = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["rushing_out"] = AttributeType.Rushing,
-        ["tendency_to_punch"] = AttributeType.Tendencytopunch,
+        ["rushing_out"] = AttributeType.RushingOutTendency,
+        ["tendency_to_punch"] = AttributeType.PunchingTendency,
     };
 
     /// <summary>Reads every listed file, in order.</summary>
@@ -147,7 +147,7 @@ public static class LegendCatalogue
             Surname: surname,
             FirstNameAliases: Aliases(aliases, "firstName"),
             SurnameAliases: Aliases(aliases, "surname"),
-            PhotoFile: (string?)node["portrait"]?["file"],
+            PortraitFile: (string?)node["portrait"]?["file"],
             Source: source,
             Warnings: warnings,
             DateOfBirth: dateOfBirth,
@@ -155,7 +155,7 @@ public static class LegendCatalogue
             NationName: nationName,
             LeftFoot: left,
             RightFoot: right,
-            SourceAgeApproximate: sourceAge);
+            ApproximateAge: sourceAge);
     }
 
     /// <summary>

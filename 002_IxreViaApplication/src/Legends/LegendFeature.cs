@@ -1,4 +1,3 @@
-using IxreVia.Core.Legends;
 using FMDatabase.Save;
 using FMPlayerDb.Legends;
 using System;

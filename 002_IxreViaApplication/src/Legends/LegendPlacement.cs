@@ -117,14 +117,14 @@ public static class LegendPlacementPlanner
 
             var placement = new LegendPlacement(
                 Name: legend.Name,
-                TargetPlayerId: (uint)host.UniqueId,
+                HostUid: (uint)host.UniqueId,
                 Attributes: legend.Attributes,
                 CurrentAbility: legend.CurrentAbility,
                 PotentialAbility: legend.PotentialAbility,
                 Positions: legend.Positions,
                 Personality: legend.Personality,
                 HeightCm: legend.HeightCm,
-                Ids: ids,
+                NameIds: ids,
                 ReputationCap: reputationCap);
 
             plans.Add(new LegendPlan(legend, host, placement, [.. warnings], notes));

@@ -70,10 +70,10 @@ public sealed class PlayerDetailService
 			if (projectedCm > row.HeightCm && row.HeightCm > 0)
 			{
 				projectedHeight = new ProjectedHeightDto(
-					Before: row.HeightCm,
-					After: projectedCm,
-					Min: projectedCm,
-					Max: projectedCm);
+					CurrentCm: row.HeightCm,
+					ExpectedCm: projectedCm,
+					LowCm: projectedCm,
+					HighCm: projectedCm);
 			}
 
 			projectedAttributes = PlayerRowMapper.ToFoundPlayer(projectedRow).Attributes;
@@ -106,15 +106,15 @@ public sealed class PlayerDetailService
 			futureEngine.FirstOrDefault(f => f.PositionKey == n.PositionKey))).ToList();
 
 		return new PlayerDetailDto(
-			Now: row,
-			Future: projectedRow,
-			FutureAbility: projectedAbility,
+			Player: row,
+			Projected: projectedRow,
+			ProjectedAbility: projectedAbility,
 			LikelyPrice: likelyPrice,
-			NowPositions: nowPositions,
-			FuturePositions: projectedPositions,
+			Positions: nowPositions,
+			ProjectedPositions: projectedPositions,
 			MatchEngine: matchEngine,
 			ProjectedHeight: projectedHeight,
-			Snapshot: projectedRow is null);
+			ProjectionWithheld: projectedRow is null);
 	}
 
 	/// <summary>
@@ -130,15 +130,15 @@ public sealed class PlayerDetailService
 		var engine = PlayerMatchEngineScorer.Score(found, found.Attributes, row, false, found.CurrentAbility, 0)
 			.Select(n => new MatchEngineBreakdownDto(n.PositionKey, n, null));
 		return new PlayerDetailDto(
-			Now: row,
-			Future: null,
-			FutureAbility: 0,
+			Player: row,
+			Projected: null,
+			ProjectedAbility: 0,
 			LikelyPrice: null,
-			NowPositions: positions,
-			FuturePositions: [],
+			Positions: positions,
+			ProjectedPositions: [],
 			MatchEngine: engine.ToList(),
 			ProjectedHeight: null,
-			Snapshot: false);
+			ProjectionWithheld: false);
 	}
 
 	/// <summary>
@@ -188,10 +188,10 @@ public sealed class PlayerDetailService
 				return new PositionSuitabilityDto(
 					PositionId: s.PositionId,
 					PositionKey: key,
-					PositionDisplayName: s.PositionDisplayName,
-					AssignmentScore100: (int)Math.Round(s.AssignmentScore100),
-					InPossessionRoles: s.InPossessionResults.Select(r => ToDto(r, ScoringPhase.InPossession, row, positionKey: key)).ToList(),
-					OutOfPossessionRoles: s.OutOfPossessionResults.Select(r => ToDto(r, ScoringPhase.OutOfPossession, row, positionKey: key)).ToList());
+					DisplayName: s.PositionDisplayName,
+					AssignmentScore: (int)Math.Round(s.AssignmentScore100),
+					InPossession: s.InPossessionResults.Select(r => ToDto(r, ScoringPhase.InPossession, row, positionKey: key)).ToList(),
+					OutOfPossession: s.OutOfPossessionResults.Select(r => ToDto(r, ScoringPhase.OutOfPossession, row, positionKey: key)).ToList());
 			}).ToList();
 	}
 
@@ -210,10 +210,10 @@ public sealed class PlayerDetailService
 
 		return new RoleSuitabilityDto(
 			RoleId: result.RoleId,
-			RoleDisplayName: result.RoleDisplayName,
+			DisplayName: result.RoleDisplayName,
 			Phase: phase,
-			Score: (int)Math.Round(result.AdjustedScore100),
-			AttributeTiers: attributeTiers,
+			AdjustedScore: (int)Math.Round(result.AdjustedScore100),
+			TierByAttribute: attributeTiers,
 			MatchEngineFit: row is not null
 				? RoleFitColumns.Read(row, MatchEngineRoleFitColumns.Column(positionKey, phase, result.RoleId))
 				: null);

@@ -59,18 +59,18 @@ public static class PlayerMatchEngineScorer
             scores.Add(new MatchEngineScoreDto(
                 PositionKey: profile.PositionKey,
                 PositionId: group.PositionId,
-                DisplayName: profile.DisplayName,
-                Ability: (int)Math.Round(ca),
+                Label: profile.DisplayName,
+                Raw: (int)Math.Round(ca),
                 Adjusted: (int)Math.Round(ca * familiarity),
-                BestRating: bestRating,
-                Familiarity: FMTools.Suitability.DisplayNameFormatter.Humanize(FMTools.Suitability.PositionRatingFamiliarity.Band(bestRating).ToString()),
-                FamiliarityFactor: familiarity,
+                FamiliarityRating: bestRating,
+                FamiliarityLabel: FMTools.Suitability.DisplayNameFormatter.Humanize(FMTools.Suitability.PositionRatingFamiliarity.Band(bestRating).ToString()),
+                FamiliarityMultiplier: familiarity,
                 Efficiency: Population(row, isProjected, MatchEngineScoreColumns.Efficiency(profile.PositionKey)) is { } efficiency ? (int)efficiency : null,
                 EffectiveCa: Population(row, isProjected, MatchEngineScoreColumns.EffectiveCa(profile.PositionKey)) is { } effective ? (int)effective : null,
                 AbilityPercentile: Population(row, isProjected, MatchEngineScoreColumns.AbilityPercentile(profile.PositionKey)),
                 EfficiencyPercentile: Population(row, isProjected, MatchEngineScoreColumns.EfficiencyPercentile(profile.PositionKey)),
-                ScoredAbility: withAbility > 0 ? withAbility : null,
-                ScoredEffectiveCa: Population(row, isProjected, MatchEngineScoreColumns.EffectiveCaNow(profile.PositionKey)) is { } now ? (int)now : null));
+                CurrentAbility: withAbility > 0 ? withAbility : null,
+                EffectiveCaNow: Population(row, isProjected, MatchEngineScoreColumns.EffectiveCaNow(profile.PositionKey)) is { } now ? (int)now : null));
         }
 
         // Best adjusted fit comes first. List.Sort is not stable, so ties may come back in any

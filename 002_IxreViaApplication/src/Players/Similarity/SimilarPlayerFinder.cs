@@ -145,10 +145,10 @@ public sealed class SimilarPlayerFinder
 
             result.Add(new SimilarPlayerDto(
                 row,
-                Distance: Math.Round(winner.Distance, 3),
-                Weighted: Math.Round(winner.Weighted, 3),
+                ShapeDistance: Math.Round(winner.Distance, 3),
+                WeightedShapeDistance: Math.Round(winner.Weighted, 3),
                 Score: Math.Round(winner.Score, 3),
-                Cosine: Math.Round(winner.Cosine, 3),
+                PositionalSimilarity: Math.Round(winner.Cosine, 3),
                 SharedTraits: winner.SharedTraits,
                 Comparison: PlayerShape.Compare(target0, population.ResidualsOf(winner.Index), slots)));
         }
@@ -158,11 +158,11 @@ public sealed class SimilarPlayerFinder
         return new SimilarPlayersPageDto(
             targetAttributed,
             AnchorPositionKey: anchorKey,
-            AnchorPositionDisplayName: anchorDisplay,
-            Signature: PlayerShape.Signature(target0, slots),
-            Results: result,
-            CandidateTotal: candidates.Count,
-            UsedMatchEngineLevel: useLevel,
+            AnchorPositionName: anchorDisplay,
+            TargetSignature: PlayerShape.Signature(target0, slots),
+            Players: result,
+            CandidatesConsidered: candidates.Count,
+            LevelApplied: useLevel,
             MatchEngineModel: PlayerShape.MatchEngineModel(edition));
     }
 
