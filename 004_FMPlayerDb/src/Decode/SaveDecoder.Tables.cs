@@ -49,12 +49,13 @@ public static partial class SaveDecoder
     /// <summary>
     /// Each club's reputation and balance from its club record, and its division from the save's
     /// league tables, stamped 'save' where the save gave them; the shipped values stand elsewhere.
+    /// Returns the clubs' state as the save gave it, budgets included.
     /// </summary>
-    private static void ApplyClubState(CareerLayer layer, MappedFile save, IReadOnlySet<uint> known, SaveHeader header)
+    private static IReadOnlyDictionary<uint, SaveClubState> ApplyClubState(CareerLayer layer, MappedFile save, IReadOnlySet<uint> known, SaveHeader header)
     {
-        if (layer.Find("club_state") is not { } table)
-            return;
         var states = SaveClubStateReader.Read(save, known, FmGame.FromBuild(header.Build)?.Edition);
+        if (layer.Find("club_state") is not { } table)
+            return states;
         var divisions = SaveClubDivisions.ToClubDivisions(SaveClubDivisions.Read(save, known));
         var clubId = table.Column("ClubId")!;
         for (var row = 0; row < table.Rows; row++)
@@ -73,6 +74,7 @@ public static partial class SaveDecoder
                 table.Column("DivisionSource")!.SetText(row, "save");
             }
         }
+        return states;
     }
 
     /// <summary>

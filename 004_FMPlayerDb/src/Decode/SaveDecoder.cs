@@ -20,7 +20,8 @@ namespace FMPlayerDb.Decode;
 /// and joined date from the save's contract records; whether he is retiring; and his face, and
 /// FM's mark of a created person, from his appearance. Each value a save supplied is stamped with
 /// its source, as the columns of <c>players</c> describe. The player's attributes at the save
-/// date go into <c>player_season_attributes</c>, and the save and its managed club into meta.
+/// date go into <c>player_season_attributes</c>, and the save and its managed club, with the
+/// club's budgets, into meta.
 /// Beside the players the save gives the club state, its team codes, the managed squads with
 /// their tactics, the season's detailed statistics and positions played, the staff, and what it
 /// records of each person (role ratings, exposure, languages, relationships, interest, agreed
@@ -142,7 +143,7 @@ public static partial class SaveDecoder
         var kept = Enumerable.Range(0, players.Rows).Select(row => (uint)uniqueId.GetInt(row)!.Value).ToHashSet();
         PutPersonTables(layer, save, index, records, bios, layout, nationIndex, membership, clubRecords, clubNames, gameDate, kept.Contains);
         PutTeamCodes(layer, membership, clubRecords, clubNames);
-        ApplyClubState(layer, save, known, header);
+        var states = ApplyClubState(layer, save, known, header);
         var squads = PutSquads(layer, save, header, index, records, membership, clubNames, available);
         SeasonStats(layer, save, index, gameDate, fill, squads, cancellationToken);
         layer.Put(Staff(save, names, layout, header, membership, clubNames, nations, nationIndex,
@@ -150,6 +151,7 @@ public static partial class SaveDecoder
         cancellationToken.ThrowIfCancellationRequested();
 
         var managed = FindManagedClub(header, layer, fill);
+        var budgets = managed is not null && states.TryGetValue(managed.ClubId, out var own) ? own : null;
         var meta = ReadMeta(layer);
         foreach (var (key, value) in new Dictionary<string, string>
         {
@@ -178,6 +180,8 @@ public static partial class SaveDecoder
             ["PlayerScope"] = "in-save only (players outside the save's loaded leagues were deleted)",
             ["PlayerCount"] = players.Rows.ToString(CultureInfo.InvariantCulture),
             ["PlayersRemovedAsUnloaded"] = dropped.ToString(CultureInfo.InvariantCulture),
+            [SaveMetaKeys.TransferBudget] = budgets?.TransferBudgetGbp?.ToString(CultureInfo.InvariantCulture) ?? "",
+            [SaveMetaKeys.WageBudget] = budgets?.WageBudgetGbp?.ToString(CultureInfo.InvariantCulture) ?? "",
         }.Concat(ManagedClubResolver.ToMeta(managed)))
             meta[key] = value;
         layer.Put(ShippedDatabaseDecoder.Meta(meta));
