@@ -174,17 +174,26 @@ public static partial class SaveDecoder
 
     /// <summary>
     /// The save's staff: its staff rows with the human manager, and the players who carry a staff
-    /// block, each once, with the club the contract's team belongs to.
+    /// block, each once, with the club the contract's team belongs to. Returns the staff, and who
+    /// provides <paramref name="managedClub"/>'s player reports where the save's responsibility
+    /// tables name one of its staff (a member is referred to by his row plus one).
     /// </summary>
-    private static CareerTable Staff(MappedFile save, NameTables names, PersonRecordLayout layout, SaveHeader header,
+    private static (CareerTable Staff, long? Reporter) Staff(MappedFile save, NameTables names, PersonRecordLayout layout, SaveHeader header,
         SaveClubMembership membership, IReadOnlyDictionary<uint, (string? Short, string? Full)> clubNames,
         NationTable nations, NationIndex nationIndex, IReadOnlyList<(LiveRecord, LiveBio?)> players,
-        PlayerColumns fill, IReadOnlyDictionary<uint, int> rowOf, CancellationToken cancellationToken)
+        PlayerColumns fill, IReadOnlyDictionary<uint, int> rowOf, uint? managedClub, CancellationToken cancellationToken)
     {
         var staff = CareerSchema.NewTable("staff");
         var members = SaveStaffReader.WithHuman(SaveStaffReader.Read(save, names, layout, membership.ClubByCode, cancellationToken), save, header, layout)
-            .Concat(SavePlayerStaffReader.Read(save, players));
-        foreach (var member in members.DistinctBy(member => member.Key))
+            .Concat(SavePlayerStaffReader.Read(save, players))
+            .DistinctBy(member => member.Key)
+            .ToList();
+        var ours = members.Where(member => member.EmployerClubId == managedClub).GroupBy(member => member.Row + 1)
+            .Where(group => group.Count() == 1).ToDictionary(group => group.Key, group => group.Single().Key);
+        long? reporter = ours.Count > 0 && SaveResponsibilityReader.Holder(SaveResponsibilityReader.Tables(save, cancellationToken),
+            ours.Keys.ToHashSet(), SaveResponsibilityReader.ProvidesPlayerReports) is { } holder && ours.TryGetValue(holder, out var id)
+            ? id : null;
+        foreach (var member in members)
         {
             var name = member.Name;
             var nationId = nationIndex.LiveNationId(member.NationCode);
@@ -203,7 +212,7 @@ public static partial class SaveDecoder
                 ("Age", member.DateOfBirth is { } born ? PlayerColumns.AgeOn(born, header.GameDate) : null),
                 // 0 is no nation the save names, as on players.
                 ("NationId", nationId), ("NationName", nations.Find(nationId)?.Name),
-                ("ClubId", club), ("ClubName", club is { } id ? clubNames.GetValueOrDefault(id).Full : null),
+                ("ClubId", club), ("ClubName", club is { } employer ? clubNames.GetValueOrDefault(employer).Full : null),
                 ("TeamCode", member.TeamCode == 0 ? null : member.TeamCode),
                 ("JobCode", member.Job), ("Job", SaveStaffReader.JobLabel(member.Job)), ("JobTitleCode", member.JobTitle),
                 ("CoachingSpecialism", SaveStaffReader.SpecialismLabel(member.CoachingSpecialism)),
@@ -221,7 +230,7 @@ public static partial class SaveDecoder
                 .. PlayerColumns.PersonalityColumnNames.Select((column, i) => (column, i < personality.Length ? (object?)personality[i] : null)),
             ]);
         }
-        return staff;
+        return (staff, reporter);
     }
     /// <summary>
     /// The loaded players' faces: each player's appearance from the save (its name tails, live

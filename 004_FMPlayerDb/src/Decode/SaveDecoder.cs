@@ -21,7 +21,7 @@ namespace FMPlayerDb.Decode;
 /// FM's mark of a created person, from his appearance. Each value a save supplied is stamped with
 /// its source, as the columns of <c>players</c> describe. The player's attributes at the save
 /// date go into <c>player_season_attributes</c>, and the save and its managed club, with the
-/// club's budgets, into meta.
+/// club's budgets and who provides its player reports, into meta.
 /// Beside the players the save gives the club state, its team codes, the managed squads with
 /// their tactics, the season's detailed statistics and positions played, the staff, and what it
 /// records of each person (role ratings, exposure, languages, relationships, interest, agreed
@@ -146,8 +146,10 @@ public static partial class SaveDecoder
         var states = ApplyClubState(layer, save, known, header);
         var squads = PutSquads(layer, save, header, index, records, membership, clubNames, available);
         SeasonStats(layer, save, index, gameDate, fill, squads, cancellationToken);
-        layer.Put(Staff(save, names, layout, header, membership, clubNames, nations, nationIndex,
-            chosen.Values.Select(at => (records[at], bios[at])).ToList(), fill, rowOf, cancellationToken));
+        var (staff, reporter) = Staff(save, names, layout, header, membership, clubNames, nations, nationIndex,
+            chosen.Values.Select(at => (records[at], bios[at])).ToList(), fill, rowOf,
+            header.Humans.FirstOrDefault(h => h.ClubId is not 0 and not ManagedClubResolver.Unemployed)?.ClubId, cancellationToken);
+        layer.Put(staff);
         cancellationToken.ThrowIfCancellationRequested();
 
         var managed = FindManagedClub(header, layer, fill);
@@ -182,6 +184,7 @@ public static partial class SaveDecoder
             ["PlayersRemovedAsUnloaded"] = dropped.ToString(CultureInfo.InvariantCulture),
             [SaveMetaKeys.TransferBudget] = budgets?.TransferBudgetGbp?.ToString(CultureInfo.InvariantCulture) ?? "",
             [SaveMetaKeys.WageBudget] = budgets?.WageBudgetGbp?.ToString(CultureInfo.InvariantCulture) ?? "",
+            ["SavePlayerReportsStaffId"] = reporter?.ToString(CultureInfo.InvariantCulture) ?? "",
         }.Concat(ManagedClubResolver.ToMeta(managed)))
             meta[key] = value;
         layer.Put(ShippedDatabaseDecoder.Meta(meta));
