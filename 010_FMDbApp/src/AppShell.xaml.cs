@@ -45,6 +45,7 @@ public partial class AppShell : Shell
         Routing.RegisterRoute(StaffPlannerRoute, typeof(Views.StaffPlannerPage));
         Routing.RegisterRoute(ContractsRoute, typeof(Views.ContractsPage));
         Routing.RegisterRoute(HolidayModeRoute, typeof(Views.HolidayModePage));
+        Routing.RegisterRoute(ManagerEditorRoute, typeof(Views.ManagerEditorPage));
         Routing.RegisterRoute(RegenWatcherRoute, typeof(Views.RegenWatcherPage));
         Routing.RegisterRoute(IntakeRoute, typeof(Views.IntakeReviewPage));
         Routing.RegisterRoute(CompetitionTrackerRoute, typeof(Views.CompetitionTrackerPage));

@@ -26,7 +26,8 @@ sealed class HostDispatcher : IDispatcher
 	public bool Dispatch(Action action)
 	{
 		ArgumentNullException.ThrowIfNull(action);
-		return queue.TryAdd(action);
+		try { return queue.TryAdd(action); }
+		catch (InvalidOperationException) { return false; } // stopped: later work is refused
 	}
 
 	public bool DispatchDelayed(TimeSpan delay, Action action)

@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Starts the app (010_FMDbApp, Program.Main) on this machine under the stand-in host: the stand-in
+# account server on loopback, the update feed, the game folders and the host's data in one data
+# folder (first argument, default ./.start-data). Stops on Ctrl-C or end of standard input.
+set -euo pipefail
+root="$(cd "$(dirname "$0")" && pwd)"
+data="$(mkdir -p "${1:-$root/.start-data}" && cd "${1:-$root/.start-data}" && pwd)"
+port="${ACCOUNT_SERVER_PORT:-7210}"
+mkdir -p "$data/updates" "$data/game/games" "$data/install" "$data/share"
+for project in stubs/AccountServer 010_FMDbApp; do
+  dotnet build "$root/$project" -v q -nologo >"$data/build.log" || { cat "$data/build.log"; exit 1; }
+done
+dotnet run --no-build --project "$root/stubs/AccountServer" -- "http://127.0.0.1:$port" &
+server=$!
+trap 'kill $server 2>/dev/null; wait $server 2>/dev/null || true' EXIT
+until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do sleep 0.2; done
+export IXREVIA_API="http://127.0.0.1:$port" IXREVIA_FACES="http://127.0.0.1:$port"
+export IXREVIA_UPDATE_FEED="$data/updates" MAUI_HOST_DATA="$data/host" XDG_DATA_HOME="$data/share"
+export FM26TOOLS_FM_USER_FOLDER="$data/game" FM26TOOLS_FM_INSTALL="$data/install"
+export HUDDLE_ADDRESS=127.0.0.1
+dotnet run --no-build --project "$root/010_FMDbApp"
