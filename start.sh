@@ -13,7 +13,7 @@ done
 dotnet run --no-build --project "$root/stubs/AccountServer" -- "http://127.0.0.1:$port" &
 server=$!
 trap 'kill $server 2>/dev/null; wait $server 2>/dev/null || true' EXIT
-until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do sleep 0.2; done
+until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do kill -0 $server || exit 1; sleep 0.2; done
 export IXREVIA_API="http://127.0.0.1:$port" IXREVIA_FACES="http://127.0.0.1:$port"
 export IXREVIA_UPDATE_FEED="$data/updates" MAUI_HOST_DATA="$data/host" XDG_DATA_HOME="$data/share"
 export FM26TOOLS_FM_USER_FOLDER="$data/game" FM26TOOLS_FM_INSTALL="$data/install"
