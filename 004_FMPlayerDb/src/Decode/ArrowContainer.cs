@@ -40,7 +40,9 @@ public static class ArrowContainer
 
         var full = Path.GetFullPath(outputPath);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
-        var partial = full + ".partial";
+        // A partial file of its own, so two builds writing the same cache at once do not collide;
+        // the last one moved into place stands.
+        var partial = full + "." + Guid.NewGuid().ToString("N") + ".partial";
 
         try
         {
