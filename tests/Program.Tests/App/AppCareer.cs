@@ -14,6 +14,12 @@ internal static class AppCareer
             QueryCareer.Insert(connection, "meta", ("Key", "SaveName"), ("Value", "Career " + careerId));
             QueryCareer.Player(connection, 1, "A. Player", 24, 120);
         });
+        return Open(path);
+    }
+
+    /// <summary>The career file at <paramref name="path"/>, opened in a database service of its own.</summary>
+    public static PlayerDatabaseService Open(string path)
+    {
         var database = new PlayerDatabaseService();
         Assert.True(database.Open(path), database.StatusLine);
         return database;

@@ -91,8 +91,7 @@ public class PageJobsTests
             QueryCareer.Player(c, 4, "Unconfirmed", 15, 70, ("HolderId", 4), ("IsNewgen", 1), ("PersonFlags", 1048576));
             QueryCareer.Insert(c, "player_holders", ("HolderId", 3), ("UniqueId", 2_002_000_006), ("FirstSeenGameDate", "2026-03-14"));
         });
-        using var database = new PlayerDatabaseService();
-        Assert.True(database.Open(path), database.StatusLine);
+        using var database = AppCareer.Open(path);
         var watch = new RegenWatchService(new LocalCareerContext(database), new LocalPageStateStore(database), database);
 
         var (key, document) = (await watch.LoadAsync())!.Value;
@@ -124,8 +123,7 @@ public class PageJobsTests
             QueryCareer.Insert(c, "club_state", ("ClubId", 8), ("DivisionId", 3));
             QueryCareer.Insert(c, "club_state", ("ClubId", 9), ("DivisionId", 4));
         });
-        using var database = new PlayerDatabaseService();
-        Assert.True(database.Open(path), database.StatusLine);
+        using var database = AppCareer.Open(path);
         // The planner reads no shortlist, so the gateway is given none.
         var planner = new StaffPlannerViewModel(new LocalCareerGateway(database, new SquadScoreSheet(), null!),
             new LocalCareerContext(database), new StaffPlanStore(new LocalPageStateStore(database)), null!);

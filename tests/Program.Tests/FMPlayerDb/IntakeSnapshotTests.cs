@@ -7,11 +7,11 @@ namespace Program.Tests.FMPlayerDb;
 /// <summary>What the youth intake page gets from a save's intake snapshot.</summary>
 public sealed class IntakeSnapshotTests
 {
-    private static SaveIntakeSnapshot Unsigned(params PostIntakePlayer[] players) =>
+    internal static SaveIntakeSnapshot Unsigned(params PostIntakePlayer[] players) =>
         new(SaveIntakeStage.Unsigned, "career.fm", "career", new DateOnly(2026, 3, 14), 7, DateTime.UnixEpoch,
             PoolCandidates: [], Players: players, "read");
 
-    private static PostIntakePlayer Boy(uint uid, string nation) => new(new IntakeIdentity(
+    internal static PostIntakePlayer Boy(uint uid, string nation) => new(new IntakeIdentity(
         uid, "Boy " + uid, 15, nation, NationId: 0, "ST", false, new int[15], [.. Enumerable.Repeat(50, 54)],
         CurrentAbility: 60, PotentialAbility: 150, Source: "your save", RecordNationId: 44));
 

@@ -13,8 +13,9 @@ namespace FMPlayerDbTests;
 /// <summary>The save pages filed into the career file: the Holiday View, and how it travels.</summary>
 public sealed class PagesTests
 {
-    /// <summary>A career managing club A with two players in its first team, the second of them out on loan.</summary>
-    private static (string Database, string Save) Career()
+    /// <summary>A career managing club A with two players in its first team, the second of them out on loan;
+    /// <paramref name="more"/> adds rows.</summary>
+    internal static (string Database, string Save) Career(Action<System.Data.Common.DbConnection>? more = null)
     {
         var root = TestFolders.Scratch();
         var save = TestSave.Write(Path.Combine(root, "Career.fm"), [.. TestSave.Sections(), ("fix_man", [3, 1, .. "tad."u8, .. new byte[64]])]);
@@ -28,6 +29,7 @@ public sealed class PagesTests
                 ("ManagedClubShortName", "A"), ("TeamCode", (long)TestSave.TeamA), ("TeamOrder", 0), ("DisplayName", "First Team"));
             foreach (var uid in new[] { 100_000, 100_001 })
                 QueryCareer.Insert(c, "save_squad_players", ("SquadId", 1), ("UniqueId", uid), ("TeamCode", (long)TestSave.TeamA));
+            more?.Invoke(c);
         });
         return (database, save);
     }
