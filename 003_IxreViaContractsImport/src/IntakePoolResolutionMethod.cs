@@ -16,8 +16,4 @@ public enum IntakePoolResolutionMethod
 
     /// <summary>No search could run: there was no save to read, or it was refused.</summary>
     Unresolved,
-
-    // Other names callers give the same methods.
-    ArchiveByName = Capture,
-    YouthBirthYearCohort = BirthYearCohort,
 }

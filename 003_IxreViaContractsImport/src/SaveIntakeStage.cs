@@ -6,35 +6,17 @@ namespace IxreVia.Contracts.Import;
 public enum SaveIntakeStage
 {
     /// <summary>No record of a previous intake.</summary>
-    NoSave,
+    NoSaves,
 
     /// <summary>An intake record exists but names no pool.</summary>
-    NoPool,
+    InactiveSave,
 
     /// <summary>A pool exists, but nothing more.</summary>
-    PoolOnly,
+    Pool,
 
     /// <summary>The intake has been announced.</summary>
     Announced,
 
     /// <summary>The intake starts at <c>Unsigned</c>.</summary>
     Unsigned,
-
-    // Other names callers give the same stages.
-    NoSaves = NoSave,
-    NotReadable = NoSave,
-    AwaitingSource = NoSave,
-    None = NoPool,
-    InactiveSave = NoPool,
-    AwaitingTheIntake = NoPool,
-    Pool = PoolOnly,
-    Active = PoolOnly,
-    Preview = PoolOnly,
-    Built = PoolOnly,
-    BuiltWithDevelopmentData = PoolOnly,
-    BuiltWithoutDevelopmentData = PoolOnly,
-    PostIntake = Announced,
-    Arrived = Unsigned,
-    SigningPeriod = Unsigned,
-    Past = Unsigned,
 }

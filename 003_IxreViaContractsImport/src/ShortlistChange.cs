@@ -20,12 +20,9 @@ public enum ShortlistChange
     /// <summary>Something else went wrong — no save selected, file missing, etc.</summary>
     Failed,
 
-    // Other names callers give the same outcomes.
-    AlreadyAdded = AlreadyPresent,
-    AlreadyListed = AlreadyPresent,
+    // Other names the save's shortlist writer and the app's service give the same outcomes. The
+    // outcome stays in the process (never stored, sent, listed or shown by name).
     Unchanged = AlreadyPresent,
-    AlreadyRemoved = NotPresent,
-    NotListed = NotPresent,
     NotFound = NotPresent,
     Error = Failed,
 }

@@ -34,7 +34,7 @@ public static class IntakeSnapshotMapper
         {
             SaveIntakeStage.Pool => snapshot.PoolCandidates
                 .Select(c => FromPool(c, reference ?? throw new ArgumentNullException(nameof(reference), $"A {snapshot.Stage} intake needs the reference tables."))).ToList(),
-            SaveIntakeStage.Announced or SaveIntakeStage.Past
+            SaveIntakeStage.Announced or SaveIntakeStage.Unsigned
                 => snapshot.Players.Select((p, i) => FromAnnounced(slotByUid is not null && slotByUid.TryGetValue(p.Uid, out var slot) ? slot : i, p, reference
                     ?? throw new ArgumentNullException(nameof(reference), $"A {snapshot.Stage} intake needs the reference tables."), openSave)).ToList(),
             _ => [],

@@ -156,7 +156,7 @@ public sealed class SaveIntakeService(YouthIntakeService database)
 
 
 
-            return new SaveIntakeSnapshot(SaveIntakeStage.PostIntake, savePath, name,
+            return new SaveIntakeSnapshot(SaveIntakeStage.Announced, savePath, name,
 
                 save.GameDate, careerId, stampUtc, PoolCandidates: [], players,
 
@@ -190,7 +190,7 @@ public sealed class SaveIntakeService(YouthIntakeService database)
 
                 savePath, name, save.GameDate, careerId, stampUtc)
 
-            : new SaveIntakeSnapshot(SaveIntakeStage.Active, savePath, name,
+            : new SaveIntakeSnapshot(SaveIntakeStage.Pool, savePath, name,
 
                 save.GameDate, careerId, stampUtc,
 
@@ -344,7 +344,7 @@ public sealed class SaveIntakeService(YouthIntakeService database)
 
 
         // The stage is PostIntake only if at least one boy was actually found in this save.
-        var stage = post.Count > 0 ? SaveIntakeStage.PostIntake : SaveIntakeStage.InactiveSave;
+        var stage = post.Count > 0 ? SaveIntakeStage.Announced : SaveIntakeStage.InactiveSave;
 
         var snapshot = new SaveIntakeSnapshot(stage, savePath, name, save.GameDate,
 

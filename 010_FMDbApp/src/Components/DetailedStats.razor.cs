@@ -1897,13 +1897,13 @@ public class DetailedStats : ComponentBase, IDisposable
         switch (result.Outcome)
         {
             case ShortlistChange.Added:
-            case ShortlistChange.AlreadyListed:
+            case ShortlistChange.AlreadyPresent:
                 _shortlisted.Add(id);
                 _shortlistFailedId = null;
                 _shortlistError = null;
                 break;
             case ShortlistChange.Removed:
-            case ShortlistChange.NotListed:
+            case ShortlistChange.NotPresent:
                 _shortlisted.Remove(id);
                 _shortlistFailedId = null;
                 _shortlistError = null;

@@ -349,14 +349,14 @@ namespace FMDbApp.Components
             {
                 case ShortlistChange.Added:
                 // Already being listed counts as success, and the local set catches up.
-                case ShortlistChange.AlreadyListed:
+                case ShortlistChange.AlreadyPresent:
                     _shortlisted.Add(id);
                     _shortlistFailedId = null;
                     _shortlistError = null;
                     break;
                 case ShortlistChange.Removed:
                 // Not being listed counts as success too, and the local set drops him.
-                case ShortlistChange.NotListed:
+                case ShortlistChange.NotPresent:
                     _shortlisted.Remove(id);
                     _shortlistFailedId = null;
                     _shortlistError = null;

@@ -214,7 +214,7 @@ public partial class SimilarPlayers : IDisposable
         switch (outcome.Outcome)
         {
             case IxreVia.Contracts.Import.ShortlistChange.Added:
-            case IxreVia.Contracts.Import.ShortlistChange.AlreadyAdded:
+            case IxreVia.Contracts.Import.ShortlistChange.AlreadyPresent:
             {
                 _shortlisted.Add(id);
                 _shortlistFailedId = null;
@@ -223,7 +223,7 @@ public partial class SimilarPlayers : IDisposable
             }
 
             case IxreVia.Contracts.Import.ShortlistChange.Removed:
-            case IxreVia.Contracts.Import.ShortlistChange.AlreadyRemoved:
+            case IxreVia.Contracts.Import.ShortlistChange.NotPresent:
             {
                 _shortlisted.Remove(id);
                 _shortlistFailedId = null;

@@ -652,9 +652,9 @@ public sealed partial class HomeViewModel : ObservableObject
             // Any other stage gives no news.
             return intake.Stage switch
             {
-                SaveIntakeStage.Preview => (key, "Preview"),
+                SaveIntakeStage.Pool => (key, "Preview"),
                 SaveIntakeStage.Announced => (key, "Announced"),
-                SaveIntakeStage.SigningPeriod => (key, "To sign"),
+                SaveIntakeStage.Unsigned => (key, "To sign"),
                 _ => null,
             };
         });

@@ -290,8 +290,8 @@ public sealed partial class IntakeReviewViewModel : ObservableObject
                 break;
             }
             case SaveIntakeStage.Announced:
-            case SaveIntakeStage.Arrived:
-                Phase = snapshot.Stage == SaveIntakeStage.Arrived
+            case SaveIntakeStage.Unsigned:
+                Phase = snapshot.Stage == SaveIntakeStage.Unsigned
                     ? "Intake in the youth squad, awaiting contracts"
                     : "Intake announced";
                 for (int i = 0; i < snapshot.Players.Count; i++)
@@ -308,7 +308,7 @@ public sealed partial class IntakeReviewViewModel : ObservableObject
                 // OpenPlayerAsync chooses its query key on the same distinction.
                 _store.SetConfirmed(foundPlayers);
                 break;
-            case SaveIntakeStage.None:
+            case SaveIntakeStage.InactiveSave:
                 Phase = "No intake in the pool yet";
                 EmptyText =
                     $"There is no intake pool in {snapshot.SaveName}" +

@@ -21,7 +21,7 @@ public sealed class IntakeSaveReader(SaveIntakeService intake, YouthIntakeServic
     public Reading ReadSave(string savePath, uint club, IProgress<string>? progress = null)
     {
         SaveIntakeSnapshot snapshot = intake.Read(savePath, club, progress);
-        if (snapshot.Stage == SaveIntakeStage.AwaitingSource || savePath is null)
+        if (snapshot.Stage == SaveIntakeStage.NoSaves || savePath is null)
         {
             // Nothing is mapped while the save awaits its source.
             return new Reading(snapshot, null, null, null, null);
@@ -33,7 +33,7 @@ public sealed class IntakeSaveReader(SaveIntakeService intake, YouthIntakeServic
         IReadOnlyDictionary<uint, int>? slots = null;
         string? captureNote = null;
 
-        if (snapshot.Stage is SaveIntakeStage.BuiltWithDevelopmentData or SaveIntakeStage.Built)
+        if (snapshot.Stage is SaveIntakeStage.Pool or SaveIntakeStage.Announced)
         {
             // Reference() runs before the capture, so the catalogue is built whenever a built pool
             // is captured.
@@ -41,7 +41,7 @@ public sealed class IntakeSaveReader(SaveIntakeService intake, YouthIntakeServic
         }
 
         // No pool in the save yet: look for this career's intake by the identity captured before.
-        if (snapshot.Stage == SaveIntakeStage.AwaitingTheIntake)
+        if (snapshot.Stage == SaveIntakeStage.InactiveSave)
         {
             IntakePoolCapture? pending = ReadCapture(snapshot.CareerId);
             if (pending is not null)
@@ -50,7 +50,7 @@ public sealed class IntakeSaveReader(SaveIntakeService intake, YouthIntakeServic
                 SaveIntakeResolved resolved = intake.Resolve(savePath, club, pending, progress);
                 // Only a fully built resolution replaces the first snapshot; any other outcome
                 // keeps it, and resolution and slots stay null.
-                if (resolved.Snapshot.Stage == SaveIntakeStage.Built)
+                if (resolved.Snapshot.Stage == SaveIntakeStage.Announced)
                 {
                     snapshot = resolved.Snapshot;
                     resolution = resolved.Resolution;
@@ -65,7 +65,7 @@ public sealed class IntakeSaveReader(SaveIntakeService intake, YouthIntakeServic
         SaveIntakeSnapshot snap = snapshot;
         var dto = IntakeSnapshotMapper.ToDto(
             snap,
-            snap.Stage is SaveIntakeStage.Built or SaveIntakeStage.BuiltWithDevelopmentData or SaveIntakeStage.BuiltWithoutDevelopmentData
+            snap.Stage is SaveIntakeStage.Pool or SaveIntakeStage.Announced or SaveIntakeStage.Unsigned
                 ? Reference() : null,
             youth.Current,
             slots);

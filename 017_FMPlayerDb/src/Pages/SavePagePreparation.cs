@@ -82,7 +82,7 @@ public static class SavePagePreparation
             var stamp = SavePageDocuments.SaveStamp(savePath);
             var reading = intake.ReadSave(savePath, managedClubId);
             // The page only gets filed when the intake reader could read the save.
-            if (reading.Snapshot.Stage != IxreVia.Contracts.Import.SaveIntakeStage.NotReadable)
+            if (reading.Snapshot.Stage != IxreVia.Contracts.Import.SaveIntakeStage.NoSaves)
             {
                 // A reading without a Reference is filed with club nation 0.
                 SavePageDocuments.Write(

@@ -111,11 +111,11 @@ public static class IntakePoolResolver
                     : "matched on his name ids from the pool"));
         }
 
-        // A single resolved candidate is enough to report ArchiveByName. None is reported only
+        // A single resolved candidate is enough to report Capture. None is reported only
         // when nothing matched.
         int resolved = matches.Count(m => m.Uid is not null);
         IntakePoolResolutionMethod method = resolved > 0
-            ? IntakePoolResolutionMethod.ArchiveByName
+            ? IntakePoolResolutionMethod.Capture
             : IntakePoolResolutionMethod.None;
 
         // With no candidates at all, 0 equals 0 and the "All" wording is used.
@@ -182,7 +182,7 @@ public static class IntakePoolResolver
                 ? $" {others} other young player(s) there could not be read at all and are not included."
                 : "");
 
-        return new IntakePoolResolution(IntakePoolResolutionMethod.YouthBirthYearCohort, matches, summary);
+        return new IntakePoolResolution(IntakePoolResolutionMethod.BirthYearCohort, matches, summary);
     }
 
     /// <summary>
