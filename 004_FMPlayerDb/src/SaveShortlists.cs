@@ -315,8 +315,8 @@ public sealed class SaveShortlists
                     }
                     break;
 
-                case ShortlistChangeKind.AddPlayer:
-                case ShortlistChangeKind.RemovePlayer:
+                case ShortlistChangeKind.Add:
+                case ShortlistChangeKind.Remove:
                     // This rejects a missing id, zero, negatives, and anything past uint range
                     // such as 4294967296 before the cast below.
                     if (change.Uid is not > 0 or > uint.MaxValue)
@@ -329,12 +329,12 @@ public sealed class SaveShortlists
                     index ??= Index(image);
                     if (index.RowOf((uint)change.Uid!.Value) is not { } row)
                     {
-                        messages.Add($"Player {change.Uid} is not in this save, so was not {(change.Kind == ShortlistChangeKind.AddPlayer ? "added to" : "removed from")} \"{name}\".");
+                        messages.Add($"Player {change.Uid} is not in this save, so was not {(change.Kind == ShortlistChangeKind.Add ? "added to" : "removed from")} \"{name}\".");
                         break;
                     }
 
                     var shortlist = Find(document, name);
-                    if (change.Kind == ShortlistChangeKind.AddPlayer)
+                    if (change.Kind == ShortlistChangeKind.Add)
                     {
                         if (shortlist is null)
                         {
@@ -356,7 +356,7 @@ public sealed class SaveShortlists
                     }
                     break;
 
-                case ShortlistChangeKind.SetMembership:
+                case ShortlistChangeKind.Replace:
                     // Ids outside 1..uint.MaxValue are dropped silently here, and duplicates
                     // collapse. Neither is counted in the message below.
                     var wanted = (change.Uids ?? [])

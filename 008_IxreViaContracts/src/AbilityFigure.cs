@@ -9,7 +9,4 @@ public enum AbilityFigure
     EffectiveCa,
 
     CurrentAbility,
-
-    // The name callers give the first figure.
-    Ability = EffectiveCa,
 }

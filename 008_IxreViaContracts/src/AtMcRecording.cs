@@ -11,11 +11,4 @@ public enum AtMcRecording
     Dropped,
 
     PartlyKept,
-
-    // Other names callers give the same three: recorded in full, not recorded for the AI matches (so
-    // a figure needs the recorded share of the minutes), recorded in part.
-    Complete = Kept,
-    NotSimulated = Dropped,
-    Required = Dropped,
-    Partial = PartlyKept,
 }

@@ -9,7 +9,4 @@ public enum RoleFigure
     RoleRating,
 
     RoleFit,
-
-    // The name callers give the first figure.
-    Overall = RoleRating,
 }

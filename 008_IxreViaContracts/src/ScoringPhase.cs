@@ -8,11 +8,4 @@ public enum ScoringPhase
     /// </summary>
     InPossession,
     OutOfPossession,
-
-    // Other names callers give the two phases; each stands for the phase it equals.
-    Attack = InPossession,
-    Now = InPossession,
-    Run = InPossession,
-    Complete = InPossession,
-    Final = OutOfPossession,
 }

@@ -8,8 +8,5 @@ public enum SeasonPercentilePeers
     /// </summary>
     League,
     AllLeagues,
-    AllLeaguesWeighted,
-
-    // The name callers give the weighted peers.
-    Weighted = AllLeaguesWeighted,
+    Weighted,
 }

@@ -12,10 +12,4 @@ public enum SeasonStatAggregator
     Sum,
     Min,
     Max,
-
-    // Other names callers give the same aggregators.
-    Weighted = WeightedAverage,
-    MinutesWeightedAverage = WeightedAverage,
-    Minimum = Min,
-    Maximum = Max,
 }

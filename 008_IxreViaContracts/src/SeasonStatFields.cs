@@ -261,7 +261,7 @@ public static class SeasonStatFields
     public static string PercentileColumn(SeasonStatField percentile, SeasonPercentilePeers peers) => peers switch
     {
         SeasonPercentilePeers.League => percentile.RanksField + LeaguePercentileSuffix,
-        SeasonPercentilePeers.AllLeaguesWeighted => percentile.RanksField + WeightedPercentileSuffix,
+        SeasonPercentilePeers.Weighted => percentile.RanksField + WeightedPercentileSuffix,
         _ => percentile.Name,
     };
 

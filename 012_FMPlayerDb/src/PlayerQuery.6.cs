@@ -229,10 +229,10 @@ public sealed partial class PlayerQuery : IDisposable
             SeasonStatAggregator.Sum => $"SUM({column})",
             SeasonStatAggregator.Average => $"AVG({column})",
             SeasonStatAggregator.Median => $"MEDIAN({column})",
-            SeasonStatAggregator.Weighted =>
+            SeasonStatAggregator.WeightedAverage =>
                 $"SUM({column} * q.W__) / NULLIF(SUM(CASE WHEN {column} IS NOT NULL THEN q.W__ END), 0)",
-            SeasonStatAggregator.Minimum => $"MIN({column})",
-            SeasonStatAggregator.Maximum => $"MAX({column})",
+            SeasonStatAggregator.Min => $"MIN({column})",
+            SeasonStatAggregator.Max => $"MAX({column})",
             _ => throw new ArgumentOutOfRangeException(nameof(aggregator)),
         };
         // A role score that needs several seasons stays null until enough
@@ -263,7 +263,7 @@ public sealed partial class PlayerQuery : IDisposable
 
         if (field.Derived is { } derived)
         {
-            string? recorded = field.AtMc == AtMcRecording.Required ? "g.R__" : null;
+            string? recorded = field.AtMc == AtMcRecording.Dropped ? "g.R__" : null;
             return AtMcSql.Gate(field.AtMc, "g.R__", derived.SqlExpression("g.", recorded)) + " AS " + field.Name;
         }
 

@@ -224,7 +224,7 @@ public sealed partial class PlayerQuery : IDisposable
     public StaffSearchContextDto ReadStaffContext(string? saveLabel)
     {
         if (!DuckCareer.TableExists(_connection, "staff"))
-            return new StaffSearchContextDto(false, 0, Array.Empty<string>(), Array.Empty<NationOptionDto>(), saveLabel, StaffGame.WithoutAttributes, null, null, null, false, null, false);
+            return new StaffSearchContextDto(false, 0, Array.Empty<string>(), Array.Empty<NationOptionDto>(), saveLabel, StaffGame.None, null, null, null, false, null, false);
         var count = CountStaff();
         var jobs = new List<string>();
         using (var select = _connection.CreateCommand())

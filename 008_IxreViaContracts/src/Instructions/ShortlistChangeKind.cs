@@ -18,10 +18,4 @@ public enum ShortlistChangeKind
 
     /// <summary>A folder the phone made from a saved snapshot.</summary>
     SaveSnapshot = 8,
-
-    // Other names callers give the same changes.
-    AddPlayer = Add,
-    RemovePlayer = Remove,
-    SetMembership = Replace,
-    SetTargetList = Replace,
 }

@@ -9,8 +9,4 @@ public enum SimilarityRanking
     Unweighted,
 
     MatchEngineWeighted,
-
-    // Other names callers give the weighted ranking.
-    PositionalWeighted = MatchEngineWeighted,
-    WeightedCosineSimilarity = MatchEngineWeighted,
 }

@@ -14,7 +14,4 @@ public enum StaffColumnFormat
 
     /// <summary>A morale reading on its 1-5 scale.</summary>
     Morale,
-
-    // The name the results grid gives a fractional 1-20 figure.
-    Figure = Attribute,
 }

@@ -30,9 +30,4 @@ public enum StaffColumnGroup
     HiddenOther,
     MatchPosition,
     RoleCaGoalkeeping,
-
-    // Other names callers give existing groups.
-    RoleRatings = Roles,
-    RoleCaOutfield = Roles,
-    HiddenPersonality = Personality,
 }

@@ -14,8 +14,4 @@ public enum StaffGame
 
     /// <summary>FM24's schema.</summary>
     Fm24,
-
-    // Other names callers give: a save without the staff attributes reads no game; FM27's schema.
-    WithoutAttributes = None,
-    Fifa6 = Fm27,
 }

@@ -239,7 +239,7 @@ namespace FMDbApp.Components
             }
             // The labels are built in the same order as sources, so the picked label's index finds
             // its source.
-            var names = sources.Select(s => $"{s.PositionFor(ScoringPhase.Run).Key} · {s.ProfileName}").ToArray();
+            var names = sources.Select(s => $"{s.PositionFor(ScoringPhase.InPossession).Key} · {s.ProfileName}").ToArray();
             var picked = await MainThread.InvokeOnMainThreadAsync(() => Shell.Current.DisplayActionSheetAsync(
                 $"Copy into {current.ProfileName} from", "Cancel", null, names));
             // Cancel or a dismissed sheet gives a label not in names, so the index is -1.

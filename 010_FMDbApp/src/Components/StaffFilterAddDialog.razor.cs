@@ -36,7 +36,7 @@ public class StaffFilterAddDialog : ComponentBase
         {
             new Group("Who", Array.Empty<StaffColumn>(), Fixed: true),
             new Group("Ability and contract", Columns(StaffColumnGroup.Ability, StaffColumnGroup.Physical, StaffColumnGroup.Contract)),
-            new Group("Role CA", Columns(StaffColumnGroup.RoleCaGoalkeeping, StaffColumnGroup.RoleCaOutfield))
+            new Group("Role CA", Columns(StaffColumnGroup.RoleCaGoalkeeping, StaffColumnGroup.Roles))
         }, Narrow: false),
 
         // Attributes keep their own grouping and stay narrow, matching the menu.
@@ -49,7 +49,7 @@ public class StaffFilterAddDialog : ComponentBase
         }, Narrow: true),
         new Section("Hidden", new[]
         {
-            AttributeGroup(StaffColumnGroup.HiddenPersonality),
+            AttributeGroup(StaffColumnGroup.Personality),
             AttributeGroup(StaffColumnGroup.Visibility),
             AttributeGroup(StaffColumnGroup.WorldRep),
             AttributeGroup(StaffColumnGroup.HiddenOther)

@@ -1080,13 +1080,13 @@ public class StaffSearch : ComponentBase, IDisposable
             return morale >= 4 ? "fm-attr-good" : morale <= 2 ? "fm-attr-low" : "fm-attr-high";
         }
         // The Role CAs take their own palette; the job rank is left plain.
-        if (column.Group == StaffColumnGroup.RoleRatings
+        if (column.Group == StaffColumnGroup.Roles
             && column.Format == StaffColumnFormat.Integer
             && column.Property != "JobRoleRank")
             return StaffStyles.RoleCaClass(StaffColumns.Value(row, column.Property));
         // Only figures and match-position columns are coloured past this point. Every other column
         // gets no class.
-        if (column.Format != StaffColumnFormat.Figure
+        if (column.Format != StaffColumnFormat.Attribute
             && column.Group != StaffColumnGroup.MatchPosition) return "";
         var value = StaffColumns.Value(row, column.Property);
         if (value == null) return "fm-score-none";
@@ -1131,7 +1131,7 @@ public class StaffSearch : ComponentBase, IDisposable
 
     /// <summary>A figure can be fractional, so its numeric boxes step in halves, not ones.</summary>
     private static string StepFor(StaffColumn column) =>
-        column.Format == StaffColumnFormat.Figure ? "0.5" : "1";
+        column.Format == StaffColumnFormat.Attribute ? "0.5" : "1";
 
     /// <summary>
     /// Wider boxes for a wage or a fee's thousands, most a range's bounds can reach (IxreVia.Contracts.Staff.StaffColumns), so the

@@ -177,10 +177,10 @@ public sealed class SaveChangeWriter
             Step("Targets", () =>
             {
                 progress?.Report("Writing your targets…");
-                // The targets go in as a single SetTargetList change on the list named "Backroom
+                // The targets go in as a single Replace change on the list named "Backroom
                 // Targets".
                 var (changed, warnings) = _shortlists.WritePlayerChanges(
-                    [new ShortlistChangeDto(ShortlistChangeKind.SetTargetList, "Backroom Targets", Uids: targets.Uids)]);
+                    [new ShortlistChangeDto(ShortlistChangeKind.Replace, "Backroom Targets", Uids: targets.Uids)]);
                 RememberBackup(SaveBackup.LastBackupFor(savePath));
                 _pending.ShortlistsWritten(new PendingSaveShortlists { Targets = targets });
                 var done = changed ? "Written to “Backroom Targets”." : "The save already had them.";

@@ -251,8 +251,8 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
 
         var tacticSlots = _planner.Slots.Select(slot =>
         {
-            var (length, width) = slot.GeometryFor(ScoringPhase.Attack);
-            return new PositionBreakdown.TacticSlot(slot.PositionFor(ScoringPhase.Attack).Key, length, width);
+            var (length, width) = slot.GeometryFor(ScoringPhase.InPossession);
+            return new PositionBreakdown.TacticSlot(slot.PositionFor(ScoringPhase.InPossession).Key, length, width);
         }).ToList();
         // The slot a player is planned in now.
         var playerSlots = new Dictionary<long, int>();
@@ -262,7 +262,7 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
                 playerSlots.TryAdd(player, i);
         var homes = PositionBreakdown.HomeSlots(matches, tacticSlots, playerSlots);
         var entries = Slots(context, firstTeam.Concat(planned).Concat(homes.Keys).Distinct().ToList(), homes);
-        var formation = SquadFormations.Find(_planner.FormationKeyFor(ScoringPhase.Attack))?.Name;
+        var formation = SquadFormations.Find(_planner.FormationKeyFor(ScoringPhase.InPossession))?.Name;
 
         // Names off the match sheets, for players no roster or line names.
         var sheetNames = (view?.Sheets ?? Array.Empty<HolidayMatchSheet>())
@@ -484,8 +484,8 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
         for (var i = 0; i < _planner.Slots.Count; i++)
         {
             var slot = _planner.Slots[i];
-            var position = slot.PositionFor(ScoringPhase.Attack);
-            var (length, width) = slot.GeometryFor(ScoringPhase.Attack);
+            var position = slot.PositionFor(ScoringPhase.InPossession);
+            var (length, width) = slot.GeometryFor(ScoringPhase.InPossession);
             // The slot label is tried first, then the position key. With neither, filed positions
             // count no appearances here.
             int[] fm = SlotPositions.GetValueOrDefault(slot.Label) ?? KeyPositions.GetValueOrDefault(position.Key) ?? [];
@@ -538,7 +538,7 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
                 players.Add(new SeasonSlotPlayerDto(id, player?.Name ?? $"Player {id}", player?.Age ?? 0, seasons, then, ca));
             }
             entries.Add(new SeasonSlotDto(slot.Label, position.Key,
-                length / 100d, width / 100d, slot.LeagueSpreadFor(ScoringPhase.Attack)?.Top.EffectiveCa, players));
+                length / 100d, width / 100d, slot.LeagueSpreadFor(ScoringPhase.InPossession)?.Top.EffectiveCa, players));
         }
         return entries;
     }

@@ -587,16 +587,16 @@ public sealed partial class HomeViewModel : ObservableObject
         // Projected figures only when the pass is on and the planner has a projection.
         var project = HasPass && _planner.HasProjection;
 
-        var bars = SquadCaBars.For(_planner.Slots, ScoringPhase.Now, project);
+        var bars = SquadCaBars.For(_planner.Slots, ScoringPhase.InPossession, project);
 
         var today = _careers.Current?.SaveGameDate;
-        var pitch = _planner.Slots.Select(slot => HubPitchSlots.For(slot, ScoringPhase.Now, figures, bars.GetValueOrDefault(slot), project, today)).ToList();
+        var pitch = _planner.Slots.Select(slot => HubPitchSlots.For(slot, ScoringPhase.InPossession, figures, bars.GetValueOrDefault(slot), project, today)).ToList();
 
         // Empty when ability is hidden or there are no bars; otherwise the first bar's range, e.g.
         // Min 90 and Max 160 give "90–160".
         BarScaleText = figures.ShowsAbility && bars.Values.FirstOrDefault() is { } bar ? $"{bar.Min}–{bar.Max}" : string.Empty;
         PitchSlots = pitch;
-        FormationText = _planner.FormationFor(ScoringPhase.Now)?.Name ?? string.Empty;
+        FormationText = _planner.FormationFor(ScoringPhase.InPossession)?.Name ?? string.Empty;
         ProfilesText = _planner.ProfileSlots.Count.ToString(CultureInfo.CurrentCulture);
         // With no save date the squad contract figures keep their previous values.
         if (today is { } kept) { var lines = ContractTimeline.Squad(_planner.Slots, kept); SquadContractLines = Ending(lines); var counts = ContractTimeline.Count(lines); SquadContractsText = counts.Total.ToString(CultureInfo.CurrentCulture); SquadContractsLines = ContractsLines(counts); }

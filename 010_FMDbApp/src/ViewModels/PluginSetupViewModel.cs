@@ -175,9 +175,9 @@ public sealed partial class PluginSetupViewModel : ObservableObject
     /// </summary>
     partial void OnIsNonCheatChanged(bool value) => nonCheat.SetAsync(value);
     partial void OnShowsCurrentAbilityChanged(bool value) =>
-        nonCheat.SetAbilityAsync(value ? AbilityFigure.CurrentAbility : AbilityFigure.Ability);
+        nonCheat.SetAbilityAsync(value ? AbilityFigure.CurrentAbility : AbilityFigure.EffectiveCa);
     partial void OnShowsRoleFitChanged(bool value) =>
-        nonCheat.SetRoleAsync(value ? RoleFigure.RoleFit : RoleFigure.Overall);
+        nonCheat.SetRoleAsync(value ? RoleFigure.RoleFit : RoleFigure.RoleRating);
 
     [RelayCommand(CanExecute = nameof(NotBusy))]
     private async Task RefreshAsync()

@@ -35,7 +35,7 @@ public sealed partial class SimilarPlayersViewModel : ObservableObject
     public const string AnyNation = "Any";
 
     /// <summary>The only ranking this screen offers; carried as data so the page can show what it asked for.</summary>
-    public const SimilarityRanking RankBy = SimilarityRanking.WeightedCosineSimilarity;
+    public const SimilarityRanking RankBy = SimilarityRanking.MatchEngineWeighted;
 
     private readonly PlayerDatabaseService _database;
 

@@ -72,17 +72,17 @@ public static class ContractTimeline
         {
             // The group comes from the slot's Now position, even for entries taken from the Next
             // plan.
-            var group = PositionGroupClassifier.Classify(slot.PositionFor(IxreVia.Contracts.ScoringPhase.Now));
+            var group = PositionGroupClassifier.Classify(slot.PositionFor(IxreVia.Contracts.ScoringPhase.InPossession));
             foreach (var entry in slot.NowEntries.Concat(slot.NextEntries))
                 if (entry.Player is { } player && seen.Add(player.UniqueId) &&
                     Date(player.Row.ContractExpiryDate) is { } ends && ends >= today)
                 {
                     // The CA is scored for the slot's Now position, so the same player could score
                     // differently in another slot.
-                    var effectiveCa = SquadScoring.EffectiveCa(player.Perspective(false), slot.PositionFor(IxreVia.Contracts.ScoringPhase.Now));
+                    var effectiveCa = SquadScoring.EffectiveCa(player.Perspective(false), slot.PositionFor(IxreVia.Contracts.ScoringPhase.InPossession));
                     // With no league spread this is null, and the lifted comparison below then
                     // yields false, so the player is never flagged strong.
-                    var topEffectiveCa = slot.LeagueSpreadFor(IxreVia.Contracts.ScoringPhase.Now)?.Top.EffectiveCa;
+                    var topEffectiveCa = slot.LeagueSpreadFor(IxreVia.Contracts.ScoringPhase.InPossession)?.Top.EffectiveCa;
                     // Every player line is passed as kept, so all of them enter the counts.
                     lines.Add((
                         group,
@@ -98,7 +98,7 @@ public static class ContractTimeline
                             null,
                             effectiveCa,
                             effectiveCa >= topEffectiveCa,
-                            slot.PositionFor(IxreVia.Contracts.ScoringPhase.Now).Key)));
+                            slot.PositionFor(IxreVia.Contracts.ScoringPhase.InPossession).Key)));
                 }
         }
         // Groups come out in the fixed GK, DF, MF, FW order; lines whose group key is none of

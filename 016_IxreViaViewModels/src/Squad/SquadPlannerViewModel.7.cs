@@ -67,8 +67,8 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         }
 
         return new SquadCombinedFigures(
-            Fit(ScoringPhase.Complete),
-            Fit(ScoringPhase.Final),
+            Fit(ScoringPhase.InPossession),
+            Fit(ScoringPhase.OutOfPossession),
             AbilityRings(slot, player, reading, familiar),
             contractYearsLeft,
             player.Row.SquadStatusName ?? string.Empty,
@@ -82,12 +82,12 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
     private IReadOnlyList<SquadAbilityRing> AbilityRings(SquadSlot slot, SquadPlannerPlayer player, SquadPerspectiveScoresDto reading, bool familiar = false)
     {
         // When the format shows current ability, one ring carries the CA, with the PA as its peak
-        // where it is above the CA, toned by the Complete phase's league spread.
+        // where it is above the CA, toned by the in-possession league spread.
         if (Figures.ShowsCurrentAbility)
         {
             int caForBars = reading.CurrentAbility;
             int pa = player.Row.PotentialAbility;
-            SquadLeagueSpread paSpread = slot.LeagueSpreadFor(ScoringPhase.Complete);
+            SquadLeagueSpread paSpread = slot.LeagueSpreadFor(ScoringPhase.InPossession);
             // The peak is only set when PA is above CA. With CA 150 and PA 150 the ring has no
             // peak.
             return [new SquadAbilityRing(caForBars, pa > caForBars ? pa : null, string.Empty,
@@ -101,8 +101,8 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
 
         // One ring per distinct position the player is fitted at, each toned by that position's own
         // league spread.
-        List<SquadPositionOption> positions = [.. new[] { slot.PositionFor(ScoringPhase.Complete), slot.PositionFor(ScoringPhase.Final) }.DistinctBy(p => p.PositionTypeName)];
-        // Complete and Final fitted at the same position type give a single ring. The tone always
+        List<SquadPositionOption> positions = [.. new[] { slot.PositionFor(ScoringPhase.InPossession), slot.PositionFor(ScoringPhase.OutOfPossession) }.DistinctBy(p => p.PositionTypeName)];
+        // The two phases fitted at the same position type give a single ring. The tone always
         // comes from the live effective CA, not the projected peak.
         return [.. positions.Select(position =>
             new SquadAbilityRing(
@@ -114,7 +114,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
                 position.Label,
                 SquadAbilityRing.LeagueTone(
                     SquadScoring.EffectiveCa(reading, position),
-                    slot.LeagueSpreadFor(ScoringPhase.Complete, position.Key))))];
+                    slot.LeagueSpreadFor(ScoringPhase.InPossession, position.Key))))];
     }
 
     /// <summary>The two columns an ability tile is headed by: CA and PA when the format shows current

@@ -41,7 +41,7 @@ public static class AtMcNotes
     public static string? CellNote(SeasonStatField field, SeasonStatRow row, double? value, bool perNinety)
     {
         // A field recorded in full gets no note, even on a row that is only partly tracked.
-        if (field.AtMc == AtMcRecording.Complete || !IsCorrected(row))
+        if (field.AtMc == AtMcRecording.Kept || !IsCorrected(row))
         {
             return null;
         }
@@ -53,7 +53,7 @@ public static class AtMcNotes
         // at MC get different explanations for the blank.
         if (value is null)
         {
-            return field.AtMc == AtMcRecording.NotSimulated
+            return field.AtMc == AtMcRecording.Dropped
                 ? $"Not shown: FM26 tracked this for only {tracked} of the line - none of its AI matches at MC."
                 : $"Not shown: FM26 records this only in part at MC, and this line is {tracked} tracked.";
         }
@@ -73,8 +73,8 @@ public static class AtMcNotes
     /// </summary>
     public static string? ColumnNote(SeasonStatField field) => field.AtMc switch
     {
-        AtMcRecording.NotSimulated => "not recorded for FM26's AI matches at MC; on a line with such matches it is over the minutes that were",
-        AtMcRecording.Partial      => "only partly recorded for FM26's AI matches at MC, so blank on a line where they could move it",
+        AtMcRecording.Dropped      => "not recorded for FM26's AI matches at MC; on a line with such matches it is over the minutes that were",
+        AtMcRecording.PartlyKept   => "only partly recorded for FM26's AI matches at MC, so blank on a line where they could move it",
         _                          => null,
     };
 

@@ -529,7 +529,7 @@ public sealed partial class DetailedStatsViewModel
     private static readonly Dictionary<string, SeasonStatAggregator> AggregatorsByName = new(StringComparer.Ordinal)
     {
         ["Average"] = SeasonStatAggregator.Average,
-        ["Weighted average"] = SeasonStatAggregator.MinutesWeightedAverage,
+        ["Weighted average"] = SeasonStatAggregator.WeightedAverage,
         ["Median"] = SeasonStatAggregator.Median,
         ["Sum"] = SeasonStatAggregator.Sum,
         ["Min"] = SeasonStatAggregator.Min,

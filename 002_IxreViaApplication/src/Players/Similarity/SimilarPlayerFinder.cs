@@ -123,7 +123,7 @@ public sealed class SimilarPlayerFinder
             // Without position weights for the anchor, the weighted distance equals the raw one
             // and the ranking choice makes no difference.
             var weighted = weights is null ? raw : PlayerShape.Distance(target0, other, slots, weights);
-            var score = (request.RankBy == SimilarityRanking.PositionalWeighted ? weighted : raw)
+            var score = (request.RankBy == SimilarityRanking.MatchEngineWeighted ? weighted : raw)
                       + (useLevel ? levelEach * Math.Abs(targetLevel - level) : 0.0);
 
             candidates.Add(new Candidate(i, raw, weighted, score, cosine, shared));
