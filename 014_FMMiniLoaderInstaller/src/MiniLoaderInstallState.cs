@@ -10,9 +10,4 @@ public enum MiniLoaderInstallState
     Outdated,
     Incomplete,
     ForeignProxy,
-
-    // Other names callers give the same states.
-    UpdateAvailable = Outdated,
-    DamagedInstall = Incomplete,
-    BlockedByForeignVersion = ForeignProxy,
 }

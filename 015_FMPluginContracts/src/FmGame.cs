@@ -154,12 +154,12 @@ namespace FMPlugin.Contracts
         /// <summary>Football Manager 26.</summary>
         public static FmGame Fm26 { get; } = new FmGame(
             26, SaveWrite.YouthIntake, SaveWrite.Takeover, SaveWrite.Shortlists,
-            SaveWrite.StaffShortlist, SaveWrite.Unsackable);
+            SaveWrite.StaffShortlist, SaveWrite.SetUnsackable);
 
         /// <summary>Football Manager 27.</summary>
         public static FmGame Fm27 { get; } = new FmGame(
             27, SaveWrite.Shortlists, SaveWrite.YouthIntake, SaveWrite.Takeover,
-            SaveWrite.ManagerProfile, SaveWrite.StaffShortlist, SaveWrite.Unsackable,
+            SaveWrite.ManagerProfile, SaveWrite.StaffShortlist, SaveWrite.SetUnsackable,
             SaveWrite.PlayerSwap);
 
         /// <summary>Every title FM Tools knows how to run against.</summary>

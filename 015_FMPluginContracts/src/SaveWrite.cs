@@ -11,15 +11,6 @@ public enum SaveWrite
     Shortlists,
     ManagerProfile,
     StaffShortlist,
-    Unsackable,
+    SetUnsackable,
     PlayerSwap,
-
-    // Other names callers give the same writes.
-    Players = YouthIntake,
-    Shortlist = Shortlists,
-    Recomputed = Shortlists,
-    HumanManager = ManagerProfile,
-    SaveShortlist = StaffShortlist,
-    SetUnsackable = Unsackable,
-    Structural = PlayerSwap,
 }

@@ -86,7 +86,7 @@ public sealed class SaveUpdateToastView : ContentView
         // On attach, an update already under way is shown at once. Finished and failed notices are
         // not replayed.
         var notice = _watch.CurrentNotice;
-        if (notice is { Stage: SaveUpdateStage.Preparing or SaveUpdateStage.Running }) Show(notice);
+        if (notice is { Stage: SaveUpdateStage.Started or SaveUpdateStage.Working }) Show(notice);
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ public sealed class SaveUpdateToastView : ContentView
 
     private void Show(SaveUpdateNotice notice)
     {
-        // Preparing and Running fall through to the last two arms, which differ only by whether
+        // Started and Working fall through to the last two arms, which differ only by whether
         // the notice came from a pass.
         var title = (notice.Stage, notice.FromPass) switch
         {
@@ -115,7 +115,7 @@ public sealed class SaveUpdateToastView : ContentView
     {
         // Running stages show the spinner and no mark. They also get no timer, so the card stays
         // until a later notice or a tap.
-        var running = stage is SaveUpdateStage.Preparing or SaveUpdateStage.Running;
+        var running = stage is SaveUpdateStage.Started or SaveUpdateStage.Working;
         _spinner.IsRunning = running;
         _spinner.IsVisible = running;
         _mark.IsVisible = !running;

@@ -9,8 +9,4 @@ public enum SaveUpdateStage
     Working,
     Finished,
     Failed,
-
-    /// <summary>The names the toast uses for the two running stages.</summary>
-    Preparing = Started,
-    Running = Working,
 }

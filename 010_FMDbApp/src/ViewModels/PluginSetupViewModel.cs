@@ -69,7 +69,7 @@ public sealed partial class PluginSetupViewModel : ObservableObject
         CanInstallLoader = report is { CanInstall: true, NeedsInstall: true };
         CanRemoveLoader = report is { CanRemove: true };
         // A null report reads "Install".
-        LoaderInstallText = report?.State == MiniLoaderInstallState.UpdateAvailable ? "Update" : "Install";
+        LoaderInstallText = report?.State == MiniLoaderInstallState.Outdated ? "Update" : "Install";
     }
 
     void ShowLoader(MiniLoaderReport? report)
@@ -88,14 +88,14 @@ public sealed partial class PluginSetupViewModel : ObservableObject
         LoaderText = report switch
         {
             null => FmToolsFolders.ActiveGame.Name + " was not found, so the loader cannot be installed.",
-            { State: MiniLoaderInstallState.BlockedByForeignVersion } => "Another mod's version.dll is in the game folder, so the loader cannot be installed beside it.",
+            { State: MiniLoaderInstallState.ForeignProxy } => "Another mod's version.dll is in the game folder, so the loader cannot be installed beside it.",
             { BepInExPluginPresent: true } => "The FM26Tools BepInEx plugin is in the game folder, so the loader stands down.",
             { Installed: true, Disabled: true } => "Installed but switched off (in the Faces app's settings).",
             { State: MiniLoaderInstallState.Installed } when report.RunningNow(DateTime.UtcNow) => "Running in Football Manager now.",
             { NeedsInstall: true, GameRunning: true } => "Football Manager is running. Close it to install or update the loader.",
             { Installed: false, PayloadDirectory: null } => "This build carries no copy of the loader to install.",
-            { State: MiniLoaderInstallState.UpdateAvailable } => "An update for the in-game loader is ready to install.",
-            { State: MiniLoaderInstallState.DamagedInstall } => "Some of the loader's files are missing. Install it again.",
+            { State: MiniLoaderInstallState.Outdated } => "An update for the in-game loader is ready to install.",
+            { State: MiniLoaderInstallState.Incomplete } => "Some of the loader's files are missing. Install it again.",
             { State: MiniLoaderInstallState.Installed } => "In-game loader installed. It starts with Football Manager.",
             _ => "In-game loader not installed. Install it to see the youth intake's faces in the game.",
         };

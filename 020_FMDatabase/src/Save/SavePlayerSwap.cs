@@ -44,7 +44,7 @@ public static partial class SavePlayerSwap
     public const int MaxListLength = 200;
 
     /// <summary>Whether the save can take a structural write.</summary>
-    public static bool CanWrite(string savePath) => SaveWriteGuard.CanWrite(savePath, SaveWrite.Structural);
+    public static bool CanWrite(string savePath) => SaveWriteGuard.CanWrite(savePath, SaveWrite.PlayerSwap);
 
     /// <summary>Every team record in game_db.dat: twelve zero bytes, a team key and a
     /// club, with a squad list readable in front of it.</summary>

@@ -12,7 +12,7 @@ public static partial class SavePlayerSwap
     /// <summary>Writes the swapped save to <paramref name="outputPath"/>, and returns it with the plan and what was checked.</summary>
     public static PlayerSwapWritten Write(string savePath, IReadOnlyList<PlayerSwapPair> pairs, string workFolder, string outputPath)
     {
-        SaveWriteGuard.EnsureWritable(savePath, SaveWrite.Structural);
+        SaveWriteGuard.EnsureWritable(savePath, SaveWrite.PlayerSwap);
         // Checked before any work, so an existing file is never overwritten.
         if (File.Exists(outputPath)) throw new InvalidOperationException(Path.GetFileName(outputPath) + " already exists.");
 
@@ -31,7 +31,7 @@ public static partial class SavePlayerSwap
             using (var game = new MappedFile(extracted))
                 plan = Plan(game, pairs, layout, header.GameDate, otherSections);
 
-            SaveSectionWriter.Rewrite(savePath, partial, SaveWrite.Structural,
+            SaveSectionWriter.Rewrite(savePath, partial, SaveWrite.PlayerSwap,
                 (section, plain, within) =>
                 {
                     if (!plan.Edits.TryGetValue(section, out var edits)) return false;

@@ -84,6 +84,6 @@ public static class SaveShortlistReader
         SaveContainer.Image image,
         SaveShortlistDocument document,
         string destinationPath,
-        SaveWrite kind = SaveWrite.Recomputed)
+        SaveWrite kind = SaveWrite.Shortlists)
         => SaveContainer.WriteEntry(image, EntryName, document.ToBytes(), destinationPath, kind);
 }

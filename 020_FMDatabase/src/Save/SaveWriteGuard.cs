@@ -41,11 +41,11 @@ public static class SaveWriteGuard
     /// </summary>
     private static string Describe(SaveWrite write) => write switch
     {
-        SaveWrite.Players => "Editing players (youth intake)",
+        SaveWrite.YouthIntake => "Editing players (youth intake)",
         SaveWrite.Takeover => "Starting a takeover",
-        SaveWrite.Shortlist => "Editing shortlists",
-        SaveWrite.HumanManager => "Editing your manager",
-        SaveWrite.SaveShortlist => "Editing FM's staff shortlist",
+        SaveWrite.Shortlists => "Editing shortlists",
+        SaveWrite.ManagerProfile => "Editing your manager",
+        SaveWrite.StaffShortlist => "Editing FM's staff shortlist",
         SaveWrite.SetUnsackable => "Setting Become Unsackable",
         SaveWrite.PlayerSwap => "Swapping players between clubs",
         _ => "Writing to saves",

@@ -31,7 +31,7 @@ public class MiniLoaderInstallerTests
         Assert.True(File.Exists(Path.Combine(game, FmMiniLoader.FolderName, FmMiniLoader.LicenseName)));
 
         var newer = Payload("proxy v2");
-        Assert.Equal(MiniLoaderInstallState.UpdateAvailable, installer.Read(game, newer).State);
+        Assert.Equal(MiniLoaderInstallState.Outdated, installer.Read(game, newer).State);
 
         running = true;
         Assert.False(installer.Read(game, newer).CanInstall);
@@ -50,7 +50,7 @@ public class MiniLoaderInstallerTests
         var installer = new MiniLoaderInstaller(() => false);
 
         var report = installer.Read(game, Payload("proxy v1"));
-        Assert.Equal(MiniLoaderInstallState.BlockedByForeignVersion, report.State);
+        Assert.Equal(MiniLoaderInstallState.ForeignProxy, report.State);
         Assert.False(report.CanInstall);
         Assert.False(report.CanRemove);
         Assert.Throws<InvalidOperationException>(() => installer.Install(game, report.PayloadDirectory));

@@ -18,7 +18,7 @@ public sealed class SaveContainerTests
         Assert.False(check.Sound);
         Assert.Contains(check.Problems, p => p.StartsWith("game_db.dat: starts at"));
         Assert.Throws<InvalidDataException>(() => SaveSectionWriter.ApplyEdits(
-            broken, scratch["out.fm"], SaveSectionWriter.GameDb, [new SaveByteEdit(0, [0], "test")], SaveWrite.Unsackable));
+            broken, scratch["out.fm"], SaveSectionWriter.GameDb, [new SaveByteEdit(0, [0], "test")], SaveWrite.SetUnsackable));
         Assert.False(File.Exists(scratch["out.fm"]));
     }
 
@@ -51,7 +51,7 @@ public sealed class SaveContainerTests
         var image = SaveContainer.Open(TestSave.Write(scratch["career.fm"]));
         var humans = SaveContainer.ReadEntry(image, "humans").Concat(new byte[300].Select((_, i) => (byte)i)).ToArray();
 
-        SaveContainer.WriteEntry(image, "humans", humans, scratch["grown.fm"], SaveWrite.Unsackable);
+        SaveContainer.WriteEntry(image, "humans", humans, scratch["grown.fm"], SaveWrite.SetUnsackable);
 
         Assert.True(SaveSectionWriter.VerifyContainer(scratch["grown.fm"]).Sound);
         var grown = SaveContainer.Open(scratch["grown.fm"]);
