@@ -822,8 +822,8 @@ public class HolidayMode : ComponentBase, IDisposable
     private static string PlacementClass(YouthPlacement placement) => placement switch
     {
         YouthPlacement.Loan => "loan",
-        YouthPlacement.Away => "away",
-        YouthPlacement.FirstTeam => "first",
+        YouthPlacement.NotAtClub => "away",
+        YouthPlacement.FirstTeamOnly => "first",
         _ => "",
     };
 

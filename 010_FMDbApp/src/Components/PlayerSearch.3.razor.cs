@@ -152,8 +152,8 @@ namespace FMDbApp.Components
             var outcome = await Profiles.ToggleTargetAsync(player.UniqueId, slot);
             (_targetFailedId, _targetError) = outcome switch
             {
-                AddTargetOutcome.AlreadyAtClub => ((long?)player.UniqueId, "He is already at your club"),
-                AddTargetOutcome.SaveFailed => ((long?)player.UniqueId, "The Squad Planner could not be read, so he was not added"),
+                AddTargetOutcome.AtClub => ((long?)player.UniqueId, "He is already at your club"),
+                AddTargetOutcome.Unavailable => ((long?)player.UniqueId, "The Squad Planner could not be read, so he was not added"),
                 _ => ((long?)null, (string?)null),
             };
             StateHasChanged();
@@ -488,8 +488,8 @@ namespace FMDbApp.Components
         {
             SkillBand.Elite => "fm-band-elite",
             SkillBand.Strong => "fm-band-strong",
-            SkillBand.AboveAverage => "fm-band-average",
-            SkillBand.SlightlyBelow => "fm-band-below",
+            SkillBand.Average => "fm-band-average",
+            SkillBand.Below => "fm-band-below",
             _ => "fm-band-poor",
         };
 

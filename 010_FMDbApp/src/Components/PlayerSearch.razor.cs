@@ -207,7 +207,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     // chips' titles say so, and they get no "+ Filter" button. An empty other row
                     // reads "Nothing set", while an empty row for the current tab shows only the
                     // add button.
-                    var other = tier != ProfileFilterTier.Core && tier != tabTier;
+                    var other = tier != ProfileFilterTier.Shared && tier != tabTier;
                     builder.OpenElement(105, "div");
                     builder.AddAttribute(106, "class", "fm-ptier " + (other ? "fm-ptier--other" : ""));
                     builder.OpenElement(107, "span");

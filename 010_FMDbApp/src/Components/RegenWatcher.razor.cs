@@ -487,10 +487,10 @@ public class RegenWatcher : ComponentBase, IDisposable
                 _prospects[player.UniqueId] = result.SlotLabel!;
                 Say(player.Name + " is already in the squad planner at " + result.SlotLabel + ".", good: true);
                 break;
-            case AddProspectOutcome.OwnSquad:
+            case AddProspectOutcome.AtClub:
                 Say(player.Name + " is already at your club.", good: false);
                 break;
-            case AddProspectOutcome.NoFullRows:
+            case AddProspectOutcome.NoRoom:
                 Say("Both Transfers rows are full at every position that suits " + player.Name
                     + ". Clear one in the squad planner.", good: false);
                 break;

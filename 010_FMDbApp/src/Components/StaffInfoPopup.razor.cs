@@ -575,14 +575,14 @@ public class StaffInfoPopup : ComponentBase
     };
 
     /// <summary>
-    /// There are four bands. Anything not Strength, Decent or Middling falls to the low class.
+    /// There are four bands. Anything not Good, High or Mid falls to the low class.
     /// </summary>
     private static string AttrClass(double value, bool inverted = false) =>
         StaffInfo.Band(value, inverted) switch
         {
-            AttributeBand.Strength => "fm-attr-good",
-            AttributeBand.Decent => "fm-attr-high",
-            AttributeBand.Middling => "fm-attr-mid",
+            AttributeBand.Good => "fm-attr-good",
+            AttributeBand.High => "fm-attr-high",
+            AttributeBand.Mid => "fm-attr-mid",
             _ => "fm-attr-low",
         };
 

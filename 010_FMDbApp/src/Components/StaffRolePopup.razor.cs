@@ -473,7 +473,7 @@ public class StaffRolePopup : ComponentBase
     /// </summary>
     private static string LineClass(StaffLeagueLine line) => line.Mark switch
     {
-        StaffLeagueMark.Ours => "fm-sp-ours",
+        StaffLeagueMark.Own => "fm-sp-ours",
         StaffLeagueMark.Target => "fm-sp-target-row",
         StaffLeagueMark.Candidate => "fm-sp-candidate-row",
         _ => "",

@@ -32,15 +32,15 @@ public sealed partial class MiniRingView : GraphicsView
     public bool IsAbility => _drawable.IsAbility;
 
     public void Show(double? value, double maximum, bool isAbility = false,
-        double? extra = null, string text = null, ScoreTone tone = ScoreTone.Normal)
+        double? extra = null, string text = null, ScoreTone tone = ScoreTone.None)
     {
         // A null tone leaves the choice of colour to the drawable.
         _drawable.Tone = tone switch
         {
-            ScoreTone.AbilityGood => ThemeColors.RagGood,
-            ScoreTone.AbilityMid => ThemeColors.RagMid,
-            ScoreTone.AbilityLow => ThemeColors.RagLow,
-            ScoreTone.Current or ScoreTone.Highlight => ThemeColors.TextHeading,
+            ScoreTone.Good => ThemeColors.RagGood,
+            ScoreTone.Mid => ThemeColors.RagMid,
+            ScoreTone.Low => ThemeColors.RagLow,
+            ScoreTone.Primary => ThemeColors.TextHeading,
             _ => null, // the scale colour (or green for ability) in the drawable
         };
         _drawable.Value = value;

@@ -136,11 +136,11 @@ public sealed class PeakYearsCellsView : GraphicsView
                 // The cell origin i * (unit + Gap) must stay in step with CellAt, or hover will
                 // hit the wrong year.
                 var cell = new RectF(i * (unit + Gap), top, unit, cellHeight);
-                if (stage != SquadAgeStage.Unknown)
+                if (stage != SquadAgeStage.None)
                 {
                     Color fill = stage switch
                     {
-                        SquadAgeStage.Developing => ThemeColors.Accent,
+                        SquadAgeStage.Development => ThemeColors.Accent,
                         SquadAgeStage.Peak => ThemeColors.Gold,
                         _ => ThemeColors.Line
                     };
@@ -159,9 +159,9 @@ public sealed class PeakYearsCellsView : GraphicsView
                         canvas.StrokeDashPattern = null;
                     }
                 }
-                // Relies on enum order: every stage declared before Developing gets the danger
+                // Relies on enum order: every stage declared before Development gets the danger
                 // edge, whether or not it was filled above.
-                if (IsCoverage && stage < SquadAgeStage.Developing)
+                if (IsCoverage && stage < SquadAgeStage.Development)
                 {
                     canvas.StrokeColor = ThemeColors.DangerLight.WithAlpha(0.55f);
                     canvas.StrokeSize = 1;

@@ -859,7 +859,7 @@ public sealed class SquadSlotDetailView : ContentView, ISquadRowHost
         _title.Text = slot.ProfileName;
         var allChips = slot.Profile.Chips;
         _chips = allChips;
-        FillOneLine(_sharedChips, allChips.Where(c => c.Tier == ProfileFilterTier.NowAndYouth).Select(c => c.Text).ToList());
+        FillOneLine(_sharedChips, allChips.Where(c => c.Tier == ProfileFilterTier.Shared).Select(c => c.Text).ToList());
         FillOneLine(_nowChips, allChips.Where(c => c.Tier == ProfileFilterTier.Now).Select(c => c.Text).ToList());
         FillOneLine(_youthChips, allChips.Where(c => c.Tier == ProfileFilterTier.Youth).Select(c => c.Text).ToList());
     }

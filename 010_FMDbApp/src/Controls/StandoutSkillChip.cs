@@ -4,7 +4,7 @@ namespace FMDbApp.Controls;
 
 /// <summary>
 /// One standout skill chip, already resolved to its band. Top-band skills are flagged through
-/// <see cref="IsTop"/>; the top two bands take the green tone, <see cref="SkillBand.Good"/> an
+/// <see cref="IsTop"/>; the top two bands take the green tone, <see cref="SkillBand.Average"/> an
 /// amber tone, the lowest band the low RAG colour and every other band a muted tone.
 /// </summary>
 public sealed record StandoutSkillChip(string Skill, double Percentile, string Tooltip)
@@ -14,17 +14,17 @@ public sealed record StandoutSkillChip(string Skill, double Percentile, string T
     /// </summary>
     public SkillBand Band => SkillBands.Of(Percentile);
     public string Text => $"{Skill} · {SkillBands.Name(Band)}";
-    public bool IsTop => Band == SkillBand.Top;
+    public bool IsTop => Band == SkillBand.Elite;
 
     /// <summary>
-    /// Top and Fine share the green tone; any band not listed here falls to the muted tone rather
+    /// Elite and Strong share the green tone; any band not listed here falls to the muted tone rather
     /// than failing.
     /// </summary>
     public Color Tone => Band switch
     {
-        SkillBand.Top or SkillBand.Fine => ThemeColors.Green,
-        SkillBand.Good => ThemeColors.Amber,
-        SkillBand.Low => ThemeColors.RagLow,
+        SkillBand.Elite or SkillBand.Strong => ThemeColors.Green,
+        SkillBand.Average => ThemeColors.Amber,
+        SkillBand.Poor => ThemeColors.RagLow,
         _ => ThemeColors.TextMuted,
     };
 }

@@ -327,7 +327,7 @@ public sealed class SquadPlayerPickerContext : INotifyPropertyChanged
         var peak = _ensureProjection is null && player.Scores.Future is { IsProjected: true } future
             ? SquadScoring.EffectiveCa(future, _position) : null;
         var (peakText, peakTone) = peak is null
-            ? ("—", ScoreTone.Weak)
+            ? ("—", ScoreTone.None)
             : SquadFormat.EffectiveCa(peak, _position.Key, _figures);
         return new SquadPlayerPickerRow(
             player,
@@ -350,7 +350,7 @@ public sealed class SquadPlayerPickerContext : INotifyPropertyChanged
     // One extra column's cell, in the row's own flavour. Empty when there is no such column.
     private (string Text, ScoreTone Tone) Extra(SquadStatColumn? column, SquadPlannerPlayer player) =>
         column is null
-            ? ("", ScoreTone.Neutral)
+            ? ("", ScoreTone.Default)
             : SquadPlannerViewModel.FormatColumn(
                 column, player, _useProjection, _position, _role, _phase,
                 prospect: false, _figures, _ensureProjection is null);

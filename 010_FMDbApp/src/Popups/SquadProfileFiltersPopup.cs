@@ -61,7 +61,7 @@ public sealed class SquadProfileFiltersPopup : Popup
         // not shown.
         foreach (var (tier, kind) in new[]
         {
-            (SquadSlotDetailView.NowTier, ProfileFilterTier.Specific),
+            (SquadSlotDetailView.NowTier, ProfileFilterTier.Now),
             (SquadSlotDetailView.YouthTier, ProfileFilterTier.Youth)
         })
         {

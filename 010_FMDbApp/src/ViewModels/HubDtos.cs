@@ -51,9 +51,9 @@ public sealed record HubSeason(
                     c.Name, c.Status, c.Detail,
                     c.Standing switch
                     {
-                        CompetitionStanding.Champions or CompetitionStanding.Winning
+                        CompetitionStanding.Champions or CompetitionStanding.Through
                             => ThemeColors.Green,
-                        CompetitionStanding.Eliminated => ThemeColors.TextMuted,
+                        CompetitionStanding.Out => ThemeColors.TextMuted,
                         _ => ThemeColors.TextPrimary,
                     }))
                 .ToList(),

@@ -43,9 +43,9 @@ public sealed record HubPitchSlot : PitchSlotSummary
     /// <summary>The colour of the OUR line: green for your own producing one, amber for a year or more, red for half a year or under.</summary>
     public Color OursColor => OursGap switch
     {
-        SlotGap.Ours => ThemeColors.Green,
-        SlotGap.OneYear => ThemeColors.Amber,
-        SlotGap.HalfYear => ThemeColors.DangerLight,
+        SlotGap.Ahead => ThemeColors.Green,
+        SlotGap.Close => ThemeColors.Amber,
+        SlotGap.Behind => ThemeColors.DangerLight,
         _ => ThemeColors.TextMuted,
     };
 

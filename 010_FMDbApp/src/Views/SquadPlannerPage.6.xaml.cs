@@ -49,7 +49,7 @@ namespace FMDbApp.Views {
             _viewModel.PassportRequested += (_, slot) => {
                 // The slot is recorded before navigating, so it is already pending when the search
                 // page opens.
-                profiles.Request(slot, ProfileTier.Squad);
+                profiles.Request(slot, ProfileTier.Now);
                 _ = Shell.Current.GoToAsync("PlayerSearch");
             };
 

@@ -8,8 +8,4 @@ public enum CompetitionStanding
     Through,
     Out,
     Champions,
-
-    /// <summary>The names the hub uses.</summary>
-    Winning = Through,
-    Eliminated = Out,
 }

@@ -6,11 +6,4 @@ public enum ProfileFilterTier
     Shared,
     Now,
     Youth,
-
-    /// <summary>The shared filters under the names the pages use.</summary>
-    Core = Shared,
-    NowAndYouth = Shared,
-
-    /// <summary>The tier-specific (now) filters.</summary>
-    Specific = Now,
 }

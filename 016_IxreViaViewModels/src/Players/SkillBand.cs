@@ -8,12 +8,4 @@ public enum SkillBand
     Average,
     Below,
     Poor,
-
-    /// <summary>The names the app's chips and grid use for the same bands.</summary>
-    Top = Elite,
-    Fine = Strong,
-    AboveAverage = Average,
-    Good = Average,
-    SlightlyBelow = Below,
-    Low = Poor,
 }

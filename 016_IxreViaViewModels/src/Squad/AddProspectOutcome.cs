@@ -8,8 +8,4 @@ public enum AddProspectOutcome
     AtClub,
     NoRoom,
     Unavailable,
-
-    /// <summary>The names the regen watcher uses.</summary>
-    OwnSquad = AtClub,
-    NoFullRows = NoRoom,
 }

@@ -7,8 +7,4 @@ public enum AddTargetOutcome
     AlreadyTarget,
     AtClub,
     Unavailable,
-
-    /// <summary>The names the player search uses.</summary>
-    AlreadyAtClub = AtClub,
-    SaveFailed = Unavailable,
 }

@@ -5,7 +5,4 @@ public enum ProfileTier
 {
     Now,
     Youth,
-
-    /// <summary>The squad-side tier: the same as <see cref="Now"/>.</summary>
-    Squad = Now,
 }

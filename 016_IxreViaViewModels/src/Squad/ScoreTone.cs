@@ -11,14 +11,9 @@ public enum ScoreTone
     Mid,
     Low,
 
-    /// <summary>The names the app's controls use for the same tones.</summary>
-    Normal = None,
-    Weak = None,
-    Neutral = Default,
-    Floor = Default,
-    Current = Primary,
-    Highlight = Primary,
-    AbilityGood = Good,
-    AbilityMid = Mid,
-    AbilityLow = Low,
+    /// <summary>
+    /// The floor of a figure's scale: a squad row reads it plain muted, where <see cref="Default"/>
+    /// is plain text.
+    /// </summary>
+    Floor,
 }

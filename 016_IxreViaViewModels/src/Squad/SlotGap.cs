@@ -7,9 +7,4 @@ public enum SlotGap
     Ahead,
     Close,
     Behind,
-
-    /// <summary>The names the hub's pitch cards use.</summary>
-    Ours = Ahead,
-    OneYear = Close,
-    HalfYear = Behind,
 }

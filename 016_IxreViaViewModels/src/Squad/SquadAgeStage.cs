@@ -11,8 +11,4 @@ public enum SquadAgeStage
     Development,
     Prime,
     Peak,
-
-    /// <summary>The names the app's peak-years cells use.</summary>
-    Unknown = None,
-    Developing = Development,
 }

@@ -4,10 +4,6 @@ namespace IxreVia.ViewModels.Squad;
 public enum SquadFoot
 {
     Either,
-    Left,
-    Right,
-
-    /// <summary>The names the player picker uses.</summary>
-    PreferLeft = Left,
-    PreferRight = Right,
+    PreferLeft,
+    PreferRight,
 }

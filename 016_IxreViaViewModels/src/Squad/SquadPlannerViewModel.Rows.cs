@@ -118,7 +118,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         // The incoming player leaves monitoring first, so he is never in a row and a monitoring
         // list at once.
         StopMonitoring(slot, uniqueId);
-        var tier = row.IsYouthTarget ? ProfileTier.Youth : ProfileTier.Squad;
+        var tier = row.IsYouthTarget ? ProfileTier.Youth : ProfileTier.Now;
         var displaced = row.Player;
         if (named is not null)
         {
@@ -138,7 +138,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         // A named row left without a player is compacted away.
         if (named is not null && named.Player is null)
         {
-            CompactTargetRows(slot, named.IsYouthTarget ? ProfileTier.Youth : ProfileTier.Squad);
+            CompactTargetRows(slot, named.IsYouthTarget ? ProfileTier.Youth : ProfileTier.Now);
         }
 
         RefreshComputedDisplay();

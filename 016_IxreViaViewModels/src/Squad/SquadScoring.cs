@@ -109,8 +109,8 @@ public static class SquadScoring
     /// <summary>Whether the player plays on the named foot, "Both" counting for either.</summary>
     public static bool Plays(PlayerRow row, SquadFoot foot) => foot switch
     {
-        SquadFoot.Left => Footedness(row) is "Left" or "Both",
-        SquadFoot.Right => Footedness(row) is "Right" or "Both",
+        SquadFoot.PreferLeft => Footedness(row) is "Left" or "Both",
+        SquadFoot.PreferRight => Footedness(row) is "Right" or "Both",
         _ => true,
     };
 

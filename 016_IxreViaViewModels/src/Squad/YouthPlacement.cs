@@ -8,8 +8,4 @@ public enum YouthPlacement
     FirstTeamOnly,
     Loan,
     NotAtClub,
-
-    /// <summary>The names the holiday page uses.</summary>
-    FirstTeam = FirstTeamOnly,
-    Away = NotAtClub,
 }

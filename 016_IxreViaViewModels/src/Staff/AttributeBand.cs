@@ -7,9 +7,4 @@ public enum AttributeBand
     Mid,
     High,
     Good,
-
-    /// <summary>The names the staff popup uses.</summary>
-    Middling = Mid,
-    Decent = High,
-    Strength = Good,
 }

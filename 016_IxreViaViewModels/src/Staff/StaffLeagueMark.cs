@@ -7,7 +7,4 @@ public enum StaffLeagueMark
     Own,
     Target,
     Candidate,
-
-    /// <summary>The name the staff role popup uses.</summary>
-    Ours = Own,
 }
