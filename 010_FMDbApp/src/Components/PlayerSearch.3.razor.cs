@@ -152,8 +152,8 @@ namespace FMDbApp.Components
             var outcome = await Profiles.ToggleTargetAsync(player.UniqueId, slot);
             (_targetFailedId, _targetError) = outcome switch
             {
-                AddTargetOutcome.AlreadyAtClub => ((long?)player.UniqueId, "He is already at your club"),
-                AddTargetOutcome.SaveFailed => ((long?)player.UniqueId, "The Squad Planner could not be read, so he was not added"),
+                AddTargetOutcome.AtClub => ((long?)player.UniqueId, "He is already at your club"),
+                AddTargetOutcome.Unavailable => ((long?)player.UniqueId, "The Squad Planner could not be read, so he was not added"),
                 _ => ((long?)null, (string?)null),
             };
             StateHasChanged();
@@ -239,7 +239,7 @@ namespace FMDbApp.Components
             }
             // The labels are built in the same order as sources, so the picked label's index finds
             // its source.
-            var names = sources.Select(s => $"{s.PositionFor(ScoringPhase.Run).Key} · {s.ProfileName}").ToArray();
+            var names = sources.Select(s => $"{s.PositionFor(ScoringPhase.InPossession).Key} · {s.ProfileName}").ToArray();
             var picked = await MainThread.InvokeOnMainThreadAsync(() => Shell.Current.DisplayActionSheetAsync(
                 $"Copy into {current.ProfileName} from", "Cancel", null, names));
             // Cancel or a dismissed sheet gives a label not in names, so the index is -1.
@@ -349,14 +349,14 @@ namespace FMDbApp.Components
             {
                 case ShortlistChange.Added:
                 // Already being listed counts as success, and the local set catches up.
-                case ShortlistChange.AlreadyListed:
+                case ShortlistChange.AlreadyPresent:
                     _shortlisted.Add(id);
                     _shortlistFailedId = null;
                     _shortlistError = null;
                     break;
                 case ShortlistChange.Removed:
                 // Not being listed counts as success too, and the local set drops him.
-                case ShortlistChange.NotListed:
+                case ShortlistChange.NotPresent:
                     _shortlisted.Remove(id);
                     _shortlistFailedId = null;
                     _shortlistError = null;
@@ -488,8 +488,8 @@ namespace FMDbApp.Components
         {
             SkillBand.Elite => "fm-band-elite",
             SkillBand.Strong => "fm-band-strong",
-            SkillBand.AboveAverage => "fm-band-average",
-            SkillBand.SlightlyBelow => "fm-band-below",
+            SkillBand.Average => "fm-band-average",
+            SkillBand.Below => "fm-band-below",
             _ => "fm-band-poor",
         };
 
