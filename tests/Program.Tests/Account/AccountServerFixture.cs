@@ -60,4 +60,4 @@ public sealed class AccountServerFixture : IAsyncLifetime
 }
 
 [CollectionDefinition("Account server")]
-public sealed class AccountServerCollection : ICollectionFixture<AccountServerFixture>;
+public sealed class AccountServerCollection : ICollectionFixture<AccountServerFixture>, ICollectionFixture<Start.StartedApp>;

@@ -23,7 +23,7 @@ using UIKit;
 namespace Program.Tests.Start;
 
 [Collection("Account server")]
-public sealed class StartTests(StartedApp app) : IClassFixture<StartedApp>
+public sealed class StartTests(StartedApp app)
 {
     [Fact]
     public async Task The_window_opens_on_Home_every_route_creates_its_page_and_an_imported_career_shows()
