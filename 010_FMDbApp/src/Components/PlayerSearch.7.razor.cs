@@ -616,8 +616,8 @@ public partial class PlayerSearch : ComponentBase, IDisposable
     /// <param name="criteria">The columns to show.</param>
     private RenderFragment GridHeader(List<PlayerColumn> criteria) => __builder =>
     {
-        // The counter is shared by every group's column fragment and advances as those fragments
-        // run. Groups of 2 and 3 columns get indices 0 and 1, then 2, 3 and 4.
+        // Each group's first index is taken as the header is built, and its column fragment counts
+        // on from it on every render. Groups of 2 and 3 columns get indices 0 and 1, then 2, 3 and 4.
         int columnIndex = 0;
 
         foreach (IGrouping<string, PlayerColumn> group in
@@ -631,11 +631,14 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                 __builder.CloseElement();
             };
 
+            int firstIndex = columnIndex;
+            columnIndex += group.Count();
             RenderFragment grouped = __builder =>
             {
+                int index = firstIndex;
                 foreach (PlayerColumn column in group)
                 {
-                    __builder.AddContent(317, GridColumn(column, columnIndex++, true));
+                    __builder.AddContent(317, GridColumn(column, index++, true));
                 }
             };
 

@@ -15,11 +15,19 @@ public static class FmToolsServices
     {
         services.AddSingleton(_ => new PlayerPortraitResolver(
         [
-            new UserGraphicsPortraitSource(FmCustomPlayerImages.FolderPath),
+            new CustomImageSource(new UserGraphicsPortraitSource(FmCustomPlayerImages.FolderPath)),
             new UserGraphicsPortraitSource(Path.Combine(FmToolsFolders.FmUserDataFolder, "graphics")),
         ]));
         services.AddSingleton(_ => new GeneratedFaceHistory(Path.Combine(FmToolsFolders.RootFolder, "GeneratedFaces")));
         services.AddSingleton<PlayerImageWriter>();
         return services;
+    }
+
+    /// <summary>The custom image folder, indexed as a graphics folder is; what it finds is a custom image.</summary>
+    private sealed class CustomImageSource(UserGraphicsPortraitSource folder) : IPlayerPortraitSource
+    {
+        public PlayerPortraitSource Kind => PlayerPortraitSource.CustomImage;
+
+        public PlayerPortrait? TryRead(string uniqueId) => folder.TryRead(uniqueId) is { } found ? found with { Source = Kind } : null;
     }
 }

@@ -57,6 +57,10 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
         _columnPresets = columnPresets;
         _shortlist = shortlist;
         PositionChoices = ScoredPositions.All;
+        SaveName = string.Empty;
+        AlwaysRequestedColumns = [];
+        MaxAge = OpenEndedAge; MaxCurrentAbility = 200; MaxPotentialAbility = 200;
+        MaxCurrentReputation = OpenEndedReputation; MaxWorldReputation = OpenEndedReputation;
         _scopes.Add(new SearchScope(1, DefaultPositionKey));
         RebuildColumns();
     }
