@@ -37,7 +37,7 @@ public sealed partial class PlayerQuery : IDisposable
             .Concat(inputs).Append(headroom));
         var roleGreatest = "GREATEST(" + string.Join(", ", roles.Select(r => "\"" + r.Role.Column + "\"")) + ")";
         var roleBest = "CASE " + string.Join(" ", roles.Select(r =>
-            $"WHEN \"{r.Role.Column}\" IS NOT NULL AND \"{r.Role.Column}\" = {roleGreatest} THEN '{r.Role.Key}'")) + " END";
+            $"WHEN \"{r.Role.Column}\" IS NOT NULL AND \"{r.Role.Column}\" = {roleGreatest} THEN '{r.Role.Label}'")) + " END";
         var jobCode = present.Contains("JobCode")
             ? "CASE " + string.Join(" ", roles.Select(r =>
                     $"WHEN \"JobCode\" IN ({string.Join(", ", r.Role.JobCodes)}) THEN '{r.Role.Key}'")) + " END"

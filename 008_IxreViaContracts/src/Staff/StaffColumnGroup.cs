@@ -19,15 +19,4 @@ public enum StaffColumnGroup
     TacticalStyle,
     Board,
     Personality,
-
-    // The groups the filter dialog and the results grid name besides these.
-    Physical,
-    Technical,
-    Intangible,
-    Goalkeeping,
-    Visibility,
-    WorldRep,
-    HiddenOther,
-    MatchPosition,
-    RoleCaGoalkeeping,
 }

@@ -35,24 +35,24 @@ public class StaffFilterAddDialog : ComponentBase
         new Section("Key filters", new[]
         {
             new Group("Who", Array.Empty<StaffColumn>(), Fixed: true),
-            new Group("Ability and contract", Columns(StaffColumnGroup.Ability, StaffColumnGroup.Physical, StaffColumnGroup.Contract)),
-            new Group("Role CA", Columns(StaffColumnGroup.RoleCaGoalkeeping, StaffColumnGroup.Roles))
+            new Group("Ability and contract", Columns(StaffColumnGroup.Ability, StaffColumnGroup.Identity, StaffColumnGroup.Contract)),
+            new Group("Role CA", Columns(StaffColumnGroup.TrainingStars, StaffColumnGroup.Roles))
         }, Narrow: false),
 
         // Attributes keep their own grouping and stay narrow, matching the menu.
         new Section("Attributes", new[]
         {
-            AttributeGroup(StaffColumnGroup.Technical),
+            AttributeGroup(StaffColumnGroup.Coaching),
             AttributeGroup(StaffColumnGroup.Mental),
-            AttributeGroup(StaffColumnGroup.Intangible),
-            AttributeGroup(StaffColumnGroup.Goalkeeping)
+            AttributeGroup(StaffColumnGroup.Knowledge),
+            AttributeGroup(StaffColumnGroup.Medical)
         }, Narrow: true),
         new Section("Hidden", new[]
         {
             AttributeGroup(StaffColumnGroup.Personality),
-            AttributeGroup(StaffColumnGroup.Visibility),
-            AttributeGroup(StaffColumnGroup.WorldRep),
-            AttributeGroup(StaffColumnGroup.HiddenOther)
+            AttributeGroup(StaffColumnGroup.Management),
+            AttributeGroup(StaffColumnGroup.TacticalStyle),
+            AttributeGroup(StaffColumnGroup.Board)
         }, Narrow: true)
     };
 

@@ -1084,10 +1084,10 @@ public class StaffSearch : ComponentBase, IDisposable
             && column.Format == StaffColumnFormat.Integer
             && column.Property != "JobRoleRank")
             return StaffStyles.RoleCaClass(StaffColumns.Value(row, column.Property));
-        // Only figures and match-position columns are coloured past this point. Every other column
+        // Only attributes and the 1-20 personality columns are coloured past this point. Every other column
         // gets no class.
         if (column.Format != StaffColumnFormat.Attribute
-            && column.Group != StaffColumnGroup.MatchPosition) return "";
+            && column.Group != StaffColumnGroup.Personality) return "";
         var value = StaffColumns.Value(row, column.Property);
         if (value == null) return "fm-score-none";
         // The value can be any boxed numeric. Converting with the invariant culture gives the same

@@ -10,7 +10,7 @@ public sealed class QueryStaffTests
     [Fact]
     public void TheStaffSearchRatesEachRoleAsTheRoleWeightsDo()
     {
-        var coach = new Dictionary<string, double> { ["CoachingAttacking"] = 15, ["CoachingTactical"] = 12, ["Motivating"] = 14, ["JudgingPlayerAbility"] = 11 };
+        var coach = new Dictionary<string, double> { ["CoachingAttacking"] = 15, ["CoachingTactical"] = 12, ["Motivating"] = 14, ["JudgingPlayerAbility"] = 11, ["CoachingFitness"] = 20 };
         var path = QueryCareer.Create(c =>
         {
             // The staff table as a build stores it: each StaffRow column the search reads that is not computed.
@@ -27,8 +27,10 @@ public sealed class QueryStaffTests
         Assert.Equal([5L, 6L], page.Rows.Select(r => r.StaffId));
         var hal = page.Rows[0];
         int RoleCa(string role) => StaffRoleWeights.RoleCa(StaffGame.Fm26, role, a => coach.TryGetValue(a, out var v) ? v : null);
-        var best = StaffRoles.All.MaxBy(r => RoleCa(r.Key))!.Key;
+        var best = StaffRoles.All.MaxBy(r => RoleCa(r.Key))!.Label;
         Assert.Equal((RoleCa("Coach"), RoleCa("Coach"), best), (hal.RoleCaCoach, hal.JobRoleCa, hal.BestRole));
+        // His best role reads as its name ("Fitness Coach"), the name the search finds the role to target him as by.
+        Assert.Equal("FitnessCoach", IxreVia.ViewModels.Staff.StaffSearchViewModel.TargetRoleFor(new StaffRow { BestRole = hal.BestRole }, null));
         Assert.Null(page.Rows[1].RoleCaCoach);
 
         var employed = query.QueryStaff(new StaffFilter { Employed = true }, [], 0, 10);
