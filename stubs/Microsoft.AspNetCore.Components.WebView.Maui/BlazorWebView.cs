@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.AspNetCore.Components.WebView.Maui: BlazorWebView. The real control renders
-// its root components into a platform web view; this host draws no screen, so it is a plain view
-// that holds the host page and the root components the page declares, and renders nothing.
+// its root components into a platform web view; here it is a plain view that holds the host page and
+// the root components the page declares, and its handler (BlazorWebViewHandler) renders them.
 using System.Collections.ObjectModel;
 using Microsoft.Maui.Controls;
 
