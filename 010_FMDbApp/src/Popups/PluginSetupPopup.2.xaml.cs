@@ -19,4 +19,6 @@ public partial class PluginSetupPopup
         if (page is not null)
             await page.ShowPopupAsync(popup);
     }
+
+    private void OnLinkPhoneClicked(object? sender, EventArgs e) => ShowPocketLink();
 }

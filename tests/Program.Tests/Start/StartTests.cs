@@ -6,6 +6,7 @@ using FMDbApp.Services;
 using FMDbApp.Services.Pocket;
 using FMDbApp.ViewModels;
 using FMDbApp.Views;
+using FMDbApp.Popups;
 using FMPlayerDbTests;
 using Huddle.Server;
 using IxreVia.Contracts.Import;
@@ -55,7 +56,16 @@ public sealed class StartTests(StartedApp app)
         var services = UIApplication.MauiApp!.Services;
         var server = services.GetRequiredService<IMobileServer>();
         using var http = new HttpClient { BaseAddress = new Uri($"http://{server.HttpApi!.IpAddress}:{server.HttpApi.Port}") };
-        var code = services.GetRequiredService<PocketLinks>().NewCode();
+        // The setup popup's "Link a phone…" button opens the pocket link popup, which shows the code.
+        _ = services.GetRequiredService<PluginSetupDialogService>().ShowAsync();
+        (PluginSetupPopup setup, PocketLinkPopup link) shown = default;
+        await app.OnMain(async () =>
+        {
+            var setup = await Shown<PluginSetupPopup>();
+            setup.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Link a phone…").SendClicked();
+            shown = (setup, await Shown<PocketLinkPopup>());
+        });
+        var code = shown.link.GetVisualTreeDescendants().OfType<Label>().Single(l => l.FontSize == 28).Text.Replace(" ", "");
 
         var paired = await http.PostAsJsonAsync("/pocket/pair", new PocketPairRequest(code, "Test phone"));
         var token = (await paired.Content.ReadFromJsonAsync<PocketPairReply>())!.Token;
@@ -65,6 +75,16 @@ public sealed class StartTests(StartedApp app)
         Assert.Equal(HttpStatusCode.OK, listed.StatusCode);
         Assert.NotNull((await listed.Content.ReadFromJsonAsync<PocketCareerListDto>())!.Careers);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/pocket/careers")).StatusCode);
+        await app.OnMain(async () => { await shown.link.CloseAsync(); await shown.setup.CloseAsync(); });
+    }
+
+    /// <summary>The popup of type <typeparamref name="T"/> once it is shown on top of the window's modal stack.</summary>
+    private async Task<T> Shown<T>() where T : Element
+    {
+        T? popup;
+        while ((popup = app.Window.Page!.Navigation.ModalStack.LastOrDefault()?.GetVisualTreeDescendants().OfType<T>().FirstOrDefault()) is null)
+            await Task.Delay(20);
+        return popup;
     }
 
     [Fact]
