@@ -71,8 +71,8 @@ public sealed class PageHeadView : ContentView
             IsVisible = false,
         };
 
-        // Left to right: the page's own buttons, the divider, then the pending-changes, save and
-        // setup pills that every page shows.
+        // Left to right: the page's own buttons, the divider, then the pending-changes, save,
+        // app-update and setup pills that every page shows (the update pill only while one waits).
         var actions = new HorizontalStackLayout
         {
             Spacing = 12,
@@ -84,6 +84,7 @@ public sealed class PageHeadView : ContentView
                 _actionsRule,
                 new PendingChangesPillView(),
                 _savePill,
+                new UpdateReadyButtonView(),
                 new PluginSetupButtonView(),
             }
         };
