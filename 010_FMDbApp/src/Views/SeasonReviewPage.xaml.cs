@@ -15,6 +15,12 @@ public partial class SeasonReviewPage : ContentPage
         // InitializeComponent must run first, since it creates RolePitch; each pitch item then
         // gets a fresh card from the factory.
         BindableLayout.SetItemTemplate(RolePitch, new DataTemplate(CreatePitchPlayer));
+        // The popup's lists take their rows from the page's row builders.
+        BindableLayout.SetItemTemplate(SquadRows, new DataTemplate(CreatePlayerRow));
+        BindableLayout.SetItemTemplate(RiserRows, CreateRankedPlayerRowTemplate());
+        BindableLayout.SetItemTemplate(FallerRows, CreateRankedPlayerRowTemplate());
+        BindableLayout.SetItemTemplate(TableRows, new DataTemplate(CreateStandingRow));
+        BindableLayout.SetItemTemplate(TieRows, new DataTemplate(BuildHeader));
 
         BindingContext = _viewModel = viewModel;
         // Invariant culture keeps the playerId query value the same under any regional setting.

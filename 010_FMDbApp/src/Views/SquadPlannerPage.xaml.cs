@@ -22,6 +22,7 @@ public partial class SquadPlannerPage : ContentPage
     public SquadPlannerPage(SquadPlannerViewModel viewModel, EntitlementService entitlements, PassPromptService prompt, ProfileSearchSession profiles, NonCheatMode nonCheat)
     {
         InitializeComponent();
+        BindableLayout.SetItemTemplate(TacticTabs, BuildTacticTemplate());
         BindingContext = _viewModel = viewModel;
         _nonCheat = nonCheat;
         _viewModel.Figures = nonCheat.Figures;
