@@ -2,7 +2,8 @@
 // and no more: it gives MAUI's Essentials what the platform would, creates the app delegate, has it
 // build the MauiApp, opens the App's window through IApplication.CreateWindow, prints the window's
 // title and page, and runs the main thread's loop until the process is stopped (Ctrl-C or end of
-// standard input). No screen is drawn.
+// standard input). Lines of standard input answer the app's alerts and action sheets. No screen is
+// drawn.
 using MacCatalystHost;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -25,7 +26,10 @@ public class UIApplication
 			: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 				AppDomain.CurrentDomain.FriendlyName);
 
-	/// <summary>Whether the end of standard input stops the app (a caller that keeps no input open turns it off).</summary>
+	/// <summary>
+	/// Whether standard input is read, its lines answering alerts and its end stopping the app (a
+	/// caller that keeps no input open turns it off and queues answers with <see cref="Answer"/>).
+	/// </summary>
 	public static bool StopAtEndOfInput { get; set; } = true;
 
 	/// <summary>The app built by the last Main.</summary>
@@ -63,7 +67,9 @@ public class UIApplication
 			if (StopAtEndOfInput)
 				new Thread(() =>
 				{
-					while (Console.In.ReadLine() is not null) { }
+					while (Console.In.ReadLine() is { } line)
+						HostDialogs.Answer(line);
+					HostDialogs.EndOfAnswers();
 					main.Stop();
 				}) { IsBackground = true, Name = "host input" }.Start();
 
@@ -89,6 +95,9 @@ public class UIApplication
 			main.Stop();
 		}
 	}
+
+	/// <summary>Queues the answer (a button's text) for the next alert or action sheet, as a line of standard input would.</summary>
+	public static void Answer(string button) => HostDialogs.Answer(button);
 
 	/// <summary>Stops the running app's loop, as Ctrl-C does; Main then returns.</summary>
 	public static void Stop() => running?.Stop();
