@@ -24,7 +24,7 @@ public static partial class DuckCareer
         HeldWritable[file] = 0;
         // This is a direct file connection, so the tables live in the file's own catalog rather
         // than under an f alias.
-        DuckDBConnection connection = new("Data Source=" + file);
+        DuckDBConnection connection = Writer(file);
         connection.Open();
         try
         {

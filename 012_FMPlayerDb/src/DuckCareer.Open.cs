@@ -241,15 +241,15 @@ public static partial class DuckCareer
             }
             // The file changed since it was attached (rebuilt or re-imported): drop
             // the stale attachment, with the season views built on it, and attach
-            // afresh under a new alias.
+            // afresh.
             if (attached is not null)
             {
                 DropSeasonViews(attached.Alias);
                 Execute(Root.Value, $"DETACH DATABASE IF EXISTS {attached.Alias};");
             }
-            // Each attach gets a new alias, so views built on an older alias are never mistaken
-            // for current ones.
-            string alias = $"f{Interlocked.Increment(ref _aliases)}";
+            // A file attached again keeps its alias, so sessions opened on it read on; the views
+            // built on the older attachment were dropped with it.
+            string alias = AliasFor(file.FullName);
             // Literal writes the path as a DuckDB string literal.
             Execute(Root.Value, $"ATTACH {Literal(file.FullName)} AS {alias} (READ_ONLY);");
             // Details are recorded as they were at attach time, for the change check on the next

@@ -142,7 +142,7 @@ public static partial class DuckCareer
         Detach(file); // drop any shared read-only attachment of the file first
         // This connection goes to the file itself, not the shared instance. Unlike OpenWritable,
         // it records no hold, so HeldWritable is left unchanged.
-        DuckDBConnection writable = new("Data Source=" + file);
+        DuckDBConnection writable = Writer(file);
         writable.Open();
         try
         {

@@ -286,4 +286,12 @@ public sealed partial class PlayerQuery : IDisposable
             ) {BuildSeasonStatRanges(filter, parameters)}
             """;
     }
+
+    /// <summary>Drops the layouts cached under <paramref name="alias"/>, which a career file attached
+    /// again (after a write) takes: the file under it may have changed.</summary>
+    internal static void ForgetSchema(string alias)
+    {
+        foreach (var key in SchemaCache.Keys.Where(k => k.CareerAlias == alias || k.SaveAlias == alias))
+            SchemaCache.TryRemove(key, out _);
+    }
 }
