@@ -1,0 +1,45 @@
+using System.Text.RegularExpressions;
+using FMDatabaseTests;
+using FMDbApp;
+using FMDbApp.Services;
+using FMPlayerDb;
+using FMPlayerDbTests;
+using IxreVia.Contracts.Import;
+using Microsoft.Extensions.DependencyInjection;
+using Program.Tests.Contracts;
+using UIKit;
+
+namespace Program.Tests.Start;
+
+[Collection("Account server")]
+public sealed class BlazorPagesTests(StartedApp app)
+{
+    [Fact]
+    public async Task Staff_search_opened_from_home_renders_the_imported_careers_coach_into_its_host_page()
+    {
+        var root = TestFolders.Scratch();
+        var save = BuildFiles.Save(Path.Combine(root, "Career.fm"), TestSave.GameDate);
+        await UIApplication.MauiApp!.Services.GetRequiredService<DatabaseBuildService>().OpenOrBuildAsync(
+            new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(root)), new SaveGameFile(save, "Career", DateTime.Now));
+        var file = Path.Combine(UIApplication.DataFolder, "web", "StaffSearchPage.html");
+        if (File.Exists(file))
+            File.Delete(file);
+
+        var shell = (Shell)app.Window.Page!;
+        await app.OnMain(async () =>
+        {
+            await shell.GoToAsync("//Home");
+            await shell.GoToAsync("//Home/" + AppShell.StaffSearchRoute);
+        });
+
+        // The page's text as shown: its host page with the component's markup, tags left out.
+        var shown = "";
+        for (var wait = 0; wait < 300 && !shown.Contains("Coach Club A 120 150"); wait++)
+        {
+            await Task.Delay(100);
+            shown = File.Exists(file) ? Regex.Replace(Regex.Replace(File.ReadAllText(file), "<[^>]+>", " "), @"\s+", " ") : "";
+        }
+        Assert.Contains("1 staff in the save", shown);
+        Assert.Contains("Coach Club A 120 150", shown);
+    }
+}
