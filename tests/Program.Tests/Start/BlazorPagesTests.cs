@@ -17,11 +17,23 @@ public sealed class BlazorPagesTests(StartedApp app)
     [Fact]
     public async Task Staff_search_opened_from_home_renders_the_imported_careers_coach_into_its_host_page()
     {
+        var shown = Text(await OpenAsync(app, AppShell.StaffSearchRoute, "StaffSearchPage", html => Text(html).Contains("Coach Club A 120 150")));
+
+        Assert.Contains("1 staff in the save", shown);
+        Assert.Contains("Coach Club A 120 150", shown);
+    }
+
+    /// <summary>
+    /// Imports the test career, opens <paramref name="route"/> from Home and returns the markup its web
+    /// view wrote into the host page once <paramref name="rendered"/> holds for it (or after 30 seconds).
+    /// </summary>
+    internal static async Task<string> OpenAsync(StartedApp app, string route, string page, Func<string, bool> rendered)
+    {
         var root = TestFolders.Scratch();
         var save = BuildFiles.Save(Path.Combine(root, "Career.fm"), TestSave.GameDate);
         await UIApplication.MauiApp!.Services.GetRequiredService<DatabaseBuildService>().OpenOrBuildAsync(
             new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(root)), new SaveGameFile(save, "Career", DateTime.Now));
-        var file = Path.Combine(UIApplication.DataFolder, "web", "StaffSearchPage.html");
+        var file = Path.Combine(UIApplication.DataFolder, "web", page + ".html");
         if (File.Exists(file))
             File.Delete(file);
 
@@ -29,17 +41,18 @@ public sealed class BlazorPagesTests(StartedApp app)
         await app.OnMain(async () =>
         {
             await shell.GoToAsync("//Home");
-            await shell.GoToAsync("//Home/" + AppShell.StaffSearchRoute);
+            await shell.GoToAsync("//Home/" + route);
         });
 
-        // The page's text as shown: its host page with the component's markup, tags left out.
-        var shown = "";
-        for (var wait = 0; wait < 300 && !shown.Contains("Coach Club A 120 150"); wait++)
+        var html = "";
+        for (var wait = 0; wait < 300 && !rendered(html); wait++)
         {
             await Task.Delay(100);
-            shown = File.Exists(file) ? Regex.Replace(Regex.Replace(File.ReadAllText(file), "<[^>]+>", " "), @"\s+", " ") : "";
+            html = File.Exists(file) ? File.ReadAllText(file) : "";
         }
-        Assert.Contains("1 staff in the save", shown);
-        Assert.Contains("Coach Club A 120 150", shown);
+        return html;
     }
+
+    /// <summary>The page's text as shown: its host page with the component's markup, tags left out.</summary>
+    private static string Text(string html) => Regex.Replace(Regex.Replace(html, "<[^>]+>", " "), @"\s+", " ");
 }
