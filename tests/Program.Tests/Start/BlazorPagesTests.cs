@@ -1,12 +1,5 @@
 using System.Text.RegularExpressions;
-using FMDatabaseTests;
 using FMDbApp;
-using FMDbApp.Services;
-using FMPlayerDb;
-using FMPlayerDbTests;
-using IxreVia.Contracts.Import;
-using Microsoft.Extensions.DependencyInjection;
-using Program.Tests.Contracts;
 using UIKit;
 
 namespace Program.Tests.Start;
@@ -29,10 +22,7 @@ public sealed class BlazorPagesTests(StartedApp app)
     /// </summary>
     internal static async Task<string> OpenAsync(StartedApp app, string route, string page, Func<string, bool> rendered)
     {
-        var root = TestFolders.Scratch();
-        var save = BuildFiles.Save(Path.Combine(root, "Career.fm"), TestSave.GameDate);
-        await UIApplication.MauiApp!.Services.GetRequiredService<DatabaseBuildService>().OpenOrBuildAsync(
-            new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(root)), new SaveGameFile(save, "Career", DateTime.Now));
+        await StartedApp.ImportCareerAsync();
         var file = Path.Combine(UIApplication.DataFolder, "web", page + ".html");
         if (File.Exists(file))
             File.Delete(file);

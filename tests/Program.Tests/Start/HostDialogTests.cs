@@ -1,11 +1,5 @@
-using FMDatabaseTests;
 using FMDbApp;
-using FMDbApp.Services;
-using FMPlayerDbTests;
-using IxreVia.Contracts.Import;
 using IxreVia.ViewModels.Squad;
-using Microsoft.Extensions.DependencyInjection;
-using Program.Tests.Contracts;
 using UIKit;
 
 namespace Program.Tests.Start;
@@ -16,10 +10,7 @@ public sealed class HostDialogTests(StartedApp app)
     [Fact]
     public async Task The_squad_planners_clear_is_confirmed_through_the_host_and_empties_the_plan()
     {
-        var root = TestFolders.Scratch();
-        var save = BuildFiles.Save(Path.Combine(root, "Career.fm"), TestSave.GameDate);
-        await UIApplication.MauiApp!.Services.GetRequiredService<DatabaseBuildService>().OpenOrBuildAsync(
-            new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(root)), new SaveGameFile(save, "Career", DateTime.Now));
+        await StartedApp.ImportCareerAsync();
         var shell = Assert.IsType<AppShell>(app.Window.Page);
         SquadPlannerViewModel planner = null!;
         await app.OnMain(async () =>
@@ -28,20 +19,14 @@ public sealed class HostDialogTests(StartedApp app)
             planner = (SquadPlannerViewModel)shell.CurrentPage.BindingContext;
         });
         var picked = () => planner.Slots.SelectMany(s => s.AllEntries).Count(e => e.Player is not null);
-        await Until(() => !planner.IsLoading && picked() > 0);
+        await StartedApp.Until(() => !planner.IsLoading && picked() > 0);
         Assert.True(picked() > 0, planner.StatusMessage);
 
         // The page asks "Clear every player?" (Clear / Cancel); the host answers with the queued line.
         UIApplication.Answer("Clear");
         await app.OnMain(() => { planner.RequestClearSelectionsCommand.Execute(null); return Task.CompletedTask; });
-        await Until(() => picked() == 0);
+        await StartedApp.Until(() => picked() == 0);
 
         Assert.Equal(0, picked());
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++)
-            await Task.Delay(100);
     }
 }

@@ -9,13 +9,11 @@ using FMDbApp.Views;
 using FMPlayerDb;
 using FMPlayerDb.Pages;
 using FMPlayerDbTests;
-using IxreVia.Contracts.Import;
 using IxreVia.ViewModels.Competitions;
 using IxreVia.ViewModels.SeasonReview;
 using IxreVia.ViewModels.Squad;
 using Microsoft.Extensions.DependencyInjection;
 using Program.Tests.App;
-using Program.Tests.Contracts;
 using UIKit;
 
 namespace Program.Tests.Start;
@@ -86,7 +84,8 @@ public sealed class PageLayoutsTests(StartedApp app)
         await OpenCareerAsync();
         var page = await GoAsync("//Home/" + AppShell.CompetitionTrackerRoute);
         var tracker = (CompetitionTrackerViewModel)page.BindingContext;
-        await app.OnMain(tracker.LoadAsync);
+        // The page's appearing starts the load; the legs are there once it has read the career.
+        await StartedApp.Until(() => !tracker.IsBusy && tracker.Legs.Count > 0);
         var texts = page.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToList();
         Assert.NotEmpty(tracker.Legs);
         Assert.Subset(texts.ToHashSet(), tracker.Legs.Select(l => l.Eyebrow).Append(tracker.LegCountLabel).ToHashSet());
@@ -111,16 +110,7 @@ public sealed class PageLayoutsTests(StartedApp app)
         await Importing.WaitAsync();
         try
         {
-            if (_career is null)
-            {
-                var root = TestFolders.Scratch();
-                var save = BuildFiles.Save(Path.Combine(root, "Career.fm"), TestSave.GameDate);
-                var database = UIApplication.MauiApp!.Services.GetRequiredService<DatabaseBuildService>();
-                await database.OpenOrBuildAsync(new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(root)),
-                    new SaveGameFile(save, "Career", DateTime.Now));
-                _career = UIApplication.MauiApp.Services.GetRequiredService<PlayerDatabaseService>().SaveLabel;
-            }
-            return _career;
+            return _career ??= await StartedApp.ImportCareerAsync();
         }
         finally { Importing.Release(); }
     }

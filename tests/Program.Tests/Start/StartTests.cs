@@ -9,7 +9,6 @@ using FMDbApp.Views;
 using FMDbApp.Popups;
 using FMPlayerDbTests;
 using Huddle.Server;
-using IxreVia.Contracts.Import;
 using FMPlayerDb;
 using FMPlayerDb.Pages;
 using IxreVia.Contracts.Pocket;
@@ -41,10 +40,7 @@ public sealed class StartTests(StartedApp app)
             Assert.True(page!.GetType().Name == (route == "Intake" ? "IntakeReviewPage" : route + "Page"), $"{route}: {page.GetType().Name}");
         }
 
-        var root = TestFolders.Scratch();
-        var save = BuildFiles.Save(Path.Combine(root, "Career.fm"), TestSave.GameDate);
-        await UIApplication.MauiApp!.Services.GetRequiredService<DatabaseBuildService>().OpenOrBuildAsync(
-            new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(root)), new SaveGameFile(save, "Career", DateTime.Now));
+        await StartedApp.ImportCareerAsync();
         await app.OnMain(() => hub.RefreshCommand.ExecuteAsync(null));
         Assert.True(hub.IsDatabaseLoaded);
         Assert.StartsWith("Career", hub.SaveName);

@@ -1,6 +1,12 @@
 using AccountServer;
+using FMDatabaseTests;
 using FMDbApp;
+using FMDbApp.Services;
+using FMPlayerDb;
+using FMPlayerDbTests;
+using IxreVia.Contracts.Import;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Program.Tests.Contracts;
 using UIKit;
 
@@ -39,6 +45,24 @@ public sealed class StartedApp : IAsyncLifetime
         _main = new Thread(() => UIApplication.Main([], null, typeof(AppDelegate))) { IsBackground = true, Name = "app main" };
         _main.Start();
         Window = await UIApplication.Started.WaitAsync(TimeSpan.FromMinutes(2));
+    }
+
+    /// <summary>Imports the test career (a save and the game database of its own) into the app; the open career's label.</summary>
+    public static async Task<string> ImportCareerAsync()
+    {
+        var root = TestFolders.Scratch();
+        var save = BuildFiles.Save(Path.Combine(root, "Career.fm"), TestSave.GameDate);
+        var services = UIApplication.MauiApp!.Services;
+        await services.GetRequiredService<DatabaseBuildService>().OpenOrBuildAsync(
+            new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(root)), new SaveGameFile(save, "Career", DateTime.Now));
+        return services.GetRequiredService<PlayerDatabaseService>().SaveLabel;
+    }
+
+    /// <summary>Waits until <paramref name="done"/> holds, for 20 seconds at most.</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++)
+            await Task.Delay(100);
     }
 
     /// <summary>Runs <paramref name="work"/> on the app's main thread and waits for it.</summary>
