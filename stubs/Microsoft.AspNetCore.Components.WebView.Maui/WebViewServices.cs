@@ -1,7 +1,8 @@
 // Stand-in for what the web view hands its components (Microsoft.AspNetCore.Components.WebView's
 // WebViewJSRuntime and WebViewNavigationManager). No page script runs here, so every JS call
 // completes with the default value; only Virtualize's start is answered as the web view's script
-// answers it, with a viewport, so virtualized lists (Radzen's grids) ask for their rows.
+// answers it, with a viewport, so virtualized lists (Radzen's grids) ask for their rows, and a
+// module's `import` with a reference to the module, whose own calls complete with the default value.
 using Microsoft.JSInterop;
 using Microsoft.Maui.ApplicationModel;
 
@@ -29,8 +30,21 @@ sealed class WebViewJSRuntime : IJSRuntime
 				}
 				catch (Exception e) { Console.Error.WriteLine($"Virtualize: {e.GetBaseException()}"); }
 			});
+		else if (identifier == "import" && new WebViewJSModule() is TValue module)
+			return ValueTask.FromResult(module);
 		return ValueTask.FromResult<TValue>(default!);
 	}
+}
+
+/// <summary>A script module a component imported.</summary>
+sealed class WebViewJSModule : IJSObjectReference
+{
+	public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) => ValueTask.FromResult<TValue>(default!);
+
+	public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args)
+		=> ValueTask.FromResult<TValue>(default!);
+
+	public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
 
 /// <summary>The components' address: the web view's base address, moved by each navigation.</summary>

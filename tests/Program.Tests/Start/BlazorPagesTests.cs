@@ -1,5 +1,12 @@
+using System.Collections;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using FMDbApp;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.RenderTree;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Components.WebView.Maui;
+using Radzen.Blazor;
 using UIKit;
 
 namespace Program.Tests.Start;
@@ -14,6 +21,35 @@ public sealed class BlazorPagesTests(StartedApp app)
 
         Assert.Contains("1 staff in the save", shown);
         Assert.Contains("Coach Club A 120 150", shown);
+    }
+
+    [Fact]
+    public async Task Player_search_draws_its_chart_of_the_listed_players()
+    {
+        await OpenAsync(app, AppShell.PlayerSearchRoute, "PlayerSearchPage", html => html.Contains("fm-name-text"));
+
+        var shown = Text(await ClickAsync(app, "Chart", "PlayerSearchPage", html => html.Contains("plotted")));
+
+        Assert.Contains("of 1 player plotted", shown);
+        Assert.DoesNotContain("could not be drawn", shown);
+        Assert.Contains("Ann Striker", shown);
+    }
+
+    /// <summary>
+    /// Clicks the shown page's button named <paramref name="text"/>, as the web view's script hands a click
+    /// to a button its renderer rendered, and reads the host page as <see cref="ReadAsync"/> does.
+    /// </summary>
+    private static async Task<string> ClickAsync(StartedApp app, string text, string page, Func<string, bool> rendered)
+    {
+        await app.OnMain(() =>
+        {
+            var view = ((Shell)app.Window.Page!).CurrentPage.GetVisualTreeDescendants().OfType<BlazorWebView>().Single();
+            var renderer = (Renderer)view.Handler!.GetType().GetField("renderer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view.Handler)!;
+            var components = (IDictionary)typeof(Renderer).GetField("_componentStateById", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(renderer)!;
+            var button = components.Values.Cast<ComponentState>().Select(c => c.Component).OfType<RadzenButton>().Single(b => b.Text == text && !b.Disabled);
+            return renderer.Dispatcher.InvokeAsync(() => button.OnClick(new MouseEventArgs()));
+        });
+        return await ReadAsync(page, rendered);
     }
 
     /// <summary>
@@ -33,7 +69,13 @@ public sealed class BlazorPagesTests(StartedApp app)
             await shell.GoToAsync("//Home");
             await shell.GoToAsync("//Home/" + route);
         });
+        return await ReadAsync(page, rendered);
+    }
 
+    /// <summary>The markup the web view wrote into <paramref name="page"/>'s host page once <paramref name="rendered"/> holds for it (or after 30 seconds).</summary>
+    private static async Task<string> ReadAsync(string page, Func<string, bool> rendered)
+    {
+        var file = Path.Combine(UIApplication.DataFolder, "web", page + ".html");
         var html = "";
         for (var wait = 0; wait < 300 && !rendered(html); wait++)
         {
