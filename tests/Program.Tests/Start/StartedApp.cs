@@ -47,14 +47,17 @@ public sealed class StartedApp : IAsyncLifetime
         Window = await UIApplication.Started.WaitAsync(TimeSpan.FromMinutes(2));
     }
 
-    /// <summary>Imports the test career (a save and the game database of its own) into the app; the open career's label.</summary>
-    public static async Task<string> ImportCareerAsync()
+    /// <summary>Imports the test career (a save, changed by <paramref name="edit"/> when given, and the game database,
+    /// installed where the app looks for the game) into the app; the open career's label.</summary>
+    public static async Task<string> ImportCareerAsync(Action<string>? edit = null)
     {
         var root = TestFolders.Scratch();
         var save = BuildFiles.Save(Path.Combine(root, "Career.fm"), TestSave.GameDate);
+        edit?.Invoke(save);
         var services = UIApplication.MauiApp!.Services;
         await services.GetRequiredService<DatabaseBuildService>().OpenOrBuildAsync(
-            new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(root)), new SaveGameFile(save, "Career", DateTime.Now));
+            new FmDatabaseVersion(BuildFiles.Version, BuildFiles.GameDatabase(Environment.GetEnvironmentVariable("FM26TOOLS_FM_INSTALL")!)),
+            new SaveGameFile(save, "Career", DateTime.Now));
         return services.GetRequiredService<PlayerDatabaseService>().SaveLabel;
     }
 
