@@ -10,11 +10,11 @@ namespace FMTools.Builder;
 /// <remarks>
 /// The slot layout, the groups and the reading of position ratings are structural and real. The
 /// fitted tables (per-group means by current ability, spreads and components) are not in the
-/// repository and cannot be derived from it, so this model fits no slot: <see cref="Models"/> is
-/// false, <see cref="Mean"/> and <see cref="Sigma"/> are 0 and <see cref="Draw"/> has no
-/// components. Callers take their own paths for unfitted slots: NewgenRoller keeps the record's
-/// value and prices it to the rolled ability, MatureVectorSolver jitters uniformly and PlayerShape
-/// leaves the slot out of comparisons.
+/// repository, so they ship in their plainest form: every group models every slot; a slot's mean
+/// is one straight line in current ability across the attribute scale, from 1 at ability 0 to 20
+/// at ability 200, the same for every group (so any blend over the shares is that line); every
+/// slot has the same spread; and <see cref="Draw"/> gives an independent standard-normal value
+/// for each modelled slot, one component per slot.
 /// </remarks>
 public static class AttributeShapeModel
 {
@@ -84,18 +84,41 @@ public static class AttributeShapeModel
     /// <summary>The group a position belongs to; -1 for a position no group covers.</summary>
     public static int GroupOf(Position position) => Array.IndexOf(PositionTypes, position.GetType().Name);
 
-    /// <summary>Whether the fitted model covers this slot for this group. None is fitted here.</summary>
-    public static bool Models(int group, int slot) => false;
+    /// <summary>The attribute scale's ends, and the ability at which the mean reaches its top.</summary>
+    private const double LowestMean = 1, HighestMean = 20, TopAbility = 200;
 
-    /// <summary>The fitted mean of a slot at a current ability, blended over the shares; 0 where unfitted.</summary>
-    public static double Mean(IReadOnlyList<double> shares, int slot, int currentAbility) => 0;
+    /// <summary>The one spread of every slot, in attribute points.</summary>
+    private const double Spread = 3;
+
+    /// <summary>Whether the fitted model covers this slot for this group: every slot of every group.</summary>
+    public static bool Models(int group, int slot) => group >= 0 && group < Groups.Length;
+
+    /// <summary>
+    /// The fitted mean of a slot at a current ability, blended over the shares: every group's mean
+    /// is the same line, 1 at ability 0 up to 20 at ability 200, so the blend is that line.
+    /// </summary>
+    public static double Mean(IReadOnlyList<double> shares, int slot, int currentAbility) =>
+        LowestMean + (HighestMean - LowestMean) * currentAbility / TopAbility;
 
     /// <summary>The fitted spread of a slot in a group; 0 where unfitted.</summary>
-    public static double Sigma(int group, int slot) => 0;
+    public static double Sigma(int group, int slot) => Models(group, slot) ? Spread : 0;
 
-    /// <summary>The number of correlated components fitted for a group.</summary>
-    public static int ComponentCount(int group) => 0;
+    /// <summary>The number of components fitted for a group: one per modelled slot.</summary>
+    public static int ComponentCount(int group) => Enumerable.Range(0, Slots.Length).Count(slot => Models(group, slot));
 
-    /// <summary>One correlated draw per slot, in standard units; 0 for every slot without fitted components.</summary>
-    public static double[] Draw(int group, Random random) => new double[Slots.Length];
+    /// <summary>
+    /// One draw per slot, in standard units: an independent standard-normal value for each modelled
+    /// slot (Box-Muller), 0 for every slot without fitted components.
+    /// </summary>
+    public static double[] Draw(int group, Random random)
+    {
+        var draw = new double[Slots.Length];
+        for (var slot = 0; slot < draw.Length; slot++)
+        {
+            if (Models(group, slot))
+                draw[slot] = Math.Sqrt(-2 * Math.Log(1 - random.NextDouble())) * Math.Cos(2 * Math.PI * random.NextDouble());
+        }
+
+        return draw;
+    }
 }

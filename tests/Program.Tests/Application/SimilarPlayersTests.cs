@@ -23,20 +23,19 @@ public class SimilarPlayersTests
     });
 
     [Fact]
-    public void APlayerIsComparedOnlyOnSlotsTheShapeModelFits()
+    public void APlayerIsRankedAgainstThoseOfHisPositionsAndThePopulationIsBuiltOncePerFile()
     {
         using var query = new PlayerQuery(Career());
         var cache = new ShapePopulationCache();
         var finder = new SimilarPlayerFinder(cache);
 
-        // The shipped shape model fits no slot (FMTools' AttributeShapeModel), so every row is left out
-        // of the population rather than rated on nothing, and the player is refused as not comparable.
-        var refused = Assert.Throws<ValidationException>(() => finder.Find(query, 1, new SimilarPlayersRequest()));
-        Assert.Contains("cannot be compared", refused.Message);
-        Assert.Equal(0, ShapePopulation.Build(query, false).Count);
+        // The goalkeeper shares too little of the striker's positions to pass the positional gate.
+        var page = finder.Find(query, 1, new SimilarPlayersRequest());
+        Assert.Equal([2L], page.Players.Select(p => p.Row.UniqueId));
+        Assert.Equal(1, page.CandidatesConsidered);
 
         // The population was built once for the file and is served until it is evicted.
-        Assert.Throws<ValidationException>(() => finder.Find(query, 2, new SimilarPlayersRequest()));
+        finder.Find(query, 2, new SimilarPlayersRequest());
         Assert.Equal(1, cache.Count);
         cache.Evict(query.DatabasePath);
         Assert.Equal(0, cache.Count);

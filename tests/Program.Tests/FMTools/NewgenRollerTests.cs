@@ -46,11 +46,11 @@ public class NewgenRollerTests
             .ToDictionary(p => p.name, p => p.Item2);
         Assert.Equal(Price(roll.Position, before) + 15, Price(roll.Position, roll.Attributes), 0.5);
 
-        // The free attributes are spent and the feet come back on the side they were.
+        // The free attributes are spent; the feet, which ability does not price, are drawn around the
+        // shape's line at ability 95 (10), not kept at the record's 16 and 6.
         Assert.Equal(NewgenRoller.FreeAttributeFloor, roll.Attributes["Determination"]);
         Assert.Equal(NewgenRoller.InjuryProneCap, roll.Attributes["InjuryProneness"]);
-        Assert.Equal(16, roll.Attributes["LeftFoot"]);
-        Assert.Equal(6, roll.Attributes["RightFoot"]);
+        Assert.All([roll.Attributes["LeftFoot"], roll.Attributes["RightFoot"]], foot => Assert.InRange(foot, 8, 12));
 
         Assert.Equal(roll.Attributes, NewgenRoller.Roll(request).Attributes);
     }
