@@ -7,8 +7,8 @@ namespace FMPlayerDb.Decode;
 
 /// <summary>
 /// Turns a game's installed database into a <see cref="CareerLayer"/>: the players of the people
-/// database, the clubs and their state, rivalries, nations and the nations' transfer value
-/// ladders, and the meta naming where they came from.
+/// database, the clubs and their state, rivalries, the competitions, nations and the nations'
+/// transfer value ladders, and the meta naming where they came from.
 /// </summary>
 /// <remarks>
 /// The files are read with FMDatabase's readers over decompressed copies kept in the cache
@@ -21,7 +21,7 @@ public sealed class ShippedDatabaseDecoder
     /// The decoder's own version, stamped on every cached layer. Raising it makes every cache
     /// stale, so a change to what a decode writes reaches files already cached.
     /// </summary>
-    public const int LayerVersion = 1;
+    public const int LayerVersion = 2;
 
     /// <summary>How many people pass between two progress reports while the players decode.</summary>
     private const int ReportEvery = 10_000;
@@ -55,6 +55,7 @@ public sealed class ShippedDatabaseDecoder
         using var server = serverPath is null ? null : new MappedFile(serverPath);
         var names = NameTables.Build(client);
         var clubs = ClubTable.Build(client, server, source.HasPlHistDt ? source.PlHistDt : null);
+        var competitions = CompetitionTable.Read(client, server);
         cancellationToken.ThrowIfCancellationRequested();
 
         Report("building the reference tables");
@@ -62,6 +63,7 @@ public sealed class ShippedDatabaseDecoder
         layer.Put(ClubTables(clubs, out var clubState, out var rivalries));
         layer.Put(clubState);
         layer.Put(rivalries);
+        layer.Put(CompetitionTables(competitions));
         layer.Put(NationTables(nations, server, out var ladders));
         layer.Put(ladders);
         cancellationToken.ThrowIfCancellationRequested();
@@ -260,6 +262,16 @@ public sealed class ShippedDatabaseDecoder
                 fierce.SetInt(at, entry.Fierce ? 1 : 0);
             }
         }
+        return table;
+    }
+
+    /// <summary>The competitions, in record order.</summary>
+    private static CareerTable CompetitionTables(IReadOnlyList<Competition> competitions)
+    {
+        var table = CareerSchema.NewTable("competitions");
+        foreach (var c in competitions)
+            table.Append(("Id", c.Id), ("Ordinal", c.Ordinal), ("Name", c.Name), ("ShortName", c.ShortName), ("Code", c.Code),
+                ("Reputation", c.Reputation), ("Tier", c.Tier), ("NationId", c.NationId));
         return table;
     }
 

@@ -8,10 +8,12 @@ namespace FMPlayerDbTests;
 
 /// <summary>
 /// A small game database and saves for the career build: the client database holds three name
-/// tables and ten thousand clubs (the least its readers accept), the people database no one, so
-/// every player comes from the save. The save is <see cref="TestSave"/>'s, with a biography for
-/// its first player (his name ids, birth date and personality), a fixture section, and a section
-/// naming each team's club (a team list and its club record), one coach and one statistics run.
+/// tables, ten thousand clubs (the least its readers accept) and the league and the cup the clubs
+/// play, the server database the league's reputation, the season history Club A's and Club B's
+/// division, the people database no one, so every player comes from the save. The save is
+/// <see cref="TestSave"/>'s, with a biography for its first player (his name ids, birth date and
+/// personality), Club A's league fixtures and the league's section, and a section naming each
+/// team's club (a team list and its club record), one coach and one statistics run.
 /// Its first player is on loan at Club A from Club B, and its third plays for Club A too, so the
 /// managed club's first team holds three players.
 /// </summary>
@@ -20,6 +22,16 @@ internal static class BuildFiles
     public const string Version = "2700";
     public const uint FirstNameId = 7, SurnameId = 9;
     public static readonly DateOnly BirthDate = new(2004, 5, 1);
+    public const uint League = 4001, Cup = 4002, LeagueStage = 70;
+    public const string LeagueName = "Test League", CupName = "Test Cup";
+    public const int LeagueReputation = 6500;
+
+    /// <summary>Club A's league fixtures, not yet played: home, away, day and matchday.</summary>
+    public static readonly (uint Home, uint Away, DateOnly Date, byte Matchday)[] Fixtures =
+    [
+        (TestSave.TeamA, TestSave.TeamB, new(2026, 3, 21), 28),
+        (TestSave.TeamB, TestSave.TeamA, new(2026, 4, 4), 30),
+    ];
 
     /// <summary>Writes the game database's files under <paramref name="root"/> and returns its folder.</summary>
     public static string GameDatabase(string root)
@@ -27,8 +39,15 @@ internal static class BuildFiles
         var folder = Path.Combine(root, "db", Version);
         Directory.CreateDirectory(folder);
         using var compressor = new Compressor(3);
-        foreach (var (name, body) in new[] { ("people_db.dat", new byte[4096]), ("client_db.dat", Client()), ("lang_db.dat", new byte[64]) })
+        // The server database: the league's reputation, then its ordinal and id twice.
+        byte[] server = [.. new byte[8], .. BitConverter.GetBytes((ushort)LeagueReputation), .. Le(0), .. Le(League), .. Le(League), .. new byte[8]];
+        foreach (var (name, body) in new[] { ("people_db.dat", new byte[4096]), ("client_db.dat", Client()), ("lang_db.dat", new byte[64]), ("server_db.dat", server) })
             File.WriteAllBytes(Path.Combine(folder, name), [.. new byte[16], .. compressor.Wrap(body).ToArray()]);
+        // The season history: its header, then a row each (a player, the club, the league, the
+        // season's starting year and the appearances).
+        File.WriteAllBytes(Path.Combine(folder, "pl_hist_dt.dat"), [3, 1, .. "tmc."u8, 0, 0,
+            .. Le(TestSave.Players[0].Uid), .. Le(TestSave.ClubA), .. Le(League), .. Le(2025 | 20 << 16),
+            .. Le(TestSave.Players[2].Uid), .. Le(TestSave.ClubB), .. Le(League), .. Le(2025 | 20 << 16)]);
         return folder;
     }
 
@@ -70,8 +89,58 @@ internal static class BuildFiles
         BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(first + 156), TestSave.TeamA);
         BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(TestSave.RecordOffset(2) + 20), TestSave.TeamA);
 
-        return TestSave.Write(path, [.. sections, ("fix_man", [3, 1, .. "tad."u8, .. new byte[64]]), ("club_data", ClubData())]);
+        return TestSave.Write(path, [.. sections, ("fix_man", FixMan()), ("comp_" + League, LeagueSection()), ("club_data", ClubData())]);
     }
+
+    /// <summary>
+    /// The fixtures, 48 bytes apart, each as the game's fm27 entry: its tag, the stage, the round (255
+    /// in a league), the matchday, the second-leg flag, the season and a zero, then the home team and
+    /// its score, the away team and its score (255 until played) and the day.
+    /// </summary>
+    private static byte[] FixMan()
+    {
+        byte[] d = [3, 1, .. "tad."u8, .. new byte[16 + 48 * Fixtures.Length + 64]];
+        for (var k = 0; k < Fixtures.Length; k++)
+        {
+            var (home, away, date, matchday) = Fixtures[k];
+            var q = 28 + 48 * k;
+            d[q - 12] = 31;
+            Le(LeagueStage).CopyTo(d, q - 11);
+            (d[q - 7], d[q - 6]) = (255, matchday);
+            Le(2025).AsSpan(0, 2).CopyTo(d.AsSpan(q - 4));
+            Le(home).CopyTo(d, q);
+            Le(away).CopyTo(d, q + 7);
+            (d[q + 4], d[q + 11]) = (255, 255);
+            Le(FmDate.Encode(date)).CopyTo(d, q + 13);
+        }
+        return d;
+    }
+
+    /// <summary>
+    /// The league's section: its table of eight teams, no game played (each row the team and its
+    /// place, then from 23 bytes on five empty stat entries, a 1, one slot and its two empty
+    /// entries), and a tie row (the day, the stage) for each fixture.
+    /// </summary>
+    private static byte[] LeagueSection()
+    {
+        uint[] teams = [TestSave.TeamA, TestSave.TeamB, 503, 504, 505, 506, 507, 508];
+        byte[] d = [3, 1, .. "tad."u8, .. new byte[10 + 144 * teams.Length + 8 * Fixtures.Length + 32]];
+        for (var k = 0; k < teams.Length; k++)
+        {
+            var row = 16 + 144 * k;
+            Le(teams[k]).CopyTo(d, row);
+            d[row + 4] = (byte)k;
+            var h = row + 23;
+            foreach (var entry in new[] { 0, 17, 34, 51, 68, 87, 104 })
+                d.AsSpan(h + entry, 4).Fill(0xFF);
+            (d[h + 84], d[h + 85]) = (1, 1);
+        }
+        for (var k = 0; k < Fixtures.Length; k++)
+            Le(FmDate.Encode(Fixtures[k].Date)).Concat(Le(LeagueStage)).ToArray().CopyTo(d, 16 + 144 * teams.Length + 8 * k);
+        return d;
+    }
+
+    private static byte[] Le(uint v) => BitConverter.GetBytes(v);
 
     public const uint CoachId = 3_000_123;
     public const int CoachWage = 2_500, Minutes = 900, Goals = 5, StrikerSlot = 12;
@@ -140,7 +209,8 @@ internal static class BuildFiles
     }
 
     /// <summary>Three name tables (id, length, name; ids climbing from 1), then the club records
-    /// (name, short name, three bytes, ordinal, id twice, a 27-byte tail), the save's two clubs first.</summary>
+    /// (name, short name, three bytes, ordinal, id twice, a 27-byte tail), the save's two clubs first,
+    /// then the competitions.</summary>
     private static byte[] Client()
     {
         using var m = new MemoryStream();
@@ -174,6 +244,25 @@ internal static class BuildFiles
             U32(m, id);
             U32(m, id);
             m.Write(tail);
+        }
+
+        // The competitions after them: each its own block (the nation reference at 13, none, and
+        // the tier at 17), name, short name and code, then its ordinal and id twice.
+        foreach (var (k, id, name, shortName, code, tier) in new[] { (0u, League, LeagueName, "League", "TL", (byte)1), (1u, Cup, CupName, "Cup", "TC", (byte)0) })
+        {
+            var block = new byte[27];
+            block.AsSpan(13, 4).Fill(0xFF);
+            block[17] = tier;
+            m.Write(block);
+            foreach (var text in new[] { name, shortName, code })
+            {
+                var bytes = Encoding.UTF8.GetBytes(text);
+                U32(m, (uint)bytes.Length);
+                m.Write(bytes);
+            }
+            U32(m, k);
+            U32(m, id);
+            U32(m, id);
         }
         m.Write(new byte[256]);
         return m.ToArray();

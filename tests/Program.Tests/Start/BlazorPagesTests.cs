@@ -44,5 +44,5 @@ public sealed class BlazorPagesTests(StartedApp app)
     }
 
     /// <summary>The page's text as shown: its host page with the component's markup, tags left out.</summary>
-    private static string Text(string html) => Regex.Replace(Regex.Replace(html, "<[^>]+>", " "), @"\s+", " ");
+    internal static string Text(string html) => Regex.Replace(Regex.Replace(html, "<[^>]+>", " "), @"\s+", " ");
 }
