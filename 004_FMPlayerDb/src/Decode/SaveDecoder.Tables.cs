@@ -77,6 +77,22 @@ public static partial class SaveDecoder
         return states;
     }
 
+    /// <summary>The human managers' trophies, with their clubs' names and seasons as <see cref="SaveManagerTrophyApplier"/> writes them.</summary>
+    private static void PutTrophies(CareerLayer layer, MappedFile save, SaveHeader header,
+        IReadOnlyDictionary<uint, (string? Short, string? Full)> clubNames)
+    {
+        var table = CareerSchema.NewTable("manager_trophies");
+        foreach (var trophy in SaveManagerTrophyReader.Read(save, header))
+        {
+            var (shortName, fullName) = clubNames.GetValueOrDefault(trophy.ClubId);
+            table.Append(("Id", table.Rows + 1), ("CareerId", trophy.CareerId), ("ManagerName", trophy.ManagerName),
+                ("ClubId", trophy.ClubId), ("ClubName", fullName), ("ClubShortName", shortName), ("CompetitionId", trophy.CompetitionId),
+                ("WonDate", trophy.WonDate.ToString("O")), ("SeasonStartYear", FmSeason.StartYear(trophy.WonDate)),
+                ("Season", FmSeason.Label(trophy.WonDate)), ("GroupIndex", trophy.GroupIndex), ("WinIndex", trophy.WinIndex));
+        }
+        layer.Put(table);
+    }
+
     /// <summary>
     /// The human managers' squads, each squad player with the team he is made available for, and
     /// the managed clubs' tactics and squad dynamics. Returns the squads.

@@ -23,9 +23,9 @@ namespace FMPlayerDb.Decode;
 /// date go into <c>player_season_attributes</c>, and the save and its managed club, with the
 /// club's budgets and who provides its player reports, into meta.
 /// Beside the players the save gives the club state, its team codes, the managed squads with
-/// their tactics, the season's detailed statistics and positions played, the staff, and what it
-/// records of each person (role ratings, exposure, languages, relationships, interest, agreed
-/// moves and the appearance log).
+/// their tactics, the human managers' trophies, the season's detailed statistics and positions
+/// played, the staff, and what it records of each person (role ratings, exposure, languages,
+/// relationships, interest, agreed moves and the appearance log).
 /// </remarks>
 public static partial class SaveDecoder
 {
@@ -145,6 +145,7 @@ public static partial class SaveDecoder
         PutTeamCodes(layer, membership, clubRecords, clubNames);
         var states = ApplyClubState(layer, save, known, header);
         var squads = PutSquads(layer, save, header, index, records, membership, clubNames, available);
+        PutTrophies(layer, save, header, clubNames);
         SeasonStats(layer, save, index, gameDate, fill, squads, cancellationToken);
         var (staff, reporter) = Staff(save, names, layout, header, membership, clubNames, nations, nationIndex,
             chosen.Values.Select(at => (records[at], bios[at])).ToList(), fill, rowOf,

@@ -61,36 +61,55 @@ public static class ManagerProfiles
         ArgumentException.ThrowIfNullOrEmpty(manager);
         ArgumentNullException.ThrowIfNull(layout);
 
+        var nameLength = 4 + Encoding.UTF8.GetByteCount(manager);
+        List<(long Anchor, long Record, uint Code, uint Stamp)>? rows = null;
+        foreach (var bioStart in AfterName(save, manager))
+        {
+            var nameAt = bioStart - nameLength;
+            var personality = bioStart + layout.BioAdaptability;
+            if (personality + Traits.Count > save.Length
+                || FmDate.Decode(save.U32(bioStart), 1900, 2100) is null
+                || !IsPersonality(save.Slice(personality, Traits.Count)))
+                continue;
+
+            rows ??= SaveStaffReader.Scan(save, CancellationToken.None);
+            var staff = rows.LastOrDefault(r => r.Record < nameAt && nameAt - r.Record <= StaffReach);
+            if (staff.Record > 0) return (staff.Record, personality);
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// Where each copy of <paramref name="manager"/>'s name, length-prefixed, ends in <paramref name="save"/>, in file order.
+    /// </summary>
+    public static IEnumerable<long> AfterName(MappedFile save, string manager)
+    {
+        ArgumentNullException.ThrowIfNull(save);
+        ArgumentException.ThrowIfNullOrEmpty(manager);
+
         var name = Encoding.UTF8.GetBytes(manager);
         var needle = new byte[4 + name.Length];
         BitConverter.TryWriteBytes(needle.AsSpan(0, 4), name.Length);
         name.CopyTo(needle, 4);
-
-        List<(long Anchor, long Record, uint Code, uint Stamp)>? rows = null;
         foreach (var window in save.Windows(needle.Length))
+            foreach (var at in Hits(window, needle))
+                yield return window.Start + at + needle.Length;
+    }
+
+    /// <summary>The needle's offsets that start within the window's own bytes.</summary>
+    private static List<int> Hits(MappedFile.FileWindow window, byte[] needle)
+    {
+        var hits = new List<int>();
+        var span = window.Bytes.Span;
+        for (var at = 0; at < window.ScanLength;)
         {
-            var span = window.Bytes.Span;
-            for (var at = 0; at < window.ScanLength;)
-            {
-                var hit = span[at..].IndexOf(needle);
-                if (hit < 0 || at + hit >= window.ScanLength) break;
-                at += hit + 1;
-
-                var nameAt = window.Start + at - 1;
-                var bioStart = nameAt + needle.Length;
-                var personality = bioStart + layout.BioAdaptability;
-                if (personality + Traits.Count > save.Length
-                    || FmDate.Decode(save.U32(bioStart), 1900, 2100) is null
-                    || !IsPersonality(save.Slice(personality, Traits.Count)))
-                    continue;
-
-                rows ??= SaveStaffReader.Scan(save, CancellationToken.None);
-                var staff = rows.LastOrDefault(r => r.Record < nameAt && nameAt - r.Record <= StaffReach);
-                if (staff.Record > 0) return (staff.Record, personality);
-            }
+            var hit = span[at..].IndexOf(needle);
+            if (hit < 0 || at + hit >= window.ScanLength) break;
+            hits.Add(at + hit);
+            at += hit + 1;
         }
-
-        return null;
+        return hits;
     }
 
     /// <summary>

@@ -12,8 +12,9 @@ namespace FMPlayerDbTests;
 /// play, the server database the league's reputation, the season history Club A's and Club B's
 /// division, the people database no one, so every player comes from the save. The save is
 /// <see cref="TestSave"/>'s, with a biography for its first player (his name ids, birth date and
-/// personality), Club A's league fixtures and the league's section, and a section naming each
-/// team's club (a team list and its club record), one coach and one statistics run.
+/// personality), Club A's league fixtures and the league's section, the manager's trophy cabinet
+/// (the league, won on <see cref="WonOn"/>), and a section naming each team's club (a team list
+/// and its club record), one coach and one statistics run.
 /// Its first player is on loan at Club A from Club B, and its third plays for Club A too, so the
 /// managed club's first team holds three players.
 /// </summary>
@@ -25,6 +26,7 @@ internal static class BuildFiles
     public const uint League = 4001, Cup = 4002, LeagueStage = 70;
     public const string LeagueName = "Test League", CupName = "Test Cup";
     public const int LeagueReputation = 6500;
+    public static readonly DateOnly WonOn = new(2026, 3, 7);
 
     /// <summary>Club A's league fixtures, not yet played: home, away, day and matchday.</summary>
     public static readonly (uint Home, uint Away, DateOnly Date, byte Matchday)[] Fixtures =
@@ -88,6 +90,12 @@ internal static class BuildFiles
         BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(first + 152), TestSave.Players[0].RecIndex + 1);
         BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(first + 156), TestSave.TeamA);
         BinaryPrimitives.WriteUInt32LittleEndian(gameDb.AsSpan(TestSave.RecordOffset(2) + 20), TestSave.TeamA);
+
+        // The manager's trophy cabinet, after the humans section's manager row: his name, the count
+        // of wins (one), and the win: the competition, the club, the day, its group and its index.
+        var humans = sections.FindIndex(s => s.Name == "humans");
+        sections[humans] = ("humans", [.. sections[humans].Payload, .. Le((uint)TestSave.Manager.Length), .. Encoding.UTF8.GetBytes(TestSave.Manager),
+            .. Le(1), .. Le(League), .. Le(TestSave.ClubA), .. Le(FmDate.Encode(WonOn)), .. new byte[4]]);
 
         return TestSave.Write(path, [.. sections, ("fix_man", FixMan()), ("comp_" + League, LeagueSection()), ("club_data", ClubData())]);
     }
