@@ -5,7 +5,9 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Input;
+using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Mvvm.ComponentModel;
+using FMDbApp.Popups;
 using IxreVia.Contracts;
 using IxreVia.ViewModels;
 using IxreVia.ViewModels.Players;
@@ -351,6 +353,8 @@ public sealed class SquadSlotDetailView : ContentView, ISquadRowHost
                 TierRow(YouthTier, _youthChips),
             },
         };
+        // A tap lists every chip of the slot's profile in the filters popup.
+        Tap(filters, () => { if (Slot is { } slot) _ = Shell.Current?.CurrentPage.ShowPopupAsync(new SquadProfileFiltersPopup(slot.ProfileName, _chips)); });
         // Built through BuildRow so the header is registered in _rowGrids and its captions stay
         // over the stat columns when Columns changes. The transparent BoxView fills the actions
         // track.

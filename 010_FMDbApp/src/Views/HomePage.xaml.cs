@@ -16,6 +16,7 @@ public partial class HomePage : ContentPage
     public HomePage(HomeViewModel viewModel, SaveInfoDialogService saveInfo)
     {
         InitializeComponent();
+        AmbitionsSection.Content = BuildAmbitionsSection();
         BindingContext = _viewModel = viewModel;
         _saveInfo = saveInfo;
         viewModel.PlayerOpenRequested += (_, id) =>

@@ -20,7 +20,7 @@ namespace Program.Tests.Start;
 
 /// <summary>The page parts reached by a tap or button of the started app's native pages.</summary>
 [Collection("Account server")]
-public sealed class PageLayoutsTests(StartedApp app)
+public sealed partial class PageLayoutsTests(StartedApp app)
 {
     [Fact]
     public async Task Home_with_a_career_open_opens_the_import_popup_from_its_button()
