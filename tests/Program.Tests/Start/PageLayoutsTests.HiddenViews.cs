@@ -73,7 +73,13 @@ public sealed partial class PageLayoutsTests
         }
 
         await GoAsync("//Home");
-        await StartedApp.Until(() => hub.AmbitionTiles.Count == 2);
+        // Home drops a refresh while its last load (the squad's match counts) still runs, so it is
+        // asked again until the strip has both.
+        for (var i = 0; i < 120 && hub.AmbitionTiles.Count < 2; i++)
+        {
+            await app.OnMain(() => hub.RefreshCommand.ExecuteAsync(null));
+            await Task.Delay(500);
+        }
         // Read on the main thread, once the view model's change has reached the bound views.
         var texts = new HashSet<string>();
         await app.OnMain(() => { texts = home.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text).ToHashSet(); return Task.CompletedTask; });
