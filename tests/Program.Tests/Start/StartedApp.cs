@@ -4,6 +4,7 @@ using FMDbApp;
 using FMDbApp.Services;
 using FMPlayerDb;
 using FMPlayerDbTests;
+using FMPlugin.Contracts;
 using IxreVia.Contracts.Import;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -39,6 +40,9 @@ public sealed class StartedApp : IAsyncLifetime
             ("HUDDLE_ADDRESS", "127.0.0.1"),
         })
             Environment.SetEnvironmentVariable(name, value);
+        // The shared folders are resolved again from these, as a process started with them would
+        // resolve them (a test of another collection may have resolved them before).
+        FmToolsFolders.UseGameForThisProcess(FmToolsFolders.ActiveGame);
 
         UIApplication.DataFolder = Path.Combine(data, "host");
         UIApplication.StopAtEndOfInput = false;
