@@ -22,7 +22,7 @@ export IXREVIA_API="http://127.0.0.1:$port" IXREVIA_FACES="http://127.0.0.1:$por
 export IXREVIA_UPDATE_FEED="$data/updates" MAUI_HOST_DATA="$data/host" XDG_DATA_HOME="$data/share"
 export FM26TOOLS_FM_USER_FOLDER="$data/game" FM26TOOLS_FM_INSTALL="$data/install"
 export HUDDLE_ADDRESS=127.0.0.1
-build="$(dotnet msbuild "$root/010_FMDbApp" -getProperty:Version -getProperty:TargetDir)"
+build="$(dotnet msbuild "$root/FMDbApp" -getProperty:Version -getProperty:TargetDir)"
 version="$(sed -n 's/.*"Version": "\(.*\)".*/\1/p' <<<"$build")"
 out="$(sed -n 's/.*"TargetDir": "\(.*\)".*/\1/p' <<<"$build")"
 app="$data/IxreVia.app/Contents/MacOS"
