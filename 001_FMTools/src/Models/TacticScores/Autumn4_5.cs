@@ -204,6 +204,10 @@ public static class Autumn4_5 {
             return AutumnRoleFamily.WideAttacker;
         }
 
+        if (ContainsAny(normalized, "attacking midfielder", "midfielder attacking", "am c", "amc")) {
+            return AutumnRoleFamily.AttackingMidfielder;
+        }
+
         if (ContainsAny(normalized, "central midfielder", "midfielder centre", "midfielder center", "m c", "cm")) {
             return AutumnRoleFamily.CentralMidfielder;
         }
