@@ -65,7 +65,7 @@ public static class FaceCacheShared
         lock (LooksGate)
         {
             var now = Environment.TickCount64;
-            if (now - _looks.At > 2000) _looks = (Read().ChangingLooks, now);
+            if (_looks.At == long.MinValue || now - _looks.At > 2000) _looks = (Read().ChangingLooks, now);
             return _looks.Value;
         }
     }
