@@ -90,7 +90,7 @@ public static class IntakeEditor
             var quadrant = Math.Clamp(
                 (int)Math.Round(effectiveCurrentAbility * coached.Sum() / (double)weightedSum, MidpointRounding.AwayFromZero),
                 effectiveCurrentAbility,
-                ceiling);
+                Math.Max(ceiling, effectiveCurrentAbility));
             if (quadrant > effectiveCurrentAbility)
             {
                 changes += $", current ability {effectiveCurrentAbility} -> {quadrant}";
