@@ -185,7 +185,7 @@ public static class LegendCatalogue
             {
                 // Override keys must spell an AttributeType name exactly; unknown keys and
                 // non-numeric values are dropped without a warning.
-                if (Enum.TryParse<AttributeType>(column, out AttributeType attribute) && value is not null && (int?)value is int level)
+                if (Enum.TryParse<AttributeType>(column, out AttributeType attribute) && value is not null && TryLevel(value, out int level))
                 {
                     fromOverride[attribute.ToString()] = level;
                 }
@@ -206,7 +206,7 @@ public static class LegendCatalogue
 
                 foreach ((string key, JsonNode? level) in group)
                 {
-                    if ((int?)level is not int number)
+                    if (!TryLevel(level, out int number))
                     {
                         continue;
                     }
@@ -224,11 +224,10 @@ public static class LegendCatalogue
             {
                 for (int i = 0; i < RecordHiddenColumns.Length; i++)
                 {
-                    int? value = (int?)record[AuthoredRecordHidden[i]];
-                    if (value is not null)
+                    if (TryLevel(record[AuthoredRecordHidden[i]], out int value))
                     {
                         // These overwrite any same-named entry taken from the groups above.
-                        flat[RecordHiddenColumns[i]] = value.Value;
+                        flat[RecordHiddenColumns[i]] = value;
                     }
                 }
             }
@@ -255,6 +254,12 @@ public static class LegendCatalogue
         return Enum.TryParse(string.Concat(key.Split('_', StringSplitOptions.RemoveEmptyEntries).Select(part => char.ToUpperInvariant(part[0]) + part[1..])), out attribute);
     }
 
+    private static bool TryLevel(JsonNode? node, out int level)
+    {
+        level = 0;
+        return node is JsonValue value && value.TryGetValue<int>(out level);
+    }
+
     private static IReadOnlyList<int>? Positions(JsonObject? authored, PlayerRow? row, List<string> warnings)
     {
         if (authored?["positions"] is JsonObject positions)
@@ -267,7 +272,7 @@ public static class LegendCatalogue
                 {
                     continue;
                 }
-                if ((int?)value is not int rating)
+                if (!TryLevel(value, out int rating))
                 {
                     continue;
                 }
@@ -312,7 +317,7 @@ public static class LegendCatalogue
         List<string> missing = [];
         for (int i = 0; i < PersonalityOrder.Length; i++)
         {
-            if ((int?)personality[key(PersonalityOrder[i])] is int value)
+            if (TryLevel(personality[key(PersonalityOrder[i])], out int value))
             {
                 values[i] = value;
             }
