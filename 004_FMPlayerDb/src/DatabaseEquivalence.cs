@@ -171,8 +171,16 @@ public static class DatabaseEquivalence
             // LIMIT 0 yields the column names without reading rows. Excluded columns are not
             // removed for a query.
             joined.CommandText = "SELECT * FROM (" + spec.Sql + ") LIMIT 0;";
-            using var joinedReader = joined.ExecuteReader();
-            return Enumerable.Range(0, joinedReader.FieldCount).Select(joinedReader.GetName).ToArray();
+            try
+            {
+                using var joinedReader = joined.ExecuteReader();
+                return Enumerable.Range(0, joinedReader.FieldCount).Select(joinedReader.GetName).ToArray();
+            }
+            // A query over a missing table yields no columns, as a missing table does below.
+            catch (SqliteException e) when (e.Message.Contains("no such table", StringComparison.Ordinal))
+            {
+                return [];
+            }
         }
         using var command = connection.CreateCommand();
         // A missing table yields no rows, hence the empty array tested by the caller; cid keeps
