@@ -53,8 +53,8 @@ public static class NameCensusMapper
     private static List<NameEntryDto> Entries(
         IReadOnlyList<(uint ItemIndex, int Count)> counted, Func<uint, string?> text)
         => counted
-            .Select(entry => (entry.ItemIndex, Text: text(entry.ItemIndex)))
+            .Select(entry => (entry.ItemIndex, entry.Count, Text: text(entry.ItemIndex)))
             .Where(entry => !string.IsNullOrWhiteSpace(entry.Text))
-            .Select(entry => new NameEntryDto(entry.ItemIndex, entry.Text!, 0))
+            .Select(entry => new NameEntryDto(entry.ItemIndex, entry.Text!, entry.Count))
             .ToList();
 }
