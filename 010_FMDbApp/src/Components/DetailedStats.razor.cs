@@ -814,6 +814,7 @@ public class DetailedStats : ComponentBase, IDisposable
         builder.AddComponentParameter(480, "Placeholder", "Search name...");
         builder.AddComponentParameter(481, "Style", "width: 190px");
         builder.AddComponentParameter(482, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnSearchKeyDown));
+        builder.AddComponentParameter(798, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => { Vm.Search = e.Value?.ToString(); }));
         builder.AddComponentParameter(483, "Value", Vm.Search);
         builder.AddComponentParameter(484, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => { Vm.Search = value; }));
         builder.AddComponentParameter(485, "ValueExpression", (Expression<Func<string>>)(() => Vm.Search));
@@ -828,6 +829,7 @@ public class DetailedStats : ComponentBase, IDisposable
         builder.AddComponentParameter(491, "Placeholder", "Search club...");
         builder.AddComponentParameter(492, "Style", "width: 170px");
         builder.AddComponentParameter(493, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnSearchKeyDown));
+        builder.AddComponentParameter(799, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => { Vm.ClubSearch = e.Value?.ToString(); }));
         builder.AddComponentParameter(494, "Value", Vm.ClubSearch);
         builder.AddComponentParameter(495, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => { Vm.ClubSearch = value; }));
         builder.AddComponentParameter(496, "ValueExpression", (Expression<Func<string>>)(() => Vm.ClubSearch));

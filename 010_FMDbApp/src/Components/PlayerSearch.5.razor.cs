@@ -67,6 +67,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
         builder.AddComponentParameter(4, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnSearchKeyDown));
         // Occupies sequences 5 to 7, so the next frame starts at 8.
         AddBinding<string>(builder, 5, Vm.ClubSearch, value => Vm.ClubSearch = value, () => Vm.ClubSearch);
+        builder.AddComponentParameter(18, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => { Vm.ClubSearch = e.Value?.ToString(); }));
         builder.CloseComponent();
         builder.AddMarkupContent(8, " ");
         builder.OpenElement(9, "label");

@@ -206,6 +206,7 @@ public partial class PlayerSearch
         builder.AddComponentParameter(2, "Style", "width: 170px");
         builder.AddComponentParameter(3, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnSearchKeyDown));
         AddBinding<string>(builder, 4, Vm.Search, value => Vm.Search = value, () => Vm.Search);
+        builder.AddComponentParameter(7, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => { Vm.Search = e.Value?.ToString(); }));
         builder.CloseComponent();
     }
 
