@@ -446,7 +446,18 @@ public class ManagerEditor : ComponentBase, IDisposable
     /// the file.
     /// </summary>
     private void OnWritten(FMDbApp.Services.SaveWriteReport _) =>
-        InvokeAsync(LoadAsync);
+        InvokeAsync(async () =>
+        {
+            try
+            {
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                _problem = ex.Message;
+            }
+            StateHasChanged();
+        });
 
     /// <summary>
     /// Clears the page first so it shows the loading message. _busy is reset in finally even if the
