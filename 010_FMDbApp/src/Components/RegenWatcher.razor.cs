@@ -467,7 +467,7 @@ public class RegenWatcher : ComponentBase, IDisposable
         if (!longlisted)
         {
             var shortlisting = await Task.Run(() => Shortlist.Add(player.UniqueId));
-            if (shortlisting.Outcome is not (ShortlistChange.Added or ShortlistChange.Failed))
+            if (shortlisting.Outcome is ShortlistChange.Failed)
             {
                 Say(shortlisting.Error ?? player.Name + " could not be added to a shortlist.", good: false);
                 return;
