@@ -47,6 +47,8 @@ public class ShortlistManager : ComponentBase
     /// <summary>Set while the lists are read off the render thread; the view shows a reading note
     /// meanwhile.</summary>
     private bool _loading;
+    /// <summary>Counts reads of the lists, so only the latest one lands.</summary>
+    private int _refreshVersion;
     /// <summary>
     /// Disables Create, Rename, Export and Import while a write runs. Selecting a row and opening a
     /// delete stay available.
@@ -582,16 +584,24 @@ public class ShortlistManager : ComponentBase
     private async Task RefreshAsync()
     {
         // Cleared in finally so a failed read cannot leave the reading note up.
+        var version = ++_refreshVersion;
         _loading = true;
         try
         {
             // Captured so the read lists the tab that asked for it.
             var tab = _tab;
-            _lists = await Task.Run(() => Shortlist.List(tab));
+            var lists = await Task.Run(() => Shortlist.List(tab));
+            if (version == _refreshVersion)
+            {
+                _lists = lists;
+            }
         }
         finally
         {
-            _loading = false;
+            if (version == _refreshVersion)
+            {
+                _loading = false;
+            }
         }
     }
 
