@@ -170,9 +170,9 @@ public sealed class CaBarView : GraphicsView
                 // The needle starts at rect.Y + 15, just under the 15-point-high pill.
                 canvas.DrawLine(lx, rect.Y + 15, lx, rect.Bottom);
                 string lt = $"League best {leagueBest}";
-                // The 92-point pill is centred on the needle and kept inside the view. Math.Clamp
-                // throws when the view is narrower than 92 points.
-                float pillX = Math.Clamp(lx - 46, rect.X, rect.Right - 92);
+                // The 92-point pill is centred on the needle and kept inside the view. In a view
+                // narrower than 92 points it starts at the left edge.
+                float pillX = Math.Clamp(lx - 46, rect.X, Math.Max(rect.X, rect.Right - 92));
                 canvas.FillColor = ThemeColors.Surface2;
                 canvas.FillRoundedRectangle(pillX, rect.Y, 92, 15, 7);
                 canvas.StrokeColor = ThemeColors.Gold.WithAlpha(0.6f);
