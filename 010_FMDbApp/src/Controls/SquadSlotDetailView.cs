@@ -349,6 +349,7 @@ public sealed class SquadSlotDetailView : ContentView, ISquadRowHost
             Children =
             {
                 Eyebrow("Looking for"),
+                TierRow(SharedTier, _sharedChips),
                 TierRow(NowTier, _nowChips),
                 TierRow(YouthTier, _youthChips),
             },

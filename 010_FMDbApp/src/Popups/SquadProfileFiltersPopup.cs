@@ -57,10 +57,10 @@ public sealed class SquadProfileFiltersPopup : Popup
         header.Add(close, 1, 0);
 
         var unit = new VerticalStackLayout { Spacing = 10 };
-        // Only these two tiers are listed, always Now before Youth. Chips of any other tier are
-        // not shown.
+        // The tiers are listed as the slot view lists them: shared, then Now, then Youth.
         foreach (var (tier, kind) in new[]
         {
+            (SquadSlotDetailView.SharedTier, ProfileFilterTier.Shared),
             (SquadSlotDetailView.NowTier, ProfileFilterTier.Now),
             (SquadSlotDetailView.YouthTier, ProfileFilterTier.Youth)
         })
