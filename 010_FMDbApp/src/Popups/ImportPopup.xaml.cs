@@ -236,6 +236,14 @@ public partial class ImportPopup : Popup
         var slot = DatabaseCatalog.SlotForSave(
             SelectedVersion.Version, SelectedSave.Name, SelectedSave.CareerId, DesktopCareerFiles.BuiltDatabases(), InSaveOnly);
 
+        // The clear rewrites the same file an automatic update or a build writes, so it holds the
+        // same gate and running flag.
+        if (!await SaveWatchService.ImportGate.WaitAsync(TimeSpan.Zero))
+        {
+            ShowStatus("An automatic update is applying a changed save — try again when it finishes.");
+            return;
+        }
+        _running = true;
         ConfirmClearButton.IsEnabled = false;
         CancelClearButton.IsEnabled = false;
         try
@@ -249,6 +257,8 @@ public partial class ImportPopup : Popup
         }
         finally
         {
+            SaveWatchService.ImportGate.Release();
+            _running = false;
             ConfirmClearButton.IsEnabled = true;
             CancelClearButton.IsEnabled = true;
             UpdatePlan();   // recounts; the panel closes itself once there is nothing left
