@@ -555,7 +555,17 @@ public sealed class SaveWatchService : IDisposable
 
                 // True means finished: applied, dropped or superseded. False keeps the path
                 // pending for the next tick.
-                if (await TryHandleAsync(path, cancellationToken, force: false))
+                bool handled;
+                try
+                {
+                    handled = await TryHandleAsync(path, cancellationToken, force: false);
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    Report("Reading the save folder failed: " + e.Message);
+                    handled = false;
+                }
+                if (handled)
                 {
                     lock (_lock)
                     {
