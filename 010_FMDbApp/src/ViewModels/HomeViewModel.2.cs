@@ -113,12 +113,12 @@ public sealed partial class HomeViewModel : ObservableObject
         // Tool columns follow the order after filtering, so a hidden tool leaves no gap.
         for (var i = 0; i < ToolTiles.Count; i++) ToolTiles[i].Column = i;
 
-        HolidayView = ToolTiles.First(t => t.Route == "HolidayMode");
+        HolidayView = trophies.First(t => t.Route == "HolidayMode");
 
         SeasonReview = Link("\uEB43", "Season Review", "How the season went, and where to strengthen", "SeasonReview");
-        StatsTile = ToolTiles.First(t => t.Route == "DetailedStats");
+        StatsTile = trophies.First(t => t.Route == "DetailedStats");
         AmbitionsPage = Tile(PageThumbKind.Search, "Ambitions", "Goals you set yourself for this career", "Ambitions");
-        TrophyCabinet = ToolTiles.First(t => t.Route == "CompetitionTracker");
+        TrophyCabinet = trophies.First(t => t.Route == "CompetitionTracker");
         ContractsSquadTile = Tile(PageThumbKind.Search, "Contracts", "Every planner player's contract.", "Contracts");
         ContractsStaffTile = Tile(PageThumbKind.Staff, "Contracts", "Every member of staff's contract.", "Contracts?tab=staff");
     }
