@@ -32,7 +32,6 @@ public partial class AmbitionsPage : ContentPage
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
-        AmbitionsVM.Dispose();
     }
 
     public async Task LoadAsync()
