@@ -77,6 +77,17 @@ namespace FMDbApp.Views
             _viewModel.SetIsPhoneLayoutActive(width < 648);
         }
 
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+
+            if (!WeakReferenceMessenger.Default.IsRegistered<UniqueIdChangedMessage>(this))
+                WeakReferenceMessenger.Default.Register<UniqueIdChangedMessage>(this, (recipient, message) =>
+                {
+                    _viewModel.UniqueId = message.Value;
+                });
+        }
+
         protected async override void OnDisappearing()
         {
             base.OnDisappearing();
