@@ -40,8 +40,10 @@ public static class SnapshotScores
 
         var keys = ScoredPositions.All.Select(p => p.Key).ToList();
         // Prefers the current figure and falls back to the raw one where the current figure is
-        // NULL.
-        var bestNow = Best(keys, key => $"COALESCE({Quote(MatchEngineScoreColumns.EffectiveCaNow(key))}, {Quote(MatchEngineScoreColumns.EffectiveCa(key))})", players);
+        // NULL or players lacks its column.
+        var bestNow = Best(keys, key => players.Contains(MatchEngineScoreColumns.EffectiveCaNow(key))
+            ? $"COALESCE({Quote(MatchEngineScoreColumns.EffectiveCaNow(key))}, {Quote(MatchEngineScoreColumns.EffectiveCa(key))})"
+            : Quote(MatchEngineScoreColumns.EffectiveCa(key)), players);
         var bestRaw = Best(keys, key => Quote(MatchEngineScoreColumns.EffectiveCa(key)), players);
 
         // Surplus percentiles are kept only for a player's best position now and best raw position.
