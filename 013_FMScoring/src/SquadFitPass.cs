@@ -466,6 +466,7 @@ public sealed class SquadFitPass
         Dictionary<uint, List<int>> nations, Languages languages, List<uint> uids, CancellationToken cancellationToken)
     {
         var rows = new Dictionary<uint, HierarchyInputs>();
+        if (uids.Count == 0) return rows;
         using var command = connection.CreateCommand();
         command.CommandText = $"SELECT {PlayerColumns} FROM players WHERE UniqueId IN ({string.Join(", ", uids)});";
         using var reader = command.ExecuteReader();
