@@ -510,7 +510,7 @@ public sealed class StaffInterestPass
             WageBill = playerWages + backroom.Sum(s => s.Wage ?? 0),
             AssistantWage = firstTeamAssistants.OrderByDescending(s => s.Ca).FirstOrDefault()?.Wage ?? 0,
             HolderNations = backroom.Where(s => s.JobCode != null).GroupBy(s => s.JobCode!.Value)
-                                    .ToDictionary(g => g.Key, g => (IReadOnlySet<int>)g.Select(s => s.NationId!.Value).ToHashSet()),
+                                    .ToDictionary(g => g.Key, g => (IReadOnlySet<int>)g.Where(s => s.NationId != null).Select(s => s.NationId!.Value).ToHashSet()),
             Game = game,
             ManagerCoachingGoalkeeping = manager?.CGk ?? 0,
             ManagerCoachingFitness = manager?.CFit ?? 0,
