@@ -265,11 +265,15 @@ public static class AmbitionEvaluator
 
             // A table read before the league ended cannot settle the target. It shows the position
             // as on track, with no share.
+            if (ended.Position is not { } read)
+                return new AmbitionVerdict(AmbitionState.CantTell, "–", "no league position read that season", 0d,
+                    "No league position was read from the last save of that season.");
+
             if (!ended.IsLeagueComplete)
-                return new AmbitionVerdict(AmbitionState.OnTrack, AmbitionSeasons.Ordinal(ended.Position.Value),
+                return new AmbitionVerdict(AmbitionState.OnTrack, AmbitionSeasons.Ordinal(read),
                     "last read before the league ended", 0d, "The last save read that season was before the league ended.");
 
-            position = ended.Position.Value;
+            position = read;
             played = ended.Played ?? 0;
             games = ended.Games ?? 0;
             competition = ended.League ?? "the league";
@@ -315,7 +319,7 @@ public static class AmbitionEvaluator
     /// <summary>The balance to account the season on: the live read for the current one, the last checkpoint of every finished one.</summary>
     private static long? BalanceFor(AmbitionFacts facts, Span span)
         => span.IsClosed
-            ? facts.Checkpoints.LastOrDefault(c => c.Season == span.From)?.BalanceGbp
+            ? facts.Checkpoints.LastOrDefault(c => c.Season == span.To)?.BalanceGbp
             : facts.Balance;
 
     private static AmbitionVerdict Debt(Ambition ambition, AmbitionFacts facts, Span span)
@@ -398,7 +402,7 @@ public static class AmbitionEvaluator
     private static AmbitionVerdict TransferBudget(Ambition ambition, AmbitionFacts facts, Span span)
     {
         var closing = span.IsClosed
-            ? facts.Checkpoints.LastOrDefault(c => c.Season == span.From)?.TransferBudgetGbp
+            ? facts.Checkpoints.LastOrDefault(c => c.Season == span.To)?.TransferBudgetGbp
             : facts.TransferBudget;
         if (closing is not { } left)
             return new AmbitionVerdict(AmbitionState.CantTell, "–", "transfer budget not read", 0d,
@@ -527,7 +531,7 @@ public static class AmbitionEvaluator
     private static AmbitionVerdict WageBill(Ambition ambition, AmbitionFacts facts, Span span)
     {
         var bill = span.IsClosed
-            ? facts.Checkpoints.LastOrDefault(c => c.Season == span.From)?.WageBillGbp
+            ? facts.Checkpoints.LastOrDefault(c => c.Season == span.To)?.WageBillGbp
             : facts.WageBill;
         if (bill is not { } wages)
             return new AmbitionVerdict(AmbitionState.CantTell, "–", "wages not read", 0d,
@@ -543,7 +547,7 @@ public static class AmbitionEvaluator
     private static AmbitionVerdict WageBudget(AmbitionFacts facts, Span span)
     {
         // A closed season reads the budget and the bill from its last checkpoint.
-        var checkpoint = span.IsClosed ? facts.Checkpoints.LastOrDefault(c => c.Season == span.From) : null;
+        var checkpoint = span.IsClosed ? facts.Checkpoints.LastOrDefault(c => c.Season == span.To) : null;
         // Both come from the same checkpoint. With none, both are null and the budget message is
         // the one shown.
         var budget = span.IsClosed ? checkpoint?.WageBudgetGbp : facts.WageBudget;
