@@ -104,6 +104,7 @@ public sealed class AmbitionTracker
         {
             // Covers both no career and one that isn't ready yet, using the career's own reason
             // when there is one.
+            _careerKey = null;
             return AmbitionsSnapshot.Empty(career?.Unavailable ?? "No career is open.");
         }
 
@@ -134,7 +135,8 @@ public sealed class AmbitionTracker
             _careerKey = career.Key;
             // The document is parsed before the date check, so the page still gets the saved list
             // when the date is missing.
-            _document = Parse(await documentRead);
+            var saved = Parse(await documentRead);
+            _document = saved ?? new AmbitionsDocument();
             var season = await seasonRead;
             // The live season read's game date wins; without it, the save's own date is used.
             var date = season?.GameDate ?? career.SaveGameDate;
@@ -151,9 +153,10 @@ public sealed class AmbitionTracker
             var transferBudget = await budgetRead;
             var wageBill = await wagesRead;
             var wageBudget = await wageBudgetRead;
-            // Note edits _document in place. The file is written only when it reports a change.
+            // Note edits _document in place. The file is written only when it reports a change
+            // and the saved file could be read.
             var note = Note(_document, gameDate, balance, season?.League, transferBudget, wageBill, wageBudget);
-            if (note)
+            if (note && saved is not null)
             {
                 await SaveAsync(ct);
             }
@@ -168,6 +171,7 @@ public sealed class AmbitionTracker
         {
             // Task.WhenAll rethrows a required read's failure here. Optional reads have already
             // turned theirs into null.
+            _careerKey = null;
             return AmbitionsSnapshot.Empty($"Your ambitions could not be read: {exception.Message}");
         }
     }
@@ -407,7 +411,7 @@ public sealed class AmbitionTracker
         return new CabinetTally(template.Name, asked, legs.Count, won, tracked, false);
     }
 
-    private static AmbitionsDocument Parse(string? json)
+    private static AmbitionsDocument? Parse(string? json)
     {
         if (string.IsNullOrWhiteSpace(json))
         {
@@ -415,13 +419,13 @@ public sealed class AmbitionTracker
         }
         try
         {
-            // A JSON "null" or malformed text yields an empty document rather than failing the
-            // load.
+            // A JSON "null" yields an empty document. Malformed text yields null: the load goes on
+            // with an empty document, but never writes it over the file.
             return JsonSerializer.Deserialize<AmbitionsDocument>(json, Json) ?? new AmbitionsDocument();
         }
         catch (JsonException)
         {
-            return new AmbitionsDocument();
+            return null;
         }
     }
 
