@@ -231,7 +231,7 @@ public sealed partial class AmbitionsViewModel : PageViewModel
                 AmbitionSeasons.Label(season),
                 at,
                 chips.Count == 0 ? "—" : $"{met} of {chips.Count} met",
-                chips.Count is 0 ? null : met == known ? AmbitionState.Met : met == 0 ? AmbitionState.Missed : AmbitionState.Slipping,
+                chips.Count is 0 ? null : known == 0 ? AmbitionState.CantTell : met == known ? AmbitionState.Met : met == 0 ? AmbitionState.Missed : AmbitionState.Slipping,
                 chips));
         }
 
