@@ -195,8 +195,9 @@ public sealed partial class CompetitionTrackerViewModel : PageViewModel
         }
         catch (GatewayException ex)
         {
-            // _loaded is left as it was, so a career that never loaded is tried again on the next
-            // visit.
+            // _loaded is cleared, so nothing is saved until a load succeeds, and the career is tried
+            // again on the next visit.
+            _loaded = null;
             _all = Array.Empty<ImportedCompetition>();
             _trophies = Array.Empty<ManagerTrophyDto>();
             _state = null;
