@@ -987,7 +987,7 @@ public sealed partial class PlayerSearchViewModel : PageViewModel, IBubbleChartS
     /// hash set's own enumeration order would make two identical column layouts look like
     /// two different queries to it.</summary>
     private List<string> RequestedColumns(string sortColumn) =>
-        [.. VisibleColumns.Select(c => c.Property).Concat(AlwaysRequestedColumns).Append(sortColumn)
+        [.. VisibleColumns.Select(c => c.Property).Concat(AlwaysRequestedColumns ?? []).Append(sortColumn)
             .Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)];
 
     /// <summary>Remembers which columns were on or off for the next open - persisted globally, not per
