@@ -223,7 +223,7 @@ public sealed partial class SeasonReviewViewModel : PageViewModel
         // Players with no change read are left out of both mover lists.
         var played = squad.Where(p => p.EffectiveCaChange is not null).ToList();
 
-        Risers = Growing(played).Take(MoversShown).Select(MoverLine.From).ToList();
+        Risers = Growing(played.Where(p => p.EffectiveCaChange > 0)).Take(MoversShown).Select(MoverLine.From).ToList();
 
         // The message shows only when the squad has players but none was measured. That also means
         // review is not null here, since an empty squad stands for a missing review.
