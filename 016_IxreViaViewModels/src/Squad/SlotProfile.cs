@@ -123,6 +123,8 @@ public sealed partial class SlotProfile : ObservableObject
         }
         if (now || youth)
         {
+            if (!now) Now = WithShared(Now);
+            if (!youth) Youth = WithShared(Youth);
             Shared = ProfileFilters.Empty;
         }
     }
@@ -145,6 +147,8 @@ public sealed partial class SlotProfile : ObservableObject
         }
         if (now || youth)
         {
+            if (!now) Now = WithShared(Now);
+            if (!youth) Youth = WithShared(Youth);
             Shared = ProfileFilters.Empty;
         }
     }
