@@ -83,7 +83,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
 
         // This counts only rows 0 and 1, the two rows the passes fill. For example, 11 first picks
         // and 9 second picks give "Auto picked 20 first-team rows".
-        int filled = Slots.Count(s => s.NowEntries[0].Player is not null) + Slots.Count(s => s.NowEntries[1].Player is not null);
+        int filled = Slots.Count(s => s.NowEntries.Count > 0 && s.NowEntries[0].Player is not null) + Slots.Count(s => s.NowEntries.Count > 1 && s.NowEntries[1].Player is not null);
         StatusMessage = $"Auto picked {filled} first-team row{(filled == 1 ? "" : "s")} from the squad.";
         RefreshComputedDisplay();
         RaiseChanged();
