@@ -106,10 +106,10 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         // comes from the live effective CA, not the projected peak.
         return [.. positions.Select(position =>
             new SquadAbilityRing(
-                reading.CurrentAbility,
+                SquadScoring.EffectiveCa(reading, position),
                 peak == null ? null : SquadScoring.EffectiveCa(peak, position),
                 SquadFormat.Short(SquadFormat.EffectiveCa(SquadScoring.EffectiveCa(reading, position), position.Key, Figures)),
-                $"{position.Label} effective CA {reading.CurrentAbility}, potential {player.Row.PotentialAbility}"
+                $"{position.Label} effective CA {SquadFormat.Short(SquadFormat.EffectiveCa(SquadScoring.EffectiveCa(reading, position), position.Key, Figures))}, potential {player.Row.PotentialAbility}"
                 + (peak == null ? "" : $" — projected peak {SquadFormat.Short(SquadFormat.EffectiveCa(SquadScoring.EffectiveCa(peak, position), position.Key, Figures))}"),
                 position.Label,
                 SquadAbilityRing.LeagueTone(
