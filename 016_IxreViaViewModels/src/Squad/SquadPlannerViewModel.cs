@@ -202,8 +202,9 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
             {
                 // The active tactic stays when it survived the re-read, otherwise the first tab
                 // takes over; with no tabs the index and pitch are left as they were.
+                var manual = ActiveTacticIndex is null ? ToSlotStates() : null;
                 ActiveTacticIndex = Tactics.Any(t => t.Index == ActiveTacticIndex) ? ActiveTacticIndex : Tactics[0].Index;
-                ShowPlan(_tacticPlans.TryGetValue(ActiveTacticIndex!.Value, out var p) ? p.Slots : []);
+                ShowPlan(_tacticPlans.TryGetValue(ActiveTacticIndex!.Value, out var p) ? p.Slots : manual ?? []);
             }
             RefreshComputedDisplay();
             RaiseChanged();
