@@ -215,6 +215,7 @@ public sealed partial class StaffPlannerViewModel : PageViewModel {
             if (career is null || !career.IsReady) {
                 StatusLine = career?.Unavailable ?? "No career is selected.";
                 _data = StaffPlannerDto.Empty;
+                _targetRows = new Dictionary<long, StaffRow>();
                 Rebuild();
                 return;
             }
@@ -237,6 +238,7 @@ public sealed partial class StaffPlannerViewModel : PageViewModel {
             catch (GatewayException caught) {
                 StatusLine = "The career could not be opened: " + caught.Message;
                 _data = StaffPlannerDto.Empty;
+                _targetRows = new Dictionary<long, StaffRow>();
                 Rebuild();
                 return;
             }
