@@ -271,9 +271,9 @@ public static class CareerIngest
                 "LEFT JOIN temp.holder_map m ON m.Uid = p.PlayerUniqueId",
                 new Dictionary<string, string>
                 {
-                    // Falls back to the row's own holder, which is correct for a row
-                    // already attributed to a held player.
-                    ["HolderId"] = "COALESCE(m.HolderId, p.HolderId)",
+                    // Only rows not yet attributed take the mapped holder. A row already
+                    // attributed to a holder keeps it.
+                    ["HolderId"] = "CASE WHEN p.HolderId IS NULL OR p.HolderId = 0 THEN COALESCE(m.HolderId, p.HolderId) ELSE p.HolderId END",
                 });
             step($"stamp {table}");
         }
