@@ -43,10 +43,10 @@ public static class CompetitionRules
             if (!isRulesRecord && !isCompRecord) continue;
 
             TypedValue root;
-            // Only these two exception types mark a member unreadable and let the loop continue;
+            // Only these three exception types mark a member unreadable and let the loop continue;
             // any other exception escapes Read.
             try { root = ReadMember(file.Read(entry)); }
-            catch (Exception ex) when (ex is TypedValueException or ArgumentOutOfRangeException) { unreadable.Add(name); continue; }
+            catch (Exception ex) when (ex is TypedValueException or ArgumentOutOfRangeException or IndexOutOfRangeException) { unreadable.Add(name); continue; }
 
             if (isCompRecord)
             {
