@@ -60,7 +60,7 @@ public static class WorldRankings
                 points[nation] = value;
             }
         }
-        catch (Exception ex) when (ex is TypedValueException or ArgumentOutOfRangeException)
+        catch (Exception ex) when (ex is TypedValueException or ArgumentOutOfRangeException or IndexOutOfRangeException)
         {
             // A malformed or truncated payload ends the scan, but nations already read are kept.
             return points;
