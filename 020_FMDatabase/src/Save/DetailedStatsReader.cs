@@ -497,7 +497,7 @@ public static class DetailedStatsReader
         goalkeeper ? 0 : save.U16(o + 37),
         save.U16(o + 39), save.U16(o + 41), save.U16(o + 43), save.U16(o + 45), save.U16(o + 47),
         save.U16(o + 59), save.U16(o + 61), save.U16(o + 63), save.U16(o + 65), save.U16(o + 67),
-        goalkeeper ? 0 : save.U16(o + 69), goalkeeper ? 0 : save.U16(o + 71),
+        goalkeeper ? 0 : save.U16(o + 69), save.U16(o + 71),
         save.U16(o + 73), save.U16(o + 75), save.U16(o + 77), save.U16(o + 79), save.U16(o + 81),
         goalkeeper ? 0 : save.U16(o + 83),
         save.U16(o + 87), save.U16(o + 89), save.U16(o + 91), save.U16(o + 93), save.U16(o + 95),
