@@ -332,7 +332,7 @@ public static class FmfArchive
         byte[] blob, ref int position, string? parent, List<DirectoryEntry> into)
     {
         var name = ReadString(blob, ref position);
-        var path = parent is null ? name : parent + "/" + name;
+        var path = parent is null ? "" : parent.Length == 0 ? name : parent + "/" + name;
 
         var files = ReadU32(blob, ref position);
         // A long counter compares against the full uint range without wrapping.
@@ -348,7 +348,7 @@ public static class FmfArchive
             position += 16; // the two dates, not read
 
             into.Add(new DirectoryEntry(
-                parent is null ? null : name, fileName, extension, offset, size, originalSize));
+                parent is null ? null : path, fileName, extension, offset, size, originalSize));
         }
 
         var subFolders = ReadU32(blob, ref position);
