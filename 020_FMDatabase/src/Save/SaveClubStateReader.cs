@@ -240,7 +240,7 @@ public static class SaveClubStateReader
             }
 
             var headStart = from + unset;
-            if (headStart >= HeadUnsetOffset &&
+            if (headStart >= HeadUnsetOffset - 1 &&
                 Head(data, headStart) is (_, var end) &&
                 end < at)
             {
