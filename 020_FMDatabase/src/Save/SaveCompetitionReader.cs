@@ -98,7 +98,7 @@ public static class SaveCompetitionReader
 
         // q is the home team's offset, with the entry's tag at q - 12. The bound keeps every read,
         // up to q + 38, inside the array under either tag.
-        for (int q = 12; q + 44 <= d.Length; q++)
+        for (int q = 12; q + 39 <= d.Length; q++)
         {
             if (d[q - 12] != tag || d[q - 1] != 0)
             {
