@@ -71,10 +71,10 @@ namespace FMDatabase.Save
                 for (int item = 0; item < length; item++)
                 {
                     long raw = BinaryPrimitives.ReadUInt32LittleEndian(lists.Slice(offset + 4 * item));
-                    // A later entry is added to the raw value before it. For example, raw 48 then
+                    // A later entry is added to the offset before it. For example, raw 48 then
                     // 24 gives byte offsets 48 and 72, rows 2 and 3.
                     long pointer = item == 0 ? raw : raw + previous;
-                    previous = raw;
+                    previous = pointer;
                     // Pointers are byte offsets from the first row and must land on a row start
                     // inside the table.
                     if (pointer % RowLength != 0L || pointer / RowLength >= rowCount)
