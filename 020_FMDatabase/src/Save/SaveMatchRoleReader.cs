@@ -44,13 +44,13 @@ public static class SaveMatchRoleReader
     }
 
     /// <summary>
-    /// The preset tactics in <paramref name="tacticsMan"/>, the first one for each formation shape.
+    /// The preset tactics in <paramref name="tacticsMan"/>, every one of them, shared shapes included.
     /// </summary>
     public static IReadOnlyList<SavedTactic> Presets(byte[] tacticsMan)
     {
         ArgumentNullException.ThrowIfNull(tacticsMan);
         return SaveTacticReader.ReadAll(tacticsMan).Select(t => t.Tactic).Where(t => t.IsPreset)
-            .GroupBy(Shape).Select(g => g.First()).ToList();
+            .ToList();
     }
 
     /// <summary>
