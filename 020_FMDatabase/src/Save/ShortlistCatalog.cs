@@ -107,8 +107,10 @@ public sealed class ShortlistCatalog
         try
         {
             var source = PathFor(oldName);
-            // A missing or unreadable source is carried over as an empty list.
-            var ids = PlayerShortlist.TryRead(source)?.PlayerIds ?? [];
+            // A missing source is carried over as an empty list; an unreadable one is refused.
+            var read = PlayerShortlist.TryRead(source);
+            if (read is null && File.Exists(source)) return $"\"{oldName}\" could not be read.";
+            var ids = read?.PlayerIds ?? [];
             // The new archive is written before the old one is deleted, so a failure here never
             // leaves neither file.
             PlayerShortlist.Write(PathFor(trimmed), trimmed, ids, _author);
