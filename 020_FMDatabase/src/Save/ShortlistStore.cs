@@ -28,7 +28,7 @@ public sealed class ShortlistStore
     /// <summary>The shortlist's name, written into the archive.</summary>
     public string Name { get; }
 
-    /// <summary>Where a replaced encrypted archive is moved to, next to the archive.</summary>
+    /// <summary>Where a replaced encrypted archive is copied to, next to the archive.</summary>
     public string BackupPath => ArchivePath + ".fm-backup";
 
     /// <summary>The ids on file, in file order; nothing when there is no archive yet or the one there cannot be read.</summary>
@@ -118,7 +118,7 @@ public sealed class ShortlistStore
 
     private ShortlistResult Write(List<uint> ids, ShortlistChange outcome)
     {
-        // An encrypted archive is moved to the backup before it is replaced.
+        // An encrypted archive is copied to the backup before it is replaced.
         var backedUp = File.Exists(ArchivePath) && FmfArchive.IsEncrypted(ArchivePath);
         if (backedUp) BackUpArchive();
 
@@ -140,7 +140,7 @@ public sealed class ShortlistStore
     {
         // Only one backup is kept, and an earlier one is replaced.
         if (File.Exists(BackupPath)) File.Delete(BackupPath);
-        File.Move(ArchivePath, BackupPath);
+        File.Copy(ArchivePath, BackupPath);
     }
 
     private void WriteArchive(IReadOnlyList<uint> ids)
