@@ -43,6 +43,38 @@ public sealed partial class PageLayoutsTests
     }
 
     [Fact]
+    public async Task A_slots_filter_for_now_and_youth_shows_in_its_looking_for_and_in_the_popup()
+    {
+        await OpenCareerAsync();
+        var page = await GoAsync("//Home/" + AppShell.SquadPlannerRoute);
+        var planner = (SquadPlannerViewModel)page.BindingContext;
+        await app.OnMain(planner.EnsureLoadedAsync);
+        await StartedApp.Until(() => !planner.IsLoading && planner.SquadPlayers.Count > 0);
+        var slot = planner.Slots[^1];
+        var shared = slot.Profile.Shared;
+        try
+        {
+            await app.OnMain(() =>
+            {
+                slot.Profile.Shared = shared with { MinEffectiveCa = 130 };
+                planner.SelectSlotCommand.Execute(slot);
+                return Task.CompletedTask;
+            });
+
+            var lookingFor = Find<Layout>(Find<SquadSlotDetailView>(page, _ => true), l => l.Children.FirstOrDefault() is Label { Text: "LOOKING FOR" });
+            Assert.Contains("Eff CA 130+", lookingFor.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text));
+            var popup = await ShownAsync<SquadProfileFiltersPopup>(page,
+                () => Tap(lookingFor.GestureRecognizers.OfType<TapGestureRecognizer>().Single(), lookingFor));
+            Assert.Contains("Eff CA 130+", popup.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text));
+            await app.OnMain(() => popup.CloseAsync());
+        }
+        finally
+        {
+            await app.OnMain(() => { slot.Profile.Shared = shared; return Task.CompletedTask; });
+        }
+    }
+
+    [Fact]
     public async Task Home_offers_to_set_ambitions_then_shows_the_two_added_on_the_ambitions_page_and_links_there()
     {
         await OpenCareerAsync();
