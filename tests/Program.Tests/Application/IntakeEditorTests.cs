@@ -132,6 +132,12 @@ public class IntakeEditorTests
     }
 
     [Fact]
+    public void CoachingAPlayerAlreadyAbovePotentialLeavesHisAbility()
+    {
+        Assert.Equal(150, IntakeEditor.Coach([10, 12], 150, 140).CurrentAbility);
+    }
+
+    [Fact]
     public void ARerollNeedsARatedRecordAndASpreadOfZeroToThree()
     {
         Assert.Throws<ValidationException>(() =>
