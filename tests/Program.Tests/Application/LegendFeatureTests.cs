@@ -127,6 +127,20 @@ public class LegendFeatureTests
     }
 
     [Fact]
+    public void AnAttributeThatIsNotANumberIsDroppedAndTheCatalogueStillReads()
+    {
+        var catalogue = Path.Combine(TestFolders.Scratch(), "legends.json");
+        File.WriteAllText(catalogue, """
+            { "players": [ { "name": "Di Legend", "authored": { "attributes": { "technical": { "finishing": "high", "passing": 15 } } } } ] }
+            """);
+
+        var legend = Assert.Single(LegendCatalogue.Read(catalogue));
+
+        Assert.Equal(15, Assert.Single(legend.Attributes, a => a.Key == "Passing").Value);
+        Assert.DoesNotContain("Finishing", legend.Attributes.Keys);
+    }
+
+    [Fact]
     public void NothingIsWrittenWhenNoSelectedLegendHasAHost()
     {
         var folder = TestFolders.Scratch();
