@@ -93,4 +93,16 @@ public sealed class SaveJobsTests
         Assert.Equal(TestSave.TeamA, save.File.U32(people[b.Uid].Offset + SavePlayerSwap.TeamKeyOffset));
         Assert.Equal(TestSave.TeamA, save.File.U32(people[TestSave.Players[1].Uid].Offset + SavePlayerSwap.TeamKeyOffset));
     }
+
+    [Fact]
+    public void AShortlistThatCannotBeReadIsNotRenamedAway()
+    {
+        using var scratch = new Scratch();
+        File.WriteAllBytes(scratch["Targets.fmf"], [1, 2, 3]);
+        var catalog = new ShortlistCatalog(scratch.Folder, "tests");
+
+        Assert.NotNull(catalog.Rename("Targets", "Strikers"));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(scratch["Targets.fmf"]));
+        Assert.False(catalog.Exists("Strikers"));
+    }
 }
