@@ -38,4 +38,25 @@ public class AmbitionStateTests
 
         Assert.Equal(expected, AmbitionEvaluator.Evaluate(KeepBalanceAbove10M, facts).State);
     }
+
+    [Fact]
+    public void A_period_over_several_seasons_is_judged_on_its_end_season()
+    {
+        var byNextSeason = new Ambition { Kind = AmbitionKind.BalanceAbove, Period = AmbitionPeriod.BySeason, SetSeason = 2024, BySeason = 2025, Value = 10_000_000 };
+        var facts = Facts(new DateOnly(2026, 8, 1), 50_000_000,
+            new AmbitionCheckpoint { Season = 2024, GameDate = new DateOnly(2025, 6, 1), BalanceGbp = 20_000_000 },
+            new AmbitionCheckpoint { Season = 2025, GameDate = new DateOnly(2026, 6, 1), BalanceGbp = 8_000_000 });
+
+        Assert.Equal(AmbitionState.Missed, AmbitionEvaluator.Evaluate(byNextSeason, facts).State);
+    }
+
+    [Fact]
+    public void A_finished_season_saved_without_a_league_position_cannot_tell_the_finish()
+    {
+        var topFour = new Ambition { Kind = AmbitionKind.LeagueFinish, Period = AmbitionPeriod.ThisSeason, SetSeason = 2025, Value = 4 };
+        var facts = Facts(new DateOnly(2026, 8, 1), null,
+            new AmbitionCheckpoint { Season = 2025, GameDate = new DateOnly(2026, 6, 1), BalanceGbp = 20_000_000 });
+
+        Assert.Equal(AmbitionState.CantTell, AmbitionEvaluator.Evaluate(topFour, facts).State);
+    }
 }
