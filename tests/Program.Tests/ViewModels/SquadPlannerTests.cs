@@ -1,3 +1,4 @@
+using IxreVia.ViewModels.Players;
 using IxreVia.ViewModels.Squad;
 
 namespace Program.Tests.ViewModels;
@@ -60,5 +61,15 @@ public class SquadPlannerTests
         await mine.ApplyAssignmentAsync(Slot(mine, "Striker", 1).NowEntries[0], 4);
         Assert.Equal(2, pages.KnownVersions[^1]);
         Assert.Equal(3, pages.Version);
+    }
+
+    [Fact]
+    public void Copying_one_tier_of_a_profile_keeps_the_shared_filters_on_the_other_tier()
+    {
+        var profile = new SlotProfile { Shared = ProfileFilters.Empty with { MinEffectiveCa = 120 } };
+
+        profile.CopyFrom(new SlotProfile(), now: true, youth: false);
+
+        Assert.Equal(120, profile.Youth.MinEffectiveCa);
     }
 }
