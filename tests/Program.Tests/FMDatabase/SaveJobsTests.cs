@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using FMDatabase;
 using FMDatabase.Save;
 
@@ -104,5 +105,34 @@ public sealed class SaveJobsTests
         Assert.NotNull(catalog.Rename("Targets", "Strikers"));
         Assert.Equal([1, 2, 3], File.ReadAllBytes(scratch["Targets.fmf"]));
         Assert.False(catalog.Exists("Strikers"));
+    }
+
+    [Fact]
+    public void ReadsTheBudgetsOfTheFirstClubRecord()
+    {
+        // One club record: the head (a counter around the unset run, the season and "us" strings),
+        // its detail block with the transfer budget at +5, the landmark with the balance 8 bytes
+        // before it, and the identity row after it.
+        var d = new byte[4096];
+        void Put(int at, int v) => BinaryPrimitives.WriteInt32LittleEndian(d.AsSpan(at), v);
+        const int unset = 83, detail = 128, landmark = 168;
+        foreach (var at in new[] { unset - 4, unset + 4, unset + 8 }) Put(at, 1);
+        Put(unset, -1);
+        Put(unset + 22, 4);
+        "2025"u8.CopyTo(d.AsSpan(unset + 26));
+        Put(unset + 30, 2);
+        "us"u8.CopyTo(d.AsSpan(unset + 34));
+        d[detail] = 1;
+        Put(detail + 5, 5_000_000);
+        Put(landmark - 8, 1_234_567);
+        for (var k = 0; k < 3; k++) (d[landmark + 4 * k], d[landmark + 4 * k + 2], d[landmark + 4 * k + 3]) = (1, 108, 7);
+        Put(landmark + 12, 3);
+        Put(landmark + 16, (int)TestSave.ClubA);
+        Put(landmark + 20, (int)TestSave.ClubA);
+        using var save = MappedFile.InMemory("club records", d.Length, s => s.Write(d));
+
+        var club = SaveClubStateReader.Read(save, new HashSet<uint> { TestSave.ClubA })[TestSave.ClubA];
+
+        Assert.Equal((1_234_567L, (long?)5_000_000, (long?)detail), (club.BalanceGbp, club.TransferBudgetGbp, club.TransferBudgetAt));
     }
 }
