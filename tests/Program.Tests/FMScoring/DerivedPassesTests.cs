@@ -127,6 +127,31 @@ public class DerivedPassesTests
     }
 
     [Fact]
+    public void SquadFitExplainsNothingWhenTheClubHasNoFirstTeam()
+    {
+        using var career = new TestCareer();
+        career.Player(1, "Target", 130, 150, "ST (C)", TestCareer.Rivals, TestCareer.England);
+
+        Assert.Null(SquadFitPass.Explain(career.Path, 1));
+    }
+
+    [Fact]
+    public async Task StaffInterestScoresAClubWhoseBackroomHasAnUnknownNationality()
+    {
+        using var career = new TestCareer();
+        career.Player(1, "Ours A", 120, 140, "M (C)", TestCareer.Ours, TestCareer.England);
+        using (var connection = career.Open())
+            DuckSchema.EnsureTable(connection, "staff");
+        career.Insert("staff", new() { ["StaffId"] = 5, ["Name"] = "Our Coach", ["ClubId"] = TestCareer.Ours, ["JobCode"] = 2, ["CurrentAbility"] = 120 });
+        career.Insert("staff", new() { ["StaffId"] = 6, ["Name"] = "Their Coach", ["ClubId"] = TestCareer.Rivals, ["JobCode"] = 2, ["NationId"] = TestCareer.England, ["CurrentAbility"] = 110 });
+
+        var result = await new StaffInterestPass().RunAsync(career.Path);
+
+        Assert.Null(result.Skipped);
+        Assert.Equal(2, result.Staff);
+    }
+
+    [Fact]
     public async Task EligibilityGivesEachPlayerAPermitAndARegistrationVerdict()
     {
         using var career = new TestCareer();
