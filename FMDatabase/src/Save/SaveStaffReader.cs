@@ -21,9 +21,9 @@ public static class SaveStaffReader
     private const uint NoClub = 0xFFFF_FFFFu;
 
     /// <summary>Length of a job preference array — one byte per job.</summary>
-    private const int FirstNameBeforeLength = 15;
+    private const int JobPreferenceLength = 15;
 
-    private const int SurnameBeforeLength = 10;
+    private const int FormationsLength = 10;
     private const uint NoCommonName = 0xFFFF_FFFFu;
     private const int ContractJoined = 29;
     private const int ContractStart = 44;
@@ -171,7 +171,7 @@ public static class SaveStaffReader
                 save.U16(record + 4),
                 save.U16(record + 6),
                 save.I16(record + 8),
-                save.Slice(record + 10, SurnameBeforeLength).ToArray(),
+                save.Slice(record + 10, FormationsLength).ToArray(),
                 save.Slice(record + 20, LastOffset - FirstOffset + 1).ToArray(),
                 save[record + 106],
                 save[record + 104],
@@ -243,7 +243,7 @@ public static class SaveStaffReader
             save.U16(m + 4),
             save.U16(m + 6),
             save.I16(m + 8),
-            save.Slice(m + 10, SurnameBeforeLength).ToArray(),
+            save.Slice(m + 10, FormationsLength).ToArray(),
             save.Slice(m + 20, LastOffset - FirstOffset + 1).ToArray(),
             save[m + 106],
             save[m + 104],
@@ -411,14 +411,14 @@ public static class SaveStaffReader
                 continue;
             }
             var allSet = true;
-            for (var k = 1; k <= FirstNameBeforeLength && allSet; k++)
+            for (var k = 1; k <= JobPreferenceLength && allSet; k++)
             {
                 var b = save[start + k];
                 allSet = b is >= 1 and <= 0x14;
             }
             if (allSet)
             {
-                return save.Slice(start + 1, FirstNameBeforeLength).ToArray();
+                return save.Slice(start + 1, JobPreferenceLength).ToArray();
             }
         }
         return null;
@@ -492,7 +492,7 @@ public static class SaveStaffReader
     public static int? TopPreferenceJob(byte[]? preferences)
     {
         // Only arrays of exactly fifteen bytes, one per job, are ranked.
-        if (preferences is not { Length: FirstNameBeforeLength })
+        if (preferences is not { Length: JobPreferenceLength })
         {
             return null;
         }
