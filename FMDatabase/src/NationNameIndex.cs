@@ -105,7 +105,7 @@ public sealed partial class NationNameIndex
         // per-nation arrays sized at the largest id.
         var first = new Dictionary<int, Dictionary<uint, int>>();
         var surname = new Dictionary<int, Dictionary<uint, int>>();
-        var people2 = new Dictionary<int, int>();
+        var headcount = new Dictionary<int, int>();
         var counted = 0;
 
         void Bump(Dictionary<int, Dictionary<uint, int>> into, int nation, uint id)
@@ -143,17 +143,17 @@ public sealed partial class NationNameIndex
 
             Bump(first, nation, name.FirstNameId);
             Bump(surname, nation, name.SurnameId);
-            people2[nation] = people2.GetValueOrDefault(nation) + 1;
+            headcount[nation] = headcount.GetValueOrDefault(nation) + 1;
         }
 
         var byNation = new Dictionary<int, NationNames>();
-        // Every nation in first is also in surname and people2, because all three are bumped
+        // Every nation in first is also in surname and headcount, because all three are bumped
         // together for each counted person. That is why the lookups below cannot miss.
         foreach (var (nation, firstCounts) in first)
         {
             byNation[nation] = new()
             {
-                People = people2[nation],
+                People = headcount[nation],
                 FirstNames = Flatten(firstCounts),
                 Surnames = Flatten(surname[nation])
             };
