@@ -102,11 +102,11 @@ public sealed class ClubTable
             var length = (int)ReadU32(data, i);
             if (length is < 1 or > MaxNameLength) { i++; continue; }
 
-            var short1 = i + 4 + length;
-            var shortLength = (int)ReadU32(data, short1);
+            var shortAt = i + 4 + length;
+            var shortLength = (int)ReadU32(data, shortAt);
             if (shortLength is < 1 or > MaxNameLength) { i++; continue; }
 
-            var idPos   = short1 + 4 + shortLength + 3;
+            var idPos   = shortAt + 4 + shortLength + 3;
             var ordinal = ReadU32(data, idPos);
             var id      = ReadU32(data, idPos + 4);
 
@@ -116,8 +116,8 @@ public sealed class ClubTable
             if (id is 0 or uint.MaxValue || id != ReadU32(data, idPos + 8) || ordinal > MaxOrdinal || ordinal <= prevOrd) { i++; continue; }
 
             var name  = ReadText(data, i + 4, length);
-            var short_ = name == null ? null : ReadText(data, short1 + 4, shortLength);
-            if (name == null || short_ == null) { i++; continue; }
+            var shortName = name == null ? null : ReadText(data, shortAt + 4, shortLength);
+            if (name == null || shortName == null) { i++; continue; }
 
             var block = OwnBlock(data, i);
             var nation = block < 0 ? NoNation : ReadU32(data, block + BlockNationOffset);
@@ -128,7 +128,7 @@ public sealed class ClubTable
 
             // With a repeated id the first record keeps the table entry. Its ordinal still goes
             // into order.
-            clubs.TryAdd(id, new Club(id, name, short_, nationId, null, null, null, city, null));
+            clubs.TryAdd(id, new Club(id, name, shortName, nationId, null, null, null, city, null));
             order.Add(new KeyValuePair<uint, uint>(ordinal, id));
 
             prevOrd = ordinal;
