@@ -381,9 +381,9 @@ public static class DetailedStatsReader
     /// </summary>
     private static bool IsPlausible(MappedFile save, long offset, RecordFormat format) =>
         offset + format.Extent < save.Length
-        && save.U16(offset + 4) <= 6000
-        && save[offset + 6] + save[offset + 7] <= 70
-        && save[offset + 9] <= 100
+        && save.U16(offset + OffMinutes) <= 6000
+        && save[offset + OffStarts] + save[offset + OffSubs] <= 70
+        && save[offset + OffGoals] <= 100
         && save.U16(offset + 27) <= 4000
         && save.U16(offset + 29) <= save.U16(offset + 27)
         && save.U16(offset + 45) <= 400
@@ -460,7 +460,7 @@ public static class DetailedStatsReader
     /// at +109, or a save block that closes.
     /// </summary>
     private static bool IsGoalkeeperLayout(MappedFile save, long o) =>
-        (save[o + 11] is not 0 || save[o + 17] is not 0)
+        (save[o + OffConceded] is not 0 || save[o + OffCleanSheets] is not 0)
         && (save.U16(o + 69) is 0 || save.U16(o + 109) != save.U16(o + 69) ||
         SaveBlockCloses(save, o));
 
@@ -479,7 +479,7 @@ public static class DetailedStatsReader
         // When faced is zero, the byte at +11 is used instead. For example, faced 350 and penalty
         // 50 give 3. Math.Round rounds halves to even, so 250 gives 2. The four counts must then
         // come within 2 of attempted.
-        var direct = faced > 0 ? (int)Math.Round((faced - penalty) / 100.0) : save[o + 11];
+        var direct = faced > 0 ? (int)Math.Round((faced - penalty) / 100.0) : save[o + OffConceded];
         return Math.Abs(saved + claimed + caught + direct - attempted) <= SaveBlockTolerance;
     }
 
@@ -490,8 +490,8 @@ public static class DetailedStatsReader
     /// fields, and their outfield fields read zero.
     /// </summary>
     private static DetailedStatLine ReadLine(MappedFile save, long o, bool goalkeeper) => new(
-        o, save.U16(o + 4), save[o + 6], save[o + 7], save[o + 8], save[o + 9], save[o + 10], save[o + 11], save[o + 12], save[o + 13],
-        save[o + 14], save[o + 15], save[o + 16], save[o + 17],
+        o, save.U16(o + OffMinutes), save[o + OffStarts], save[o + OffSubs], save[o + OffCountedAppearances], save[o + OffGoals], save[o + OffAssists], save[o + OffConceded], save[o + OffPenaltiesTaken], save[o + OffPenaltiesScored],
+        save[o + OffPlayerOfTheMatch], save[o + OffRedCards], save[o + OffYellowCards], save[o + OffCleanSheets],
         save.U16(o + 19), save.U16(o + 21), save.U16(o + 23), save.U16(o + 25), save.U16(o + 27), save.U16(o + 29),
         goalkeeper ? 0 : save.U16(o + 31), goalkeeper ? 0 : save.U16(o + 33), goalkeeper ? 0 : save.U16(o + 35),
         goalkeeper ? 0 : save.U16(o + 37),

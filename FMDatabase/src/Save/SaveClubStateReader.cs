@@ -263,7 +263,7 @@ public static class SaveClubStateReader
                     wage = word >= 0 ? word : null;
                 }
 
-                return (BinaryPrimitives.ReadInt32LittleEndian(data[(detail + 5)..]), wage, detail);
+                return (BinaryPrimitives.ReadInt32LittleEndian(data[(detail + TransferBudgetAtP0)..]), wage, detail);
             }
 
             // Cutting to headStart+3 drops this match but still finds one overlapping it in a

@@ -173,7 +173,7 @@ public static class SavePersonLanguageReader
       return null;
     // The familiarity list follows 16-byte relationship entries, so 2 relationships push it 32
     // bytes on.
-    long familiarityAt = bioStart+layout.BioRelationshipList+16*relationships;
+    long familiarityAt = bioStart+layout.BioRelationshipList+RelationshipStride*relationships;
     // Only the 4-byte count is checked here. The caller checks that the entries fit.
     if(familiarityAt+4 > save.Length)
       return null;

@@ -129,7 +129,7 @@ public static partial class SavePlayerSwap
         var byKey = new Dictionary<uint, HashSet<uint>>();
         foreach (var r in records)
         {
-            var key = gameDb.U32(r.Offset + 20);
+            var key = gameDb.U32(r.Offset + TeamKeyOffset);
             if (!byKey.TryGetValue(key, out var rows)) byKey[key] = rows = [];
             // Row numbers are one-based: record index 0 is row 1.
             rows.Add(r.RecIndex + 1);
@@ -254,7 +254,7 @@ public static partial class SavePlayerSwap
 
         var r = found[0];
         var row = r.RecIndex + 1;
-        var key = f.U32(r.Offset + 20);
+        var key = f.U32(r.Offset + TeamKeyOffset);
         if (!teamByKey.TryGetValue(key, out var team))
             throw new InvalidOperationException($"{uid}: team {key} has no team record whose squad list holds all its players; a swap needs one.");
 
@@ -274,7 +274,7 @@ public static partial class SavePlayerSwap
         // with four 0xFF after it).
         var subjectFields = new List<long>();
         var statusEntries = new List<long>();
-        for (long c = r.Offset + 20 + 4; c + 8 <= personAt; c++)
+        for (long c = r.Offset + TeamKeyOffset + 4; c + 8 <= personAt; c++)
         {
             if (f.U32(c) == row && f.U32(c + 8) == 0 && teamByKey.ContainsKey(f.U32(c + 4)))
                 subjectFields.Add(c + 4);
@@ -321,7 +321,7 @@ public static partial class SavePlayerSwap
     /// registration and status of the person he is swapped with.</summary>
     static void Move(Dictionary<long, (byte[], string)> edits, PlayerSwapSide side, PlayerSwapSide to, DateOnly date, MappedFile f)
     {
-        Put(edits, side.LiveOffset + 20, to.TeamKey, $"{side.Uid} team key");
+        Put(edits, side.LiveOffset + TeamKeyOffset, to.TeamKey, $"{side.Uid} team key");
         foreach (var at in side.Registrations) Put(edits, at, to.RegisteredTeam, $"{side.Uid} registration");
         foreach (var at in side.StatusEntries) Put(edits, at, to.TeamKey, $"{side.Uid} status entry");
         if (side.JoinDate is { } joined)
