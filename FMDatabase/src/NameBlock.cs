@@ -22,7 +22,7 @@ public readonly record struct NameBlock(long NameBlockStart, long LengthFieldAt,
     {
         // Tries each candidate length field from an empty name back to 160 bytes, stopping at
         // offset 20.
-        int floor = (int)Math.Max(20, bioStart - 4 - MaxFullNameLength);
+        int floor = Math.Max(20, bioStart - 4 - MaxFullNameLength);
         for (int p = bioStart - 4; p >= floor; p--)
         {
             if (!BirthNameAt(data, bioStart, p, out string? full))

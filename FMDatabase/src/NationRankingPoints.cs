@@ -70,7 +70,7 @@ public static class NationRankingPoints
         {
             var at = first.Offset + skip;
             var id = DatTableIndex.ReadU32(data, at + 4);
-            if (DatTableIndex.ReadU32(data, at) == 0 && id is > 0 and <= (uint)int.MaxValue && DatTableIndex.ReadU32(data, at + 8) == id && isKnownNation((int)id))
+            if (DatTableIndex.ReadU32(data, at) == 0 && id is > 0 and <= int.MaxValue && DatTableIndex.ReadU32(data, at + 8) == id && isKnownNation((int)id))
             {
                 return id;
             }

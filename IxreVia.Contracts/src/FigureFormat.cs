@@ -97,9 +97,9 @@ public sealed class FigureFormat
     public string RoleCa(object? value) => value switch
     {
         null => string.Empty,
-        int ca => RoleCa((int?)ca),
-        long ca => RoleCa((int?)(int)ca),
-        double ca => RoleCa((int?)(int)Math.Round(ca, MidpointRounding.AwayFromZero)),
+        int ca => RoleCa(ca),
+        long ca => RoleCa((int)ca),
+        double ca => RoleCa((int)Math.Round(ca, MidpointRounding.AwayFromZero)),
         _ => Convert.ToString(value, CultureInfo.CurrentCulture) ?? string.Empty,
     };
 

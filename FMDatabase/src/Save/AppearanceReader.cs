@@ -128,7 +128,7 @@ public static class AppearanceReader
 
             if (!rolled)
                 facials = (
-                    female ? (byte)0 : FaceRolls.FacialHairLength(block.Ethnicity, age!.Value, uid),
+                    female ? 0 : FaceRolls.FacialHairLength(block.Ethnicity, age!.Value, uid),
                     FaceRolls.FaceDetail(block.HairColourGroup, age!.Value, block.SkinTone, uid));
 
             appearances[uid] = new SaveAppearance(uid)

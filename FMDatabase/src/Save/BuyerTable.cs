@@ -120,7 +120,7 @@ public sealed class BuyerTable
                     break;
                 }
 
-                long at = (long)window.Start + i;
+                long at = window.Start + i;
                 uint uid = save.U32(at + 4);
                 if (!IsPersonUid(uid))
                 {

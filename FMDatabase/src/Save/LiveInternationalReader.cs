@@ -77,6 +77,6 @@ public static class LiveInternationalReader
             if (save[p + off - shift] != want) return null;
         ushort unit = save.U16(p), cap = save.U16(p + 2);
         // Unit 50 with cap 12 is accepted; cap 60 over unit 50, or a unit of 401, is not.
-        return unit <= PlausibleCaps && cap <= unit ? ((int)unit, (int)cap) : null;
+        return unit <= PlausibleCaps && cap <= unit ? (unit, cap) : null;
     }
 }

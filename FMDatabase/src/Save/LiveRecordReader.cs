@@ -233,7 +233,7 @@ public static partial class LiveRecordReader
         {
             // The length stops at end-3 so no returned offset reaches end; the int cast holds
             // because the length never exceeds 1 MiB.
-            int relative = ((ReadOnlySpan<byte>)save.Slice(window, (int)Math.Min(1024 * 1024, end - 3 - window))).IndexOfAny(Marker, MarkerAlternate);
+            int relative = save.Slice(window, (int)Math.Min(1024 * 1024, end - 3 - window)).IndexOfAny(Marker, MarkerAlternate);
             if (relative >= 0)
             {
                 // The returned offset sits three bytes past the marker, so the marker byte is

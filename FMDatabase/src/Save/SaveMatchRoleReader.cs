@@ -155,7 +155,7 @@ public static class SaveMatchRoleReader
                 : null;
             (fallback, fallbackSource) = covering is not null ? (covering, MatchRoleSource.Tactic)
                 : other is not null ? (other, MatchRoleSource.Preset)
-                : ((SavedTactic?)null, MatchRoleSource.None);
+                : (null, MatchRoleSource.None);
         }
 
         var players = new List<SaveMatchRolePlayer>(records.Count);

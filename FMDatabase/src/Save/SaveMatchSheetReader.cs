@@ -105,7 +105,7 @@ public static partial class SaveMatchSheetReader
                 var id = BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(row));
                 var offset = BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(row + 4));
                 var length = BinaryPrimitives.ReadUInt32LittleEndian(entry.AsSpan(row + 8));
-                var start = data + (long)offset;
+                var start = data + offset;
                 // Rows with zero length or running past the entry are skipped.
                 if (length != 0 && start + length <= entry.Length)
                 {

@@ -177,7 +177,7 @@ public static class SaveStaffReader
                 save[record + 104],
                 bio?.Name,
                 bio?.DateOfBirth,
-                (uint)(bio?.NationCode ?? 0),
+                bio?.NationCode ?? 0,
                 bio?.Personality,
                 contract?.Job,
                 contract?.Title,

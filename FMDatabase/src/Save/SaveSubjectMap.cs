@@ -153,7 +153,7 @@ public static class SaveSubjectMap
                 {
                     continue;
                 }
-                Add(unchecked((uint)((long)club.Id - segment.Delta)),
+                Add(unchecked((uint)(club.Id - segment.Delta)),
                     club.Id);
                 break;
             }

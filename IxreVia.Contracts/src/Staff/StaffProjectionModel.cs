@@ -28,7 +28,7 @@ public static class StaffProjectionModel
     public static StaffRow At(StaffRow row, StaffGame game, Point point)
     {
         ArgumentNullException.ThrowIfNull(point);
-        return At(row, game, point.Seasons, point.CurrentAbility ?? (int?)row?.CurrentAbility ?? 0,
+        return At(row, game, point.Seasons, point.CurrentAbility ?? row?.CurrentAbility ?? 0,
             point.Attributes.Select(a => a ?? 0).ToArray());
     }
 
@@ -78,7 +78,7 @@ public static class StaffProjectionModel
             var roleCa = StaffRoleWeights.RoleCa(game, role.Key,
                 column => StaffColumns.Value(copy, column) is { } v
                     ? Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture)
-                    : (double?)null);
+                    : null);
             ByName[role.Column].SetValue(copy, roleCa);
             if (roleCa > bestCa) { bestCa = roleCa; bestRole = role; }
         }
