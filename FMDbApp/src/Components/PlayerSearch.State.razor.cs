@@ -84,16 +84,16 @@ public partial class PlayerSearch
         </svg>
         """;
 
-    private adp? _filterFragments;
+    private FilterCards? _filterFragments;
 
     /// <summary>The filter cards drawn by the nested fragment class, made on first use.</summary>
-    private adp FilterFragments => _filterFragments ??= new adp(this);
+    private FilterCards FilterFragments => _filterFragments ??= new FilterCards(this);
 
-    private sealed partial class adp
+    private sealed partial class FilterCards
     {
-        private readonly PlayerSearch ozf;
+        private readonly PlayerSearch _owner;
 
-        internal adp(PlayerSearch owner) => ozf = owner;
+        internal FilterCards(PlayerSearch owner) => _owner = owner;
     }
 
     private Task ShowSaveDetailsAsync() => SaveInfo.ShowAsync();
