@@ -1090,7 +1090,7 @@ public class DetailedStats : ComponentBase, IDisposable
         builder.OpenElement(687, "div");
         builder.AddAttribute(688, "class", "fm-modal-body");
         builder.OpenComponent<BubbleChart>(689);
-        builder.AddComponentParameter(690, "Source", (IBubbleChartSource)Vm);
+        builder.AddComponentParameter(690, "Source", Vm);
         builder.AddComponentParameter(691, "OnOpenPlayer", EventCallback.Factory.Create<long>(this, OpenPlayerFromChart));
         builder.AddComponentParameter(692, "OnSelect", EventCallback.Factory.Create<IReadOnlyList<long>>(this, FilterToChartSelectionAsync));
         builder.CloseComponent();

@@ -148,7 +148,7 @@ public partial class PlayerSearch
         internal void RenderJoinLikelihoodFilter(RenderTreeBuilder builder)
         {
             builder.OpenComponent<RadzenDropDown<JoinInterestKind>>(683);
-            builder.AddComponentParameter(684, "Data", (System.Collections.IEnumerable)_owner.Vm.JoinInterestKindOptions);
+            builder.AddComponentParameter(684, "Data", _owner.Vm.JoinInterestKindOptions);
             // The option objects are read through these property names given as strings. Kind must
             // hold a JoinInterestKind to match the dropdown's value type, and renaming either
             // property is not caught at compile time.
@@ -163,7 +163,7 @@ public partial class PlayerSearch
             // Multiple is on, so the value is a sequence of the chosen strings, and the Data
             // entries are those strings.
             builder.OpenComponent<RadzenDropDown<IEnumerable<string>>>(692);
-            builder.AddComponentParameter(693, "Data", (System.Collections.IEnumerable)_owner.Vm.JoinLikelihoodBandOptions);
+            builder.AddComponentParameter(693, "Data", _owner.Vm.JoinLikelihoodBandOptions);
             builder.AddComponentParameter(694, "Multiple", true);
             builder.AddComponentParameter(695, "AllowClear", true);
             // When more than two verdicts are chosen, the box shows a count followed by
@@ -197,7 +197,7 @@ public partial class PlayerSearch
         internal void RenderWorkPermitFilter(RenderTreeBuilder builder)
         {
             builder.OpenComponent<RadzenDropDown<IEnumerable<string>>>(708);
-            builder.AddComponentParameter(709, "Data", (System.Collections.IEnumerable)_owner.Vm.WorkPermitOptions);
+            builder.AddComponentParameter(709, "Data", _owner.Vm.WorkPermitOptions);
             builder.AddComponentParameter(710, "Multiple", true);
             builder.AddComponentParameter(711, "AllowClear", true);
             builder.AddComponentParameter(712, "MaxSelectedLabels", 2);
@@ -225,7 +225,7 @@ public partial class PlayerSearch
             // The value is nullable, so clearing the selection stores null and the box shows
             // "Any".
             builder.OpenComponent<RadzenDropDown<int?>>(724);
-            builder.AddComponentParameter(725, "Data", (System.Collections.IEnumerable)_owner.Vm.SquadFitRankOptions);
+            builder.AddComponentParameter(725, "Data", _owner.Vm.SquadFitRankOptions);
             builder.AddComponentParameter(726, "AllowClear", true);
             builder.AddComponentParameter(727, "Placeholder", "Any");
             builder.AddComponentParameter(728, "Style", "width: 270px");

@@ -158,7 +158,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
     {
         // The age upper bound comes from the view model, while the height and ability bounds are
         // fixed here.
-        RenderRange(builder, (decimal)Vm.AgeCeiling, "width: 46px",
+        RenderRange(builder, Vm.AgeCeiling, "width: 46px",
             Vm.MinAge, value => Vm.MinAge = value, () => Vm.MinAge,
             Vm.MaxAge, value => Vm.MaxAge = value, () => Vm.MaxAge);
     }

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Collections.Concurrent;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using IxreVia.Contracts;
@@ -320,7 +319,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                 // RadzenDropDown reads Name and Index from each option by property name.
                 // TacticOptions items must expose both, and Index must be an int to match the
                 // dropdown's value type.
-                builder.AddComponentParameter(165, "Data", (IEnumerable)Vm.TacticOptions);
+                builder.AddComponentParameter(165, "Data", Vm.TacticOptions);
                 builder.AddComponentParameter(166, "TextProperty", "Name");
                 builder.AddComponentParameter(167, "ValueProperty", "Index");
                 builder.AddComponentParameter(168, "Style", "width: 240px");
@@ -706,7 +705,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(465, "Label", "Club");
                     builder.AddComponentParameter(466, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("Club")));
                     builder.AddComponentParameter(467, "Title", "Matches the short club name as a prefix and the full name anywhere. Has no club lists free agents and the unattached, and greys the box while ticked.");
-                    builder.AddAttribute(468, "ChildContent", (RenderFragment)ClubFilterContent);
+                    builder.AddAttribute(468, "ChildContent", ClubFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("PositionSummary"))
@@ -715,7 +714,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(488, "Label", "Listed at");
                     builder.AddComponentParameter(489, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("PositionSummary")));
                     builder.AddComponentParameter(490, "Title", "Listed positions in FM's own terms, OR-ed. Independent of the page's position, which only decides what is measured.");
-                    builder.AddAttribute(491, "ChildContent", (RenderFragment)ListedAtFilterContent);
+                    builder.AddAttribute(491, "ChildContent", ListedAtFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("Nation"))
@@ -723,7 +722,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.OpenComponent<SearchFilterCard>(503);
                     builder.AddComponentParameter(504, "Label", "Nation");
                     builder.AddComponentParameter(505, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("Nation")));
-                    builder.AddAttribute(506, "ChildContent", (RenderFragment)NationFilterContent);
+                    builder.AddAttribute(506, "ChildContent", NationFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("Gender"))
@@ -731,7 +730,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.OpenComponent<SearchFilterCard>(514);
                     builder.AddComponentParameter(515, "Label", "Gender");
                     builder.AddComponentParameter(516, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("Gender")));
-                    builder.AddAttribute(517, "ChildContent", (RenderFragment)GenderFilterContent);
+                    builder.AddAttribute(517, "ChildContent", GenderFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("IsNewgen"))
@@ -740,7 +739,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(525, "Label", "Newgen");
                     builder.AddComponentParameter(526, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("IsNewgen")));
                     builder.AddComponentParameter(527, "Title", "Newgens are the players the game created during the career, youth intakes included. The rest are the shipped database's real players.");
-                    builder.AddAttribute(528, "ChildContent", (RenderFragment)NewgenFilterContent);
+                    builder.AddAttribute(528, "ChildContent", NewgenFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("Traits"))
@@ -749,7 +748,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(536, "Label", "Traits");
                     builder.AddComponentParameter(537, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("Traits")));
                     builder.AddComponentParameter(538, "Title", "Player traits, AND-ed: only players with every ticked trait are listed.");
-                    builder.AddAttribute(539, "ChildContent", (RenderFragment)TraitsFilterContent);
+                    builder.AddAttribute(539, "ChildContent", TraitsFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("Age"))
@@ -758,7 +757,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(554, "Label", "Age");
                     builder.AddComponentParameter(555, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("Age")));
                     builder.AddComponentParameter(556, "Title", $"Age in the save. Leave the upper bound at {Vm.AgeCeiling} for no maximum.");
-                    builder.AddAttribute(557, "ChildContent", (RenderFragment)AgeFilterContent);
+                    builder.AddAttribute(557, "ChildContent", AgeFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("HeightCm"))
@@ -767,7 +766,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(576, "Label", "Height (cm)");
                     builder.AddComponentParameter(577, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("HeightCm")));
                     builder.AddComponentParameter(578, "Title", "Height in cm. 0 means no bound. With projected attributes on, a newgen under 20 is matched on his expected adult height.");
-                    builder.AddAttribute(579, "ChildContent", (RenderFragment)HeightFilterContent);
+                    builder.AddAttribute(579, "ChildContent", HeightFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("CurrentAbility"))
@@ -775,7 +774,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.OpenComponent<SearchFilterCard>(597);
                     builder.AddComponentParameter(598, "Label", "Current ability");
                     builder.AddComponentParameter(599, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("CurrentAbility")));
-                    builder.AddAttribute(600, "ChildContent", (RenderFragment)CurrentAbilityFilterContent);
+                    builder.AddAttribute(600, "ChildContent", CurrentAbilityFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("PotentialAbility"))
@@ -783,7 +782,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.OpenComponent<SearchFilterCard>(618);
                     builder.AddComponentParameter(619, "Label", "Potential ability");
                     builder.AddComponentParameter(620, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("PotentialAbility")));
-                    builder.AddAttribute(621, "ChildContent", (RenderFragment)PotentialAbilityFilterContent);
+                    builder.AddAttribute(621, "ChildContent", PotentialAbilityFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("WageGbpPerWeek"))
@@ -791,7 +790,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.OpenComponent<SearchFilterCard>(639);
                     builder.AddComponentParameter(640, "Label", "Wage £/wk");
                     builder.AddComponentParameter(641, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("WageGbpPerWeek")));
-                    builder.AddAttribute(642, "ChildContent", (RenderFragment)WageFilterContent);
+                    builder.AddAttribute(642, "ChildContent", WageFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("AskingPriceGbp"))
@@ -800,7 +799,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(659, "Label", "Asking price £");
                     builder.AddComponentParameter(660, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("AskingPriceGbp")));
                     builder.AddComponentParameter(661, "Title", "FM's own asking price, read from the save; the estimate for the few it holds none for.");
-                    builder.AddAttribute(662, "ChildContent", (RenderFragment)AskingPriceFilterContent);
+                    builder.AddAttribute(662, "ChildContent", AskingPriceFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("JoinLikelihoodBand"))
@@ -809,7 +808,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(679, "Label", "Interest");
                     builder.AddComponentParameter(680, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("JoinLikelihoodBand")));
                     builder.AddComponentParameter(681, "Title", "Interest in joining us, OR-ed: any ticked verdict qualifies. Transfer only, Loan only or Transfer or loan, as FM's own dialog asks it; the Interest column follows the choice. FM's own words for the transfer verdicts your club has evaluated, our flags for the rest. Needs a save with a managed club.");
-                    builder.AddAttribute(682, "ChildContent", (RenderFragment)InterestFilterContent);
+                    builder.AddAttribute(682, "ChildContent", InterestFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("WorkPermitStatus"))
@@ -818,7 +817,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(704, "Label", "Permit (est.)");
                     builder.AddComponentParameter(705, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("WorkPermitStatus")));
                     builder.AddComponentParameter(706, "Title", "Work permit for your club's nation, OR-ed: any ticked verdict qualifies. Needs a save with a managed club. Our estimate, not FM's own verdict. It follows FM's points system over FM's own record of his matches, his club's results and his internationals. FM's answer has no middle: \"Will get a permit\" and \"Won't get a permit\" are the ones we are sure of, \"Likely\" passes him narrowly and \"Long shot\" fails him on what we can see. Against FM's Work Permit Chance filter it agreed on about 24 players in 25 (96 %): least reliable for players aged 18 to 20. \"Not needed\" and \"No permit system\" come straight from FM's rule files. Check FM's own screen before you bid.");
-                    builder.AddAttribute(707, "ChildContent", (RenderFragment)WorkPermitFilterContent);
+                    builder.AddAttribute(707, "ChildContent", WorkPermitFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("SquadFitRank"))
@@ -827,7 +826,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(720, "Label", "Squad fit");
                     builder.AddComponentParameter(721, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("SquadFitRank")));
                     builder.AddComponentParameter(722, "Title", "The worst Squad Fit to list: how easily he would fit into your club's social groups, in FM's words. Needs a save with a managed club.");
-                    builder.AddAttribute(723, "ChildContent", (RenderFragment)SquadFitFilterContent);
+                    builder.AddAttribute(723, "ChildContent", SquadFitFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("CurrentReputation"))
@@ -836,7 +835,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(735, "Label", "Current rep");
                     builder.AddComponentParameter(736, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("CurrentReputation")));
                     builder.AddComponentParameter(737, "Title", "Reputation where he plays now, 0-10,000. Leave the upper bound at 10000 for no maximum.");
-                    builder.AddAttribute(738, "ChildContent", (RenderFragment)CurrentReputationFilterContent);
+                    builder.AddAttribute(738, "ChildContent", CurrentReputationFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsIdentityFilterShown("WorldReputation"))
@@ -845,7 +844,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(757, "Label", "World rep");
                     builder.AddComponentParameter(758, "OnRemove", EventCallback.Factory.Create(this, () => RemoveIdentityFilter("WorldReputation")));
                     builder.AddComponentParameter(759, "Title", "Reputation worldwide, 0-10,000. Leave the upper bound at 10000 for no maximum.");
-                    builder.AddAttribute(760, "ChildContent", (RenderFragment)WorldReputationFilterContent);
+                    builder.AddAttribute(760, "ChildContent", WorldReputationFilterContent);
                     builder.CloseComponent();
                 }
                 if (Vm.IsDedicatedFilterShown("inShortlist"))
@@ -854,7 +853,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.AddComponentParameter(779, "Label", "Only");
                     builder.AddComponentParameter(780, "OnRemove", EventCallback.Factory.Create(this, () => RemoveDedicatedFilter("inShortlist")));
                     builder.AddComponentParameter(781, "Title", "Only players on the current shortlist (" + Shortlist.CurrentName + ") - the list the grid's + buttons add to, chosen in Manage shortlists. Read when the search runs.");
-                    builder.AddAttribute(782, "ChildContent", (RenderFragment)ShortlistFilterContent);
+                    builder.AddAttribute(782, "ChildContent", ShortlistFilterContent);
                     builder.CloseComponent();
                 }
                 // ToList enumerates a copy, so a change to the list cannot break this loop. The
@@ -971,7 +970,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
             builder.OpenElement(883, "div");
             builder.AddAttribute(884, "class", "fm-modal-body");
             builder.OpenComponent<BubbleChart>(885);
-            builder.AddComponentParameter(886, "Source", (IBubbleChartSource)Vm);
+            builder.AddComponentParameter(886, "Source", Vm);
             builder.AddComponentParameter(887, "OnOpenPlayer", EventCallback.Factory.Create<long>(this, OpenPlayerFromChart));
             builder.AddComponentParameter(888, "OnSelect", EventCallback.Factory.Create<IReadOnlyList<long>>(this, FilterToChartSelectionAsync));
             builder.CloseComponent();

@@ -388,8 +388,8 @@ public class StaffRolePopup : ComponentBase
                     builder.OpenElement(198, "td");
                     // Only unmarked rows take the Role CA colour class. Marked rows get their
                     // colour from LineClass on the row instead.
-                    builder.AddAttribute(199, "class", "fm-sp-num " + (line.Mark == StaffLeagueMark.None ? StaffStyles.RoleCaClass((int?)line.RoleCa) : ""));
-                    builder.AddContent(200, Planner.RoleCaText((int?)line.RoleCa));
+                    builder.AddAttribute(199, "class", "fm-sp-num " + (line.Mark == StaffLeagueMark.None ? StaffStyles.RoleCaClass(line.RoleCa) : ""));
+                    builder.AddContent(200, Planner.RoleCaText(line.RoleCa));
                     builder.CloseElement();
                     builder.CloseElement();
                 }

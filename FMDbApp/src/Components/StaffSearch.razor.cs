@@ -302,7 +302,7 @@ public class StaffSearch : ComponentBase, IDisposable
         else
         {
             builder.OpenComponent<RadzenDataGrid<StaffRow>>(96);
-            builder.AddComponentParameter(97, "Data", (IEnumerable<StaffRow>)_rows);
+            builder.AddComponentParameter(97, "Data", _rows);
             builder.AddComponentParameter(98, "Count", _count);
             builder.AddComponentParameter(99, "LoadData", EventCallback.Factory.Create<Radzen.LoadDataArgs>(this, OnLoadDataAsync));
             builder.AddComponentParameter(100, "PageSize", PageSize);

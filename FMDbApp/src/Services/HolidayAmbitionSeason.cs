@@ -42,7 +42,7 @@ public sealed class HolidayAmbitionSeason(HolidayModeService holiday) : IAmbitio
                 // The league is still running while the side has played fewer than needed;
                 // otherwise its position is shown as final.
                 var current = mineRow.Played < needed;
-                runs.Add(new CompetitionRun((long)competition.Id, competition.Name, current,
+                runs.Add(new CompetitionRun(competition.Id, competition.Name, current,
                     current ? position : $"Finished {position}"));
                 // Only the first league the side is in fills the headline league; later ones only
                 // add runs.
@@ -72,11 +72,11 @@ public sealed class HolidayAmbitionSeason(HolidayModeService holiday) : IAmbitio
         if (tie is null) return null;
 
         // An unplayed tie keeps the side in the cup at that round.
-        if (!tie.IsPlayed) return new CompetitionRun((long)cup.Id, cup.Name, true, round.Name);
+        if (!tie.IsPlayed) return new CompetitionRun(cup.Id, cup.Name, true, round.Name);
 
         // a group-stage game or a first leg decides nothing yet
         if (round.Name.StartsWith("Group stage", StringComparison.Ordinal) || round.Name.EndsWith("(first leg)", StringComparison.Ordinal))
-            return new CompetitionRun((long)cup.Id, cup.Name, true, round.Name);
+            return new CompetitionRun(cup.Id, cup.Name, true, round.Name);
 
         // True when the side is the home team. It is compared with Winner's result below, and a
         // null result counts as out.
@@ -84,9 +84,9 @@ public sealed class HolidayAmbitionSeason(HolidayModeService holiday) : IAmbitio
         var result = FMDbApp.ViewModels.HubSeason.Winner(tie);
         var through = result is not null && result.Value == iWon;
         if (!through)
-            return new CompetitionRun((long)cup.Id, cup.Name, false, $"Out · {round.Name}");
+            return new CompetitionRun(cup.Id, cup.Name, false, $"Out · {round.Name}");
         return round.Name.StartsWith("Final", StringComparison.Ordinal)
-            ? new CompetitionRun((long)cup.Id, cup.Name, false, "Won the final")
-            : new CompetitionRun((long)cup.Id, cup.Name, true, $"Through · {round.Name}");
+            ? new CompetitionRun(cup.Id, cup.Name, false, "Won the final")
+            : new CompetitionRun(cup.Id, cup.Name, true, $"Through · {round.Name}");
     }
 }

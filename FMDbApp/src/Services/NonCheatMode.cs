@@ -63,7 +63,7 @@ public sealed class NonCheatMode
                 // A club id of 0 gives no stars rather than a league read.
                 if (club is 0) return LeagueStars.None;
                 var keys = ScoredPositions.All.Select(p => p.Key).ToArray();
-                return LeagueStars.From(_database.Read(q => q.ReadLeagueEffectiveCa((long)club, keys)));
+                return LeagueStars.From(_database.Read(q => q.ReadLeagueEffectiveCa(club, keys)));
             }));
             // Only for the save that was read.
             _starsGeneration = generation;

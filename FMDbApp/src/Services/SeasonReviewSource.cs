@@ -338,14 +338,14 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
         var result = new List<SeasonCompetitionDto>();
         foreach (var competition in competitions.Where(c => c.IsMine))
         {
-            var wonOn = won.FirstOrDefault(t => t.CompetitionId == (long)competition.Id)?.WonOn;
+            var wonOn = won.FirstOrDefault(t => t.CompetitionId == competition.Id)?.WonOn;
             if (competition.IsLeague)
             {
                 // Only the table holding the club's row is used, and a league without such a table
                 // is left out.
                 var table = competition.Tables.FirstOrDefault(t => t.Any(r => r.IsMine));
                 if (table is not null)
-                    result.Add(new SeasonCompetitionDto((long)competition.Id, competition.Name, true,
+                    result.Add(new SeasonCompetitionDto(competition.Id, competition.Name, true,
                         table.First(r => r.IsMine).Position, null, wonOn,
                         [.. table.Select(r => new SeasonTableRowDto(r.Position, r.Club, r.Played, r.Won, r.Drawn, r.Lost, r.GoalsFor, r.GoalsAgainst, r.Points, r.IsMine))],
                         [], null));
@@ -358,7 +358,7 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
                     .ToList();
                 // A cup is listed only if the club has a tie in it or won it.
                 if (ties.Count != 0 || wonOn.HasValue)
-                    result.Add(new SeasonCompetitionDto((long)competition.Id, competition.Name, false, null,
+                    result.Add(new SeasonCompetitionDto(competition.Id, competition.Name, false, null,
                         ties.LastOrDefault()?.Round, wonOn, [], ties, null));
             }
         }
