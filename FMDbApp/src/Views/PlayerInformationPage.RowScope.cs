@@ -2,8 +2,8 @@ namespace FMDbApp.Views;
 
 public partial class PlayerInformationPage
 {
-    // The state the phase builder of PlayerInformationPage.8 reads: the element whose resources
-    // it searches before the application's.
+    // The state the phase builder of PlayerInformationPage.PhaseColumn reads: the element whose
+    // resources it searches before the application's.
     private sealed partial class di
     {
         internal VisualElement ezl = null!;

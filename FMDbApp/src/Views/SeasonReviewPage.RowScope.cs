@@ -2,9 +2,9 @@ namespace FMDbApp.Views;
 
 public partial class SeasonReviewPage
 {
-    // The state the row builders of SeasonReviewPage.11 and .12 read: the page whose handlers and
-    // resources they use (ggy) and the enclosing layouts whose resources a row searches before the
-    // application's; a layout left null is skipped.
+    // The state the row builders of SeasonReviewPage.CompetitionRow and .SlotCard read: the page
+    // whose handlers and resources they use (ggy) and the enclosing layouts whose resources a row
+    // searches before the application's; a layout left null is skipped.
     private sealed partial class dk
     {
         internal SeasonReviewPage ggy = null!;

@@ -6,7 +6,8 @@ namespace FMDbApp.Views;
 
 public partial class SeasonReviewPage
 {
-    // Bindings for the position markers (the tone binding stands in SeasonReviewPage.4).
+    // Bindings for the position markers (the tone binding stands in
+    // SeasonReviewPage.PositionPitchBindings).
 
     /// <summary>
     /// Unlike the tone bindings, this ignores the converter and parameter given in markup, so
@@ -44,7 +45,8 @@ public partial class SeasonReviewPage
     internal static BindingBase RoleLineAppearancesBinding(BindingExtension extension) =>
         BindingBase.Create(static (PositionRoleLine line) => line.Appearances);
 
-    // Bindings for the popup (the popup kind's binding stands in SeasonReviewPage.4).
+    // Bindings for the popup (the popup kind's binding stands in
+    // SeasonReviewPage.PositionPitchBindings).
 
     /// <summary>
     /// The source here is the view model, not a marker or role line, so this only resolves where
