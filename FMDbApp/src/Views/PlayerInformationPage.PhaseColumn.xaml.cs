@@ -7,9 +7,9 @@ namespace FMDbApp.Views;
 
 public partial class PlayerInformationPage : ContentPage
 {
-	private sealed partial class di
+	private sealed partial class PhaseScope
 	{
-		internal object ezo()
+		internal object CreatePhaseColumn()
 		{
 			VerticalStackLayout layout = new VerticalStackLayout
 			{
@@ -82,9 +82,9 @@ public partial class PlayerInformationPage : ContentPage
 
 		private object FindResource(string key)
 		{
-			// Resources on ezl take precedence, so a key defined there overrides the
+			// Resources on resourceHost take precedence, so a key defined there overrides the
 			// application-wide entry of the same name.
-			if (ezl.Resources.TryGetValue(key, out object value))
+			if (resourceHost.Resources.TryGetValue(key, out object value))
 			{
 				return value;
 			}

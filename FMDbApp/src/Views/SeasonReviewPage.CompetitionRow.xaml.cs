@@ -6,7 +6,7 @@ namespace FMDbApp.Views
 {
     public partial class SeasonReviewPage : ContentPage
     {
-        private sealed partial class dk
+        private sealed partial class RowScope
         {
             /// <summary>
             /// One competition-row for <see cref="SeasonReviewPage"/>.
@@ -40,7 +40,7 @@ namespace FMDbApp.Views
 
                 // The gesture is on the whole row, so a tap anywhere in it counts, not just on the
                 // chevron.
-                tapGesture.Tapped += ggy.OnCompetitionTapped;
+                tapGesture.Tapped += page.OnCompetitionTapped;
                 row.GestureRecognizers.Add(tapGesture);
 
                 artHolder.HeightRequest = 56d;

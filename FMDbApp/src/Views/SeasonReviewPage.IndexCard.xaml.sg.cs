@@ -9,12 +9,12 @@ using Microsoft.Maui.Layouts;
 
 namespace FMDbApp.Views {
     public partial class SeasonReviewPage : ContentPage {
-        private sealed partial class dk {
+        private sealed partial class RowScope {
             /// <summary>
             /// Builds one index card; every binding path resolves against the card's inherited
             /// binding context.
             /// </summary>
-            internal object ghe() {
+            internal object CreateIndexCard() {
                 var card = new Border();
                 // Gives each card its own name scope so element names inside one card cannot clash
                 // with the page's or another card's.

@@ -3,11 +3,11 @@ namespace FMDbApp.Views;
 public partial class SeasonReviewPage
 {
     // The state the row builders of SeasonReviewPage.CompetitionRow and .SlotCard read: the page
-    // whose handlers and resources they use (ggy) and the enclosing layouts whose resources a row
+    // whose handlers and resources they use (page) and the enclosing layouts whose resources a row
     // searches before the application's; a layout left null is skipped.
-    private sealed partial class dk
+    private sealed partial class RowScope
     {
-        internal SeasonReviewPage ggy = null!;
+        internal SeasonReviewPage page = null!;
         internal VisualElement? verticalStackLayout, panelView1, grid1, verticalStackLayout8,
             verticalStackLayout9, scrollView, grid12, __root;
     }

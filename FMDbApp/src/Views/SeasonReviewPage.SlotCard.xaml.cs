@@ -9,13 +9,13 @@ namespace FMDbApp.Views;
 
 public partial class SeasonReviewPage : ContentPage
 {
-    private sealed partial class dk
+    private sealed partial class RowScope
     {
         /// <summary>
         /// Builds one slot card. All bindings resolve against the slot item set as BindingContext.
         /// It throws KeyNotFoundException if any named resource is missing.
         /// </summary>
-        internal object ghf()
+        internal object CreateSlotCard()
         {
             var card = new Border();
             // PositionProportional makes X and Y of LayoutBounds fractions (0 to 1) of the parent
@@ -32,7 +32,7 @@ public partial class SeasonReviewPage : ContentPage
             card.Padding = new Thickness(0);
             card.BackgroundColor = new Color(0.078431375f, 0.10980392f, 0.18039216f, 0.9490196f);
             var cardTap = new TapGestureRecognizer();
-            cardTap.Tapped += ggy.OnSlotCardTapped;
+            cardTap.Tapped += page.OnSlotCardTapped;
             card.GestureRecognizers.Add(cardTap);
 
             var body = new VerticalStackLayout
@@ -80,7 +80,7 @@ public partial class SeasonReviewPage : ContentPage
                     Spacing = 2
                 };
                 var tabTap = new TapGestureRecognizer();
-                tabTap.Tapped += ggy.OnSlotTabTapped;
+                tabTap.Tapped += page.OnSlotTabTapped;
                 tab.GestureRecognizers.Add(tabTap);
 
                 var name = new Label { FontSize = 11 };
@@ -111,7 +111,7 @@ public partial class SeasonReviewPage : ContentPage
             // HasPlayers shows this button, and its inverse shows emptyLabel. Exactly one of the
             // two is visible for any slot.
             ratingsButton.SetBinding(VisualElement.IsVisibleProperty, "HasPlayers");
-            ratingsButton.Clicked += ggy.OnRatingsByRole;
+            ratingsButton.Clicked += page.OnRatingsByRole;
             ratingsButton.VerticalOptions = LayoutOptions.Start;
             header.Children.Add(ratingsButton);
 
@@ -260,13 +260,14 @@ public partial class SeasonReviewPage : ContentPage
         }
 
         /// <summary>
-        /// Looks in ggy's resources before the application's, so a key defined in both resolves to
-        /// ggy's entry. A missing key throws instead of returning null, so the failure shows when
-        /// the card is built rather than as a silently unstyled or unconverted element.
+        /// Looks in the page's resources before the application's, so a key defined in both
+        /// resolves to the page's entry. A missing key throws instead of returning null, so the
+        /// failure shows when the card is built rather than as a silently unstyled or unconverted
+        /// element.
         /// </summary>
         private object Resource(string key)
         {
-            if (ggy.Resources.TryGetValue(key, out var value))
+            if (page.Resources.TryGetValue(key, out var value))
                 return value;
             if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
                 return value;

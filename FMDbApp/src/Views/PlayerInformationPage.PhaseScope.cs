@@ -4,8 +4,8 @@ public partial class PlayerInformationPage
 {
     // The state the phase builder of PlayerInformationPage.PhaseColumn reads: the element whose
     // resources it searches before the application's.
-    private sealed partial class di
+    private sealed partial class PhaseScope
     {
-        internal VisualElement ezl = null!;
+        internal VisualElement resourceHost = null!;
     }
 }
