@@ -6,11 +6,11 @@ namespace FMDbApp.Views;
 
 public partial class SeasonReviewPage : ContentPage
 {
-    Grid BuildHeader()
+    Grid BuildTieRow()
     {
         // Only the opponent column stretches; the other three keep fixed widths so rows line up
         // down the list.
-        var header = new Grid
+        var row = new Grid
         {
             ColumnDefinitions =
             {
@@ -32,7 +32,7 @@ public partial class SeasonReviewPage : ContentPage
         };
         // No column is set, so this label sits in column 0.
         roundLabel.SetBinding(Label.TextProperty, new Binding("Round"));
-        header.Children.Add(roundLabel);
+        row.Children.Add(roundLabel);
 
         var oppLabel = new Label
         {
@@ -42,7 +42,7 @@ public partial class SeasonReviewPage : ContentPage
         };
         Grid.SetColumn(oppLabel, 1);
         oppLabel.SetBinding(Label.TextProperty, new Binding("Opponent"));
-        header.Children.Add(oppLabel);
+        row.Children.Add(oppLabel);
 
         var scoreLabel = new Label
         {
@@ -50,7 +50,7 @@ public partial class SeasonReviewPage : ContentPage
         };
         Grid.SetColumn(scoreLabel, 2);
         scoreLabel.SetBinding(Label.TextProperty, new Binding("Score"));
-        header.Children.Add(scoreLabel);
+        row.Children.Add(scoreLabel);
 
         var resultLabel = new Label
         {
@@ -64,8 +64,8 @@ public partial class SeasonReviewPage : ContentPage
         // colour instead, so a result's text and colour always come from one Result value.
         resultLabel.SetBinding(Label.TextColorProperty,
             new Binding("Result", converter: tieResult, converterParameter: "tone"));
-        header.Children.Add(resultLabel);
+        row.Children.Add(resultLabel);
 
-        return header;
+        return row;
     }
 }

@@ -20,7 +20,7 @@ public partial class SeasonReviewPage : ContentPage
         BindableLayout.SetItemTemplate(RiserRows, CreateRankedPlayerRowTemplate());
         BindableLayout.SetItemTemplate(FallerRows, CreateRankedPlayerRowTemplate());
         BindableLayout.SetItemTemplate(TableRows, new DataTemplate(CreateStandingRow));
-        BindableLayout.SetItemTemplate(TieRows, new DataTemplate(BuildHeader));
+        BindableLayout.SetItemTemplate(TieRows, new DataTemplate(BuildTieRow));
 
         BindingContext = _viewModel = viewModel;
         // Invariant culture keeps the playerId query value the same under any regional setting.
