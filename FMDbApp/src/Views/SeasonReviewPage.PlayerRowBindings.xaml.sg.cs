@@ -5,7 +5,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 	/// <summary>
 	/// Builds the one-way binding for a row's player name.
 	/// </summary>
-	internal static global::Microsoft.Maui.Controls.BindingBase ezp(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase NameBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// The true flag marks the value as resolved on every read, so whatever Name holds, null
 		// included, is passed to the target unchanged.
@@ -17,7 +17,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezq(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase AgeBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// Age is bound as an int with no converter or format, so the target receives the number
 		// itself.
@@ -29,7 +29,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezr(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase PositionBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, string> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Position, true),
@@ -39,7 +39,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezs(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase AppearancesBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, int> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Appearances, true),
@@ -49,7 +49,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezt(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase MinutesBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, int> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Minutes, true),
@@ -60,7 +60,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezu(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase GoalsBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, int> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Goals, true),
@@ -70,7 +70,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezv(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase AssistsBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, int> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Assists, true),
@@ -80,7 +80,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezw(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase RatingTintBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// Rating text and its tone are separate bindings. The tone goes through the markup
 		// converter, while the text passes through with none.
@@ -98,7 +98,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezx(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase RatingBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, string> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Rating, true),
@@ -108,10 +108,10 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezy(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase RatingToneBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
-		// This binding uses the same RatingTone path as ezw, but only the Converter is copied from
-		// the markup. A ConverterParameter set there is not passed on to this binding.
+		// This binding uses the same RatingTone path as RatingTintBinding, but only the Converter is
+		// copied from the markup. A ConverterParameter set there is not passed on to this binding.
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, global::IxreVia.ViewModels.SeasonReview.SeasonTone> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.RatingTone, true),
 			setter: null,
@@ -121,7 +121,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase ezz(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase VsLastBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// VsLast refreshes only on a "VsLast" notification, and its tone refreshes only on
 		// "VsLastTone". A change to the comparison therefore needs notifications for both names,
@@ -134,7 +134,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase faa(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase VsLastToneBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, global::IxreVia.ViewModels.SeasonReview.SeasonTone> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.VsLastTone, true),
@@ -145,7 +145,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase fab(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase EffectiveCaBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// EffectiveCa is already a string here, so any formatting of the number has happened
 		// before it reaches the binding.
@@ -157,7 +157,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase fac(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase EffectiveCaChangeBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// The same pairing rule applies here. EffectiveCaChange and EffectiveCaChangeTone are
 		// watched under separate names, so each one needs its own notification.
@@ -169,7 +169,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase fad(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase EffectiveCaChangeToneBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, global::IxreVia.ViewModels.SeasonReview.SeasonTone> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.EffectiveCaChangeTone, true),
@@ -180,7 +180,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase fae(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase EffectiveCaPeakBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// The peak is bound as a string with no converter. It updates only when "EffectiveCaPeak"
 		// is raised.
@@ -192,10 +192,10 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase faf(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase PlayedForRowNameBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
-		// This binding has the same shape as ezp on Name. Each markup use gets its own binding
-		// instance, so the two share no state.
+		// This binding has the same shape as NameBinding on Name. Each markup use gets its own
+		// binding instance, so the two share no state.
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, string> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Name, true),
 			setter: null,
@@ -204,7 +204,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase fag(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase PlayedForRowAgeBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, int> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Age, true),
@@ -214,7 +214,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase fah(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase PlayedForRowPositionBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		global::Microsoft.Maui.Controls.Internals.TypedBinding<global::IxreVia.ViewModels.SeasonReview.PlayerLine, string> result = new(
 			getter: (global::IxreVia.ViewModels.SeasonReview.PlayerLine source) => global::System.ValueTuple.Create(source.Position, true),
@@ -224,7 +224,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase fai(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase PlayedForBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// PlayedFor is shown as given, including when it is null or empty. Whether the cell
 		// appears at all is left to the IsOnLoan binding.
@@ -236,7 +236,7 @@ public partial class SeasonReviewPage : global::Microsoft.Maui.Controls.ContentP
 		return result;
 	}
 
-	internal static global::Microsoft.Maui.Controls.BindingBase faj(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
+	internal static global::Microsoft.Maui.Controls.BindingBase IsOnLoanBinding(global::Microsoft.Maui.Controls.Xaml.BindingExtension @extension)
 	{
 		// The markup converter is applied to the IsOnLoan bool. Without one, the target property
 		// would have to accept a bool directly.
