@@ -280,9 +280,8 @@ public partial class SquadPlannerPage : ContentPage
             if ((SlotSummary.BindingContext as HubPitchSlot)?.Source == slot) SlotSummary.IsVisible = false;
             return;
         }
-        var base_ = HubPitchSlots.For(slot, _viewModel.Phase, _viewModel.Figures, slot.CaBar, _viewModel.CanProject && _viewModel.HasProjection, _viewModel.SaveDate);
         // Source is set on the copy because the hide check compares against it.
-        SlotSummary.BindingContext = base_ with { Source = slot };
+        SlotSummary.BindingContext = HubPitchSlots.For(slot, _viewModel.Phase, _viewModel.Figures, slot.CaBar, _viewModel.CanProject && _viewModel.HasProjection, _viewModel.SaveDate) with { Source = slot };
         var pageWidth = PitchView.Width;
         // The summary opens to the right of a panel in the left half and to the left of one in the
         // right half, 10 apart. With a page 1000 wide and a panel spanning 300–360, x = 370; with
