@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the app (010_FMDbApp, Program.Main) on this machine under the stand-in host: the stand-in
+# Starts the app (FMDbApp, Program.Main) on this machine under the stand-in host: the stand-in
 # account server on loopback, the update feed, the game folders and the host's data in one data
 # folder (first argument, default ./.start-data). Stops on Ctrl-C or end of standard input.
 # The app runs installed, as Velopack's installer leaves it on macOS: the built app in
@@ -11,7 +11,7 @@ root="$(cd "$(dirname "$0")" && pwd)"
 data="$(mkdir -p "${1:-$root/.start-data}" && cd "${1:-$root/.start-data}" && pwd)"
 port="${ACCOUNT_SERVER_PORT:-7210}"
 mkdir -p "$data/updates" "$data/game/games" "$data/install" "$data/share"
-for project in stubs/AccountServer 010_FMDbApp; do
+for project in stubs/AccountServer FMDbApp; do
   dotnet build "$root/$project" -v q -nologo >"$data/build.log" || { cat "$data/build.log"; exit 1; }
 done
 dotnet run --no-build --project "$root/stubs/AccountServer" -- "http://127.0.0.1:$port" &
