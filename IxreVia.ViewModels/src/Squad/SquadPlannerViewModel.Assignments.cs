@@ -344,7 +344,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         var loaded = _loaded;
         if (loaded is not { IsReady: true }) return;
         var career = loaded.Key;
-        var tactics = await acc.SavedTacticsAsync(career);
+        var tactics = await gateway.SavedTacticsAsync(career);
         if (tactics.Count == 0)
         {
             StatusMessage = "This save has no tactics the app can read. Tactics are read from FM27 saves only.";

@@ -70,8 +70,8 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         ReadShortlistIdsAsync(string careerKey) {
         // A player in the first result but not in the second is flagged OnlyInShortlistFolder by
         // ReadPlayersAsync.
-        var listed = await acc.ShortlistedPlayerIdsAsync(careerKey, true);
-        var inSave = (await acc.ShortlistedPlayerIdsAsync(careerKey, false)).ToHashSet();
+        var listed = await gateway.ShortlistedPlayerIdsAsync(careerKey, true);
+        var inSave = (await gateway.ShortlistedPlayerIdsAsync(careerKey, false)).ToHashSet();
         return (listed, inSave);
     }
 
@@ -84,11 +84,11 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         // Each request asks for as many rows as the chunk holds, so one page covers the chunk. For
         // example, 1,203 ids make three requests of 500, 500 and 203.
         foreach (var chunk in ids.Chunk(500)) {
-            var r = await acc.SearchPlayersAsync(careerKey,
+            var r = await gateway.SearchPlayersAsync(careerKey,
                 new PlayerSearchRequest(new PlayerFilter { UniqueIds = chunk }, [], 0, chunk.Length, RowColumns));
             foreach (var row in r.Rows)
                 rows[row.UniqueId] = row;
-            var s = await acc.SquadScoresAsync(careerKey, chunk);
+            var s = await gateway.SquadScoresAsync(careerKey, chunk);
             foreach (var p in s.Players) {
                 scores[p.UniqueId] = p;
                 // This only ever sets the flag, so one projected player in any chunk keeps it

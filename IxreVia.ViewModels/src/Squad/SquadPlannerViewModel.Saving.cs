@@ -246,7 +246,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         await _saveGate.WaitAsync();
         try
         {
-            var saved = await acd.SaveSquadPlannerAsync(career.Key, new SaveSquadPlannerStateRequest(json, _version));
+            var saved = await pages.SaveSquadPlannerAsync(career.Key, new SaveSquadPlannerStateRequest(json, _version));
             // The version and the last saved JSON are updated only after the gateway accepts the
             // save.
             _version = saved.Version;
@@ -255,7 +255,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         catch (GatewayException conflict) when (conflict.IsConflict)
         {
             // A newer plan was persisted elsewhere. Adopt it rather than clobbering it with ours.
-            var latest = await acd.SquadPlannerAsync(career.Key);
+            var latest = await pages.SquadPlannerAsync(career.Key);
             // The server's plan and version replace ours. Our unsaved change is dropped, not
             // merged.
             _version = latest.Version;
@@ -417,7 +417,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
     public async Task ImportTacticAsync(SavedTacticChoice tactic)
     {
         if (_loaded is not { IsReady: true } career) return;
-        var panels = SquadTacticImport.Build(await acc.SavedTacticSlotsAsync(career.Key, tactic.Index));
+        var panels = SquadTacticImport.Build(await gateway.SavedTacticSlotsAsync(career.Key, tactic.Index));
         // When the panels cannot be built, nothing on the grid changes and nothing is saved.
         if (panels is null)
         {

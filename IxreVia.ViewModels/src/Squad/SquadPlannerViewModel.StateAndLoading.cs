@@ -150,7 +150,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
 
     public async Task EnsureLoadedAsync()
     {
-        var career = await ace.EnsureLoadedAsync();
+        var career = await careers.EnsureLoadedAsync();
         if (career is null)
         {
             return;
@@ -180,7 +180,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         StatusMessage = string.Empty;
         try
         {
-            var career = await ace.EnsureLoadedAsync();
+            var career = await careers.EnsureLoadedAsync();
             // The save label is set before the readiness check so it still shows when the career
             // is unavailable.
             SaveName = career?.SaveLabel ?? string.Empty;
@@ -192,11 +192,11 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
                 StatusMessage = career?.Unavailable ?? "No career is selected.";
                 return;
             }
-            var squad = await acc.SquadAsync(career.Key);
+            var squad = await gateway.SquadAsync(career.Key);
             ClubName = squad.ClubName;
             _transferBudget = squad.TransferBudgetGbp;
             _saveDate = career.SaveGameDate;
-            var state = await acd.SquadPlannerAsync(career.Key);
+            var state = await pages.SquadPlannerAsync(career.Key);
             _version = state.Version;
             var document = Parse(state.Json);
             // Targets can sit in the main plan or in any tactic plan, so all of them are gathered
@@ -256,7 +256,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         IReadOnlyDictionary<string, SquadLeagueSpread>? spreads = null;
         try
         {
-            var effectiveCa = await acc.LeagueEffectiveCaAsync(careerKey, clubId);
+            var effectiveCa = await gateway.LeagueEffectiveCaAsync(careerKey, clubId);
             if (effectiveCa is { Best.Count: > 0 })
             {
                 spreads = SquadLeagueSpread.FromLeague(effectiveCa);

@@ -12,7 +12,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
 {
     private async Task<SquadPlannerPlayer?> ReadTargetAsync(string careerKey, long uniqueId)
     {
-        var page = await acc!.SearchPlayersAsync(
+        var page = await gateway!.SearchPlayersAsync(
             careerKey,
             new PlayerSearchRequest(
                 new PlayerFilter { UniqueIds = [uniqueId] },
@@ -21,7 +21,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
                 Take: 1,
                 Columns: RowColumns),
             ct: default);
-        var scores = await acc.SquadScoresAsync(careerKey, [uniqueId], ct: default);
+        var scores = await gateway.SquadScoresAsync(careerKey, [uniqueId], ct: default);
 
         var target = page.Rows.FirstOrDefault();
         // The search asked for one id, so the first score belongs to that player. A missing row or

@@ -30,10 +30,6 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
     private readonly IPageStateStore pages;
     private readonly ICareerContext careers;
 
-    // The later parts of this class read the three services under these names.
-    private ICareerGateway acc => gateway;
-    private ICareerContext ace => careers;
-    private IPageStateStore acd => pages;
     private readonly SemaphoreSlim _saveGate;
     private CareerHandle? _loaded;
     private long _version;
