@@ -6,8 +6,8 @@ namespace IxreVia.ViewModels.Squad;
 
 public sealed partial class SquadPlannerViewModel : PageViewModel
 {
-    private SquadAbilityRing _ring(SquadPositionOption position, bool familiar, SquadPerspectiveScoresDto? reading,
-        SquadPerspectiveScoresDto? peak, IReadOnlyList<SquadPositionOption> positions, SquadPlannerViewModel civ, SquadSlot slot)
+    private SquadAbilityRing AbilityRing(SquadPositionOption position, bool familiar, SquadPerspectiveScoresDto? reading,
+        SquadPerspectiveScoresDto? peak, IReadOnlyList<SquadPositionOption> positions, SquadPlannerViewModel planner, SquadSlot slot)
     {
         var now = ScoreFor(reading, position);
         var proj = peak is null ? null : ScoreFor(peak, position);
@@ -15,7 +15,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
         var key = positions.Count > 1 ? position.Key : string.Empty;
         var basis = $"Effective CA at {position.DisplayName}{(familiar ? " once retrained" : string.Empty)}: {now?.ToString() ?? "not calibrated"}" +
             (proj is not null && now is not null && proj > now ? $", {proj} at his projected peak" : string.Empty);
-        var display = civ.Figures.IsNonCheat ? civ.Figures.EffectiveCa(now, position.Key) : null;
+        var display = planner.Figures.IsNonCheat ? planner.Figures.EffectiveCa(now, position.Key) : null;
         var league = slot.LeagueSpreads?.GetValueOrDefault(position.Key);
         if (league is not null && now is { } value)
         {
