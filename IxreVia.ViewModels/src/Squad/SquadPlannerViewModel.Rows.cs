@@ -24,7 +24,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
             var rank = league.Clubs.Count(c => !c.IsOurs && c.EffectiveCa > value) + 1;
             // 11, 12 and 13 take "th" at any hundred, so 112 reads "112th" while 21 reads "21st".
             var suffix = rank % 100 is 11 or 12 or 13 ? "th" : (rank % 10) switch { 1 => "st", 2 => "nd", 3 => "rd", _ => "th" };
-            basis += $". {rank}{suffix} best in the league against the other clubs (green is the top {4}); " +
+            basis += $". {rank}{suffix} best in the league against the other clubs (green is the top {SquadAbilityRing.GreenRank}); " +
                 $"league median {league.MedianText}, best {league.Top.EffectiveCa}";
         }
         return new(now, proj, key, basis, display, SquadAbilityRing.LeagueTone(now, league));
