@@ -391,7 +391,7 @@ public sealed class AmbitionTracker
                 // for it is used, so either source alone is enough to mark it won.
                 var wins = loaded is null
                     ? 0
-                    : Math.Max(loaded.Wins, trophies.Count(t => t.CompetitionId == (long)loaded.Id));
+                    : Math.Max(loaded.Wins, trophies.Count(t => t.CompetitionId == loaded.Id));
                 if (wins > 0)
                 {
                     won++;

@@ -264,9 +264,9 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
                 // else takes the default one.
                 bool priced = player.Row.AskingPriceGbp is { } asking && !LikelyPriceColumns.IsNotForSale(asking);
                 // The text is built from the price even when the tone is default, for example a
-                // not-for-sale value. The cast to long drops any fraction.
+                // not-for-sale value.
                 return (
-                    SquadFormat.AskingPrice(player.Row.AskingPriceGbp is { } price ? (long)price : null),
+                    SquadFormat.AskingPrice(player.Row.AskingPriceGbp),
                     priced ? ScoreTone.Primary : ScoreTone.Default);
             default:
                 // An unrecognised column key gives a blank cell with the default tone.

@@ -12,7 +12,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
 {
     private async Task<SquadPlannerPlayer?> ReadTargetAsync(string careerKey, long uniqueId)
     {
-        var page = await gateway!.SearchPlayersAsync(
+        var page = await gateway.SearchPlayersAsync(
             careerKey,
             new PlayerSearchRequest(
                 new PlayerFilter { UniqueIds = [uniqueId] },
