@@ -18,19 +18,19 @@ public sealed record SquadAbilityRing(
         if (value is not int v)
             return ScoreTone.None;
 
-        var ours = league?.Clubs
+        var others = league?.Clubs
             .Where(c => !c.IsOurs)
             .Select(c => c.EffectiveCa)
             .OrderByDescending(x => x)
             .ToList();
         // With no other clubs, fixed bands apply: 170+ Good, 130+ Mid.
-        if (ours is null || ours.Count == 0)
+        if (others is null || others.Count == 0)
             return v >= 170 ? ScoreTone.Good : v >= 130 ? ScoreTone.Mid : ScoreTone.Low;
 
-        var above = ours.Count(x => x > v);
-        var median = ours.Count % 2 == 1
-            ? ours[ours.Count / 2]
-            : (ours[ours.Count / 2 - 1] + ours[ours.Count / 2]) / 2.0;
+        var above = others.Count(x => x > v);
+        var median = others.Count % 2 == 1
+            ? others[others.Count / 2]
+            : (others[others.Count / 2 - 1] + others[others.Count / 2]) / 2.0;
 
         // Good while fewer than GreenRank other clubs rate strictly higher. Others 180,175,172,168
         // and v=170: three above, so Good.
