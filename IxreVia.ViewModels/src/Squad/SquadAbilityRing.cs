@@ -25,7 +25,7 @@ public sealed record SquadAbilityRing(
             .ToList();
         // With no other clubs, fixed bands apply: 170+ Good, 130+ Mid.
         if (others is null || others.Count == 0)
-            return v >= 170 ? ScoreTone.Good : v >= 130 ? ScoreTone.Mid : ScoreTone.Low;
+            return v >= SquadFormat.TopEffectiveCa ? ScoreTone.Good : v >= 130 ? ScoreTone.Mid : ScoreTone.Low;
 
         var above = others.Count(x => x > v);
         var median = others.Count % 2 == 1

@@ -18,12 +18,12 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
     /// </summary>
     private static readonly (string Tactic, string Slot, double Left, double Top)[] FormationTemplate =
     [
-        ("GK", "Goalkeeper", 15, 50),
-        ("RB", "FullBack", 38, 86), ("RCB", "CentralDefender", 38, 62),
-        ("LCB", "CentralDefender", 38, 38), ("LB", "FullBack", 38, 14),
-        ("RM", "Winger", 61, 86), ("RCM", "CentralMidfielder", 61, 62),
-        ("LCM", "CentralMidfielder", 61, 38), ("LM", "Winger", 61, 14),
-        ("ST", "Striker", 85, 32), ("ST", "Striker", 85, 68)
+        ("GK", "Goalkeeper", SquadFormations.KeeperDepth, 50),
+        ("RB", "FullBack", SquadFormations.DefenceDepth, 86), ("RCB", "CentralDefender", SquadFormations.DefenceDepth, 62),
+        ("LCB", "CentralDefender", SquadFormations.DefenceDepth, 38), ("LB", "FullBack", SquadFormations.DefenceDepth, 14),
+        ("RM", "Winger", SquadFormations.MidfieldDepth, 86), ("RCM", "CentralMidfielder", SquadFormations.MidfieldDepth, 62),
+        ("LCM", "CentralMidfielder", SquadFormations.MidfieldDepth, 38), ("LM", "Winger", SquadFormations.MidfieldDepth, 14),
+        ("ST", "Striker", SquadFormations.ForwardDepth, 32), ("ST", "Striker", SquadFormations.ForwardDepth, 68)
     ];
 
     /// <summary>
