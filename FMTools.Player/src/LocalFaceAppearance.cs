@@ -3,7 +3,7 @@ namespace FMTools.Player;
 /// <summary>
 /// A face's appearance as the renderer takes it: every look value as its save code. It is built
 /// from a decoded player (PlayerFaceGenerationRequestFactory), aged along its look timeline
-/// (LookChanges) and read onto the desktop wire under 006's FaceAppearanceWire names.
+/// (LookChanges) and read onto the desktop wire under IxreVia.Contracts' FaceAppearanceWire names.
 /// </summary>
 public sealed record LocalFaceAppearance
 {

@@ -19,7 +19,7 @@ namespace FMTools.Builder;
 public static class AttributeShapeModel
 {
     /// <summary>
-    /// The 54 attribute slots, in the save's person-record order (020 PersonRecord.AttributeOffsets).
+    /// The 54 attribute slots, in the save's person-record order (FMDatabase's PersonRecord.AttributeOffsets).
     /// Slots 24 and 25 are the strong and the weak foot.
     /// </summary>
     public static readonly string[] Slots =

@@ -2,7 +2,7 @@ namespace FMTools.Suitability;
 
 /// <summary>
 /// Turns a PascalCase type or attribute name into display words, e.g. "DeepLyingPlaymaker" gives
-/// "Deep Lying Playmaker". The same splitting as 008's PlayerScoreColumns.Humanize (that assembly
+/// "Deep Lying Playmaker". The same splitting as IxreVia.Contracts' PlayerScoreColumns.Humanize (that assembly
 /// is not referenced from here): a new word at each lower-to-upper boundary and before the last
 /// capital of a run that is followed by lowercase, so "AMC" stays whole.
 /// </summary>

@@ -2,7 +2,7 @@ namespace FMReader.Models;
 
 /// <summary>
 /// A player's decoded appearance. Every value is null when the source did not hold it; the codes
-/// are the save's (see the enums beside this type and 020's SaveAppearance, the same shape as ints).
+/// are the save's (see the enums beside this type and FMDatabase's SaveAppearance, the same shape as ints).
 /// </summary>
 public sealed class Appearance {
     public Ethnicity? Ethnicity { get; init; }
@@ -35,7 +35,7 @@ public sealed class Appearance {
 
     /// <summary>
     /// The stored hair colour, else the ethnicity's default: blond for northern Europeans and
-    /// black for everyone else, as 007's DisplayedHairColour reads an unset colour.
+    /// black for everyone else, as FMTools.Player's DisplayedHairColour reads an unset colour.
     /// </summary>
     public HairColour EffectiveHairColour =>
         HairColour ?? (Ethnicity == Models.Ethnicity.WhiteNorthernEuropean ? Models.HairColour.Blond : Models.HairColour.Black);

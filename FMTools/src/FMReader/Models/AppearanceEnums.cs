@@ -1,8 +1,8 @@
 namespace FMReader.Models;
 
-// Numeric values are the save's codes (see 020 AppearanceReader and 004 PlayerDbSchema): they are
+// Numeric values are the save's codes (see FMDatabase's AppearanceReader and FMPlayerDb's PlayerDbSchema): they are
 // stored and sent to the face renderer by number, so names the save has no code for come after
-// the save's range. Hair colour 0..6 and eye colour 2..6 are the classes 007's
+// the save's range. Hair colour 0..6 and eye colour 2..6 are the classes FMTools.Player's
 // AppearanceFallbackSampler tables were recorded over (hair Black..PartiallyGrey; a stored grey,
 // 3, shows as 0 or 2 on a young player; a reset block holds eye 3, Brown).
 
