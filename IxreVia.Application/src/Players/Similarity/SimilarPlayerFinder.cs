@@ -52,7 +52,7 @@ public sealed class SimilarPlayerFinder
 
         var group = population.Groups[targetIndex];
         ReadOnlySpan<bool> slots = PlayerShape.ComparableSlots(group);
-        var target0 = population.ResidualsOf(targetIndex);
+        var targetResiduals = population.ResidualsOf(targetIndex);
         var targetPositions = population.PositionsOf(targetIndex);
         var targetTraits = population.TraitMasks[targetIndex];
         var targetLevel = population.MatchEngineAbility[targetIndex];
@@ -119,10 +119,10 @@ public sealed class SimilarPlayerFinder
             }
 
             var other = population.ResidualsOf(i);
-            var raw = PlayerShape.Distance(target0, other, slots);
+            var raw = PlayerShape.Distance(targetResiduals, other, slots);
             // Without position weights for the anchor, the weighted distance equals the raw one
             // and the ranking choice makes no difference.
-            var weighted = weights is null ? raw : PlayerShape.Distance(target0, other, slots, weights);
+            var weighted = weights is null ? raw : PlayerShape.Distance(targetResiduals, other, slots, weights);
             var score = (request.RankBy == SimilarityRanking.MatchEngineWeighted ? weighted : raw)
                       + (useLevel ? levelEach * Math.Abs(targetLevel - level) : 0.0);
 
@@ -150,7 +150,7 @@ public sealed class SimilarPlayerFinder
                 Score: Math.Round(winner.Score, 3),
                 PositionalSimilarity: Math.Round(winner.Cosine, 3),
                 SharedTraits: winner.SharedTraits,
-                Comparison: PlayerShape.Compare(target0, population.ResidualsOf(winner.Index), slots)));
+                Comparison: PlayerShape.Compare(targetResiduals, population.ResidualsOf(winner.Index), slots)));
         }
 
         // CandidateTotal counts every candidate that passed the filters, not only those on the
@@ -159,7 +159,7 @@ public sealed class SimilarPlayerFinder
             targetAttributed,
             AnchorPositionKey: anchorKey,
             AnchorPositionName: anchorDisplay,
-            TargetSignature: PlayerShape.Signature(target0, slots),
+            TargetSignature: PlayerShape.Signature(targetResiduals, slots),
             Players: result,
             CandidatesConsidered: candidates.Count,
             LevelApplied: useLevel,
