@@ -263,8 +263,7 @@ public sealed partial class SeasonReviewViewModel : PageViewModel
     private static IReadOnlyList<int> SeasonYears(SeasonReviewDto review)
     {
         // For a start year of 2025 and three seasons shown, this gives 2023, 2024, 2025.
-        var range = Enumerable.Range(review.StartYear - SeasonsShown + 1, SeasonsShown).ToList();
-        return range;
+        return Enumerable.Range(review.StartYear - SeasonsShown + 1, SeasonsShown).ToList();
     }
 
     /// <summary>
