@@ -4,7 +4,7 @@ using FMDatabase.Save;
 
 namespace FMDatabaseTests;
 
-/// <summary>The save jobs of part 020, run on small saves built by <see cref="TestSave"/>.</summary>
+/// <summary>The save jobs of FMDatabase, run on small saves built by <see cref="TestSave"/>.</summary>
 public sealed class SaveJobsTests
 {
     [Fact]

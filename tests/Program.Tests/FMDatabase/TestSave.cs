@@ -5,7 +5,7 @@ using ZstdSharp;
 namespace FMDatabaseTests;
 
 /// <summary>
-/// Builds small saves in the container shape part 020 reads (../shared/SAVE-FORMAT.md): a 26-byte
+/// Builds small saves in the container shape FMDatabase reads (../shared/SAVE-FORMAT.md): a 26-byte
 /// prefix, one zstd frame per section, the 9-byte block and the directory as the last frame.
 /// The game database holds four players in two clubs' teams, the human manager's row and the
 /// teams' squad lists; the shortlist section holds one player list.

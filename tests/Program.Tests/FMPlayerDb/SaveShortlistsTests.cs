@@ -8,7 +8,7 @@ using IxreVia.Contracts.Shortlists;
 namespace Program.Tests.FMPlayerDb;
 
 /// <summary>
-/// Part 004's shortlist jobs: a save's own lists edited in place, and the phone's shortlists kept
+/// FMPlayerDb's shortlist jobs: a save's own lists edited in place, and the phone's shortlists kept
 /// in the catalog per career.
 /// </summary>
 public sealed class SaveShortlistsTests
