@@ -75,8 +75,8 @@ public sealed class EligibilityPass
 
         var reference = EligibilityReference.Load(connection);
 
-        var (division, nationRecord) = ReadClubPlacement(connection, managed.ClubId);
-        var calculator = EligibilityCalculator.For(connection, reference, division, nationRecord, gameDate);
+        var (clubNationId, divisionId) = ReadClubPlacement(connection, managed.ClubId);
+        var calculator = EligibilityCalculator.For(connection, reference, clubNationId, divisionId, gameDate);
         var total = DuckBuild.Count(connection, "SELECT COUNT(*) FROM players;");
 
         // With permits withheld, none of the permit inputs is loaded. A null history gives every
@@ -201,7 +201,7 @@ public sealed class EligibilityPass
             calculator.CompetitionName, gameDate, Skipped: null, timer.Elapsed);
     }
 
-    private static (int? Division, long? NationRecord) ReadClubPlacement(DuckDBConnection connection, uint clubId)
+    private static (int? ClubNationId, long? DivisionId) ReadClubPlacement(DuckDBConnection connection, uint clubId)
     {
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT c.NationId, cs.DivisionId FROM clubs c LEFT JOIN club_state cs ON cs.ClubId = c.Id WHERE c.Id = $id LIMIT 1;";
