@@ -19,7 +19,7 @@ public static class ManagedClubResolver
     /// A club whose id is at or above this value has its reputation flagged
     /// as suspect.
     /// </summary>
-    private const uint ExtendedPoolFirstId = 2_000_000_000;
+    private const uint ExtendedPoolFirstClubId = 2_000_000_000;
 
     /// <summary>
     /// Opens the file and resolves the club of the first human manager in the
@@ -109,7 +109,7 @@ public static class ManagedClubResolver
             ? (int?)null
             : Convert.ToInt32(result);
 
-        return (value, clubId >= ExtendedPoolFirstId);
+        return (value, clubId >= ExtendedPoolFirstClubId);
     }
 
     private static (int? MaxWage, int SquadSize) ReadSquadWages(

@@ -22,8 +22,10 @@ public sealed class JoinLikelihoodPass
 {
     private const int PageSize = 20000;
 
-    /// <summary>The first <c>UniqueId</c> in <c>GameDb.PlayerExtendedPool</c> (plans/COVERAGE.md C7).</summary>
-    private const long ExtendedPoolFirstId = 2_000_000_000;
+    /// <summary>
+    /// A current club whose id is at or above this value has its reputation flagged as suspect.
+    /// </summary>
+    private const long ExtendedPoolFirstClubId = 2_000_000_000;
 
     private readonly JoinLikelihoodCalculator _calculator;
     private readonly JoinLoanLikelihoodCalculator _loanCalculator;
@@ -295,10 +297,10 @@ public sealed class JoinLikelihoodPass
         var inputs = new JoinLikelihoodInputs
         {
             CurrentClubReputation = Positive(reader, 2),
-            // Ids from 2,000,000,000 are GameDb.PlayerExtendedPool's, where the native value is
+            // Club ids from 2,000,000,000 are the extended pool's, where the native value is
             // computed rather than stored like the universal pool's; the cross-check holds
-            // everywhere else. plans/COVERAGE.md C7
-            CurrentClubReputationIsSuspect = clubId >= ExtendedPoolFirstId,
+            // everywhere else.
+            CurrentClubReputationIsSuspect = clubId >= ExtendedPoolFirstClubId,
             PlayerReputation = Positive(reader, 3),
             IsRetiring = !reader.IsDBNull(6) && reader.GetInt32(6) != 0,
             // FM writes neither ContractIsExpired nor a contract end for a free agent (probe
