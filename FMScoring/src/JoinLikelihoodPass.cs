@@ -9,14 +9,14 @@ namespace FMScoring;
 /// <summary>
 /// Computes the likelihood a scout's shortlist player joins our club, and writes it next to the
 /// player. There is no join answer in FM; the interest filter is the closest thing to it, so this
-/// is a model of FM's transfer algorithm (plans/PLAYER_INTEREST.md 11.10).
+/// is a model of FM's transfer algorithm.
 /// </summary>
 /// <remarks>
 /// The per-club inputs - our reputation, our wage budget, our squad, the manager's profile - do
 /// not change, so they are read once and only the four per-player inputs go through the query.
 /// Every scored row stores the whole answer: the number is there for a bulk filter, the three
-/// words are there to be shown (lost.md L21). A row that cannot be scored by a reached rule is
-/// stored against the gate that refused it, never with a made-up figure (lost.md L25).
+/// words are there to be shown. A row that cannot be scored by a reached rule is
+/// stored against the gate that refused it, never with a made-up figure.
 /// </remarks>
 public sealed class JoinLikelihoodPass
 {
@@ -72,7 +72,7 @@ public sealed class JoinLikelihoodPass
         progress?.Report(new("Preparing the columns", 0, 0));
         DuckSchema.EnsureJoinLikelihoodColumns(connection);
 
-        // A whole look-up, not part of one (plans/JOIN_FILTERS.md 5.1): with no chain the
+        // A whole look-up, not part of one: with no chain the
         // gate tables are swept and the filter table rebuilt from the fresh columns.
         if (!PartOfRun) DuckSchema.DropFilterTables(connection);
         // Without a chain, the filter tables are dropped first and the prior answer's columns are
@@ -100,9 +100,9 @@ public sealed class JoinLikelihoodPass
         var total = DuckBuild.Count(connection, "SELECT COUNT(*) FROM players;");
         var columns = DuckBuild.Columns(connection, "players");
 
-        // The loan columns moved out of GameDb.Player (plans/FM_PLAYER_COLUMNS.md 11.25): a store
-        // before the verified contract read's credited fields to filter on has no IsLoanListed /
-        // LoanClubId column, so the join answers NULL rather than failing (lost.md L201).
+        // The loan columns moved out of GameDb.Player: a store before the verified contract read's
+        // credited fields to filter on has no IsLoanListed / LoanClubId column, so the join
+        // answers NULL rather than failing.
         var select = Select
             .Replace(LoanListedColumn, columns.Contains("IsLoanListed") ? "p.IsLoanListed" : "NULL")
             .Replace(LoanClubColumn, columns.Contains("LoanClubId") ? "p.LoanClubId" : "NULL")
@@ -170,7 +170,7 @@ public sealed class JoinLikelihoodPass
             {
                 (scored, fromSave, gated, unknown) = answer.Transfer.Basis switch
                 {
-                    // The save said so itself - none of it is an estimate (plans/PLAYER_INTEREST.md 11.37).
+                    // The save said so itself - none of it is an estimate.
                     JoinBasis.FmStored => (scored + 1, fromSave + 1, gated, unknown),
                     JoinBasis.Estimate => (scored + 1, fromSave, gated, unknown),
                     JoinBasis.Gate => (scored, fromSave, gated + 1, unknown),
@@ -286,9 +286,9 @@ public sealed class JoinLikelihoodPass
         IReadOnlyDictionary<long, ScoutReport> reports,
         FmInterestClub ourSquad)
     {
-        // p.ClubId and p.LoanClubId are UInt32-backed enums and MISSING when unset (plans/
-        // FM_PLAYER_COLUMNS.md 13.5) - between 36,894 and 51,317 loan rows among whom it is never
-        // 0 or 2^31 - so read them as counts with the NULL as 0.
+        // p.ClubId and p.LoanClubId are UInt32-backed enums and MISSING when unset - between
+        // 36,894 and 51,317 loan rows among whom it is never 0 or 2^31 - so read them as counts
+        // with the NULL as 0.
         var clubId = reader.IsDBNull(1) ? 0L : reader.GetInt64(1);
         // This reads as zero both for an unset loan club and for the NULL put in when the store
         // has no LoanClubId column.
@@ -307,7 +307,7 @@ public sealed class JoinLikelihoodPass
             // 23,806, 0/63,151); ClubSource != 1 alone would call a free agent "out of contract".
             IsFreeAgent = clubId == 0 && (!reader.IsDBNull(7) || (!reader.IsDBNull(8) && reader.GetInt32(8) == 0)),
             // Native enum 0 is "the game wrote no club" (GameModels/GameDataStructs.cs:3747) - and
-            // clubId == 0 is all three statuses, free agent, pool, retired (plans/COVERAGE.md C1.5).
+            // clubId == 0 is all three statuses, free agent, pool, retired.
             IsAtClub = clubId != 0,
             IsAtOurClub = clubId != 0 && (clubId == club.ClubId || loanClubId == club.ClubId),
             IsOutOnLoan = clubId != 0 && loanClubId != 0 && loanClubId != clubId && loanClubId != club.ClubId,
@@ -346,9 +346,9 @@ public sealed class JoinLikelihoodPass
 
         // The credited contract read (MEMORY_FORMAT.md 53): on a latest-schema save the date
         // fields are real and the loan answer is scored; an older store ships NULL columns and
-        // the loan answer comes out Unknown (lost.md L201, L211) - never a date the save did
+        // the loan answer comes out Unknown - never a date the save did
         // not say. The manager's own club pays the ruled-out Transfer answer; a shortlist is
-        // other clubs (lost.md L188).
+        // other clubs.
         if (gameDate is { } today)
         {
             managed = JoinLikelihoodContractInputs.ForContract(
@@ -363,9 +363,9 @@ public sealed class JoinLikelihoodPass
         var result = _calculator.Calculate(managed);
         var loan = _loanCalculator.Calculate(managed);
 
-        // plans/PLAYER_INTEREST.md 11.21: the two questions one club asks about one player.
+        // The two questions one club asks about one player.
         // The join answer is the more open of the two: a player the filter admits by either
-        // route is one the club can land at all, by one means or the other (lost.md L186).
+        // route is one the club can land at all, by one means or the other.
         var (either, eitherVia) = JoinEither.Combine(result, loan);
 
         return new(result, loan, either, eitherVia);
@@ -422,8 +422,7 @@ public sealed class JoinLikelihoodPass
         foreach (var (uniqueId, answer) in page)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // The join answer is the transfer answer; a club with no answer writes none
-            // (lost.md L178, L179).
+            // The join answer is the transfer answer; a club with no answer writes none.
             var result = answer.Transfer;
             var loan = answer.Loan;
 
@@ -444,15 +443,14 @@ public sealed class JoinLikelihoodPass
             writer.Set(9, club.ClubName);
             writer.Set(10, result.ReportDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 
-            // The loan answer's own four columns (plans/PLAYER_INTEREST.md 11.12). Separate
-            // columns rather than the prose reasons, for a filter not a reader (lost.md L207).
+            // The loan answer's own four columns. Separate columns rather than the prose reasons,
+            // for a filter not a reader.
             writer.Set(11, loan.Band);
             writer.Set(12, JoinLikelihoodCalculator.BasisWording(loan.Basis));
             writer.Set(13, JoinLikelihoodCalculator.RuledOutWording(loan.Gate));
             writer.Set(14, Reasons(loan));
             writer.Set(15, Factors(loan));
 
-            // plans/PLAYER_INTEREST.md 11.21 (lost.md L206).
             writer.Set(16, answer.Either.Band);
             writer.Set(17, JoinLikelihoodCalculator.BasisWording(answer.Either.Basis));
             // The via column is NULL whenever the either answer is Unknown, because there is no
@@ -510,13 +508,13 @@ public sealed class JoinLikelihoodPass
             ["JoinLikelihoodClubId"] = club?.ClubId.ToString() ?? "",
             ["JoinLikelihoodClub"] = club?.ClubName ?? "",
             ["JoinLikelihoodClubReputation"] = club?.TrustedReputation?.ToString() ?? "",
-            // plans/FM_CLUB_COLUMNS.md 11.23: the divisional fallback's estimate is the same
-            // split a published estimate already carries (lost.md L212).
+            // The divisional fallback's estimate is the same split a published estimate already
+            // carries.
             ["JoinLikelihoodClubReputationEstimated"] = club is null ? "" : reputationEstimated ? "1" : "0",
             ["JoinLikelihoodAsOf"] = gameDate?.ToString("O") ?? "",
             ["JoinLikelihoodScored"] = scored.ToString(),
-            // Of the transfer answers: the ones the save itself stored (plans/PLAYER_INTEREST.md
-            // 11.37), the part of Scored that is not an estimate any more.
+            // Of the transfer answers: the ones the save itself stored, the part of Scored that is
+            // not an estimate any more.
             ["JoinLikelihoodFromSave"] = fromSave.ToString(),
             ["JoinLikelihoodGated"] = gated.ToString(),
             ["JoinLikelihoodUnknown"] = unknown.ToString(),

@@ -10,8 +10,7 @@ namespace FMScoring;
 /// <summary>
 /// Likely asking price over a player database: what would a club accept.
 ///
-/// The basis saying which price is FM's own is in the database, not in this file -- see
-/// plans/LIKELY_ASKING_PRICE.md "Why a school, not something better".
+/// The basis saying which price is FM's own is in the database, not in this file.
 /// </summary>
 public sealed class LikelyPricePass
 {
