@@ -36,7 +36,7 @@ CREATE TABLE IF NOT EXISTS nations (
 
     -- FM's development tier, byte 30 of the nation record: 1 England, Germany, Japan, USA, Norway, Saudi
     -- Arabia; 2 Brazil, Argentina, India, China, Mexico, Russia, South Africa; 3 Nigeria, Haiti, Chad.
-    -- NULL where FM leaves it 0. The staff-interest "standard of living" term compares it (plans/STAFF_INTEREST.md).
+    -- NULL where FM leaves it 0. The staff-interest "standard of living" term compares it.
     EconomicTier  INTEGER
 );
 
@@ -124,8 +124,8 @@ CREATE TABLE IF NOT EXISTS player_division_games (
 -- completed seasons, from pl_hist_dt.dat (FMDatabase.PlayerLeagueSeasons). Only rows with games.
 --
 -- The UK work-permit estimate reads it at career start: FM27's scheme 21 scores having played in a
--- league of a given band in the last year, and the share of its games he played
--- (plans/WORK_PERMIT.md §10.31). A played save's own season stats take over once a season is played.
+-- league of a given band in the last year, and the share of its games he played.
+-- A played save's own season stats take over once a season is played.
 -- Season is the starting year: 2025 is 2025/26.
 CREATE TABLE IF NOT EXISTS player_league_seasons (
     UniqueId      INTEGER NOT NULL,
@@ -455,7 +455,7 @@ CREATE TABLE IF NOT EXISTS competitions (
 -- - the club's nation - and for "every club in nation X" questions.
 --
 -- Only what no save changes lives here. Reputation, division and balance move with a career,
--- so they are in club_state, one row per club per save (plans/COMPANION_NO_LOCAL_DB.md §6.2).
+-- so they are in club_state, one row per club per save.
 --
 -- NOT the same thing as save_team_codes, which maps a SAVE's internal team code to a club.
 CREATE TABLE IF NOT EXISTS clubs (
@@ -472,7 +472,7 @@ CREATE TABLE IF NOT EXISTS clubs (
 
     -- The club's city: FM's city record id and its coordinates in degrees (client_db table 2, through the
     -- city ordinal in the club's own record). NULL when the record names none. For distances between clubs,
-    -- as FM's staff-interest formula measures them (plans/STAFF_INTEREST.md).
+    -- as FM's staff-interest formula measures them.
     CityId     INTEGER,
     Latitude   REAL,
     Longitude  REAL
@@ -838,12 +838,12 @@ CREATE TABLE IF NOT EXISTS players (
     WeightKg                     INTEGER,
     AppearanceFlags              INTEGER,
 
-    -- From the person's appearance block in the save (plans/SLOT_INDEXED_APPEARANCE.md §11).
+    -- From the person's appearance block in the save.
     -- AppearanceGenerated is 1 when the block holds FM's roll - including a roll that landed on the
     -- reset values (0, 0, 0, 3) - and 0 only when FM's uid-seeded rolls prove the face was never
     -- rolled (FaceRolls.ProvablyUnrolled; such a person gets a photo or silhouette in FM, never a
     -- generated face). NULL when no block was read. Not block byte +0x64, which is the first-language
-    -- index (plans/FACE_FIELDS_STATUS.md). Ethnicity, SkinTone and HairLength come from the block
+    -- index. Ethnicity, SkinTone and HairLength come from the block
     -- too where one is read. EyeColour and
     -- FacialHairColour are filled only when it is 1. When it is 0, FacialHairLength and FaceDetail
     -- hold FM's uid-seeded rolls on the save's in-game date (FaceRolls), which are exact, so they
@@ -862,7 +862,7 @@ CREATE TABLE IF NOT EXISTS players (
     -- edited (stops FM's young-player grey override), 0x1000 female. Trust only with 0x08 set.
     PersonFlags                  INTEGER,
 
-    -- Which person in the career's player_holders this row is (plans/UID_REUSE_HOLDERS.md). FM hands a
+    -- Which person in the career's player_holders this row is. FM hands a
     -- uid to a new person about 23,500 times over five ten-season careers, so everything captured per
     -- season keys on (UniqueId, HolderId). 0 until ingest has resolved the row: a file the SQL apply built.
     HolderId                     INTEGER NOT NULL DEFAULT 0,
@@ -889,7 +889,7 @@ CREATE TABLE IF NOT EXISTS players (
     -- pool band; a person the save added whom the career-creation changeset does not name (the
     -- changeset's own people are real players from the data update, 2,034 on Coventry Apr Post); a
     -- shared uid whose birth date contradicts the changeset; and, in an upload, a shipped or shared
-    -- uid the save shows as someone else (UidClock; plans/UID_REUSE_HOLDERS.md §2.6). Not the uid
+    -- uid the save shows as someone else (UidClock). Not the uid
     -- band alone - the shared band holds real players too (Lamine Yamal is 2000256231) - and not
     -- AppearanceGenerated, which is 1 for 12,249 real players on coventry_v2. 8,989 of 110,882 on
     -- Coventry Apr Post. Newgens are the only players our face model draws.
@@ -951,7 +951,7 @@ CREATE TABLE IF NOT EXISTS nation_transfer_value_band (
 );
 
 -- Each club's rivalries as its own record lists them: the type-5 (kind 1, a club) entries of the club's
--- relationship list in server_db, read by FMDatabase.ClubTable (plans/STAFF_INTEREST.md §12). DIRECTIONAL:
+-- relationship list in server_db, read by FMDatabase.ClubTable. DIRECTIONAL:
 -- Leeds lists Manchester United at 100, Manchester United lists Leeds at 95. Level is FM's 0-100. Class is
 -- the entry's byte +8 (0-3, unnamed): FM's staff-interest formula divides a level <= 84 rivalry by 3 at
 -- class 2 and by 2 at class 3. Fierce (1) is byte +14 = 2 (69 of 28,259 entries in FM27): doubled, and a
