@@ -7,7 +7,7 @@ using IxreVia.Contracts.Import;
 namespace FMPlayerDb.Decode;
 
 /// <summary>
-/// The tables a save gives beside its players, each read with part 020's save readers and put
+/// The tables a save gives beside its players, each read with FMDatabase.Save's readers and put
 /// into the layer whole; the squads and statistics as the SQLite pipeline's appliers write them
 /// (<see cref="SaveSquadApplier"/>, <see cref="DetailedStatsApplier"/>, <see cref="PositionsBackfill"/>).
 /// </summary>
