@@ -683,7 +683,7 @@ public sealed class StaffInterestPass
             DislikesHisManager = Relations.Get(rel.DisPerson, s.StaffId, theirManager),
             PlanAgainstTeamStaff = rel.Plan112.Contains(s.StaffId),
 
-            CurrentFirstTeam = s.JobCode != null && s.ClubId is long cff && cff > 0 && s.TeamCode == firstTeams.GetValueOrDefault(cff, -1),
+            CurrentFirstTeam = s.JobCode != null && s.ClubId is long staffClubId && staffClubId > 0 && s.TeamCode == firstTeams.GetValueOrDefault(staffClubId, -1),
             HisClubReputation = club is null ? null : club.Rep > 0 ? club.Rep : 1500,
             HisStature = parent?.Stature,
             HisParentReputation = parent?.Rep,
