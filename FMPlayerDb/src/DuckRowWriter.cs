@@ -156,7 +156,7 @@ public sealed class DuckRowWriter : IDisposable
         else
         {
             // Staged: the row's order, its key, then the columns.
-            row = row.AppendValue((long?)staged).AppendValue((long?)DuckValues.Int64(values[keySlot]));
+            row = row.AppendValue(staged).AppendValue(DuckValues.Int64(values[keySlot]));
             for (int i = 0; i < columns.Length; i++)
             {
                 row = Append(row, kinds[i], values[i]);
@@ -372,21 +372,21 @@ public sealed class DuckRowWriter : IDisposable
         CultureInfo invariant = CultureInfo.InvariantCulture;
         return kind switch
         {
-            ValueKind.Integer => row.AppendValue((long?)(value switch
+            ValueKind.Integer => row.AppendValue(value switch
             {
                 bool b => b ? 1L : 0L,
                 string s => long.Parse(s, invariant),
                 _ => Convert.ToInt64(value, invariant),
-            })),
-            ValueKind.Double => row.AppendValue((double?)(value is bool d ? (d ? 1d : 0d) : Convert.ToDouble(value, invariant))),
-            ValueKind.Float => row.AppendValue((float?)(value is bool f ? (f ? 1f : 0f) : Convert.ToSingle(value, invariant))),
-            ValueKind.Decimal => row.AppendValue((decimal?)(value is bool m ? (m ? 1m : 0m) : Convert.ToDecimal(value, invariant))),
-            ValueKind.Boolean => row.AppendValue((bool?)(value switch
+            }),
+            ValueKind.Double => row.AppendValue(value is bool d ? (d ? 1d : 0d) : Convert.ToDouble(value, invariant)),
+            ValueKind.Float => row.AppendValue(value is bool f ? (f ? 1f : 0f) : Convert.ToSingle(value, invariant)),
+            ValueKind.Decimal => row.AppendValue(value is bool m ? (m ? 1m : 0m) : Convert.ToDecimal(value, invariant)),
+            ValueKind.Boolean => row.AppendValue(value switch
             {
                 bool b => b,
                 string s => s == "1" || bool.Parse(s),
                 _ => Convert.ToInt64(value, invariant) != 0,
-            })),
+            }),
             _ => row.AppendValue(value switch
             {
                 string s => s,

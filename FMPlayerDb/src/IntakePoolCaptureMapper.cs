@@ -28,7 +28,7 @@ public static class IntakePoolCaptureMapper
     {
         // A code of zero, or one that maps to no nation, takes the managed club's nation.
         var decoded = boy.NationCode > 0 ? reference.NationCodes.NationId((uint)boy.NationCode) : reference.ClubNationId;
-        var nationId = (int)decoded;
+        var nationId = decoded;
         if (nationId == 0) nationId = reference.ClubNationId;
         // Nation stays null only when both the code and the club's nation resolve to zero. The
         // lists are copied, so the wire form shares no arrays with the capture.

@@ -52,7 +52,7 @@ public static class IntakeSnapshotMapper
         var attributes = Displayed(candidate.Attributes);
         // A code of zero takes the managed club's nation.
         var decoded = candidate.NationCode > 0 ? reference.NationCodes.NationId((uint)candidate.NationCode) : reference.ClubNationId;
-        var nationId = (int)decoded;
+        var nationId = decoded;
         // A nationality nothing maps back resolves to the club's.
         if (nationId == 0) nationId = reference.ClubNationId;
         // Counts as goalkeeper only when the first listed position is 20; an empty position list

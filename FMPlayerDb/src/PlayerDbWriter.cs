@@ -74,7 +74,7 @@ public sealed class PlayerDbWriter : IDisposable {
     /// </summary>
     public PlayerDbWriter(SqliteConnection connection) {
         ArgumentNullException.ThrowIfNull(connection);
-        _handle = (sqlite3)(connection.Handle ?? throw new InvalidOperationException("The connection is not open."));
+        _handle = connection.Handle ?? throw new InvalidOperationException("The connection is not open.");
         // The transaction is opened on the same connection whose raw handle runs the insert, so
         // every stepped row belongs to it until Commit.
         _transaction = connection.BeginTransaction();

@@ -151,7 +151,7 @@ public sealed partial class PlayerQuery : IDisposable
         }
         if (filter.Gender.HasValue)
         {
-            parameters.Add(("$gender", (int)filter.Gender.Value));
+            parameters.Add(("$gender", filter.Gender.Value));
             clauses.Add($"{FilterSource(nameof(PlayerRow.Gender), false, scope)} = $gender");
         }
         if (filter.IsInLoadedLeague.HasValue)

@@ -531,7 +531,7 @@ public sealed class SaveIntakeService(YouthIntakeService database)
         // converted to the save's dense code.
         var nationDense = change.NationId is > 0 && change.NationId is not null
             ? Nations.Value.DenseCode(change.NationId.Value)
-            : (uint?)null;
+            : null;
 
         // An ability that is null or 0 leaves the stored ability as it is. A rename needs both
         // name ids, so a first-name id on its own renames nothing.

@@ -557,7 +557,7 @@ public sealed class SaveShortlists
         // null when the row resolves to nobody.
         return staff.Members
             .Select(m => stampByRef.TryGetValue(m.PersonRow, out var stamp)
-                ? ((uint?)stamp, (uint?)null, m.PersonRow)
+                ? (stamp, null, m.PersonRow)
                 : ((uint?)null, index.ResolveRow(m.PersonRow), m.PersonRow))
             .ToList();
     }

@@ -97,7 +97,7 @@ public static class FmInterestSum
         // Fractional years carry through, so 0.5 years becomes 182.625 days and lands in the
         // 199-day window.
         var daysLeft = p.ContractYearsRemaining is { } years ? years * 365.25 : (double?)null;
-        var superClub = SuperClubs.Contains((long)us.ClubId) || ourRep >= 9500;
+        var superClub = SuperClubs.Contains(us.ClubId) || ourRep >= 9500;
         var moneyOurs = us.BestTwelveAbility * 220.0;
         var level = LevelOf(p.SquadStatus);
         var lvl = level ?? 0;

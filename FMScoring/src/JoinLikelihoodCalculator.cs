@@ -388,7 +388,7 @@ public sealed class JoinLikelihoodCalculator
         var loyaltyToApply = inputs.Loyalty is { } loyalty && loyalty > 0 ? loyalty : weights.DefaultLoyalty;
         // Worked in long so the product cannot overflow before the cap. The +1 keeps a pull on the
         // last day: 10 days left at loyalty 15 gives 11 * 15 * 100 = 16500, before the cap.
-        return ((int)Math.Min(((long)daysLeft + 1) * loyaltyToApply * 100, (long)weights.SettlingInCap),
+        return ((int)Math.Min(((long)daysLeft + 1) * loyaltyToApply * 100, weights.SettlingInCap),
                 elapsedDays, renewed);
     }
 

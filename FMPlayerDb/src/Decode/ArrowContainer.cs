@@ -136,7 +136,7 @@ public static class ArrowContainer
         {
             CareerColumnKind.Integer => Int64Type.Default,
             CareerColumnKind.Real => DoubleType.Default,
-            _ => (IArrowType)TextType,
+            _ => TextType,
         }, nullable: true));
         var schema = new Schema(fields, null);
 

@@ -73,9 +73,9 @@ public sealed class CareerTable
             var invariant = System.Globalization.CultureInfo.InvariantCulture;
             switch (column.Kind)
             {
-                case CareerColumnKind.Integer: column.Set(row, value is null ? (long?)null : Convert.ToInt64(value, invariant)); break;
-                case CareerColumnKind.Real: column.Set(row, value is null ? (double?)null : Convert.ToDouble(value, invariant)); break;
-                default: column.Set(row, value is null ? (string?)null : Convert.ToString(value, invariant)); break;
+                case CareerColumnKind.Integer: column.Set(row, value is null ? null : Convert.ToInt64(value, invariant)); break;
+                case CareerColumnKind.Real: column.Set(row, value is null ? null : Convert.ToDouble(value, invariant)); break;
+                default: column.Set(row, value is null ? null : Convert.ToString(value, invariant)); break;
             }
         }
         return row;

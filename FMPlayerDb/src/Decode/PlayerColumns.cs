@@ -93,10 +93,10 @@ internal sealed class PlayerColumns
             startColumn.SetInt(row, current);
         }
 
-        Get("GrowthLeft").Set(row, potential > 0 ? Math.Max(potential - current, 0) : (long?)null);
+        Get("GrowthLeft").Set(row, potential > 0 ? Math.Max(potential - current, 0) : null);
         Get("GrowthLeftPercentage").Set(row, potential > 0 && potential > start
             ? Math.Min(100.0, Math.Max(0.0, 100.0 * (potential - current) / (potential - start.Value)))
-            : (double?)null);
+            : null);
     }
 
     /// <summary>Birth date, birth year and the age on <paramref name="on"/>; a missing date leaves

@@ -238,10 +238,10 @@ public sealed class ShippedDatabaseDecoder
             name.SetText(row, club.Name);
             shortName.SetText(row, club.ShortName);
             // A nation of 0 is no nation.
-            nation.Set(row, club.NationId == 0 ? null : (long?)club.NationId);
+            nation.Set(row, club.NationId == 0 ? null : club.NationId);
             city.Set(row, club.City?.Id);
-            latitude.Set(row, club.City is { } home ? (double?)home.Latitude : null);
-            longitude.Set(row, club.City is { } place ? (double?)place.Longitude : null);
+            latitude.Set(row, club.City is { } home ? home.Latitude : null);
+            longitude.Set(row, club.City is { } place ? place.Longitude : null);
 
             clubId.SetInt(row, club.Id);
             division.Set(row, club.Division?.CompetitionId);
@@ -300,8 +300,8 @@ public sealed class ShippedDatabaseDecoder
         {
             id.SetInt(row, all[row].Id);
             name.SetText(row, all[row].Name);
-            rankingPoints.Set(row, points.TryGetValue(all[row].Id, out var p) ? (double?)p : null);
-            worldRank.Set(row, rank.TryGetValue(all[row].Id, out var r) ? (long?)r : null);
+            rankingPoints.Set(row, points.TryGetValue(all[row].Id, out var p) ? p : null);
+            worldRank.Set(row, rank.TryGetValue(all[row].Id, out var r) ? r : null);
         }
 
         ladders = CareerSchema.NewTable("nation_transfer_value_band");

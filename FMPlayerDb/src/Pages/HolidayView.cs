@@ -96,7 +96,7 @@ public static class HolidayWorldDtoMapper
         // The nation is looked up by competition id and stays null when the map has no entry; the
         // uint id always fits in a long.
         return new IxreVia.Contracts.Holiday.HolidayCompetitionDto(
-            Id: (long)competition.Id,
+            Id: competition.Id,
             Name: competition.Name,
             Nation: nations.TryGetValue(competition.Id, out var nation) ? nation : null,
             IsLeague: competition.IsLeague,
@@ -135,7 +135,7 @@ public static class HolidayWorldDtoMapper
     /// <summary>One fixture on the wire.</summary>
     internal static IxreVia.Contracts.Holiday.HolidayFixtureDto Fixture(HolidayFixture f) => new(
         Date: f.Date,
-        CompetitionId: (long)f.CompetitionId,
+        CompetitionId: f.CompetitionId,
         Competition: f.Competition,
         Home: f.Home,
         Away: f.Away,

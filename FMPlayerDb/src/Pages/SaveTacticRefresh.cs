@@ -234,7 +234,7 @@ public static class SaveTacticRefresh
         {
             Execute(
                 connection, insertTactic,
-                ("t", (object)tactic.Index),
+                ("t", tactic.Index),
                 ("n", tactic.Name),
                 ("lo", (long)tactic.TeamInstructionsLow),
                 ("hi", (long)tactic.TeamInstructionsHigh));
@@ -246,15 +246,15 @@ public static class SaveTacticRefresh
                 var detail = tactic.Slots[slot];
                 Execute(
                     connection, insertSlot,
-                    ("t", (object)tactic.Index),
-                    ("s", (object)slot),
+                    ("t", tactic.Index),
+                    ("s", slot),
                     ("ipp", (long)detail.InPossessionPosition),
                     ("ipr", (long)detail.InPossessionRole),
                     ("ipi", (long)detail.InPossessionInstructions),
                     ("opp", (long)detail.OutOfPossessionPosition),
                     ("opr", (long)detail.OutOfPossessionRole),
                     ("opi", (long)detail.OutOfPossessionInstructions),
-                    ("map", (object)detail.OutOfPossessionSlot));
+                    ("map", detail.OutOfPossessionSlot));
             }
         }
 

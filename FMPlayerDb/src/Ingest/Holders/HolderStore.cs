@@ -146,7 +146,7 @@ public static class HolderStore
                 h.Name, h.FirstName, h.Surname, h.CommonName, h.FullBirthName,
                 h.FirstNameId, h.SurnameId,
                 Iso(h.DateOfBirth),
-                h.IsFemale == null ? (object)0L : h.IsFemale == true ? 2L : 1L,
+                h.IsFemale == null ? 0L : h.IsFemale == true ? 2L : 1L,
                 h.NationId, h.Nation, h.NationName, h.NationCode,
                 h.HeightCm, h.TraitMask, h.TraitCount, h.Traits,
                 (long)h.PotentialAbility, h.IsGoalkeeper ? 1L : 0L,
@@ -177,7 +177,7 @@ public static class HolderStore
                 // Values land by position. A skipped or extra call shifts every later column,
                 // which is why nulls are appended explicitly.
                 var row = appender.CreateRow()
-                    .AppendValue((long?)h.HolderId)
+                    .AppendValue(h.HolderId)
                     .AppendValue((long?)h.UniqueId);
                 Text(row, Iso(h.FirstSeenGameDate));
                 Text(row, Iso(h.LastSeenGameDate));
