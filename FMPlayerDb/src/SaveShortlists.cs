@@ -142,7 +142,7 @@ public sealed class SaveShortlists
         }
         // An id the save has no row for throws inside the edit, which Edit turns into an Error
         // result with nothing written.
-        var added = list.Add(row, date, (byte)2);
+        var added = list.Add(row, date, SaveShortlistMember.PlayerKind);
         return added ? ShortlistChange.Added : ShortlistChange.AlreadyPresent;
     });
 
@@ -176,7 +176,7 @@ public sealed class SaveShortlists
                     notInSave++;
                     continue;
                 }
-                if (list.Add(row, date, (byte)2))
+                if (list.Add(row, date, SaveShortlistMember.PlayerKind))
                 {
                     added++;
                 }
@@ -346,7 +346,7 @@ public sealed class SaveShortlists
                             shortlist = document.CreatePlayerList(name);
                             changed = true;
                         }
-                        changed |= shortlist.Add(row, GameDate(), (byte)2);
+                        changed |= shortlist.Add(row, GameDate(), SaveShortlistMember.PlayerKind);
                     }
                     else if (shortlist is not null)
                     {
@@ -392,7 +392,7 @@ public sealed class SaveShortlists
                     {
                         if (index.RowOf(uid) is { } memberRow)
                         {
-                            changed |= sl.Add(memberRow, GameDate(), (byte)2);
+                            changed |= sl.Add(memberRow, GameDate(), SaveShortlistMember.PlayerKind);
                         }
                         else
                         {
@@ -605,7 +605,7 @@ public sealed class SaveShortlists
                 }
                 // The staff list's members are the plus-one references from StaffRefs, not stamps
                 // or person ids.
-                if (staff.Add(stamp, today, (byte)6))
+                if (staff.Add(stamp, today, SaveShortlistMember.StaffKind))
                 {
                     added++;
                 }
