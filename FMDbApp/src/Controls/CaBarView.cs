@@ -169,7 +169,7 @@ public sealed class CaBarView : GraphicsView
                 canvas.StrokeSize = 1.5f;
                 // The needle starts at rect.Y + 15, just under the 15-point-high pill.
                 canvas.DrawLine(lx, rect.Y + 15, lx, rect.Bottom);
-                string lt = $"League best {leagueBest}";
+                string pillText = $"League best {leagueBest}";
                 // The 92-point pill is centred on the needle and kept inside the view. In a view
                 // narrower than 92 points it starts at the left edge.
                 float pillX = Math.Clamp(lx - 46, rect.X, Math.Max(rect.X, rect.Right - 92));
@@ -181,7 +181,7 @@ public sealed class CaBarView : GraphicsView
                 canvas.FontColor = ThemeColors.Gold;
                 canvas.Font = Microsoft.Maui.Graphics.Font.DefaultBold;
                 canvas.FontSize = 9.5f;   // figure-row size
-                canvas.DrawString(lt, pillX, rect.Y, 92, 15, HorizontalAlignment.Center, VerticalAlignment.Center);
+                canvas.DrawString(pillText, pillX, rect.Y, 92, 15, HorizontalAlignment.Center, VerticalAlignment.Center);
             }
             canvas.Font = Microsoft.Maui.Graphics.Font.DefaultBold;
             canvas.FontSize = 9.5f;

@@ -280,14 +280,14 @@ public sealed class SaveWatchService : IDisposable
         {
             _readFrom[path] = stamped;
         }
-        var at = new SaveGameFile(
+        var saveFile = new SaveGameFile(
             path, System.IO.Path.GetFileNameWithoutExtension(path),
             File.GetLastWriteTime(path));
         // quiet and notify false: no notices and no DatabaseUpdated; only the status line changes.
-        await StartUpdate(careerId, gameDate, stamped, at.Name,
-            $"{at.Name} · {gameDate:d MMM yyyy}",
-            $"Reading {at.Name} for the pages...",
-            (progress, token) => builder.RefreshPagesAsync(source, at, progress, token),
+        await StartUpdate(careerId, gameDate, stamped, saveFile.Name,
+            $"{saveFile.Name} · {gameDate:d MMM yyyy}",
+            $"Reading {saveFile.Name} for the pages...",
+            (progress, token) => builder.RefreshPagesAsync(source, saveFile, progress, token),
             cancellationToken, quiet: true, fromPass: false, notify: false);
         // Checked again after the reread, so HolidayFiled fires only when the pages now exist.
         if (SavePageDocumentsService.FiledHolidayStamp(current) != null)

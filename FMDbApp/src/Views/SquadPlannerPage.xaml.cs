@@ -132,8 +132,8 @@ public partial class SquadPlannerPage : ContentPage
         var picked = await Shell.Current.DisplayActionSheetAsync(title, "Cancel", null, names.ToArray());
         // A dismissed sheet gives null, and "Cancel" is not in names, so both end at -1 and
         // nothing is copied.
-        var index2 = picked is null ? -1 : names.IndexOf(picked);
-        if (index2 >= 0) await _viewModel.CopyToSlotAsync(drop.Slot, drop.UniqueId, targets[index2], drop.Tier);
+        var pickedIndex = picked is null ? -1 : names.IndexOf(picked);
+        if (pickedIndex >= 0) await _viewModel.CopyToSlotAsync(drop.Slot, drop.UniqueId, targets[pickedIndex], drop.Tier);
     }
 
     private async void OnCopyPhaseRequested(object? sender, ScoringPhase from)

@@ -126,8 +126,8 @@ public sealed class PocketCareers
 
         // A missing or non-numeric SaveCareerId becomes 0, and a 0 makes the key fall back to the
         // file path.
-        long careerId = meta.TryGetValue("SaveCareerId", out string? key)
-            && long.TryParse(key, NumberStyles.Integer, CultureInfo.InvariantCulture, out long parsed)
+        long careerId = meta.TryGetValue("SaveCareerId", out string? careerIdText)
+            && long.TryParse(careerIdText, NumberStyles.Integer, CultureInfo.InvariantCulture, out long parsed)
             ? parsed
             : 0;
         string gameDatabase = meta.GetValueOrDefault("GameDatabaseVersion") ?? Path.GetFileName(path);
@@ -135,7 +135,7 @@ public sealed class PocketCareers
         // as FM26.
         string version = gameDatabase.StartsWith("27", StringComparison.Ordinal) ? "FM27" : "FM26";
         // Gives "career:" plus the id, or "file:" plus the full path when there is no career id.
-        string key2 = careerId != 0 ? "career:" + careerId : "file:" + path;
+        string careerKey = careerId != 0 ? "career:" + careerId : "file:" + path;
         string fileName = Path.GetFileName(path);
         string name = meta.GetValueOrDefault("SaveName") is { Length: > 0 } saveName ? saveName : Path.GetFileNameWithoutExtension(path);
         string club = meta.GetValueOrDefault("SaveManagedClub") ?? string.Empty;
@@ -151,7 +151,7 @@ public sealed class PocketCareers
             : null;
         int people = int.TryParse(meta.GetValueOrDefault("PlayerCount"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedPeople) ? parsedPeople : 0;
 
-        return new PocketCareerDto(key2, fileName, name, club, version, date, people, new DateTimeOffset(File.GetLastWriteTimeUtc(path), TimeSpan.Zero), copied && PassProjections);
+        return new PocketCareerDto(careerKey, fileName, name, club, version, date, people, new DateTimeOffset(File.GetLastWriteTimeUtc(path), TimeSpan.Zero), copied && PassProjections);
     }
 
     /// <summary>
