@@ -201,7 +201,7 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                 builder.AddAttribute(104, "class", "fm-profile-chips");
                 foreach (var (tier, label) in ProfileTierRows)
                 {
-                    // A row is "other" when it is neither Core nor the tier of the open tab, that
+                    // A row is "other" when it is neither Shared nor the tier of the open tab, that
                     // is, Youth rows on the Now tab and the reverse. Other rows are dimmed, their
                     // chips' titles say so, and they get no "+ Filter" button. An empty other row
                     // reads "Nothing set", while an empty row for the current tab shows only the
@@ -210,8 +210,8 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                     builder.OpenElement(105, "div");
                     builder.AddAttribute(106, "class", "fm-ptier " + (other ? "fm-ptier--other" : ""));
                     builder.OpenElement(107, "span");
-                    // The CSS modifier comes from the enum member's name in lower case: Core gives
-                    // fm-ptier-tag--core. Renaming a member therefore changes its class.
+                    // The CSS modifier comes from the enum member's name in lower case: Shared gives
+                    // fm-ptier-tag--shared. Renaming a member therefore changes its class.
                     builder.AddAttribute(108, "class", "fm-ptier-tag fm-ptier-tag--" + tier.ToString().ToLowerInvariant());
                     builder.AddContent(109, label);
                     builder.CloseElement();
