@@ -57,6 +57,6 @@ public sealed class CompetitionArtView : GraphicsView
     {
         HeightRequest = height;
         // The width keeps a 120:150 ratio, e.g. a height of 150 gives 120 and 125 gives 100.
-        WidthRequest = Math.Round(height * 120d / 150d);
+        WidthRequest = Math.Round(height * TrophyArt.Width / TrophyArt.Height);
     }
 }

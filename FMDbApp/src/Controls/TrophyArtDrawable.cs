@@ -57,8 +57,8 @@ internal sealed class TrophyArtDrawable : IDrawable
             return;
         }
 
-        const float width = 120f;
-        const float height = 150f;
+        const float width = TrophyArt.Width;
+        const float height = TrophyArt.Height;
         // The uniform scale fits the 120x150 design inside the rect and centres it. For a 240x240
         // rect, scale is min(2, 1.6) = 1.6, so the art is 192x240, shifted right by (240 - 192) /
         // 2 = 24.
