@@ -1028,7 +1028,7 @@ public sealed class SquadSlotDetailView : ContentView, ISquadRowHost
             }
             // No asking price becomes a null long, which AskingPrice and IsQuotedPrice receive as
             // is.
-            var price = player.Row.AskingPriceGbp is { } pound ? (long?)pound : (long?)null;
+            var price = player.Row.AskingPriceGbp is { } pound ? (long?)pound : null;
             var priceLabel = new Label
             {
                 Text = SquadFormat.AskingPrice(price),

@@ -624,7 +624,7 @@ public sealed class SeasonReviewSource(HolidayModeService holiday, PlayerDatabas
             // A rolled-over season uses only its filed closing figure and ignores now, so an
             // unfiled player gets neither figure.
             var current = !isCurrent
-                ? (document.Season(startYear)?.EffectiveCa.TryGetValue(id, out var filed) == true ? (int?)filed : null) : now;
+                ? (document.Season(startYear)?.EffectiveCa.TryGetValue(id, out var filed) == true ? filed : null) : now;
             if (current is null) return (null, null);
             // The earlier season's filed closing figure is taken as this season's opening, ahead
             // of any ability line.

@@ -128,7 +128,7 @@ public static class StaffProjectionStore
                 row.AppendValue(point.StaffId);
                 row.AppendValue(point.DateOfBirth);
                 row.AppendValue(point.Seasons);
-                row.AppendValue((int?)(int)Math.Round(point.CurrentAbility, MidpointRounding.AwayFromZero));
+                row.AppendValue((int)Math.Round(point.CurrentAbility, MidpointRounding.AwayFromZero));
                 for (int i = 0; i < StaffProjectionModel.Attributes.Count; i++)
                     row.AppendValue(i < point.Attributes.Length ? point.Attributes[i] : null);
                 row.AppendValue(inputs.GetValueOrDefault(point.StaffId));

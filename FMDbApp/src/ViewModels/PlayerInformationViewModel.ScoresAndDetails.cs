@@ -138,7 +138,7 @@ public sealed partial class PlayerInformationViewModel : ObservableObject
         TopPositionScores.FirstOrDefault(ring => ring.Score.Id == SelectedPositionId)
             is { } selected
         ? [selected]
-        : (System.Collections.Generic.IReadOnlyList<PositionRing>)[.. TopPositionScores.Take(1)];
+        : [.. TopPositionScores.Take(1)];
 
     public System.Collections.Generic.IReadOnlyList<MatchEngineScore> HeadlineMatchEngineScore =>
         [.. EffectiveCaScores
