@@ -583,8 +583,8 @@ public class ShortlistManager : ComponentBase
 
     private async Task RefreshAsync()
     {
-        // Cleared in finally so a failed read cannot leave the reading note up.
         var version = ++_refreshVersion;
+        // Cleared in finally so a failed read cannot leave the reading note up.
         _loading = true;
         try
         {
