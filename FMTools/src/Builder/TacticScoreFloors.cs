@@ -52,6 +52,7 @@ public static class TacticScoreFloors
 
         var dribbling = family is AutumnRoleFamily.WingBack or AutumnRoleFamily.WideAttacker
             or AutumnRoleFamily.CentralMidfielder or AutumnRoleFamily.Striker
+            or AutumnRoleFamily.AttackingMidfielder
             ? DribblingWide
             : Dribbling;
         Require(floors, AttributeType.Dribbling, Invert(score, dribbling, Elite));
