@@ -34,7 +34,7 @@ internal static class PassWrites
             + string.Join(", ", cleared.Select(c => c + " = NULL")) + ";");
     }
 
-    /// The pass's #17 gate, then its writes. Standalone: wait out the orchestrator's initial
+    /// The pass's write turn, then its writes. Standalone: wait out the orchestrator's initial
     /// `board` publish (the cursor reports no requery during reads other than its own writes),
     /// then apply the writer inline. Inside a run: hand the writer's file batch (and the
     /// clears) to the orchestrator's flush, which publishes — and fires the snapshot —

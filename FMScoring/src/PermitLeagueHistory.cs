@@ -5,10 +5,10 @@ using FMPlayerDb;
 
 namespace FMScoring;
 
-/// A player's divisional appearances (#20): each spell weighted by the share of a season
+/// A player's divisional appearances: each spell weighted by the share of a season
 /// played in a league band.
 ///
-/// Prefers the match log (#23): `save_player_appearances`, one row per club, season, band,
+/// Prefers the match log: `save_player_appearances`, one row per club, season, band,
 /// kind. Falls back to the aggregate `player_league_seasons` and `player_season_stats` rows
 /// when the save carried no match log.
 /// `Known` is false for true day-zero saves (no stints, no match log): everyone is treated as
@@ -41,7 +41,7 @@ public sealed class PermitLeagueHistory
     /// The spells are match-log spells: each counted phase carries the league the stint was
     /// played in and every phase carries the shirt band, so a recompile down a level shows
     /// as a down phase without touching the permit rule and a transfer lands where it was
-    /// played (#123 item 7). False for the aggregate fallback, whose all-phases rows carry
+    /// played. False for the aggregate fallback, whose all-phases rows carry
     /// no shirt band; recompiling there keeps the club phases.
     public bool Logged { get; }
 
@@ -185,7 +185,7 @@ public sealed class PermitLeagueHistory
                 "    SELECT Season, DivisionId,\n" +
                 // Real divisions take the 98th percentile (controls the odd overcounted row);
                 // a thin (season, division) slice takes the max, or a clause too small to
-                // define the quantile would go unfixed and fabricate every star in it (#16).
+                // define the quantile would go unfixed and fabricate every star in it.
                 "           CASE WHEN COUNT(*) < 10 THEN MAX(Apps) ELSE quantile_disc(Apps, 0.98) END AS Games\n" +
                 "      FROM stint\n" +
                 "     WHERE Apps > 0 AND DivisionId IS NOT NULL\n" +
@@ -231,7 +231,7 @@ public sealed class PermitLeagueHistory
         }
     }
 
-    /// Divisional spells from the match log (#23, #97-ii): one row per club, season, band, kind.
+    /// Divisional spells from the match log: one row per club, season, band, kind.
     /// Only clubs where the player played count; each spell's weight is minutes played over
     /// minutes available. Null when the save carried no match log.
     static Dictionary<long, List<(long, LeagueSpell)>>? FromLog(DuckDBConnection connection, int season)
@@ -269,7 +269,7 @@ public sealed class PermitLeagueHistory
                 .GroupBy(r => r.Band)
                 .Select(g => new LeagueSpell(played, g.Key,
                     // The year's interval form of Σappearances/Σmatches: a part-season squad
-                    // move never reads partial season as 0.1 of a season (#170).
+                    // move never reads partial season as 0.1 of a season.
                     g.Sum(r => r.MinutesPlayed) / (double)g.Sum(r => r.MinutesAvailable),
                     name, season, true))
                 .ToList();
