@@ -339,18 +339,18 @@ public sealed partial class EligibilityCalculator
         if (state != PermitBlockState.Configured)
             return (state, null);
 
-        using var reader2 = connection.CreateCommand();
-        reader2.CommandText =
+        using var ruleCommand = connection.CreateCommand();
+        ruleCommand.CommandText =
             """
             SELECT SchemeId, DecisionDate, ParamInt, ParamCash, ParamCurrency, CostCash
               FROM permit_rules
              WHERE Scope = $scope AND ScopeId = $id AND RuleTag = $tag AND IsStaffRule = 0
              LIMIT 1
             """;
-        reader2.Parameters.AddNamed("scope", scope);
-        reader2.Parameters.AddNamed("id", scopeId);
-        reader2.Parameters.AddNamed("tag", WorkPermitTag);
-        using var reader = reader2.ExecuteReader();
+        ruleCommand.Parameters.AddNamed("scope", scope);
+        ruleCommand.Parameters.AddNamed("id", scopeId);
+        ruleCommand.Parameters.AddNamed("tag", WorkPermitTag);
+        using var reader = ruleCommand.ExecuteReader();
         // A configured block with no non-staff wopm row yields a null rule. Score reports that as
         // "Needs permit".
         if (!reader.Read())
