@@ -143,7 +143,7 @@ public sealed class PermitLeagueHistory
         // Aggregate fallback: a save without the match log. Reads the latest shipped season
         // of `player_league_seasons`; spells outside the 10-database window are dropped as
         // they are read.
-        var spells2 = new Dictionary<long, List<(long, LeagueSpell)>>();
+        var aggregateSpells = new Dictionary<long, List<(long, LeagueSpell)>>();
         // Sentinel for no aggregate rows read. The stats query then takes every season above 0.
         int shipped = int.MinValue;
         if (hasPls)
@@ -204,8 +204,8 @@ public sealed class PermitLeagueHistory
                         (int)Long(r, 4)!.Value, (int)Long(r, 5)!.Value);
         }
         // Known is false only when neither source produced anything, which is the day-zero case.
-        return new PermitLeagueHistory(clubBand, ownBand, parents, spells2,
-            shipped != int.MinValue || spells2.Count > 0, false);
+        return new PermitLeagueHistory(clubBand, ownBand, parents, aggregateSpells,
+            shipped != int.MinValue || aggregateSpells.Count > 0, false);
 
         void Add(long uid, int season, long club, long competition, int apps, int games)
         {
@@ -223,7 +223,7 @@ public sealed class PermitLeagueHistory
             if (parents.ContainsKey(club) && clubBand.TryGetValue(club, out var teamBand)
                 && teamBand < band
                 && division.GetValueOrDefault(club) == competition) band = teamBand;
-            if (!spells2.TryGetValue(uid, out var list)) spells2[uid] = list = [];
+            if (!aggregateSpells.TryGetValue(uid, out var list)) aggregateSpells[uid] = list = [];
             // Weight is capped at 1: 40 apps over 38 games gives 1.0, and 19 over 38 gives 0.5.
             list.Add((club, new LeagueSpell(band, compBand,
                 Math.Min(1.0, apps / (double)games),
