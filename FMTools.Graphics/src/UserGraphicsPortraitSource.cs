@@ -153,22 +153,21 @@ public sealed class UserGraphicsPortraitSource : IPlayerPortraitSource
         // config.xml maps image names to players' unique ids
         string configPath = Path.Combine(folder, "config.xml");
         // With no config.xml, bare-id names count.
-        var sawAmapEntry = true;
+        var amapOn = true;
         if (File.Exists(configPath))
         {
-            var (amapEntry, records) = ReadConfig(configPath);
-            sawAmapEntry = amapEntry;
+            (amapOn, var records) = ReadConfig(configPath);
 
             foreach ((string uniqueId, string name) in records)
             {
-                if (files.TryGetValue(name, out string? record))
-                    Offer(index, uniqueId, record);
+                if (files.TryGetValue(name, out string? imagePath))
+                    Offer(index, uniqueId, imagePath);
             }
         }
 
         // Unless config.xml turned "amap" off, an image named with a bare,
         // all-digit id stands for that player
-        if (!sawAmapEntry) return;
+        if (!amapOn) return;
 
         foreach (KeyValuePair<string, string> entry in files)
         {
@@ -210,21 +209,21 @@ public sealed class UserGraphicsPortraitSource : IPlayerPortraitSource
     /// Reads a folder's <c>config.xml</c>: whether its <c>amap</c> boolean is
     /// on, and each record that maps an image name to a player's portrait path.
     /// </summary>
-    private static (bool SawAmapEntry, List<(string UniqueId, string Name)> Records) ReadConfig(string path)
+    private static (bool AmapOn, List<(string UniqueId, string Name)> Records) ReadConfig(string path)
     {
         var records = new List<(string UniqueId, string Name)>();
-        var sawAmapEntry = true;
+        var amapOn = true;
         try
         {
             XElement? root = XDocument.Load(path).Root;
-            if (root is null) return (sawAmapEntry, records);
+            if (root is null) return (amapOn, records);
 
             foreach (XElement boolean in root.Elements("boolean"))
             {
                 // The last amap entry wins. Any value other than "false", or no value at all,
                 // leaves it on.
                 if (string.Equals((string?)boolean.Attribute("id"), "amap", StringComparison.OrdinalIgnoreCase))
-                    sawAmapEntry = !string.Equals((string?)boolean.Attribute("value"), "false", StringComparison.OrdinalIgnoreCase);
+                    amapOn = !string.Equals((string?)boolean.Attribute("value"), "false", StringComparison.OrdinalIgnoreCase);
             }
 
             foreach (XElement record in root.Elements("list").Elements("record"))
@@ -244,7 +243,7 @@ public sealed class UserGraphicsPortraitSource : IPlayerPortraitSource
         {
             // A malformed or locked config.xml keeps what was read so far
         }
-        return (sawAmapEntry, records);
+        return (amapOn, records);
     }
 
     private static readonly string[] Extensions = [".png", ".jpg", ".jpeg", ".bmp"];
