@@ -5,10 +5,10 @@ using FMPlayerDb;
 
 namespace FMScoring;
 
-/// A player's divisional appearances (#20): each spell weighted by the share of a season
+/// A player's divisional appearances: each spell weighted by the share of a season
 /// played in a league band.
 ///
-/// Prefers the match log (#23): `save_player_appearances`, one row per club, season, band,
+/// Prefers the match log: `save_player_appearances`, one row per club, season, band,
 /// kind. Falls back to the aggregate `player_league_seasons` and `player_season_stats` rows
 /// when the save carried no match log.
 /// `Known` is false for true day-zero saves (no stints, no match log): everyone is treated as
@@ -41,7 +41,7 @@ public sealed class PermitLeagueHistory
     /// The spells are match-log spells: each counted phase carries the league the stint was
     /// played in and every phase carries the shirt band, so a recompile down a level shows
     /// as a down phase without touching the permit rule and a transfer lands where it was
-    /// played (#123 item 7). False for the aggregate fallback, whose all-phases rows carry
+    /// played. False for the aggregate fallback, whose all-phases rows carry
     /// no shirt band; recompiling there keeps the club phases.
     public bool Logged { get; }
 
@@ -143,7 +143,7 @@ public sealed class PermitLeagueHistory
         // Aggregate fallback: a save without the match log. Reads the latest shipped season
         // of `player_league_seasons`; spells outside the 10-database window are dropped as
         // they are read.
-        var spells2 = new Dictionary<long, List<(long, LeagueSpell)>>();
+        var aggregateSpells = new Dictionary<long, List<(long, LeagueSpell)>>();
         // Sentinel for no aggregate rows read. The stats query then takes every season above 0.
         int shipped = int.MinValue;
         if (hasPls)
@@ -185,7 +185,7 @@ public sealed class PermitLeagueHistory
                 "    SELECT Season, DivisionId,\n" +
                 // Real divisions take the 98th percentile (controls the odd overcounted row);
                 // a thin (season, division) slice takes the max, or a clause too small to
-                // define the quantile would go unfixed and fabricate every star in it (#16).
+                // define the quantile would go unfixed and fabricate every star in it.
                 "           CASE WHEN COUNT(*) < 10 THEN MAX(Apps) ELSE quantile_disc(Apps, 0.98) END AS Games\n" +
                 "      FROM stint\n" +
                 "     WHERE Apps > 0 AND DivisionId IS NOT NULL\n" +
@@ -204,8 +204,8 @@ public sealed class PermitLeagueHistory
                         (int)Long(r, 4)!.Value, (int)Long(r, 5)!.Value);
         }
         // Known is false only when neither source produced anything, which is the day-zero case.
-        return new PermitLeagueHistory(clubBand, ownBand, parents, spells2,
-            shipped != int.MinValue || spells2.Count > 0, false);
+        return new PermitLeagueHistory(clubBand, ownBand, parents, aggregateSpells,
+            shipped != int.MinValue || aggregateSpells.Count > 0, false);
 
         void Add(long uid, int season, long club, long competition, int apps, int games)
         {
@@ -223,7 +223,7 @@ public sealed class PermitLeagueHistory
             if (parents.ContainsKey(club) && clubBand.TryGetValue(club, out var teamBand)
                 && teamBand < band
                 && division.GetValueOrDefault(club) == competition) band = teamBand;
-            if (!spells2.TryGetValue(uid, out var list)) spells2[uid] = list = [];
+            if (!aggregateSpells.TryGetValue(uid, out var list)) aggregateSpells[uid] = list = [];
             // Weight is capped at 1: 40 apps over 38 games gives 1.0, and 19 over 38 gives 0.5.
             list.Add((club, new LeagueSpell(band, compBand,
                 Math.Min(1.0, apps / (double)games),
@@ -231,7 +231,7 @@ public sealed class PermitLeagueHistory
         }
     }
 
-    /// Divisional spells from the match log (#23, #97-ii): one row per club, season, band, kind.
+    /// Divisional spells from the match log: one row per club, season, band, kind.
     /// Only clubs where the player played count; each spell's weight is minutes played over
     /// minutes available. Null when the save carried no match log.
     static Dictionary<long, List<(long, LeagueSpell)>>? FromLog(DuckDBConnection connection, int season)
@@ -269,7 +269,7 @@ public sealed class PermitLeagueHistory
                 .GroupBy(r => r.Band)
                 .Select(g => new LeagueSpell(played, g.Key,
                     // The year's interval form of Σappearances/Σmatches: a part-season squad
-                    // move never reads partial season as 0.1 of a season (#170).
+                    // move never reads partial season as 0.1 of a season.
                     g.Sum(r => r.MinutesPlayed) / (double)g.Sum(r => r.MinutesAvailable),
                     name, season, true))
                 .ToList();
