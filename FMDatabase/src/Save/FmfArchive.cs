@@ -108,7 +108,7 @@ public static class FmfArchive
         var (_, entries) = ReadDirectory(path);
 
         using var decompressor = new Decompressor();
-        var outOfRange = new List<FmfEntry>(entries.Count);
+        var members = new List<FmfEntry>(entries.Count);
         foreach (var entry in entries)
         {
             var available = (ulong)(file.Length - HeaderLength);
@@ -134,10 +134,10 @@ public static class FmfArchive
                     $"{entry.Path} decompressed to {payload.Length} bytes, directory says {entry.PlainLength}");
             }
 
-            outOfRange.Add(new FmfEntry(entry.SubFolder, entry.Name, entry.Extension, payload));
+            members.Add(new FmfEntry(entry.SubFolder, entry.Name, entry.Extension, payload));
         }
 
-        return outOfRange;
+        return members;
     }
 
     // One encrypted member is [keyLen][ivLen][key][IV][ciphertext], the two lengths
