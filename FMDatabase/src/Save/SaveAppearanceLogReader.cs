@@ -252,10 +252,10 @@ namespace FMDatabase.Save
             // The year is placed in the game date's century, or the one before where it would fall
             // after the game date. With a game date in 2024, 20 gives 2020 and 30 gives 1930;
             // without a game date, 30 gives 2030.
-            var checked_ = gameDate is { } g ? g.Year - g.Year % 100 + year - (year > g.Year % 100 ? 100 : 0) : 2000 + year;
+            var fullYear = gameDate is { } g ? g.Year - g.Year % 100 + year - (year > g.Year % 100 ? 100 : 0) : 2000 + year;
             // Where bits 13 and 14 are both set, bit 13 wins.
             var type = (word & (1 << 13)) != 0 ? 1 : (word & (1 << 14)) != 0 ? 2 : 0;
-            return new InternationalMatch(checked_, word >> 7 & 15,
+            return new InternationalMatch(fullYear, word >> 7 & 15,
                 (word & (1 << 11)) != 0, (word & (1 << 12)) != 0, type);
         }
 
