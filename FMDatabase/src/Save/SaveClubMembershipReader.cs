@@ -361,7 +361,7 @@ public static class SaveClubMembershipReader
         var found = new Dictionary<uint, uint>();
         foreach (var (code, uids) in members) {
             if (clubByCode.ContainsKey(code) || !ordered.TryGetValue(code >> 16, out var sides)) continue;
-            uint? named1 = null;
+            uint? contractClub = null;
             var agreed = true;
             foreach (var uid in uids) {
                 if (!offsetByUid.TryGetValue(uid, out var offset)) continue;
@@ -369,13 +369,13 @@ public static class SaveClubMembershipReader
                 // Contracts with no club or an unknown club abstain; a single disagreement among
                 // the rest blocks the code.
                 if (contracted is not { } c || !knownClubs.Contains(c)) continue;
-                if (named1 is not { } previous) named1 = c;
+                if (contractClub is not { } previous) contractClub = c;
                 else if (previous != c) {
                     agreed = false;
                     break;
                 }
             }
-            if (!agreed || named1 is not { } club) continue;
+            if (!agreed || contractClub is not { } club) continue;
             var above = FirstAbove(sides, code);
             // The code needs a named neighbour on both sides in its block. Example: neighbours
             // 0x10005 at club 100 and 0x10009 at club 140 let 0x10007 take club 120, but not 100
