@@ -175,7 +175,7 @@ public static class SaveMatchRoleReader
             // Out-of-possession details come only from the side's own saved tactic, never a
             // preset. The slot's index must be 0–10 because it points into that tactic's eleven
             // slots.
-            var out_ = slot is { OutOfPossessionSlot: >= 0 and < 11 } && role == MatchRoleSource.Tactic
+            var outOfPossession = slot is { OutOfPossessionSlot: >= 0 and < 11 } && role == MatchRoleSource.Tactic
                 ? used!.Slots[slot.OutOfPossessionSlot] : null;
             // The person row is four little-endian bytes at record+1 and the shirt is the byte at
             // record+5. The on minute is set only for substitutes who came on.
@@ -188,8 +188,8 @@ public static class SaveMatchRoleReader
                 start == 0 && played ? SaveMatchSheetReader.OnMinute(f, record) : null,
                 played ? SaveMatchSheetReader.OffMinute(f, record) : null,
                 slot?.InPossessionRole,
-                out_?.OutOfPossessionPosition,
-                out_?.OutOfPossessionRole,
+                outOfPossession?.OutOfPossessionPosition,
+                outOfPossession?.OutOfPossessionRole,
                 slot is null ? MatchRoleSource.None : role));
         }
         // The side's tactic name and source come from the formation match, not from any fallback.
