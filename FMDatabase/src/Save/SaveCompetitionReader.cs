@@ -90,14 +90,11 @@ public static class SaveCompetitionReader
 
         byte tag = DetectTag(d);
 
-        // Attendance and table scores sit four bytes earlier in FM27 entries than in FM26 ones.
-        int year = tag == Fm27Tag ? 22 : 26;
-        int aet = tag == Fm27Tag ? 33 : 37;
-
         var found = new List<SaveFixture>();
 
-        // q is the home team's offset, with the entry's tag at q - 12. The bound keeps every read,
-        // up to q + 38, inside the array under either tag.
+        // q is the home team's offset, with the entry's tag at q - 12. The entry runs on to its
+        // attendance at q + 26 and table scores at q + 37 (four bytes earlier in FM27), which are
+        // not read; the bound keeps the whole entry, up to q + 38, inside the array under either tag.
         for (int q = 12; q + 39 <= d.Length; q++)
         {
             if (d[q - 12] != tag || d[q - 1] != 0)
