@@ -275,7 +275,7 @@ namespace FMDatabase.Save
                     placements.Clear();
                     foreach (uint name in candidates)
                     {
-                        long sort = ascending ? name : -(long)name;
+                        long sort = ascending ? name : -name;
                         int low = 0;
                         int high = tails.Count;
                         // Lower bound: the first tail not below sort, which keeps the chain
