@@ -556,7 +556,7 @@ public sealed class PersonIndexTable
                 uint row = save.U32(offset - 4);
 
                 // Matches CeilingRowLimit, since rowLimit is derived from these rows later.
-                if (row < 1 || row > 4_000_000)
+                if (row < 1 || row > CeilingRowLimit)
                     continue;
 
                 // A row seen twice with the same UID stays. One seen with two UIDs is removed at
