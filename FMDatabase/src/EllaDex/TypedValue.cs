@@ -2,7 +2,7 @@ namespace FMDatabase.EllaDex;
 
 
 /// <summary>
-/// One value from a typed-container entry in a <c>.dbc</c> payload (Common.md, "Typed containers"):
+/// One value from a typed-container entry in a <c>.dbc</c> payload:
 /// the record <c>0x0A</c>, list <c>0x0B</c>, and scalar types.
 /// </summary>
 public abstract record TypedValue

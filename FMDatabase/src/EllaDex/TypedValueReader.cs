@@ -15,7 +15,7 @@ public sealed class TypedValueException(byte typeByte, int offset)
 }
 
 /// <summary>
-/// Reads the Common.md typed-value layout out of a .dbc payload:
+/// Reads the typed-value layout out of a .dbc payload:
 /// <c>[01][type][data]</c>, type-driven, decodable without any schema.
 /// </summary>
 public static class TypedValueReader
@@ -127,7 +127,7 @@ public static class TypedValueReader
         return new TypedValue.Integer(fixedValue);
     }
 
-    /// <summary>A 4-byte tag: the bytes are stored reversed and the text read forward (Common.md).</summary>
+    /// <summary>A 4-byte tag: the bytes are stored reversed and the text read forward.</summary>
     private static string ReadTag(ReadOnlySpan<byte> data, ref int offset)
     {
         Span<char> reversed = stackalloc char[4];
