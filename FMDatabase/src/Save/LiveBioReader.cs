@@ -42,12 +42,12 @@ public static class LiveBioReader
         // No name block followed by a decodable bio in the window means no bio at all.
         if (anchor is not var (nb, bioStart)) return null;
 
-        var Dob = FmDate.Decode(save.U32(bioStart), minYear: 1900, maxYear: 2100);
+        var dateOfBirth = FmDate.Decode(save.U32(bioStart), minYear: 1900, maxYear: 2100);
         ushort height = save.U16(record.Offset + HeightOffset);
         var traits = TraitMask.Read(save, in nb);
         uint nation = NationCodeAt(save, bioStart, layout);
         // A height outside 120..230 cm becomes 0 rather than rejecting the whole bio.
-        return new LiveBio(nb, bioStart, Dob, height >= MinHeightCm && height <= MaxHeightCm ? height : 0,
+        return new LiveBio(nb, bioStart, dateOfBirth, height >= MinHeightCm && height <= MaxHeightCm ? height : 0,
             traits, nation, ReadPersonality(save, bioStart, layout),
             nb.NameBlockStart >= MovedToNationBack
                 ? FmDate.Decode(save.U32(nb.NameBlockStart - MovedToNationBack), minYear: 1900, maxYear: 2100)
