@@ -3,7 +3,7 @@ namespace IxreVia.Contracts.Players;
 /// <summary>
 /// Scout's-eye window onto the match engine's scoring algorithm — the subject
 /// evaluated at their current ability *and* at their future (PA-projected)
-/// ability, side by side. See <c>specs/player-evaluation-spec.md #10.12</c>.
+/// ability, side by side.
 /// </summary>
 public sealed record MatchEngineBreakdownDto(
     string PositionKey,

@@ -4,7 +4,6 @@ namespace IxreVia.Contracts.Players;
 /// One position's slice of the scout's-eye match-engine score
 /// (<c>MatchEngineScoringService</c>). It holds the raw score, and the adjusted
 /// score after the positional-familiarity multiplier has been applied.
-/// See <c>specs/player-evaluation-spec.md #10.12</c>.
 /// </summary>
 public sealed record MatchEngineScoreDto(
     string PositionKey,
