@@ -74,9 +74,9 @@ public record PitchSlotSummary(string Key, double Left, double Top, int Covered,
 
     public string Figure(int? value)
     {
-        string out_ = Figures.EffectiveCa(value, PositionKey);
+        string text = Figures.EffectiveCa(value, PositionKey);
         // An empty formatted figure is shown as an en dash.
-        return out_ is { Length: > 0 } ? out_ : "–";
+        return text is { Length: > 0 } ? text : "–";
     }
 
     public string Gap(int? value)
