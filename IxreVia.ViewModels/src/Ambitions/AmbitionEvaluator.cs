@@ -57,11 +57,11 @@ public static class AmbitionEvaluator
         var careerStart = CareerStart(ambition, facts);
         var (start, end) = ambition.Period switch
         {
-            AmbitionPeriod.ThisSeason  => (ambition.SetSeason, (int?)ambition.SetSeason),
-            AmbitionPeriod.EverySeason => (season, (int?)season),
+            AmbitionPeriod.ThisSeason  => (ambition.SetSeason, ambition.SetSeason),
+            AmbitionPeriod.EverySeason => (season, season),
             AmbitionPeriod.BySeason    => (
                 AmbitionKinds.CountsFromCareerStart(ambition.Kind) ? careerStart : ambition.SetSeason,
-                (int?)(ambition.BySeason ?? ambition.SetSeason)),
+                ambition.BySeason ?? ambition.SetSeason),
             _ => (
                 AmbitionKinds.CountsFromCareerStart(ambition.Kind) ? careerStart : ambition.SetSeason,
                 (int?)null),

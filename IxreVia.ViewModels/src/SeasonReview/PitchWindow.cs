@@ -54,7 +54,7 @@ public sealed record PitchWindow(double Left, double Top, double Width, double H
             // 0 and 1 themselves count as outside, so a halfway line on the window's very edge
             // draws nothing.
             var x = X(0.5);
-            return x > 0 && x < 1 ? x : (double?)null;
+            return x > 0 && x < 1 ? x : null;
         }
     }
 

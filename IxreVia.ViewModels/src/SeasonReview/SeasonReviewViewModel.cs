@@ -421,7 +421,7 @@ public sealed partial class SeasonReviewViewModel : PageViewModel
     public void OpenYouth()
     {
         // Youth with no change read sort last.
-        PopupPlayers = Growing((_review?.Youth ?? [])).Select(PlayerLine.From).ToList();
+        PopupPlayers = Growing(_review?.Youth ?? []).Select(PlayerLine.From).ToList();
         Open(SeasonPopup.Youth, "Youth & loans", $"Every under-23 outside the first team · most growth first");
     }
 

@@ -150,7 +150,7 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
     /// </summary>
     public static int? BestNowEffectiveCa(SquadSlot slot) => slot.NowEntries
         .Where(e => e.Player is not null)
-        .Select(e => (int?)SquadScoring.EffectiveCa(e.Player!.Perspective(isFuture: false), slot.PositionFor(ScoringPhase.InPossession)))
+        .Select(e => SquadScoring.EffectiveCa(e.Player!.Perspective(isFuture: false), slot.PositionFor(ScoringPhase.InPossession)))
         .Max();
 
     /// <summary>

@@ -20,7 +20,7 @@ public static class StaffInfo
         StaffColumns.Value(row, property) switch
         {
             double d => d,
-            int i => (double)i,
+            int i => i,
             _ => null,
         };
 
