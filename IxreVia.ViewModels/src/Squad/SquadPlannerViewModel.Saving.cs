@@ -230,8 +230,9 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
 
     private async Task SaveAsync()
     {
-        // With no career loaded, there is nothing to save to.
-        if (_loaded is not { } career) return;
+        // With no ready career loaded, there is nothing to save to: a career that is not ready
+        // leaves the previous career's plan on the pitch.
+        if (_loaded is not { IsReady: true } career) return;
         // Twinned copies are settled before anything is serialised, so the document is always
         // the twinned shape the planner presents.
         ShareTwinProfiles();
