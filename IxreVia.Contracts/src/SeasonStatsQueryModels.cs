@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace IxreVia.Contracts;
 
-/// <summary>One player's row in a season / split-season stats scope (fm-backroom-seasonstats).</summary>
+/// <summary>One player's row in a season / split-season stats scope.</summary>
 public sealed class SeasonStatRow
 {
     /// <summary>Decimal player unique id — the durable FM key, same as the desktop watching list.</summary>
@@ -175,205 +175,205 @@ public sealed class SeasonStatRow
     public double? ExpectedGoalsFacedX100 { get; set; }
     /// <summary>Count-stat columns — null where the scope recorded nothing (distinct from a recorded 0).</summary>
     public double? ExpectedGoalsOverperformanceX100 { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? NpxGxAPer90Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? GoalInvolvementsPer90Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? GoalsMinusXgPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? ConversionRatePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? OnTargetConversionRatePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? PassCompletionRatePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? KeyPassRatePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? ProgressivePassRatePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? CrossRatePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? XaPerKeyPassPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? BallLossSharePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? HeaderWinRatePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? DefensiveActionsPer90Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? FoulsPerTacklePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? CardsPerFoulPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? SprintsPerKmPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? OnPitchGoalDiffPer90Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? WinRatePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? TeamGoalSharePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? MinutesPerAppearancePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Non-advanced column entries: compare across a column entry, never between columns, and averages are plain means.</summary>
     public double? SaveSharePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? GoalsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? AssistsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ShotAttemptsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ShotsOnTargetPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ShotsBlockedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ShotsFromOutsideTheBoxPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? GoalsFromOutsideTheBoxPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? GoalsFromDirectFreeKicksPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? FreeKickShotsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? PenaltiesTakenPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? PenaltiesScoredPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? OffsidesPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? PassAttemptsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? PassesCompletedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? KeyPassesPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? OpenPlayKeyPassesPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ProgressivePassesPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ClearCutChancesCreatedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? CrossAttemptsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? CrossesCompletedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? OpenPlayCrossAttemptsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? OpenPlayCrossesCompletedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? DribblesMadePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? TackleAttemptsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? TacklesCompletedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? KeyTacklesPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? InterceptionsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ClearancesPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? BlocksPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? HeaderAttemptsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? HeadersWonPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? HeadersLostPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? KeyHeadersPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? PossessionWonPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? PossessionLostPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? PressuresAttemptedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? PressuresCompletedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? MistakesLeadingToGoalsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? YellowCardsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? RedCardsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? FoulsMadePctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? FoulsAgainstPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? SavesHeldPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? SavesParriedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? SavesTippedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ShotsOnTargetFacedPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? GoalsConcededPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? TeamGoalsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? TeamConcededPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? DistanceKilometresX10Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? SprintsPctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ExpectedGoalsX100Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? NonPenaltyExpectedGoalsX100Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ExpectedAssistsX100Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ExpectedGoalsPreventedX100Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ExpectedGoalsFacedX100Pctl { get; set; }
-    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool (fmscore-traffic-bars). Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
+    /// <summary>Traffic-bar percentiles, null-safe, across the score peer pool. Advanced column entries: compare across the peer pool only, never between columns, and never render them as averages.</summary>
     public double? ExpectedGoalsOverperformanceX100Pctl { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? ShotStopperScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? AerialDominanceScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? StopperScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? BallPlayingCbScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? AttackingFullBackScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? DefensiveFullBackScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? EngineScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? BallWinnerScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? DeepPlaymakerScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? BallCarrierScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? BoxToBoxScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? BallSecurityScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? ChanceCreatorScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? DribblingWingerScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? PressingForwardScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? BoxThreatScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? FinisherScore { get; set; }
-    /// <summary>Match-engine radar axes (fmscore-radar-axes), per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
+    /// <summary>Match-engine radar axes, per-90 stats over the resolved peer pool, clamped to [0,1]; null where the axis needs a stat the player lacks (blue rings). Goalkeepers get only the three GK axes.</summary>
     public double? TargetManScore { get; set; }
-    /// <summary>normalized position family of this row's rank anchor — set on rows rankContext touched (visible/focused/anchor), null elsewhere (com-027/029)</summary>
+    /// <summary>normalized position family of this row's rank anchor — set on rows rankContext touched (visible/focused/anchor), null elsewhere</summary>
     public string? PositionFamily { get; set; }
     /// <summary>which division's table a fixture row compares within — its divisionId</summary>
     public string? League { get; set; }
-    /// <summary>Competition tier of the filter's divisions (fmscore-match-rater-1).</summary>
+    /// <summary>Competition tier of the filter's divisions.</summary>
     public string? CompetitionTier { get; set; }
-    /// <summary>Derived per-90 and rate columns (fm-backroom-seasonstats) — null where not computable.</summary>
+    /// <summary>Derived per-90 and rate columns — null where not computable.</summary>
     public double? NpxGxAPer90 { get; set; }
     /// <summary>
     /// Per-90 column, so a multi-season combine averages it even when Aggregate asks for a total.

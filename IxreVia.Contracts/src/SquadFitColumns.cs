@@ -1,7 +1,7 @@
 namespace IxreVia.Contracts;
 
 /// <summary>
-/// Snapshot column names for squad fit (com-017). The scored wording backs the report
+/// Snapshot column names for squad fit. The scored wording backs the report
 /// tab's variable and column values.
 /// </summary>
 public static class SquadFitColumns
@@ -18,7 +18,7 @@ public static class SquadFitColumns
     public const string Role = "SquadFitRole";
 
     /// <summary>
-    /// Thin-band back-off marker (fm-backroom-thinbandwording) - which basis the distribution ran on.
+    /// Thin-band back-off marker - which basis the distribution ran on.
     /// </summary>
     public const string Basis = "SquadFitBasis";
 
