@@ -3,6 +3,7 @@ using IxreVia.Contracts.Import;
 using IxreVia.Contracts.Instructions;
 using IxreVia.Contracts.Intake;
 using FMDatabase;
+using FMDatabase.Save;
 using FMTools.Builder;
 using FMTools.Projection;
 
@@ -37,7 +38,7 @@ public static class IntakeEditor
     {
         // This is always 54 entries: a longer list is cut and a shorter one is padded with zeros.
         // A zero is an attribute that Coach and MergeAttributes never raise or overwrite.
-        var attributes = new int[54];
+        var attributes = new int[YouthIntakePool.AttributeCount];
         for (var index = 0; index < attributes.Length && index < candidate.Attributes.Count; index++)
         {
             attributes[index] = candidate.Attributes[index];
@@ -47,7 +48,7 @@ public static class IntakeEditor
         // MergePositions and Rating work with. A shorter block becomes null rather than a partial
         // copy. A missing Uid is written as 0.
         return new(candidate.Uid ?? 0, candidate.Slot, candidate.Name, candidate.BirthYear, candidate.BirthDayOfYear, candidate.CurrentAbility, candidate.PotentialAbility, attributes,
-            candidate.Positions is { Count: >= IntakeAge } positionRatings ? [.. positionRatings.ToArray()] : null,
+            candidate.Positions is { Count: >= YouthIntakePool.PositionCount } positionRatings ? [.. positionRatings.ToArray()] : null,
             candidate.Personality, null, null, null, null, candidate.NationId, null, null, [], null);
     }
 
@@ -648,7 +649,7 @@ public static class IntakeEditor
         // The block is always fifteen ratings: a shorter baseline is padded with zeros and a
         // longer one is cut. Index 0 is GK and PersonRecord.PositionSlots fill from index 2, so
         // slot 0 lands at index 2. Index 1 is never written here and keeps its baseline value.
-        var ratings = new int[IntakeAge];
+        var ratings = new int[YouthIntakePool.PositionCount];
         Array.Copy(baseline.ToArray(), ratings, Math.Min(ratings.Length, baseline.Count));
         if (positions.TryGetValue("GK", out var goalkeeper))
         {
@@ -756,7 +757,7 @@ public static class IntakeEditor
     public static int? Rating(IReadOnlyList<int> ratings, string slot)
     {
         // With fewer than fifteen ratings nothing is read, so every slot is null.
-        if (ratings.Count < IntakeAge)
+        if (ratings.Count < YouthIntakePool.PositionCount)
         {
             return null;
         }
