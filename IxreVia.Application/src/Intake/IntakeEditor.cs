@@ -88,14 +88,14 @@ public static class IntakeEditor
             // rise from a sum of 540 to 594, a current ability of 100 becomes 100 × 594 / 540 =
             // 110. The clamp stops it from falling below what he had. It also stops it from
             // passing his potential, or 200 when he has none.
-            var quadrant = Math.Clamp(
+            var coachedAbility = Math.Clamp(
                 (int)Math.Round(effectiveCurrentAbility * coached.Sum() / (double)weightedSum, MidpointRounding.AwayFromZero),
                 effectiveCurrentAbility,
                 Math.Max(ceiling, effectiveCurrentAbility));
-            if (quadrant > effectiveCurrentAbility)
+            if (coachedAbility > effectiveCurrentAbility)
             {
-                changes += $", current ability {effectiveCurrentAbility} -> {quadrant}";
-                effectiveCurrentAbility = quadrant;
+                changes += $", current ability {effectiveCurrentAbility} -> {coachedAbility}";
+                effectiveCurrentAbility = coachedAbility;
             }
             else
             {
