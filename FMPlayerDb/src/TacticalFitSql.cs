@@ -340,13 +340,13 @@ public static class TacticalFitSql
         // Below familiarity 15, a rating under the player's best known rating is pulled toward it,
         // and the larger the shortfall, the smaller the share. Rating 100 against best 150:
         // TRUNC(8 * 0.333) + 2 = 4, so the result is 100 + 50 // 4 = 112.
-        var atlas = $"(CASE WHEN fam <= 14 AND {rho} < {best} " +
+        var pulled = $"(CASE WHEN fam <= 14 AND {rho} < {best} " +
             $"THEN {rho} + ({best} - {rho}) // (TRUNC(8 * GREATEST(0.0, 1.0 - {rho} * 1.0 / {best}))::INTEGER + 2) " +
             $"ELSE {rho} END)";
         // Scales current ability by the corrected rating's share of the best, capped at 1. With
         // ability 150 and a corrected 112 of 150, this gives 112. An exact match returns ability
         // whole.
-        var corrected = $"(CASE WHEN {atlas} = {best} THEN ca ELSE TRUNC(ca * LEAST(1.0, {atlas} * 1.0 / {best}))::INTEGER END)";
+        var corrected = $"(CASE WHEN {pulled} = {best} THEN ca ELSE TRUNC(ca * LEAST(1.0, {pulled} * 1.0 / {best}))::INTEGER END)";
         // Only the in-possession role has a floor. A result under it is halved, and floor 0 skips
         // the test.
         var floored = floor == 0 ? corrected
