@@ -138,7 +138,7 @@ public static class PlayerMatchEngineScorer
                 // int? first.
                 readers[name] = property?.PropertyType switch
                 {
-                    { } type when type == typeof(int?) => row => (double?)(int?)property.GetValue(row),
+                    { } type when type == typeof(int?) => row => (int?)property.GetValue(row),
                     { } type when type == typeof(double?) => row => (double?)property.GetValue(row),
                     _ => _ => null
                 };
