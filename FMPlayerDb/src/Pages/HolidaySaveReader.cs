@@ -83,10 +83,10 @@ public static class HolidaySaveReader
         HolidaySquadPlayer Player(HolidayCareerPlayer row, DetailedStatLine? line, string? loanClub)
         {
             var positions = row.PositionSummary;
-            var short_ = PositionFormatter.Abbreviate(positions);
+            var position = PositionFormatter.Abbreviate(positions);
             return line is null
-                ? new HolidaySquadPlayer(row.UniqueId, row.Name, short_, positions, 0, 0, 0, 0, null, loanClub)
-                : new HolidaySquadPlayer(row.UniqueId, row.Name, short_, positions,
+                ? new HolidaySquadPlayer(row.UniqueId, row.Name, position, positions, 0, 0, 0, 0, null, loanClub)
+                : new HolidaySquadPlayer(row.UniqueId, row.Name, position, positions,
                     line.Starts, line.SubAppearances, line.Goals, line.Assists, line.AverageRatingX100, loanClub);
         }
 
