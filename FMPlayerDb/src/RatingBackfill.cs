@@ -85,10 +85,10 @@ public sealed class RatingBackfill
             if (attributed.Skip != Skip.None) { skipped++; continue; }
 
             var run = attributed.Run;
-            var season_ = run.SeasonTotal;
+            var seasonTotal = run.SeasonTotal;
             // A missing or non-positive rating leaves the row alone rather than writing zero over
             // it.
-            if (season_ == null || season_.PreviousSeasonAverageRatingX100 <= 0)
+            if (seasonTotal == null || seasonTotal.PreviousSeasonAverageRatingX100 <= 0)
             {
                 withoutRating++;
                 continue;
@@ -97,7 +97,7 @@ public sealed class RatingBackfill
 
             uid.Value = (long)attributed.Uid.Value;
             stint.Value = attributed.Stint;
-            rating.Value = season_.PreviousSeasonAverageRatingX100;
+            rating.Value = seasonTotal.PreviousSeasonAverageRatingX100;
             // Zero also results when the row's rating came from a later date, so those runs are
             // counted as not in the database.
             var changed = command.ExecuteNonQuery();
