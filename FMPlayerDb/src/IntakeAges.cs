@@ -44,17 +44,17 @@ public static class IntakeAges
         {
             return "GK";
         }
-        var positions_ = new List<string>();
+        var listed = new List<string>();
         for (int slot = 0; slot < PersonRecord.PositionSlots.Length; slot++)
         {
             // Outfield ratings start at index 2, so index 1 is never read.
             if (positions[FirstOutfieldSlot + slot] >= Playable)
             {
-                positions_.Add(PersonRecord.PositionSlots[slot]);
+                listed.Add(PersonRecord.PositionSlots[slot]);
             }
         }
         // When no slot reaches 15, the single best-rated slot is named instead.
-        return positions_.Count > 0 ? string.Join(", ", positions_) : BestSlot(positions);
+        return listed.Count > 0 ? string.Join(", ", listed) : BestSlot(positions);
     }
 
     private static string BestSlot(IReadOnlyList<int> positions)
