@@ -61,7 +61,7 @@ public sealed class HolderResolver
         }
 
         PlayerHolder? matched = null;
-        var rule2 = HolderRule.None;
+        var matchedRule = HolderRule.None;
         var missedRule = HolderRule.None;
 
         foreach (var holder in holders)
@@ -78,7 +78,7 @@ public sealed class HolderResolver
             if (matched is null || IsNearer(holder, matched, sighting.GameDate))
             {
                 matched = holder;
-                rule2 = tried;
+                matchedRule = tried;
             }
         }
 
@@ -100,7 +100,7 @@ public sealed class HolderResolver
 
         Observe(matched, sighting);
 
-        return new HolderResolution(matched.HolderId, IsNew: false, rule2, conflict, ShippedPersonReplaced: false);
+        return new HolderResolution(matched.HolderId, IsNew: false, matchedRule, conflict, ShippedPersonReplaced: false);
     }
 
     private PlayerHolder Start(HolderSighting sighting)
