@@ -170,11 +170,11 @@ public sealed class SaveIntakeService(YouthIntakeService database)
 
         // Look for intake players already in the squad without contracts.
 
-        var unsigned2 = UnsignedSnapshot(save, savePath, name, careerId, stampUtc);
+        var unsignedBoys = UnsignedSnapshot(save, savePath, name, careerId, stampUtc);
 
         // Boys without contracts are checked before the promoted flag, so they are shown even when
         // the intake counts as promoted.
-        if (unsigned2 is not null) return unsigned2;
+        if (unsignedBoys is not null) return unsignedBoys;
 
 
 
