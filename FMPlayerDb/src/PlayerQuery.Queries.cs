@@ -243,7 +243,7 @@ public sealed partial class PlayerQuery : IDisposable
         }
         var meta = CareerReadSchema.ReadMeta(_connection);
         string? Read(string key) => meta.TryGetValue(key, out var value) && value.Length > 0 ? value : null;
-        int? reputation = int.TryParse(Read("SaveManagedClubReputation"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value0) ? value0 : null;
+        int? reputation = int.TryParse(Read("SaveManagedClubReputation"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedReputation) ? parsedReputation : null;
         return new StaffSearchContextDto(count > 0, count, jobs, nations, saveLabel, StaffGameOf(meta), Read("SaveGameDate"), Read("SaveManagedClub"), reputation, HasStaffProjection(), Read("StaffProjectionAsOfGameDate"), HasStaffInterest());
     }
 
