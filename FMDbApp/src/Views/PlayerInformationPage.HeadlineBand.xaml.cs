@@ -80,6 +80,7 @@ public partial class PlayerInformationPage : ContentPage, IKeyboardRelayPage
         var peakEffectiveCa = new Label();
         peakEffectiveCa.SetBinding(IsVisibleProperty, static (PlayerInformationViewModel vm) => vm.ShowsPeakEffectiveCa);
         peakEffectiveCa.SetBinding(ToolTipProperties.TextProperty, static (PlayerInformationViewModel vm) => vm.PeakEffectiveCaTooltip);
+        peakEffectiveCa.SetBinding(Label.TextProperty, static (PlayerInformationViewModel vm) => vm.PeakEffectiveCaText);
 
         // Child order sets the left-to-right order of the band.
         return new HorizontalStackLayout
