@@ -590,7 +590,8 @@ public static partial class StaffInterest
     {
         int family = job & 254;
         if (step <= 0 || family is not (22 or 26 or 34)) return 0;
-        double skill = family == 34 ? s.Us.ManagerCoachingGoalkeeping : s.Us.ManagerCoachingFitness;
+        double skill = family == 34 ? s.Us.ManagerCoachingGoalkeeping
+            : family == 26 ? s.Us.ManagerCoachingFitness : s.Us.ManagerCoachingSetPieces;
         double level = Math.Clamp(Math.Floor(skill + 0.4), 1.0, 20.0);
         double points = 50 * skill;
         // Both tests together need skill of at least 15. At skill 16: (800 - 500) / 5 * 16 = 960.

@@ -27,6 +27,7 @@ public sealed record StaffInterestClub
     public int Game { get; init; } = 1;
     public double ManagerCoachingGoalkeeping { get; init; }
     public double ManagerCoachingFitness { get; init; }
+    public double ManagerCoachingSetPieces { get; init; }
     public double JudgeCurrentAbility { get; init; } = 100.0;
     public string? JudgeName { get; init; }
 }

@@ -514,6 +514,7 @@ public sealed class StaffInterestPass
             Game = game,
             ManagerCoachingGoalkeeping = manager?.CGk ?? 0,
             ManagerCoachingFitness = manager?.CFit ?? 0,
+            ManagerCoachingSetPieces = manager?.CSp ?? 0,
             JudgeCurrentAbility = judge?.Ca ?? 100,
             JudgeName = judge?.Name,
         };

@@ -152,6 +152,32 @@ public class DerivedPassesTests
     }
 
     [Fact]
+    public async Task StaffInterestGivesTheSetPieceCoachJobTheManagersSetPieceCoachingBonus()
+    {
+        using var career = new TestCareer();
+        career.Player(1, "Ours A", 120, 140, "M (C)", TestCareer.Ours, TestCareer.England);
+        using (var connection = career.Open())
+            DuckSchema.EnsureTable(connection, "staff");
+        // The human manager coaches set pieces at 20 and fitness at 1.
+        career.Insert("staff", new() { ["StaffId"] = 4294967294L, ["Name"] = "Us", ["ClubId"] = TestCareer.Ours, ["JobCode"] = 16, ["CoachingSetPieces"] = 20, ["CoachingFitness"] = 1 });
+        // A free agent who wants fitness and set-piece work alike (preference 20 for both), and is
+        // as good at each, with a physio's job (preference 0) as the one he would do now.
+        var prefs = new byte[15];
+        prefs[6] = prefs[14] = 20;
+        career.Insert("staff", new()
+        {
+            ["StaffId"] = 7, ["Name"] = "Free Coach", ["CurrentAbility"] = 120, ["JobPreferences"] = Convert.ToHexString(prefs),
+            ["PreferredJobCode"] = 12, ["CoachingSetPieces"] = 15, ["CoachingFitness"] = 15,
+        });
+
+        await new StaffInterestPass().RunAsync(career.Path);
+
+        int Score(string role) => career.Read<int>($"SELECT Score FROM staff_interest WHERE StaffId = 7 AND RoleKey = '{role}'");
+        // Only the set-piece job earns the manager's coaching bonus: (50 * 20 - 500) / 5 * 20.
+        Assert.Equal(Score("FitnessCoach") + 2000, Score("SetPieceCoach"));
+    }
+
+    [Fact]
     public async Task EligibilityGivesEachPlayerAPermitAndARegistrationVerdict()
     {
         using var career = new TestCareer();
