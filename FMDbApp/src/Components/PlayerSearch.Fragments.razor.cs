@@ -117,34 +117,36 @@ public partial class PlayerSearch : ComponentBase, IDisposable
         __builder.AddComponentParameter(4, "AllowFiltering", true);
         __builder.AddComponentParameter(5, "FilterCaseSensitivity", FilterCaseSensitivity.CaseInsensitive);
         __builder.AddComponentParameter(6, "Value", scope.RoleId);
-        __builder.AddComponentParameter(7, "Style", "min-width: 170px");
+        __builder.AddComponentParameter(7, "ValueChanged",
+            EventCallback.Factory.Create<string>(this, roleId => OnScopeRoleChangedAsync(scope, roleId)));
+        __builder.AddComponentParameter(8, "Style", "min-width: 170px");
         __builder.CloseComponent();
 
         // Only added scopes get the remove button. It toggles the scope's own role fit filter key
         // rather than removing the scope directly.
         if (!scope.IsPrimary)
         {
-            __builder.OpenComponent<RadzenButton>(8);
-            __builder.AddComponentParameter(9, "Icon", "close");
-            __builder.AddComponentParameter(10, "ButtonStyle", ButtonStyle.Base);
-            __builder.AddAttribute(11, "title", "Remove search from comparison");
-            __builder.AddComponentParameter(12, "Variant", Variant.Text);
-            __builder.AddComponentParameter(13, "Click",
+            __builder.OpenComponent<RadzenButton>(9);
+            __builder.AddComponentParameter(10, "Icon", "close");
+            __builder.AddComponentParameter(11, "ButtonStyle", ButtonStyle.Base);
+            __builder.AddAttribute(12, "title", "Remove search from comparison");
+            __builder.AddComponentParameter(13, "Variant", Variant.Text);
+            __builder.AddComponentParameter(14, "Click",
                 EventCallback.Factory.Create<MouseEventArgs>(this, () => Vm.ToggleDedicatedFilter(scope.RoleFitFilterKey)));
             __builder.CloseComponent();
         }
 
-        __builder.OpenElement(14, "div");
-        __builder.AddAttribute(15, "class", "fm-fbox");
-        __builder.OpenComponent<RadzenNumeric<int>>(16);
-        __builder.AddComponentParameter(17, "Min", (decimal?)0);
+        __builder.OpenElement(15, "div");
+        __builder.AddAttribute(16, "class", "fm-fbox");
+        __builder.OpenComponent<RadzenNumeric<int>>(17);
+        __builder.AddComponentParameter(18, "Min", (decimal?)0);
         // The role fit minimum is limited to 0..20, the same range as an attribute row.
-        __builder.AddComponentParameter(18, "Max", (decimal?)20);
-        __builder.AddComponentParameter(19, "Style", "width: 46px");
-        __builder.AddComponentParameter(20, "Value", scope.MinRoleFit);
-        __builder.AddComponentParameter(21, "ValueChanged",
+        __builder.AddComponentParameter(19, "Max", (decimal?)20);
+        __builder.AddComponentParameter(20, "Style", "width: 46px");
+        __builder.AddComponentParameter(21, "Value", scope.MinRoleFit);
+        __builder.AddComponentParameter(22, "ValueChanged",
             EventCallback.Factory.Create<int>(this, v => scope.MinRoleFit = v));
-        __builder.AddComponentParameter(22, "ValueExpression",
+        __builder.AddComponentParameter(23, "ValueExpression",
             (Expression<Func<int>>)(() => scope.MinRoleFit));
         __builder.CloseComponent();
         __builder.CloseElement();
