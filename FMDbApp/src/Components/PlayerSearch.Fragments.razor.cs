@@ -345,9 +345,10 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                 __builder.OpenElement(1, "label");
                 __builder.OpenElement(2, "input");
                 __builder.AddAttribute(3, "type", "checkbox");
-                __builder.AddAttribute(4, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, handle));
+                __builder.AddAttribute(4, "checked", Vm.IsColumnVisible(column));
+                __builder.AddAttribute(5, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, handle));
                 __builder.CloseElement();
-                __builder.AddContent(5, column.Property);
+                __builder.AddContent(6, column.Property);
                 __builder.CloseElement();
             }
         }
@@ -357,9 +358,9 @@ public partial class PlayerSearch : ComponentBase, IDisposable
             // empty list.
             foreach (PlayerColumnSubgroup subgroup in section.Subgroups.Where(g => g.Columns.Any(k => k.Property != "Name")))
             {
-                // Each branch uses its own sequence numbers, 0 to 5 and 6 to 15, so the diff can
+                // Each branch uses its own sequence numbers, 0 to 6 and 7 to 17, so the diff can
                 // tell the two layouts apart.
-                __builder.AddContent(6, SubgroupActions(section, subgroup));
+                __builder.AddContent(7, SubgroupActions(section, subgroup));
 
                 foreach (PlayerColumn column in subgroup.Columns.Where(c => c.Property != "Name"))
                 {
@@ -368,17 +369,18 @@ public partial class PlayerSearch : ComponentBase, IDisposable
 
                     void ShowColumnInfo() => ToggleAbout(column);
 
-                    __builder.OpenElement(7, "label");
-                    __builder.OpenElement(8, "input");
-                    __builder.AddAttribute(9, "type", "checkbox");
-                    __builder.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, handle));
+                    __builder.OpenElement(8, "label");
+                    __builder.OpenElement(9, "input");
+                    __builder.AddAttribute(10, "type", "checkbox");
+                    __builder.AddAttribute(11, "checked", Vm.IsColumnVisible(column));
+                    __builder.AddAttribute(12, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, handle));
                     __builder.CloseElement();
-                    __builder.AddContent(11, column.Property);
+                    __builder.AddContent(13, column.Property);
                     __builder.CloseElement();
-                    __builder.OpenElement(12, "button");
-                    __builder.AddAttribute(13, "type", "button");
-                    __builder.AddAttribute(14, "onclick", EventCallback.Factory.Create(this, ShowColumnInfo));
-                    __builder.AddContent(15, "?");
+                    __builder.OpenElement(14, "button");
+                    __builder.AddAttribute(15, "type", "button");
+                    __builder.AddAttribute(16, "onclick", EventCallback.Factory.Create(this, ShowColumnInfo));
+                    __builder.AddContent(17, "?");
                     __builder.CloseElement();
                 }
             }
