@@ -117,34 +117,36 @@ public partial class PlayerSearch : ComponentBase, IDisposable
         __builder.AddComponentParameter(4, "AllowFiltering", true);
         __builder.AddComponentParameter(5, "FilterCaseSensitivity", FilterCaseSensitivity.CaseInsensitive);
         __builder.AddComponentParameter(6, "Value", scope.RoleId);
-        __builder.AddComponentParameter(7, "Style", "min-width: 170px");
+        __builder.AddComponentParameter(7, "ValueChanged",
+            EventCallback.Factory.Create<string>(this, roleId => OnScopeRoleChangedAsync(scope, roleId)));
+        __builder.AddComponentParameter(8, "Style", "min-width: 170px");
         __builder.CloseComponent();
 
         // Only added scopes get the remove button. It toggles the scope's own role fit filter key
         // rather than removing the scope directly.
         if (!scope.IsPrimary)
         {
-            __builder.OpenComponent<RadzenButton>(8);
-            __builder.AddComponentParameter(9, "Icon", "close");
-            __builder.AddComponentParameter(10, "ButtonStyle", ButtonStyle.Base);
-            __builder.AddAttribute(11, "title", "Remove search from comparison");
-            __builder.AddComponentParameter(12, "Variant", Variant.Text);
-            __builder.AddComponentParameter(13, "Click",
+            __builder.OpenComponent<RadzenButton>(9);
+            __builder.AddComponentParameter(10, "Icon", "close");
+            __builder.AddComponentParameter(11, "ButtonStyle", ButtonStyle.Base);
+            __builder.AddAttribute(12, "title", "Remove search from comparison");
+            __builder.AddComponentParameter(13, "Variant", Variant.Text);
+            __builder.AddComponentParameter(14, "Click",
                 EventCallback.Factory.Create<MouseEventArgs>(this, () => Vm.ToggleDedicatedFilter(scope.RoleFitFilterKey)));
             __builder.CloseComponent();
         }
 
-        __builder.OpenElement(14, "div");
-        __builder.AddAttribute(15, "class", "fm-fbox");
-        __builder.OpenComponent<RadzenNumeric<int>>(16);
-        __builder.AddComponentParameter(17, "Min", (decimal?)0);
+        __builder.OpenElement(15, "div");
+        __builder.AddAttribute(16, "class", "fm-fbox");
+        __builder.OpenComponent<RadzenNumeric<int>>(17);
+        __builder.AddComponentParameter(18, "Min", (decimal?)0);
         // The role fit minimum is limited to 0..20, the same range as an attribute row.
-        __builder.AddComponentParameter(18, "Max", (decimal?)20);
-        __builder.AddComponentParameter(19, "Style", "width: 46px");
-        __builder.AddComponentParameter(20, "Value", scope.MinRoleFit);
-        __builder.AddComponentParameter(21, "ValueChanged",
+        __builder.AddComponentParameter(19, "Max", (decimal?)20);
+        __builder.AddComponentParameter(20, "Style", "width: 46px");
+        __builder.AddComponentParameter(21, "Value", scope.MinRoleFit);
+        __builder.AddComponentParameter(22, "ValueChanged",
             EventCallback.Factory.Create<int>(this, v => scope.MinRoleFit = v));
-        __builder.AddComponentParameter(22, "ValueExpression",
+        __builder.AddComponentParameter(23, "ValueExpression",
             (Expression<Func<int>>)(() => scope.MinRoleFit));
         __builder.CloseComponent();
         __builder.CloseElement();
@@ -343,9 +345,10 @@ public partial class PlayerSearch : ComponentBase, IDisposable
                 __builder.OpenElement(1, "label");
                 __builder.OpenElement(2, "input");
                 __builder.AddAttribute(3, "type", "checkbox");
-                __builder.AddAttribute(4, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, handle));
+                __builder.AddAttribute(4, "checked", Vm.IsColumnVisible(column));
+                __builder.AddAttribute(5, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, handle));
                 __builder.CloseElement();
-                __builder.AddContent(5, column.Property);
+                __builder.AddContent(6, column.Property);
                 __builder.CloseElement();
             }
         }
@@ -355,9 +358,9 @@ public partial class PlayerSearch : ComponentBase, IDisposable
             // empty list.
             foreach (PlayerColumnSubgroup subgroup in section.Subgroups.Where(g => g.Columns.Any(k => k.Property != "Name")))
             {
-                // Each branch uses its own sequence numbers, 0 to 5 and 6 to 15, so the diff can
+                // Each branch uses its own sequence numbers, 0 to 6 and 7 to 17, so the diff can
                 // tell the two layouts apart.
-                __builder.AddContent(6, SubgroupActions(section, subgroup));
+                __builder.AddContent(7, SubgroupActions(section, subgroup));
 
                 foreach (PlayerColumn column in subgroup.Columns.Where(c => c.Property != "Name"))
                 {
@@ -366,17 +369,18 @@ public partial class PlayerSearch : ComponentBase, IDisposable
 
                     void ShowColumnInfo() => ToggleAbout(column);
 
-                    __builder.OpenElement(7, "label");
-                    __builder.OpenElement(8, "input");
-                    __builder.AddAttribute(9, "type", "checkbox");
-                    __builder.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, handle));
+                    __builder.OpenElement(8, "label");
+                    __builder.OpenElement(9, "input");
+                    __builder.AddAttribute(10, "type", "checkbox");
+                    __builder.AddAttribute(11, "checked", Vm.IsColumnVisible(column));
+                    __builder.AddAttribute(12, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, handle));
                     __builder.CloseElement();
-                    __builder.AddContent(11, column.Property);
+                    __builder.AddContent(13, column.Property);
                     __builder.CloseElement();
-                    __builder.OpenElement(12, "button");
-                    __builder.AddAttribute(13, "type", "button");
-                    __builder.AddAttribute(14, "onclick", EventCallback.Factory.Create(this, ShowColumnInfo));
-                    __builder.AddContent(15, "?");
+                    __builder.OpenElement(14, "button");
+                    __builder.AddAttribute(15, "type", "button");
+                    __builder.AddAttribute(16, "onclick", EventCallback.Factory.Create(this, ShowColumnInfo));
+                    __builder.AddContent(17, "?");
                     __builder.CloseElement();
                 }
             }
