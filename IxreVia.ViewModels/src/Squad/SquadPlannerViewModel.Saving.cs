@@ -230,23 +230,24 @@ public sealed partial class SquadPlannerViewModel : PageViewModel
 
     private async Task SaveAsync()
     {
+        // The gate lets one save run at a time, so each request carries the version returned by
+        // the save before it. The career and the plan are read only once the gate is held, so a
+        // queued save compares and posts the plan as it stands after the save before it, a
+        // reloaded one included.
+        await _saveGate.WaitAsync();
         // With no ready career loaded, there is nothing to save to: a career that is not ready
         // leaves the previous career's plan on the pitch.
-        if (_loaded is not { IsReady: true } career) return;
-        // Twinned copies are settled before anything is serialised, so the document is always
-        // the twinned shape the planner presents.
-        ShareTwinProfiles();
-
-        // Skip the round trip entirely when nothing changed (re-selecting the same option, etc.).
-        var json = Serialize(ToDocument());
-        if (json == _lastSavedJson) return;
-
-        // The gate lets one save run at a time, so each request carries the version returned by
-        // the save before it. The JSON was captured before waiting, so a queued save posts the
-        // state from when it was called.
-        await _saveGate.WaitAsync();
+        if (_loaded is not { IsReady: true } career) { _saveGate.Release(); return; }
         try
         {
+            // Twinned copies are settled before anything is serialised, so the document is always
+            // the twinned shape the planner presents.
+            ShareTwinProfiles();
+
+            // Skip the round trip entirely when nothing changed (re-selecting the same option, etc.).
+            var json = Serialize(ToDocument());
+            if (json == _lastSavedJson) return;
+
             var saved = await pages.SaveSquadPlannerAsync(career.Key, new SaveSquadPlannerStateRequest(json, _version));
             // The version and the last saved JSON are updated only after the gateway accepts the
             // save.

@@ -64,6 +64,49 @@ public class SquadPlannerTests
     }
 
     [Fact]
+    public async Task An_edit_undone_while_its_save_is_in_flight_leaves_the_shown_plan_filed()
+    {
+        var pages = new VersionedPages();
+        var gateway = SquadData.Gateway(Players);
+        var planner = new SquadPlannerViewModel(gateway, pages, new OpenCareer());
+        await planner.EnsureLoadedAsync();
+
+        pages.Hold = new TaskCompletionSource();
+        var edit = planner.SetPeakChartIncludesTargetsAsync(true);
+        var undo = planner.SetPeakChartIncludesTargetsAsync(false);
+        pages.Hold.SetResult();
+        await Task.WhenAll(edit, undo);
+
+        var reread = new SquadPlannerViewModel(gateway, pages, new OpenCareer());
+        await reread.EnsureLoadedAsync();
+        Assert.False(reread.PeakChartIncludesTargets);
+    }
+
+    [Fact]
+    public async Task A_save_queued_behind_a_refused_one_keeps_the_adopted_plan_filed()
+    {
+        var pages = new VersionedPages();
+        var gateway = SquadData.Gateway(Players);
+        var mine = new SquadPlannerViewModel(gateway, pages, new OpenCareer());
+        await mine.EnsureLoadedAsync();
+        var elsewhere = new SquadPlannerViewModel(gateway, pages, new OpenCareer());
+        await elsewhere.EnsureLoadedAsync();
+        await elsewhere.ApplyAssignmentAsync(Slot(elsewhere, "Striker", 0).NowEntries[0], 4);
+
+        // The first save is refused once let go, and the second waits behind it.
+        pages.Hold = new TaskCompletionSource();
+        var refused = mine.SetPeakChartIncludesTargetsAsync(true);
+        var queued = mine.ApplyAssignmentAsync(Slot(mine, "Goalkeeper").NowEntries[0], 2);
+        pages.Hold.SetResult();
+        await Task.WhenAll(refused, queued);
+
+        var reread = new SquadPlannerViewModel(gateway, pages, new OpenCareer());
+        await reread.EnsureLoadedAsync();
+        Assert.Equal(4, Slot(mine, "Striker", 0).NowEntries[0].Player?.UniqueId);
+        Assert.Equal(4, Slot(reread, "Striker", 0).NowEntries[0].Player?.UniqueId);
+    }
+
+    [Fact]
     public void Copying_one_tier_of_a_profile_keeps_the_shared_filters_on_the_other_tier()
     {
         var profile = new SlotProfile { Shared = ProfileFilters.Empty with { MinEffectiveCa = 120 } };

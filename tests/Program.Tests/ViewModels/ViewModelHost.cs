@@ -57,17 +57,21 @@ sealed class VersionedPages : IPageStateStore
     public long Version { get; set; }
     public List<long> KnownVersions { get; } = [];
 
+    /// <summary>While set and not yet completed, a save stays in flight.</summary>
+    public TaskCompletionSource? Hold { get; set; }
+
     public Task<SquadPlannerStateDto> SquadPlannerAsync(string careerKey, CancellationToken ct = default) =>
         Task.FromResult(new SquadPlannerStateDto(Json, Version, DateTime.UtcNow));
 
-    public Task<SquadPlannerStateDto> SaveSquadPlannerAsync(string careerKey, SaveSquadPlannerStateRequest request, CancellationToken ct = default)
+    public async Task<SquadPlannerStateDto> SaveSquadPlannerAsync(string careerKey, SaveSquadPlannerStateRequest request, CancellationToken ct = default)
     {
         KnownVersions.Add(request.KnownVersion);
+        if (Hold is { } hold) await hold.Task;
         if (request.KnownVersion != Version)
             throw new GatewayException("The plan has moved on.", IsConflict: true);
         Json = request.Json;
         Version++;
-        return Task.FromResult(new SquadPlannerStateDto(Json, Version, DateTime.UtcNow));
+        return new SquadPlannerStateDto(Json, Version, DateTime.UtcNow);
     }
 
     public Task<CompetitionTrackerStateDto> CompetitionTrackerAsync(string careerKey, CancellationToken ct = default) => throw new NotSupportedException();
