@@ -172,9 +172,9 @@ public class DerivedPassesTests
 
         await new StaffInterestPass().RunAsync(career.Path);
 
-        int Score(string role) => career.Read<int>($"SELECT Score FROM staff_interest WHERE StaffId = 7 AND RoleKey = '{role}'");
         // Only the set-piece job earns the manager's coaching bonus: (50 * 20 - 500) / 5 * 20.
-        Assert.Equal(Score("FitnessCoach") + 2000, Score("SetPieceCoach"));
+        Assert.Equal(career.Read<int>("SELECT Score FROM staff_interest WHERE StaffId = 7 AND RoleKey = 'FitnessCoach'") + 2000,
+            career.Read<int>("SELECT Score FROM staff_interest WHERE StaffId = 7 AND RoleKey = 'SetPieceCoach'"));
     }
 
     [Fact]
